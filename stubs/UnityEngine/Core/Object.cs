@@ -328,6 +328,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (activeInHierarchy) Engine.ActiveChanged(this, false);
+            _activeSelf = false;
             Transform t = transform;
             while (t.childCount > 0) t.GetChild(t.childCount - 1).gameObject.DestroyNow();
             for (int i = components.Count - 1; i > 0; i--) components[i].DestroyNow();
