@@ -636,7 +636,7 @@ namespace Gnomes.Server
         {
             if (w == null || !w.isActiveAndEnabled || !w.Unlocked || w.Mover == null)
                 return false;
-            if (w.State == GnomeState.InBag || w.State == GnomeState.KnockedOut || UnityEngine.Time.time < w.HornUntil)
+            if (w.State == GnomeState.None || w.State == GnomeState.KnockedOut || UnityEngine.Time.time < w.HornUntil)
                 return false;
             if (w.Vitals != null && w.Vitals.IsKnockedOut)
                 return false;

@@ -167,7 +167,7 @@ namespace Gnomes.Server
         private bool IsAvailable()
         {
             var me = Worker;
-            if (me == null || !me.isActiveAndEnabled || !me.Unlocked || me.State == Gnomes.Net.GnomeState.DeadSpawning
+            if (me == null || !me.isActiveAndEnabled || !me.Unlocked || me.State == Gnomes.Net.GnomeState.None
                 || me.State == Gnomes.Net.GnomeState.KnockedOut)
                 return false;
 

@@ -67,7 +67,7 @@ namespace Gnomes.Server
             get
             {
                 GnomeWorker w = Worker;
-                return w != null && w.Unlocked && w.State != GnomeState.Off;
+                return w != null && w.Unlocked && w.State != GnomeState.None;
             }
         }
         public bool CanBeDamaged

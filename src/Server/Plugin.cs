@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using Gnomes.AI;
-using Gnomes.Duty;
 using Gnomes.Net;
 using Gnomes.World;
 using HarmonyLib;

@@ -1051,7 +1051,7 @@ namespace Gnomes.Server
             {
                 ItemDataSO info = ItemInfo.Get(itemId);
                 _lastXpId = itemId;
-                bool isOre = info != null && CollectorCategories.Of(info) == CollectCategory.Ore;
+                bool isOre = info != null && CollectorCategories.Of(info) == CollectorCategory.Ores;
                 _lastXp = isOre ? SellerConfig.XpForOre(info.Rarity) : 0;
             }
             return _lastXp;

@@ -148,7 +148,7 @@ internal class SellerHealThrow : MonoBehaviour
     {
         // Stricter than CanActWhileWinding: a throw can only start from an awake, live gnome that
         // is not dormant.
-        if (w == null || !w.Unlocked || w.State == GnomeState.Dormant ||
+        if (w == null || !w.Unlocked || w.State == GnomeState.None ||
             w.State == GnomeState.KnockedOut) return false;
         GnomeVitals v = w.Vitals;
         if (v == null || v.IsKnockedOut || v.Hp <= 0f || !v.IsAwake) return false;

@@ -582,7 +582,7 @@ namespace Gnomes.Server
                     Duration = StatusDuration[slot],
                     WeaponType = weaponType
                 };
-                if (effect.Type == StatusEffectType.Burning || effect.Type == StatusEffectType.Poisoned)
+                if (effect.Type == StatusEffectType.Burn || effect.Type == StatusEffectType.Poison)
                     effect.Value *= damage; // Dano por segundo
                 enemy.UserCode_ApplyEffect__StatusEffectData__NetworkIdentity(effect, owner);
                 if (enemy.isDead) return; // Parou de fazer efeito quando matou

@@ -445,6 +445,21 @@ namespace Gnomes.Server {
         public static string ChestCapacityText(int chests) {
             return ChestCapacityText(chests, Catedral.Lang.Pt);
         }
+        public static string ChestCapacityText(int chests, bool pt) {
+            // "1 baú" / "3 chests"; counts 0..MaxChestCapacity are cached per language and dropped
+            // when the language version changes.
+            if (_chestCountVersion != Catedral.Lang.Version) {
+                _chestCountVersion = Catedral.Lang.Version;
+                Array.Clear(ChestCountTexts[0], 0, ChestCountTexts[0].Length);
+                Array.Clear(ChestCountTexts[1], 0, ChestCountTexts[1].Length);
+            }
+            string[] texts = ChestCountTexts[pt ? 0 : 1];
+            bool cached = chests >= 0 && chests < texts.Length;
+            if (cached && texts[chests] != null) return texts[chests];
+            string text = chests + (pt ? (chests == 1 ? " baú" : " baús") : (chests == 1 ? " chest" : " chests"));
+            if (cached) texts[chests] = text;
+            return text;
+        }
 
         /// <summary>
         /// Every message filled here is given this same array, so its contents always reflect the

@@ -24,8 +24,8 @@ namespace Gnomes.Server
         {
             // The base price is passed through TeamProgress.ByRarity, and the result is rounded to
             // a multiple of 5.
-            return Gnomes.World.TeamProgress.RoundTo5(
-                Gnomes.World.TeamProgress.ByRarity(RarityPrices, rarity));
+            return Gnomes.Server.TeamProgress.RoundTo5(
+                Gnomes.Server.TeamProgress.ByRarity(RarityPrices, rarity));
         }
 
         // What's on the bench right now. Slot i holds (null, 0) or (id, priceInSweets).

@@ -59,7 +59,7 @@ namespace Gnomes.UI
             _open = true;
             _helpOpen = false;
             _openedAt = Time.unscaledTime;
-            InputManager.Instance.SetState(InputManager.InputState.Dialog, true);
+            InputManager.Instance.SetState(InputManager.InputState.GeneralMenu, true);
         }
 
         public void Close(bool restoreInput = true)
@@ -79,9 +79,9 @@ namespace Gnomes.UI
 
             Transform gnomeTransform = _gnome != null ? _gnome.transform : null;
             // Unity's null check catches a destroyed gnome. Any system that moves input out of
-            // Dialog also closes the window.
+            // GeneralMenu also closes the window.
             if (gnomeTransform == null || InputManager.Instance == null
-                || InputManager.Instance.CurrentInputState != InputManager.InputState.Dialog)
+                || InputManager.Instance.CurrentInputState != InputManager.InputState.GeneralMenu)
             {
                 Close(true);
                 return;

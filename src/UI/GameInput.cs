@@ -9,16 +9,16 @@ namespace Gnomes.UI
         // Devolve o controle ao jogador quando uma janela fecha: o estado gameplay depende de vivo/morto.
         public static void RestoreGameplay(bool restore)
         {
-            // Leaves input alone unless it is still in FreeMouseLook, so a state set by something
+            // Leaves input alone unless it is still in GeneralMenu, so a state set by something
             // else is not overwritten.
-            if (!restore || InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.FreeMouseLook)
+            if (!restore || InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.GeneralMenu)
             {
                 return;
             }
             FirstPersonController lp = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
             bool dead = lp != null && lp.PlayerStats != null && lp.PlayerStats.isDead;
-            // A dead player gets AnyMouseLook, not Gameplay.
-            InputManager.Instance.SetState(dead ? InputManager.InputState.AnyMouseLook : InputManager.InputState.Gameplay, true);
+            // A dead player gets PlayerDead, not Gameplay.
+            InputManager.Instance.SetState(dead ? InputManager.InputState.PlayerDead : InputManager.InputState.Gameplay, true);
         }
 
         // Release explícito da captura do mouse pelo IMGUI (GUIUtility.hotControl).

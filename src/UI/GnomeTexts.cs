@@ -242,7 +242,7 @@ namespace Gnomes.UI
             // rarity, so neither is one flat number.
             int ore = 0;
             int oreMax = 0;
-            if (kind == GnomeKind.Miner)
+            if (kind == GnomeKind.Collector)
             {
                 WeaponXpRange(out ore, out oreMax);
             }
@@ -254,16 +254,16 @@ namespace Gnomes.UI
                 case GnomeKind.Seller:
                     // XP is kept in tenths to match `Tenths`. For example, 1.5 XP becomes 15 and
                     // is shown as "1.5" or "1,5".
-                    ringOre = SellerConfig.XpForOre(Rarity.Comum) * 10;
-                    ringOreMax = SellerConfig.XpForOre(Rarity.Lendario) * 10;
+                    ringOre = SellerConfig.XpForOre(Rarity.Common) * 10;
+                    ringOreMax = SellerConfig.XpForOre(Rarity.Legendary) * 10;
                     break;
                 case GnomeKind.ChestRunner:
-                    ringOre = ChestRunnerConfig.XpForChest(Rarity.Comum) * 10;
-                    ringOreMax = ChestRunnerConfig.XpForChest(Rarity.Lendario) * 10;
+                    ringOre = ChestRunnerConfig.XpForChest(Rarity.Common) * 10;
+                    ringOreMax = ChestRunnerConfig.XpForChest(Rarity.Legendary) * 10;
                     break;
                 default:
-                    ringOre = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Comum) * 10f);
-                    ringOreMax = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Lendario) * 10f);
+                    ringOre = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Common) * 10f);
+                    ringOreMax = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Legendary) * 10f);
                     break;
             }
             // Ore XP is clamped to 16 bits and weapon XP to 15 bits. Shifting weapon XP by 16 then
@@ -364,7 +364,7 @@ namespace Gnomes.UI
                 return _sellerWeapons.Text;
             }
 
-            string rarities = WeaponRarities(Rarity.Comum);
+            string rarities = WeaponRarities(Rarity.Common);
             for (int rarity = 1; rarity <= max; rarity++)
             {
                 // The last rarity is joined with "and", the others with commas. For example, max 2
@@ -383,13 +383,13 @@ namespace Gnomes.UI
         {
             switch (rarity)
             {
-                case Rarity.Comum:
+                case Rarity.Common:
                     return Catedral.Lang.T("comuns", "common");
-                case Rarity.Incomum:
+                case Rarity.Uncommon:
                     return Catedral.Lang.T("incomuns", "uncommon");
-                case Rarity.Raro:
+                case Rarity.Rare:
                     return Catedral.Lang.T("raras", "rare");
-                case Rarity.Epico:
+                case Rarity.Epic:
                     return Catedral.Lang.T("épicas", "epic");
                 default:
                     return Catedral.Lang.T("lendárias", "legendary");

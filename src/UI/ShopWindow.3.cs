@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Catedral;
-using Gnomes.Characters;
 using Gnomes.Net;
 using Gnomes.Server;
 using Gnomes.World;

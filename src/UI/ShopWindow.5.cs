@@ -11,8 +11,6 @@ namespace Gnomes.UI
 {
     internal partial class ShopWindow : MonoBehaviour
     {
-        private static string Buying => Lang.T("Comprando…", "Buying…");
-
         /// <summary>
         /// "+N" strings are cached per value so repeated GUI passes do not build a new string each
         /// time.
@@ -45,7 +43,7 @@ namespace Gnomes.UI
         private CachedText[] _oreHeat = new CachedText[0];
         private readonly CachedText[] _oreUnlock = new CachedText[5];
         private readonly System.Collections.Generic.Dictionary<string, string> _oreKeys = new System.Collections.Generic.Dictionary<string, string>();
-        private readonly Dictionary<int, (int To, float At)> _pendingUpgrade = new Dictionary<int, (int, float)>();
+        private readonly Dictionary<int, (int level, float at)> _pendingUpgrade = new Dictionary<int, (int, float)>();
         private readonly CachedText[] _upgradeNow = new CachedText[21];
         private readonly CachedText[] _upgradeNext = new CachedText[21];
         private readonly CachedText[] _upgradeLevel = new CachedText[21];

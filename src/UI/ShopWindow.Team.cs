@@ -219,7 +219,7 @@ namespace Gnomes.UI
             for (int i = 0; i < 4; i++)
             {
                 float melee = TeamTomes.StatusChanceFrom(t, TeamTomes.StatusSlot(WeaponDataSO.WeaponType.Melee, (StatusEffectType)i));
-                float ranged = TeamTomes.StatusChanceFrom(t, TeamTomes.StatusSlot(WeaponDataSO.WeaponType.Gun, (StatusEffectType)i));
+                float ranged = TeamTomes.StatusChanceFrom(t, TeamTomes.StatusSlot(WeaponDataSO.WeaponType.Ranged, (StatusEffectType)i));
                 if (melee <= 0f && ranged <= 0f) continue;
                 string verb = StatusVerb((StatusEffectType)i);
                 var name = Lang.T("Chance de ", "Chance to ") + verb;

@@ -142,8 +142,8 @@ namespace Gnomes.UI
             ResetFairyLevel();
             StartEnter(0);
             // Required: Update closes the window on the next frame if the input state is not
-            // Pause.
-            InputManager.Instance.SetState(InputManager.InputState.Pause, true);
+            // GeneralMenu.
+            InputManager.Instance.SetState(InputManager.InputState.GeneralMenu, true);
             GameSounds.PlayUi("UPGRADE_UI_SHOW", PendingSettleSeconds);
         }
         public void Close(bool restoreInput = true)
@@ -159,9 +159,9 @@ namespace Gnomes.UI
         private void Update()
         {
             if (!_open) return;
-            // The shop runs only in the Pause input state. If anything else leaves that state, the
+            // The shop runs only in the GeneralMenu input state. If anything else leaves that state, the
             // fairy is gone, or the input manager is gone, the window closes.
-            if (_fairy == null || InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.Pause)
+            if (_fairy == null || InputManager.Instance == null || InputManager.Instance.CurrentInputState != InputManager.InputState.GeneralMenu)
             {
                 Close();
                 return;

@@ -113,7 +113,7 @@ namespace Gnomes.UI
             if (NetworkClient.active) GnomeNet.SendToServer(new StashRequestMsg());
 
             // O jogador fica parado mexendo nos itens.
-            InputManager.Instance.SetState(InputManager.InputState.Blocked, true);
+            InputManager.Instance.SetState(InputManager.InputState.GeneralMenu, true);
         }
 
         public void Close(bool restoreInput = true)
@@ -124,16 +124,16 @@ namespace Gnomes.UI
             ResetSelection();
             GameInput.ReleaseMouseCapture();
 
-            // Input is restored only if it is still Blocked, so a state set elsewhere while the
-            // window was open is not overwritten. A dead player gets OnlyScreen instead of Work.
+            // Input is restored only if it is still GeneralMenu, so a state set elsewhere while the
+            // window was open is not overwritten. A dead player gets PlayerDead instead of Gameplay.
             // Passing false leaves input alone.
             if (restoreInput && InputManager.Instance != null &&
-                InputManager.Instance.CurrentInputState == InputManager.InputState.Blocked)
+                InputManager.Instance.CurrentInputState == InputManager.InputState.GeneralMenu)
             {
                 var player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
                 bool dead = player != null && player.PlayerStats != null && player.PlayerStats.isDead;
                 InputManager.Instance.SetState(
-                    dead ? InputManager.InputState.OnlyScreen : InputManager.InputState.Work,
+                    dead ? InputManager.InputState.PlayerDead : InputManager.InputState.Gameplay,
                     true);
             }
         }
@@ -150,10 +150,10 @@ namespace Gnomes.UI
         {
             if (!_open) return;
 
-            // The window closes itself as soon as input leaves Blocked, since that state is what
+            // The window closes itself as soon as input leaves GeneralMenu, since that state is what
             // keeps the player still while it is open.
             if (_stash == null || InputManager.Instance == null ||
-                InputManager.Instance.CurrentInputState != InputManager.InputState.Blocked)
+                InputManager.Instance.CurrentInputState != InputManager.InputState.GeneralMenu)
             { Close(); return; }
 
             // The close keys are ignored for 0.3 s after opening, so a close key pressed at the

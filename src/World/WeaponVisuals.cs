@@ -753,10 +753,10 @@ internal static class WeaponVisuals
         if (effects is { Count: > 0 })
             switch (effects[0].Type)
             {
-                case StatusEffectType.Fire: return new Color(1f, 0.5f, 0.12f, 1f);
-                case StatusEffectType.Ice: return new Color(0.35f, 0.9f, 1f, 1f);
+                case StatusEffectType.Burn: return new Color(1f, 0.5f, 0.12f, 1f);
+                case StatusEffectType.Frozen: return new Color(0.35f, 0.9f, 1f, 1f);
                 case StatusEffectType.Poison: return new Color(0.45f, 1f, 0.3f, 1f);
-                case StatusEffectType.Lightning: return new Color(0.7f, 0.4f, 1f, 1f);
+                case StatusEffectType.Slow: return new Color(0.7f, 0.4f, 1f, 1f);
             }
         return rarity switch
         {
