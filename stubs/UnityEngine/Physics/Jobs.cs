@@ -95,5 +95,12 @@ namespace Unity.Mathematics
         {
             x = y = z = v;
         }
+
+        public float3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
     }
 }

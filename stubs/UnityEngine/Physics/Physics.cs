@@ -101,6 +101,12 @@ namespace UnityEngine
             return Raycast(start, end - start, out _, (end - start).magnitude, layerMask, queryTriggerInteraction);
         }
 
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Sweep(All(), origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        }
+
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -212,11 +218,21 @@ namespace UnityEngine
 
         // ---- overlaps
 
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
+        {
+            return SphereOverlap(position, radius, ~0, QueryTriggerInteraction.UseGlobal).ToArray();
+        }
+
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
         {
+            return Copy(SphereOverlap(position, radius, layerMask, queryTriggerInteraction), results);
+        }
+
+        private static List<Collider> SphereOverlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers)
+        {
             var area = new Bounds(position, Vector3.one * (2f * radius));
-            return Copy(Overlap(area, position, p => position, radius, layerMask, queryTriggerInteraction), results);
+            return Overlap(area, position, p => position, radius, layerMask, triggers);
         }
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask,
