@@ -17,6 +17,8 @@ namespace UnityEngine
     {
         private LOD[] _lods = new LOD[0];
 
+        public bool enabled { get; set; } = true;
+
         public LODFadeMode fadeMode { get; set; }
 
         public Vector3 localReferencePoint { get; set; }
