@@ -29,6 +29,9 @@ internal sealed partial class GnomeArms
     public bool Detached { get; private set; }
     public float RestLength => _rest;
 
+    /// <summary>The arm's rest hand point (its stage grip) in the body's space; Pose there gives stretch 1.</summary>
+    public Vector3 RestHand(bool right) => _grip[right ? 0 : 1];
+
     public GnomeArms(MeshRenderer body, Transform armR, Transform armL,
         MeshRenderer rendererR, MeshRenderer rendererL)
     {
