@@ -67,7 +67,7 @@ namespace UnityEngine
     public static class GeometryUtility
     {
         // Left, right, bottom, top, near, far; normals point into the view volume.
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
             Transform t = camera.transform;
             Vector3 p = t.position, f = t.forward, r = t.right, u = t.up;
@@ -78,20 +78,18 @@ namespace UnityEngine
             {
                 Vector3 half = (tr - bl) * 0.5f;
                 float hx = Vector3.Dot(half, r), hy = Vector3.Dot(half, u);
-                return new[]
-                {
-                    new Plane(r, p - r * hx), new Plane(-r, p + r * hx), new Plane(u, p - u * hy), new Plane(-u, p + u * hy),
-                    new Plane(f, nearC), new Plane(-f, farC)
-                };
+                planes[0] = new Plane(r, p - r * hx); planes[1] = new Plane(-r, p + r * hx);
+                planes[2] = new Plane(u, p - u * hy); planes[3] = new Plane(-u, p + u * hy);
             }
-            Vector3 br = camera.ViewportToWorldPoint(new Vector3(1f, 0f, 1f)) - p;
-            Vector3 tl = camera.ViewportToWorldPoint(new Vector3(0f, 1f, 1f)) - p;
-            return new[]
+            else
             {
-                new Plane(Vector3.Cross(tl, bl).normalized, p), new Plane(Vector3.Cross(br, tr).normalized, p),
-                new Plane(Vector3.Cross(bl, br).normalized, p), new Plane(Vector3.Cross(tr, tl).normalized, p),
-                new Plane(f, nearC), new Plane(-f, farC)
-            };
+                Vector3 br = camera.ViewportToWorldPoint(new Vector3(1f, 0f, 1f)) - p;
+                Vector3 tl = camera.ViewportToWorldPoint(new Vector3(0f, 1f, 1f)) - p;
+                planes[0] = new Plane(Vector3.Cross(tl, bl).normalized, p); planes[1] = new Plane(Vector3.Cross(br, tr).normalized, p);
+                planes[2] = new Plane(Vector3.Cross(bl, br).normalized, p); planes[3] = new Plane(Vector3.Cross(tr, tl).normalized, p);
+            }
+            planes[4] = new Plane(f, nearC);
+            planes[5] = new Plane(-f, farC);
         }
     }
 }

@@ -97,6 +97,7 @@ namespace UnityEngine
             Input.Clear();
             GUIUtility.Clear();
             _screen = new List<ScreenItem>();
+            AI.NavMesh.RemoveAllNavMeshData();
         }
 
         // The host's quit: Application.quitting, OnApplicationQuit, then every object is destroyed.

@@ -52,7 +52,6 @@ namespace UnityEngine
         // Pixel (0, 0) is the bottom-left one, rows go up.
         public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
         public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         private int Index(int x, int y)
         {
@@ -68,8 +67,7 @@ namespace UnityEngine
             }
             return y * width + x;
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
         }

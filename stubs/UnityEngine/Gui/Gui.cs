@@ -147,14 +147,7 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot)
-            => GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
-        public static void RotateAroundPivot(float angle, Vector2 pivot)
-            => GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)) * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
-
-        internal static void Clear() => hotControl = keyboardControl = 0;
+        internal static void Clear() => hotControl = 0;
     }
 
     public static class GUI
@@ -179,7 +172,11 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static GUISkin skin
         {
-            get => _skin ?? (_skin = ScriptableObject.CreateInstance<GUISkin>());
+            get
+            {
+                if (_skin == null) _skin = ScriptableObject.CreateInstance<GUISkin>();
+                return _skin;
+            }
             set => _skin = value;
         }
         public static Matrix4x4 matrix
