@@ -291,7 +291,7 @@ namespace Gnomes.World
                 {
                     return;
                 }
-                if (m.Result == AttackResult.Miss)
+                if (m.Result == AttackResult.Cancelled)
                 {
                     // Esquiva: ataques ainda nao soltos (ou com extras pendentes) sao descartados;
                     // se nao houver nenhum, o voo recem-disparado e' cancelado.
