@@ -450,14 +450,15 @@ namespace UnityEngine
         {
             string[] known = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", "Player", "PlayerHitbox",
                 "Enemy", "EnemyHitbox", "PickableItem", "Projectile", "AttackHitbox", "IgnoreProjectile", "Player Limits",
-                "Companion", "DiggableTerrain", "Interactable" };
+                "Companion", "DiggableTerrain", "Interactable", "EquippedTools", "Destructible", "Chest", "PlayerBag", "Shield",
+                "UIDamage", "DoorTrigger", "VFXMineImpact", "CharacterSelection", "PostProcessVolume", "HideForLocal" };
             Array.Copy(known, Names, known.Length);
         }
 
         public int value { get; set; }
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
+        public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(Names, layerName);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
