@@ -80,24 +80,22 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object
         {
-            foreach (Object o in Found(typeof(T), false)) return (T)o;
+            foreach (Object o in Found(typeof(T), false, false)) return (T)o;
             return null;
         }
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
         {
-            List<Object> found = Found(typeof(T), inactive == FindObjectsInactive.Include);
+            List<Object> found = Found(typeof(T), inactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID);
             var result = new T[found.Count];
             for (int i = 0; i < result.Length; i++) result[i] = (T)found[i];
             return result;
         }
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode)
-            => Found(type, inactive == FindObjectsInactive.Include).ToArray();
+            => Found(type, inactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID).ToArray();
 
-        private static List<Object> Found(Type type, bool includeInactive)
+        private static List<Object> Found(Type type, bool includeInactive, bool sorted)
         {
             var list = new List<Object>();
             foreach (Object o in Live.Values)
@@ -107,7 +105,7 @@ namespace UnityEngine
                 if (go != null && !includeInactive && !go.activeInHierarchy) continue;
                 list.Add(o);
             }
-            list.Sort((a, b) => a._id.CompareTo(b._id));
+            if (sorted) list.Sort((a, b) => a._id.CompareTo(b._id));
             return list;
         }
 
@@ -174,7 +172,7 @@ namespace UnityEngine
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             if (from is Behaviour b) ((Behaviour)to).enabledSilently = b.enabled;
-            for (Type type = from.GetType(); type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
+            for (Type type = from.GetType(); type != typeof(MonoBehaviour) && type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
             {
                 bool engineType = type.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -198,16 +196,11 @@ namespace UnityEngine
         private bool _activeSelf = true;
         internal int sceneHandle = SceneManager.ActiveHandle;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             All.Add(this);
             components.Add(new Transform { owner = this, awoken = true });
-        }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform => (Transform)components[0];
@@ -252,8 +245,8 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type)
+        public T GetComponent<T>() => (T)(object)FindComponent(typeof(T));
+        private Component FindComponent(Type type)
         {
             foreach (Component c in components)
                 if (type.IsInstanceOfType(c) && !c.destroyed) return c;
@@ -263,18 +256,6 @@ namespace UnityEngine
         {
             component = GetComponent<T>();
             return component != null;
-        }
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in components)
-                if (c is T t && !c.destroyed) results.Add(t);
         }
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -317,12 +298,6 @@ namespace UnityEngine
             return default;
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in All)
-                if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
 
         internal override void DestroyNow()
         {
@@ -349,10 +324,7 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public bool CompareTag(string t) => owner.tag == t;
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);

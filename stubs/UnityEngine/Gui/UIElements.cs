@@ -354,19 +354,7 @@ namespace UnityEngine.UIElements
         private VisualElement _root;
         internal readonly IPanel Panel = new DocumentPanel();
 
-        public VisualTreeAsset visualTreeAsset { get; set; }
-        public VisualElement rootVisualElement
-        {
-            get
-            {
-                if (_root == null)
-                {
-                    _root = visualTreeAsset != null ? visualTreeAsset.Instantiate() : new TemplateContainer();
-                    _root.document = this;
-                }
-                return _root;
-            }
-        }
+        public VisualElement rootVisualElement => _root ?? (_root = new VisualElement { document = this });
 
         internal static void Record(List<ScreenItem> record)
         {
