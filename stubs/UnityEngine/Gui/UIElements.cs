@@ -1,5 +1,4 @@
-// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): an element tree with inline styles and a trivial
-// absolute layout (left/top/width/height); visible Labels of enabled UIDocuments go into the screen record.
+// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): element tree, inline styles, trivial layout; visible Labels are recorded.
 using System;
 using System.Collections.Generic;
 
