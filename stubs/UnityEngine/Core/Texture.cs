@@ -80,6 +80,8 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
+        // Local bounds in world units, centred by the pivot.
+        public Bounds bounds => new Bounds((Vector3)((rect.size * 0.5f - pivot) / pixelsPerUnit), (Vector3)(rect.size / pixelsPerUnit));
 
         // pivot is normalized on input and in pixels on the sprite, as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
