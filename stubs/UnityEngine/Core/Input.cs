@@ -79,6 +79,7 @@ namespace UnityEngine
             Down.Clear();
             Up.Clear();
             _guiMouse = Vector2.zero;
+            Cursor.visible = true;
         }
     }
 

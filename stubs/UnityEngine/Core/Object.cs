@@ -298,7 +298,6 @@ namespace UnityEngine
             return default;
         }
 
-
         internal override void DestroyNow()
         {
             if (destroyed) return;
