@@ -1,11 +1,10 @@
 // Stand-in for Unity's IMGUI (UnityEngine): GUI, GUIStyle, GUIContent, GUISkin, GUIUtility, Event; the Repaint pass records what it draws.
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextClipping { Overflow, Clip }
 
     public sealed class Event
@@ -23,14 +22,10 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public static GUIContent none => new GUIContent();
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
+        public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(Texture image) { this.image = image; }
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
     }
 
     public class GUIStyleState
@@ -46,7 +41,6 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            name = other.name;
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
@@ -55,8 +49,6 @@ namespace UnityEngine
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         private static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
 
-        public static GUIStyle none => new GUIStyle();
-        public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
@@ -121,25 +113,25 @@ namespace UnityEngine
         public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle
         {
-            name = "label", wordWrap = true, padding = new RectOffset(2, 2, 1, 2), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
+            wordWrap = true, padding = new RectOffset(2, 2, 1, 2), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
         };
         public GUIStyle button { get; set; } = new GUIStyle
         {
-            name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4),
+            alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4),
             border = new RectOffset(6, 6, 4, 4), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
         };
         public GUIStyle box { get; set; } = new GUIStyle
         {
-            name = "box", alignment = TextAnchor.UpperCenter, wordWrap = true, padding = new RectOffset(4, 4, 4, 4),
+            alignment = TextAnchor.UpperCenter, wordWrap = true, padding = new RectOffset(4, 4, 4, 4),
             border = new RectOffset(6, 6, 6, 6), normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f) }
         };
         public GUIStyle toggle { get; set; } = new GUIStyle
         {
-            name = "toggle", padding = new RectOffset(15, 0, 3, 0), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
+            padding = new RectOffset(15, 0, 3, 0), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
         };
         public GUIStyle textField { get; set; } = new GUIStyle
         {
-            name = "textfield", padding = new RectOffset(3, 3, 3, 3), border = new RectOffset(3, 3, 3, 3), clipping = TextClipping.Clip,
+            padding = new RectOffset(3, 3, 3, 3), border = new RectOffset(3, 3, 3, 3), clipping = TextClipping.Clip,
             normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f) }
         };
     }

@@ -188,11 +188,7 @@ namespace UnityEngine.UIElements
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public class GeometryChangedEvent
-    {
-        public Rect oldRect { get; internal set; }
-        public Rect newRect { get; internal set; }
-    }
+    public class GeometryChangedEvent { }
 
     public class VisualElement
     {
@@ -228,7 +224,6 @@ namespace UnityEngine.UIElements
             _children.Insert(Mathf.Clamp(index, 0, _children.Count), child);
         }
         public int IndexOf(VisualElement element) => _children.IndexOf(element);
-        public int childCount => _children.Count;
         public void RemoveFromHierarchy()
         {
             parent?._children.Remove(this);
@@ -311,7 +306,7 @@ namespace UnityEngine.UIElements
             Rect bound = worldBound;
             if (bound != _lastBound)
             {
-                var evt = new GeometryChangedEvent { oldRect = _lastBound, newRect = bound };
+                var evt = new GeometryChangedEvent();
                 _lastBound = bound;
                 foreach (var cb in _geometry.ToArray()) cb(evt);
             }
