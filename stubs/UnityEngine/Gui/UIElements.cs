@@ -1,5 +1,4 @@
-// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): an element tree with inline styles and a trivial
-// absolute layout (left/top/width/height); visible Labels of enabled UIDocuments go into the screen record.
+// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): element tree, inline styles, trivial layout; visible Labels are recorded.
 using System;
 using System.Collections.Generic;
 
@@ -189,11 +188,7 @@ namespace UnityEngine.UIElements
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public class GeometryChangedEvent
-    {
-        public Rect oldRect { get; internal set; }
-        public Rect newRect { get; internal set; }
-    }
+    public class GeometryChangedEvent { }
 
     public class VisualElement
     {
@@ -229,7 +224,6 @@ namespace UnityEngine.UIElements
             _children.Insert(Mathf.Clamp(index, 0, _children.Count), child);
         }
         public int IndexOf(VisualElement element) => _children.IndexOf(element);
-        public int childCount => _children.Count;
         public void RemoveFromHierarchy()
         {
             parent?._children.Remove(this);
@@ -312,7 +306,7 @@ namespace UnityEngine.UIElements
             Rect bound = worldBound;
             if (bound != _lastBound)
             {
-                var evt = new GeometryChangedEvent { oldRect = _lastBound, newRect = bound };
+                var evt = new GeometryChangedEvent();
                 _lastBound = bound;
                 foreach (var cb in _geometry.ToArray()) cb(evt);
             }
@@ -354,19 +348,7 @@ namespace UnityEngine.UIElements
         private VisualElement _root;
         internal readonly IPanel Panel = new DocumentPanel();
 
-        public VisualTreeAsset visualTreeAsset { get; set; }
-        public VisualElement rootVisualElement
-        {
-            get
-            {
-                if (_root == null)
-                {
-                    _root = visualTreeAsset != null ? visualTreeAsset.Instantiate() : new TemplateContainer();
-                    _root.document = this;
-                }
-                return _root;
-            }
-        }
+        public VisualElement rootVisualElement => _root ?? (_root = new VisualElement { document = this });
 
         internal static void Record(List<ScreenItem> record)
         {
