@@ -130,9 +130,9 @@ public class DiggingManager : MonoBehaviour
     public Vector3 SnapDirToAxis(Vector3 dir)
     {
         float ax = Mathf.Abs(dir.x), ay = Mathf.Abs(dir.y), az = Mathf.Abs(dir.z);
-        if (ax >= ay && ax >= az) return new Vector3(Mathf.Sign(dir.x), 0f, 0f);
-        if (ay >= az) return new Vector3(0f, Mathf.Sign(dir.y), 0f);
-        return new Vector3(0f, 0f, Mathf.Sign(dir.z));
+        if (ax >= ay && ax >= az) return new Vector3(dir.x >= 0f ? 1f : -1f, 0f, 0f);
+        if (ay >= az) return new Vector3(0f, dir.y >= 0f ? 1f : -1f, 0f);
+        return new Vector3(0f, 0f, dir.z >= 0f ? 1f : -1f);
     }
 }
 
