@@ -1,5 +1,4 @@
-// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): an element tree with inline styles and a trivial
-// absolute layout (left/top/width/height); visible Labels of enabled UIDocuments go into the screen record.
+// Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): element tree, inline styles, trivial layout; visible Labels are recorded.
 using System;
 using System.Collections.Generic;
 
@@ -354,19 +353,7 @@ namespace UnityEngine.UIElements
         private VisualElement _root;
         internal readonly IPanel Panel = new DocumentPanel();
 
-        public VisualTreeAsset visualTreeAsset { get; set; }
-        public VisualElement rootVisualElement
-        {
-            get
-            {
-                if (_root == null)
-                {
-                    _root = visualTreeAsset != null ? visualTreeAsset.Instantiate() : new TemplateContainer();
-                    _root.document = this;
-                }
-                return _root;
-            }
-        }
+        public VisualElement rootVisualElement => _root ?? (_root = new VisualElement { document = this });
 
         internal static void Record(List<ScreenItem> record)
         {
