@@ -106,9 +106,10 @@ namespace UnityEngine
             set => _startedAt = Time.unscaledTime - value / Rate;
         }
 
-        public bool isPlaying =>
-            Time.unscaledTime < _oneShotsEnd
-            || (_playing && clip != null && (loop || (Time.unscaledTime - _startedAt) * Rate < clip.length));
+        // A disabled source is silent, as in Unity.
+        public bool isPlaying => isActiveAndEnabled
+            && (Time.unscaledTime < _oneShotsEnd
+                || (_playing && clip != null && (loop || (Time.unscaledTime - _startedAt) * Rate < clip.length)));
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _customRolloff = curve;
 
@@ -123,12 +124,6 @@ namespace UnityEngine
         {
             if (!isActiveAndEnabled || clip == null) return;
             _oneShotsEnd = Mathf.Max(_oneShotsEnd, Time.unscaledTime + clip.length / Rate);
-        }
-
-        public void Stop()
-        {
-            _playing = false;
-            _oneShotsEnd = 0f;
         }
     }
 }
