@@ -108,6 +108,8 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
 
         public Color color { get; set; } = Color.white;
+
+        internal override Bounds? LocalBounds => sprite != null ? sprite.bounds : null;
     }
 
     public class ParticleSystemRenderer : Renderer
