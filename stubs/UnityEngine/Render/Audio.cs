@@ -94,14 +94,15 @@ namespace UnityEngine
 
         private float Rate => Mathf.Max(0.01f, Mathf.Abs(pitch));
 
-        // Playback position in seconds of the clip.
+        // Playback position in seconds of the clip; back to 0 once a clip has played out.
         public float time
         {
             get
             {
                 if (!_playing || clip == null) return 0f;
                 float t = (Time.unscaledTime - _startedAt) * Rate;
-                return loop && clip.length > 0f ? t % clip.length : Mathf.Min(t, clip.length);
+                if (loop && clip.length > 0f) return t % clip.length;
+                return t < clip.length ? t : 0f;
             }
             set => _startedAt = Time.unscaledTime - value / Rate;
         }
