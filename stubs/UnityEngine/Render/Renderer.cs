@@ -24,8 +24,10 @@ namespace UnityEngine
             get => _materials.Length > 0 ? _materials[0] : null;
             set
             {
-                if (_materials.Length == 0) _materials = new Material[1];
-                _materials[0] = value;
+                // A fresh array, since a clone made by Instantiate starts out sharing this one.
+                Material[] materials = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1];
+                materials[0] = value;
+                _materials = materials;
             }
         }
 
@@ -59,15 +61,12 @@ namespace UnityEngine
             }
         }
 
+        // Keeps a copy (a new one each time, as clones share the old one); null removes it.
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            if (properties == null)
-            {
-                _block = null;
-                return;
-            }
-            _block ??= new MaterialPropertyBlock();
-            _block.Values.Clear();
+            _block = null;
+            if (properties == null) return;
+            _block = new MaterialPropertyBlock();
             foreach (var pair in properties.Values) _block.Values[pair.Key] = pair.Value;
         }
 
