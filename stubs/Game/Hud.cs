@@ -141,7 +141,7 @@ public class Hud : MonoBehaviour
 
     private void OnGUI()
     {
-        Camera cam = Camera.main;
+        Camera cam = CameraManager.Instance != null && CameraManager.Instance.MainCamera != null ? CameraManager.Instance.MainCamera : Camera.main;
         if (cam == null) return;
         foreach (KeyValuePair<Transform, string> bubble in _bubbles)
         {
