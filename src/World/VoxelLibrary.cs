@@ -38,27 +38,18 @@ namespace Gnomes.World
         public static readonly Vector3 FairyWingLocal = new Vector3(0.1f, 50 * FairyVoxel, 3.5f * FairyVoxel);
         public static readonly Vector3 FairyWingMeshOffset = new Vector3(0f, -14 * FairyVoxel, 12 * FairyVoxel);
 
-        private static readonly Color32 Skin = new Color32(240, 190, 150, 255), Beard = new Color32(236, 236, 228, 255),
-            Nose = new Color32(226, 140, 130, 255), Mouth = new Color32(120, 50, 50, 255), Eye = new Color32(30, 30, 40, 255),
-            FuryEye = new Color32(230, 40, 30, 255), Shirt = new Color32(96, 120, 70, 255), Belt = new Color32(90, 60, 35, 255),
-            Pants = new Color32(70, 70, 95, 255), Boot = new Color32(70, 45, 30, 255), Gold = new Color32(240, 200, 80, 255),
-            Wood = new Color32(150, 100, 55, 255), WoodDark = new Color32(110, 70, 40, 255), Iron = new Color32(90, 90, 100, 255),
-            Dress = new Color32(200, 120, 220, 255), Bodice = new Color32(230, 170, 240, 255), Hair = new Color32(250, 215, 110, 255),
-            FairySkin = new Color32(250, 220, 195, 255), Gem = new Color32(150, 230, 255, 255), Wing = new Color32(200, 240, 255, 255),
-            White = new Color32(255, 255, 255, 255), Leaf = new Color32(70, 140, 50, 255), MossLight = new Color32(130, 190, 90, 255),
-            Cap = new Color32(200, 50, 45, 255);
-        private static readonly Color32[] HatColors =
-        {
-            new Color32(196, 40, 44, 255), new Color32(52, 96, 200, 255), new Color32(56, 150, 70, 255), new Color32(220, 160, 40, 255),
-        };
-        private static readonly Color32[] MossColors =
-        {
-            new Color32(70, 140, 60, 255), new Color32(90, 165, 70, 255), new Color32(60, 120, 55, 255),
-        };
-        private static readonly Color32[] PlantColors =
-        {
-            new Color32(250, 220, 70, 255), new Color32(110, 150, 240, 255), new Color32(90, 160, 60, 255),
-        };
+        private static readonly Color32
+            Skin = C(240, 190, 150), Beard = C(236, 236, 228), Nose = C(226, 140, 130), Mouth = C(120, 50, 50),
+            Eye = C(30, 30, 40), FuryEye = C(230, 40, 30), Shirt = C(96, 120, 70), Belt = C(90, 60, 35),
+            Pants = C(70, 70, 95), Boot = C(70, 45, 30), Gold = C(240, 200, 80), Wood = C(150, 100, 55),
+            WoodDark = C(110, 70, 40), Iron = C(90, 90, 100), Dress = C(200, 120, 220), Bodice = C(230, 170, 240),
+            Hair = C(250, 215, 110), FairySkin = C(250, 220, 195), Gem = C(150, 230, 255), Wing = C(200, 240, 255),
+            White = C(255, 255, 255), Leaf = C(70, 140, 50), MossLight = C(130, 190, 90), Cap = C(200, 50, 45);
+        private static readonly Color32[] HatColors = { C(196, 40, 44), C(52, 96, 200), C(56, 150, 70) };
+        private static readonly Color32[] MossColors = { C(70, 140, 60), C(90, 165, 70), C(60, 120, 55) };
+        private static readonly Color32[] PlantColors = { C(250, 220, 70), C(110, 150, 240), C(90, 160, 60) };
+
+        private static Color32 C(byte r, byte g, byte b) => new Color32(r, g, b, 255);
 
         [Flags]
         private enum Opt { None = 0, Glow = 1, Lod = 2, Centre = 4 }
@@ -217,7 +208,7 @@ namespace Gnomes.World
             Part p = Get("Hat_" + kind, GnomeVoxel, Opt.None, () =>
             {
                 var m = new VoxelModel(16, 30, 16);
-                Hat(m, HatColors[(int)kind % HatColors.Length]);
+                Hat(m, HatColors[(int)kind]);
                 return m;
             });
             hat = p.Near;
@@ -242,7 +233,7 @@ namespace Gnomes.World
                     m.Fill(7, 14, 2, 8, 14, 2, Mouth);
                     m.Fill(7, 15, 2, 8, 16, 2, Nose);
                     Both(m, 5, 17, 3, 6, 17, 3, stage == 3 ? FuryEye : Eye);
-                    Hat(m, HatColors[(int)kind % HatColors.Length]);
+                    Hat(m, HatColors[(int)kind]);
                     break;
                 case GnomePart.LegR:
                 case GnomePart.LegL:
@@ -437,7 +428,8 @@ namespace Gnomes.World
                 var pivot = new Vector3(-0.00875f + FairyWingLocal.x * side, FairyWingLocal.y, FairyWingLocal.z);
                 for (int step = 0; step <= 8; step++)
                 {
-                    Quaternion turn = Quaternion.Euler(0f, Mathf.Lerp(openMinDeg, openMaxDeg, step / 8f) * side, -12f * side);
+                    float open = Mathf.Lerp(openMinDeg, openMaxDeg, step / 8f);
+                    Quaternion turn = Quaternion.Euler(0f, open * side, -12f * side);
                     for (int k = 0; k < 8; k++)
                     {
                         // Corners of the wing mesh (1×36×24 cells, centred on x and z), moved by the mesh offset.

@@ -100,8 +100,8 @@ namespace Gnomes.World
                         for (int axis = 0; axis < 3; axis++)
                             for (int sign = -1; sign <= 1; sign += 2)
                             {
-                                int nx = x + (axis == 0 ? sign : 0), ny = y + (axis == 1 ? sign : 0), nz = z + (axis == 2 ? sign : 0);
-                                if (Inside(nx, ny, nz) && _cells[Index(nx, ny, nz)] != 0)
+                                int dx = axis == 0 ? sign : 0, dy = axis == 1 ? sign : 0, dz = axis == 2 ? sign : 0;
+                                if (Inside(x + dx, y + dy, z + dz) && _cells[Index(x + dx, y + dy, z + dz)] != 0)
                                     continue;
                                 // The quad spans the two other axes, ordered so that their cross
                                 // product is the outward normal (clockwise seen from outside).
@@ -117,7 +117,7 @@ namespace Gnomes.World
                                     if (corner >= 2) q[w]++;
                                     vertices.Add(new Vector3((q[0] - SizeX * 0.5f) * voxelSize, q[1] * voxelSize,
                                         (q[2] - SizeZ * 0.5f) * voxelSize));
-                                    normals.Add(new Vector3(axis == 0 ? sign : 0, axis == 1 ? sign : 0, axis == 2 ? sign : 0));
+                                    normals.Add(new Vector3(dx, dy, dz));
                                     uvs.Add(uv);
                                 }
                                 triangles.Add(start);
