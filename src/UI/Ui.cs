@@ -53,6 +53,7 @@ namespace Gnomes.UI
         private static GUIStyle _tab, _tabOn, _row;
         private static Texture2D _glow;
         private static bool _built, _blocked;
+        private static Rect? _scrollView;   // the open scroll view, in its own coordinates
         private static string _tip;
         private static Color _tipColor;
 
@@ -93,14 +94,12 @@ namespace Gnomes.UI
             BodyWrap = Wrapped(Body);
             SmallWrap = Wrapped(Small);
             TinyWrap = Wrapped(Tiny);
-            NumberBig = TextStyle(36, true);
-            NumberBig.alignment = TextAnchor.MiddleRight;
-            BadgeText = TextStyle(20, true);
-            BadgeText.alignment = TextAnchor.MiddleCenter;
+            NumberBig = TextStyle(36, true, TextAnchor.MiddleRight);
+            BadgeText = TextStyle(20, true, TextAnchor.MiddleCenter);
             PlateStyle = Background(new Color(0.08f, 0.07f, 0.06f, 0.8f), "Ui.Plate");
             BadgeStyle = Background(BadgeGold, "Ui.Badge");
             // White: the caller tints the fill through GUI.color.
-            BarFillStyle = Background(Color.white, "Ui.BarFill");
+            BarFillStyle = Background(Color.white, "Ui.White");
             for (int i = 0; i < ButtonStyles.Length; i++)
             {
                 ButtonStyles[i] = new GUIStyle(H3) { normal = { background = Fill(ButtonFills[i], "Ui.Button." + (ButtonKind)i), textColor = Text } };
@@ -115,12 +114,12 @@ namespace Gnomes.UI
         }
 
         // The fallback font draws bigger than the game's at the same size, hence 70 %.
-        private static GUIStyle TextStyle(int size, bool bold) => new GUIStyle(GUI.skin.label)
+        private static GUIStyle TextStyle(int size, bool bold, TextAnchor anchor = TextAnchor.MiddleLeft) => new GUIStyle(GUI.skin.label)
         {
             font = GameFont,
             fontSize = Mathf.RoundToInt(size * (GameFont != null ? 1f : 0.7f)),
             fontStyle = bold ? FontStyle.Bold : FontStyle.Normal,
-            alignment = TextAnchor.MiddleLeft,
+            alignment = anchor,
             wordWrap = false,
             richText = false,
             clipping = TextClipping.Overflow,
@@ -181,12 +180,13 @@ namespace Gnomes.UI
 
         // --- window frame and mouse ---------------------------------------------------------------
 
-        /// <summary>Starts a window's pass: styles ready, no tooltip queued, the mouse free.</summary>
+        /// <summary>Starts a window's pass: styles ready, no tooltip queued, the mouse free, no scroll view open.</summary>
         public static void BeginWindow()
         {
             EnsureStyles();
             _tip = null;
             _blocked = false;
+            _scrollView = null;
         }
 
         /// <summary>Ends a window's pass: the queued tooltip is drawn by the mouse, kept on the screen
@@ -213,7 +213,12 @@ namespace Gnomes.UI
 
         public static void UnblockMouse() => _blocked = false;
 
-        public static bool MouseOver(Rect r) => !_blocked && r.Contains(Event.current.mousePosition);
+        /// <summary>The mouse is on r (and, inside a scroll view, on the view too) and not blocked.</summary>
+        public static bool MouseOver(Rect r)
+        {
+            Vector2 m = Event.current.mousePosition;
+            return !_blocked && r.Contains(m) && (_scrollView == null || _scrollView.Value.Contains(m));
+        }
 
         /// <summary>Queues the tooltip EndWindow draws; the last one queued in the pass wins.</summary>
         public static void Tooltip(string text) => Tooltip(text, Text);
@@ -491,7 +496,8 @@ namespace Gnomes.UI
 
             string hint = hole ?? tooltip;
             if (hint != null && e.type == EventType.Repaint && MouseOver(r)) Tooltip(hint);
-            return clicked;
+            // A press-time button already answered on the press, not again on the release.
+            return clicked && !returnTrue;
         }
 
         /// <summary>A tab with its icon at the left; the selected one is lit.</summary>
@@ -570,9 +576,14 @@ namespace Gnomes.UI
             }
             else scroll = 0f;
             GUI.BeginGroup(view);
+            _scrollView = new Rect(0f, 0f, view.width, view.height);
             return max > 0f ? view.width - ScrollBarWidth - 6f : view.width;
         }
 
-        public static void EndScroll() => GUI.EndGroup();
+        public static void EndScroll()
+        {
+            _scrollView = null;
+            GUI.EndGroup();
+        }
     }
 }
