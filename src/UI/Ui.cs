@@ -48,7 +48,7 @@ namespace Gnomes.UI
 
         private static readonly Dictionary<Color, Texture2D> Fills = new();
         private static readonly GUIStyle[] ButtonStyles = new GUIStyle[ButtonFills.Length];
-        private static readonly GUIContent Measure = new GUIContent();
+        private static readonly GUIContent Measure = new GUIContent("");
         private static readonly HashSet<string> Logged = new();
         private static GUIStyle _tab, _tabOn, _row;
         private static Texture2D _glow;
@@ -554,7 +554,7 @@ namespace Gnomes.UI
 
         /// <summary>
         /// Opens a clipped view; the caller draws in its coordinates, moved up by `scroll` itself.
-        /// Clamps `scroll`, draws the scroll bar (a press or drag on it puts the thumb there) and
+        /// Clamps `scroll`, draws the scroll bar (a press on it puts the thumb there) and
         /// returns the width left for the content.
         /// </summary>
         public static float BeginScroll(Rect view, float contentHeight, ref float scroll)
@@ -564,7 +564,7 @@ namespace Gnomes.UI
             {
                 var track = new Rect(view.xMax - ScrollBarWidth, view.y, ScrollBarWidth, view.height);
                 Event e = Event.current;
-                if ((e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && MouseOver(track))
+                if (e.type == EventType.MouseDown && MouseOver(track))
                 {
                     scroll = (e.mousePosition.y - view.y) / view.height * contentHeight - view.height / 2f;
                     e.Use();
