@@ -45,9 +45,9 @@ public class PickableItem : NetworkBehaviour, ICrosshairTarget, IInteractable
     }
 
     /// <summary>Pushes the item along the ground (there is no physics step): it slides a fifth of the impulse and settles.</summary>
-    public void ServerApplyForce(Vector3 force)
+    public void ServerApplyForce(Vector3 _Force)
     {
-        transform.position += new Vector3(force.x, 0f, force.z) * 0.2f;
+        transform.position += new Vector3(_Force.x, 0f, _Force.z) * 0.2f;
         if (gravityEnabled) ItemManager.DropToGround(transform);
     }
 
