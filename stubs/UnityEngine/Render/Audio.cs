@@ -94,21 +94,23 @@ namespace UnityEngine
 
         private float Rate => Mathf.Max(0.01f, Mathf.Abs(pitch));
 
-        // Playback position in seconds of the clip.
+        // Playback position in seconds of the clip; back to 0 once a clip has played out.
         public float time
         {
             get
             {
                 if (!_playing || clip == null) return 0f;
                 float t = (Time.unscaledTime - _startedAt) * Rate;
-                return loop && clip.length > 0f ? t % clip.length : Mathf.Min(t, clip.length);
+                if (loop && clip.length > 0f) return t % clip.length;
+                return t < clip.length ? t : 0f;
             }
             set => _startedAt = Time.unscaledTime - value / Rate;
         }
 
-        public bool isPlaying =>
-            Time.unscaledTime < _oneShotsEnd
-            || (_playing && clip != null && (loop || (Time.unscaledTime - _startedAt) * Rate < clip.length));
+        // A disabled source is silent, as in Unity.
+        public bool isPlaying => isActiveAndEnabled
+            && (Time.unscaledTime < _oneShotsEnd
+                || (_playing && clip != null && (loop || (Time.unscaledTime - _startedAt) * Rate < clip.length)));
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _customRolloff = curve;
 
@@ -123,12 +125,6 @@ namespace UnityEngine
         {
             if (!isActiveAndEnabled || clip == null) return;
             _oneShotsEnd = Mathf.Max(_oneShotsEnd, Time.unscaledTime + clip.length / Rate);
-        }
-
-        public void Stop()
-        {
-            _playing = false;
-            _oneShotsEnd = 0f;
         }
     }
 }
