@@ -97,6 +97,7 @@ namespace UnityEngine
             Input.Clear();
             GUIUtility.Clear();
             _screen = new List<ScreenItem>();
+            AI.NavMesh.RemoveAllNavMeshData();
         }
 
         // The host's quit: Application.quitting, OnApplicationQuit, then every object is destroyed.
@@ -430,7 +431,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine("[Info:Unity] " + message);
         public static void LogWarning(object message) => Console.Out.WriteLine("[Warning:Unity] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error:Unity] " + message);
         public static void LogException(Exception exception) => Console.Out.WriteLine("[Error:Unity] " + exception);

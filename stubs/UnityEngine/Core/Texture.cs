@@ -52,7 +52,6 @@ namespace UnityEngine
         // Pixel (0, 0) is the bottom-left one, rows go up.
         public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
         public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         private int Index(int x, int y)
         {
@@ -68,8 +67,7 @@ namespace UnityEngine
             }
             return y * width + x;
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
         }
@@ -82,6 +80,8 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
+        // Local bounds in world units, centred by the pivot.
+        public Bounds bounds => new Bounds((Vector3)((rect.size * 0.5f - pivot) / pixelsPerUnit), (Vector3)(rect.size / pixelsPerUnit));
 
         // pivot is normalized on input and in pixels on the sprite, as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
