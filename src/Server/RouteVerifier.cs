@@ -15,15 +15,16 @@ namespace Gnomes.Server
     /// </summary>
     internal class RouteVerifier<T> where T : NetworkBehaviour
     {
-        public Action<NetworkBehaviour, Vector3, CavePathfinder> PocketClosed;
-        public Action<CavePathfinder> GnomeFloodClosed;
+        public Action<NetworkBehaviour, List<Vector3>, Vector3> PocketClosed;
+        public Action GnomeFloodClosed;
 
         public readonly RouteTargetRules<T> Rules;
 
         private enum Verdict : byte { Routed, Pending, Failed }
 
         // Flood: the near search around a gnome in the cave. Exit: its way out to the cave entry.
-        // Far: a search back from one target towards the gnome.
+        // Far: a search back from one target towards the gnome; when that target turns out shut
+        // in a pocket, the same job then searches from the gnome towards it for the digger.
         private enum JobKind : byte { Flood, Exit, Far }
 
         private sealed class Job
@@ -35,6 +36,7 @@ namespace Gnomes.Server
             public Vector3 Reach;
             public Vector3 From;
             public bool FromEntry;
+            public bool ForDigger;
         }
 
         /// <summary>
@@ -94,6 +96,8 @@ namespace Gnomes.Server
         private bool _hasFlood;
         private Vector3 _floodFrom;
         private float _floodAt;
+        // The digger hears of one target per flood that found the gnome shut in.
+        private bool _floodTold;
         // The way out of the cave, from where the gnome stood to the cave entry.
         private readonly Route _exit = new Route();
         private bool _hasExit;
@@ -107,6 +111,7 @@ namespace Gnomes.Server
         private bool _walking;
         private readonly NavMeshPath _navPath = new NavMeshPath();
         private readonly List<CavePathfinder.NodeRef> _near = new List<CavePathfinder.NodeRef>();
+        private readonly List<Vector3> _dig = new List<Vector3>();
         private static readonly Stopwatch Clock = new Stopwatch();
 
         public RouteVerifier(Transform gnome, GnomeMover mover, RouteTargetRules<T> rules, int jobs, int candidates,
@@ -310,9 +315,17 @@ namespace Gnomes.Server
                     _pick.At = _floodAt;
                     return Picked(id);
                 }
-                // Shut in: nothing outside the pocket can be reached, and the digger was told.
+                // Shut in: nothing outside the pocket can be reached. The digger gets the nearest
+                // target with the way to the pocket's ground closest to it.
                 if (_flood.Exhausted && _flood.PrunedByRadius == 0)
+                {
+                    if (!_floodTold && PocketClosed != null && PathToNearest(reach))
+                    {
+                        _floodTold = true;
+                        PocketClosed(c, _dig, reach);
+                    }
                     return Verdict.Failed;
+                }
             }
             return StartJob(JobKind.Far, c, id, from, reach, fromNav && entry);
         }
@@ -387,6 +400,7 @@ namespace Gnomes.Server
             {
                 case JobKind.Flood:
                     _hasFlood = true;
+                    _floodTold = false;
                     _floodFrom = from;
                     _floodAt = Time.time;
                     job.Search.StartFlood(from, _lookAhead, _searchBudget);
@@ -416,7 +430,7 @@ namespace Gnomes.Server
                     {
                         if (Plugin.VerboseLog)
                             Plugin.Log.LogInfo($"Gnomes: gnomo fechado num bolsão ({search.NodeCount} pontos de chão em volta).");
-                        GnomeFloodClosed?.Invoke(search);
+                        GnomeFloodClosed?.Invoke();
                     }
                     return;
                 case JobKind.Exit:
@@ -443,13 +457,32 @@ namespace Gnomes.Server
                         route.Corners.AddRange(search.Path);
                         route.Fit();
                         _routes[job.Id] = route;
+                        // The ground changed since the target was found shut in.
+                        if (job.ForDigger && job.Target != null)
+                            Rules.ClearUnreachable(job.Target);
+                    }
+                    else if (job.Target != null && job.ForDigger)
+                    {
+                        // The way from the gnome to the ground the search got nearest the target.
+                        _dig.Clear();
+                        if (!job.FromEntry || (OnNav(_mover.SearchOrigin(), out Vector3 onNav) && AddNav(onNav, _mover.CaveEntry, _dig)))
+                        {
+                            _dig.AddRange(search.Path);
+                            if (_dig.Count > 0)
+                                PocketClosed?.Invoke(job.Target, _dig, job.Reach);
+                        }
                     }
                     else if (job.Target != null)
                     {
-                        if (search.Exhausted)
-                            PocketClosed?.Invoke(job.Target, job.Reach, search);
                         Unreachable(job.Target, (search.Exhausted ? "bolsão fechado" : "limite de expansões")
                             + $", {search.Expansions} expansões; {search.BlockSummary}");
+                        if (search.Exhausted && PocketClosed != null)
+                        {
+                            job.ForDigger = true;
+                            search.Start(job.FromEntry ? _mover.CaveEntry : job.From, job.Reach, false, _searchBudget, false);
+                            _running.Add(job);
+                            return;
+                        }
                     }
                     break;
             }
@@ -500,6 +533,24 @@ namespace Gnomes.Server
             for (int i = join; i < corners.Count; i++)
                 into.Corners.Add(corners[i]);
             return true;
+        }
+
+        /// <summary>The flood's way to its ground nearest <paramref name="p"/>, into _dig.</summary>
+        private bool PathToNearest(Vector3 p)
+        {
+            _flood.CopyNodes(_near, int.MaxValue);
+            int best = -1;
+            float bestSqr = float.MaxValue;
+            for (int i = 0; i < _near.Count; i++)
+            {
+                float d = (_near[i].Pos - p).sqrMagnitude;
+                if (d < bestSqr)
+                {
+                    bestSqr = d;
+                    best = i;
+                }
+            }
+            return best >= 0 && _flood.BuildPathTo(_near[best].Key, _dig);
         }
 
         private static bool OnNav(Vector3 p, out Vector3 onNav)
