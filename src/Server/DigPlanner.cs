@@ -6,8 +6,8 @@ namespace Gnomes.Server
 {
     /// <summary>
     /// Picks the cells of the cave grid a dig breaks: the ones a gnome's body crosses on the
-    /// straight line from the ground it stands on to its goal, from the first rock up to the open
-    /// air behind it.
+    /// straight line from the ground it stands on towards its goal, from the first rock up to the
+    /// open air behind it.
     /// </summary>
     internal static class DigPlanner
     {
@@ -19,7 +19,6 @@ namespace Gnomes.Server
             public NetworkBehaviour Target;
             /// <summary>Ground on the gnome's side where the digging starts.</summary>
             public Vector3 From;
-            public Vector3 Goal;
             /// <summary>Route to <see cref="From"/>; null when the gnome finds its own way there.</summary>
             public List<Vector3> Walk;
             public readonly List<Vector3Int> Cells = new List<Vector3Int>();
@@ -29,27 +28,49 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// The cells between <paramref name="from"/> and <paramref name="goal"/> (both ground
-        /// points), at body height. null, with <paramref name="why"/>, when there is no rock in
-        /// between, the rock is thicker than <paramref name="maxBlocks"/> or the terrain there
-        /// isn't loaded.
+        /// The cells from <paramref name="from"/> towards <paramref name="goal"/> (both ground
+        /// points), at body height. null, with <paramref name="why"/>, when there is no rock on the
+        /// way, the rock is thicker than <paramref name="maxBlocks"/> or the terrain there isn't
+        /// loaded.
         /// </summary>
         public static Context Plan(Vector3 from, Vector3 goal, int maxBlocks, out string why)
+            => Trace(from, goal, maxBlocks, out _, out why);
+
+        /// <summary>
+        /// The cells between a closed pocket and the open ground outside it, traced from
+        /// <paramref name="inside"/> towards <paramref name="outside"/> and turned round: the dig
+        /// starts from the floor under the open cell on the outer side.
+        /// </summary>
+        public static Context PlanInto(Vector3 inside, Vector3 outside, int maxBlocks, Transform ignore, out string why)
+        {
+            var plan = Trace(inside, outside, maxBlocks, out var past, out why);
+            if (plan == null) return null;
+            float cell = DigWorld.CellSize;
+            if (!DigWorld.GroundBelow(DigWorld.CenterOf(past) + Vector3.up * (cell * 0.45f), cell + 2.5f, ignore, out var ground))
+            {
+                why = "sem chão do lado de fora";
+                return null;
+            }
+            plan.Cells.Reverse();
+            plan.From = ground;
+            return plan;
+        }
+
+        // past: the open cell behind the rock, or the goal's cell when the line ends in rock.
+        private static Context Trace(Vector3 from, Vector3 goal, int maxBlocks, out Vector3Int past, out string why)
         {
             why = null;
-            var plan = new Context { From = from, Goal = goal };
-            var start = DigWorld.BodyCellOf(from);
-            var a = DigWorld.CenterOf(start);
+            var plan = new Context { From = from };
+            past = DigWorld.BodyCellOf(from);
+            var a = DigWorld.CenterOf(past);
             var b = DigWorld.CenterOf(DigWorld.BodyCellOf(goal));
-            float length = Vector3.Distance(a, b);
             // Quarter-cell steps, so the line enters every cell it crosses through a face.
-            int steps = Mathf.Max(1, Mathf.CeilToInt(length / (DigWorld.CellSize * 0.25f)));
-            var last = start;
+            int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(a, b) / (DigWorld.CellSize * 0.25f)));
             for (int i = 1; i <= steps; i++)
             {
                 var cell = DigWorld.CellOf(Vector3.Lerp(a, b, (float)i / steps));
-                if (cell == last) continue;
-                last = cell;
+                if (cell == past) continue;
+                past = cell;
                 if (!DigWorld.TrySampleValue(DigWorld.CenterOf(cell), out _))
                 {
                     why = "terreno sem pedaço carregado no caminho";

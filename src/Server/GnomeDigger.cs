@@ -7,10 +7,10 @@ using UnityEngine;
 namespace Gnomes.Server
 {
     /// <summary>
-    /// A gnome's digging, on the server. Three things start a dig: a target whose route search ran
-    /// out of ground (Reach, from the route checker's PocketClosed), a gnome shut in a closed
-    /// pocket (Trapped, or Escape through air nobody has seen, after GnomeFloodClosed and a flood
-    /// of its own) and a wall the mover could not hop over (Wall, through HopStuck). The brain
+    /// A gnome's digging, on the server. Three things start a dig: a target shut in a closed pocket
+    /// (Reach, from the route checker's PocketClosed), a gnome shut in a small closed pocket
+    /// (Trapped, or Escape through air nobody has seen, from GnomeFloodClosed) and a wall the mover
+    /// could not hop over (Wall, through HopStuck). The brain
     /// decides through the GnomeWorker dig hooks; every cell passes DigWorld.CheckDigCell, is swung
     /// at from a stand point and is broken through the game's dig command. Modded clients follow
     /// the swings through GnomeDigMsg.
@@ -26,7 +26,6 @@ namespace Gnomes.Server
         private const float WaitLimit = 10f;
         // A plan that came to nothing is not tried again sooner than this.
         private const float PlanRetrySeconds = 2f;
-        private const float TrapCheckSeconds = 5f;
 
         private GnomeWorker _worker;
         private GnomeMover _mover;
@@ -37,9 +36,7 @@ namespace Gnomes.Server
         private int _resumes;
         // Blocks broken this match (the gnome lives for one match).
         private int _reachBlocks, _escapeBlocks;
-        private float _nextDigAt, _nextPlanAt, _nextTrapCheck, _nextErrorLog;
-        private bool _trapDue;
-        private CavePathfinder _flood;
+        private float _nextDigAt, _nextPlanAt, _nextErrorLog;
         private readonly List<CavePathfinder.NodeRef> _nodes = new List<CavePathfinder.NodeRef>();
 
         // The cell under way.
@@ -87,17 +84,19 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// Route checker: the search from the gnome to <paramref name="target"/> ran out of ground.
-        /// <paramref name="route"/> leads from the gnome to the nearest ground the search reached
-        /// (its last point); <paramref name="stand"/> is where the gnome would take the target.
-        /// Plans a reach dig through the rock in between; the next Tick begins it.
+        /// Route checker: the search back from <paramref name="target"/>'s reach point towards the
+        /// gnome ran out of ground, so <paramref name="pocket"/> holds the closed pocket round the
+        /// target. Plans a reach dig from the gnome's side through the rock nearest the gnome; the
+        /// next Tick begins it. The search is read here and not kept.
         /// </summary>
-        public void OnPocketClosed(NetworkBehaviour target, List<Vector3> route, Vector3 stand)
+        public void OnPocketClosed(NetworkBehaviour target, Vector3 reach, CavePathfinder pocket)
         {
-            if (target == null || route == null || route.Count == 0 || !CanPlan()) return;
+            if (target == null || pocket == null || !CanPlan()) return;
             int max = NavPolicy.ReachPlanBlocks(ReachBudgetLeft, NavConfig.ReachBlocks);
             if (max <= 0) return;
-            var plan = DigPlanner.Plan(route[route.Count - 1], stand, max, out string why);
+            // From the pocket's ground nearest the gnome (the search's goal is where it stood).
+            var inside = Nearest(pocket, pocket.Goal, out var edge) ? edge.Pos : reach;
+            var plan = DigPlanner.PlanInto(inside, pocket.Goal, max, transform, out string why);
             if (plan != null)
             {
                 plan.Kind = DigKind.Reach;
@@ -108,17 +107,59 @@ namespace Gnomes.Server
                 Refused(DigKind.Reach, why);
                 return;
             }
-            plan.Walk = new List<Vector3>(route);
             _suspended = null;
             _resumes = 0;
             _pending = plan;
         }
 
         /// <summary>
-        /// Route checker: the flood from the gnome ran out of ground. The next Tick floods on its
-        /// own, wider, to tell whether the gnome is shut in.
+        /// Route checker: the flood round the gnome ran out of ground inside its radius. The gnome
+        /// counts as shut in when the pocket would also close a flood of TrapRadius and
+        /// TrapExpansions, and the way out (the cave entry, else home) is not in it. Plans a dig
+        /// from the pocket's ground nearest the way out towards it: as Trapped (only past air the
+        /// players know), else as the emergency Escape. The flood is read here and not kept.
         /// </summary>
-        public void OnGnomeFloodClosed() => _trapDue = true;
+        public void OnGnomeFloodClosed(CavePathfinder flood)
+        {
+            if (flood == null || !CanPlan() || EscapeBlocksLeft <= 0 || flood.Expansions > DigConfig.TrapExpansions) return;
+            var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
+            if (!Nearest(flood, exit, out var node)) return;
+            float radius = DigConfig.TrapRadius * DigConfig.TrapRadius;
+            foreach (var n in _nodes)
+            {
+                var d = n.Pos - flood.Goal;
+                if (d.x * d.x + d.z * d.z > radius) return;
+            }
+            if ((node.Pos - exit).sqrMagnitude < 2.25f) return;
+            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
+            if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
+                && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
+                plan = null;
+            if (plan == null || !Wants(plan, out why))
+            {
+                Refused(DigKind.Trapped, why);
+                return;
+            }
+            plan.Walk = new List<Vector3>();
+            flood.BuildPathTo(node.Key, plan.Walk);
+            _pending = plan;
+        }
+
+        // The search's ground nearest a point; _nodes keeps every node of it.
+        private bool Nearest(CavePathfinder search, Vector3 p, out CavePathfinder.NodeRef nearest)
+        {
+            nearest = default;
+            float best = float.MaxValue;
+            search.CopyNodes(_nodes, int.MaxValue);
+            foreach (var n in _nodes)
+            {
+                float d = (n.Pos - p).sqrMagnitude;
+                if (d >= best) continue;
+                best = d;
+                nearest = n;
+            }
+            return best < float.MaxValue;
+        }
 
         private bool CanPlan()
         {
@@ -209,65 +250,11 @@ namespace Gnomes.Server
 
         private bool TryBegin()
         {
-            if (!DigWorld.IsReady) return false;
-            StepTrapCheck();
             var plan = _pending ?? Resume();
             _pending = null;
-            if (plan == null) return false;
+            if (plan == null || !DigWorld.IsReady) return false;
             Begin(plan);
             return true;
-        }
-
-        // Floods TrapRadius around the gnome in slices. Shut in = the flood ran out of ground
-        // before its radius and never came near the way out (the cave entry, else home).
-        private void StepTrapCheck()
-        {
-            if (_flood == null || _flood.Status != CavePathfinder.SearchStatus.Running)
-            {
-                if (!_trapDue || Time.time < _nextTrapCheck || !CanPlan()) return;
-                _trapDue = false;
-                _nextTrapCheck = Time.time + TrapCheckSeconds;
-                if (EscapeBlocksLeft <= 0) return;
-                _flood ??= new CavePathfinder(transform);
-                _flood.StartFlood(_mover.SearchOrigin(), DigConfig.TrapRadius, DigConfig.TrapExpansions);
-            }
-            _flood.Step(600, 2.5);
-            if (_flood.Status == CavePathfinder.SearchStatus.Running || !_flood.Exhausted || _flood.PrunedByRadius > 0) return;
-            var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
-            _flood.CollectNodesNear(exit, 1.5f, 2.6f, 2.1f, _nodes, 1);
-            if (_nodes.Count == 0) PlanWayOut(exit);
-        }
-
-        // From the pocket's ground nearest the way out, through the rock towards it: first as
-        // Trapped (only through air the players know), else as the emergency Escape.
-        private void PlanWayOut(Vector3 exit)
-        {
-            _flood.CopyNodes(_nodes, int.MaxValue);
-            int best = -1;
-            float bestSqr = float.MaxValue;
-            for (int i = 0; i < _nodes.Count; i++)
-            {
-                float d = (_nodes[i].Pos - exit).sqrMagnitude;
-                if (d < bestSqr)
-                {
-                    bestSqr = d;
-                    best = i;
-                }
-            }
-            if (best < 0) return;
-            var node = _nodes[best];
-            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
-            if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
-                && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
-                plan = null;
-            if (plan == null || !Wants(plan, out why))
-            {
-                Refused(DigKind.Trapped, why);
-                return;
-            }
-            plan.Walk = new List<Vector3>();
-            _flood.BuildPathTo(node.Key, plan.Walk);
-            _pending = plan;
         }
 
         private bool TryKind(DigPlanner.Context plan, DigKind kind, out string why, out bool temporary)
@@ -281,9 +268,19 @@ namespace Gnomes.Server
         private DigPlanner.Context Resume()
         {
             var plan = _suspended;
-            if (plan == null || (_resumes >= NavConfig.ReachQuickResumes && Time.time < _nextDigAt)) return null;
+            if (plan == null || Time.time < _nextPlanAt
+                || (_resumes >= NavConfig.ReachQuickResumes && Time.time < _nextDigAt)) return null;
+            if (Time.time > _suspendedUntil || !Worker.IsDigTargetValid(plan.Target))
+            {
+                _suspended = null;
+                return null;
+            }
+            if (!Wants(plan, out _))
+            {
+                _nextPlanAt = Time.time + PlanRetrySeconds;
+                return null;
+            }
             _suspended = null;
-            if (Time.time > _suspendedUntil || !Worker.Unlocked || !Wants(plan, out _)) return null;
             _resumes++;
             return plan;
         }
@@ -343,7 +340,7 @@ namespace Gnomes.Server
             {
                 if (!_mover.MoveTo(_stand, ArriveDistance, dt, false))
                 {
-                    if (_mover.GaveUp) End(false, "não chegou aonde cavar", true);
+                    if (_mover.GaveUp) End(false, "não chegou aonde cavar", false);
                     return;
                 }
                 _walking = false;
