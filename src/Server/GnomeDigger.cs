@@ -84,19 +84,19 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// Route checker: the search back from <paramref name="target"/>'s reach point towards the
-        /// gnome ran out of ground, so <paramref name="pocket"/> holds the closed pocket round the
-        /// target. Plans a reach dig from the gnome's side through the rock nearest the gnome; the
-        /// next Tick begins it. The search is read here and not kept.
+        /// Route checker: the search back from <paramref name="target"/>'s reach point
+        /// (<paramref name="reach"/>, where the gnome would take it) towards the gnome ran out of
+        /// ground, so <paramref name="pocket"/> holds the closed pocket round the target. Plans a
+        /// reach dig from the gnome's side through the rock nearest the gnome; the next Tick begins
+        /// it. The search is read here and not kept.
         /// </summary>
         public void OnPocketClosed(NetworkBehaviour target, Vector3 reach, CavePathfinder pocket)
         {
             if (target == null || pocket == null || !CanPlan()) return;
             int max = NavPolicy.ReachPlanBlocks(ReachBudgetLeft, NavConfig.ReachBlocks);
-            if (max <= 0) return;
             // From the pocket's ground nearest the gnome (the search's goal is where it stood).
-            var inside = Nearest(pocket, pocket.Goal, out var edge) ? edge.Pos : reach;
-            var plan = DigPlanner.PlanInto(inside, pocket.Goal, max, transform, out string why);
+            if (max <= 0 || !Nearest(pocket, pocket.Goal, out var edge)) return;
+            var plan = DigPlanner.PlanInto(edge.Pos, pocket.Goal, max, transform, out string why);
             if (plan != null)
             {
                 plan.Kind = DigKind.Reach;
