@@ -34,43 +34,19 @@ namespace Gnomes.Server
         /// loaded.
         /// </summary>
         public static Context Plan(Vector3 from, Vector3 goal, int maxBlocks, out string why)
-            => Trace(from, goal, maxBlocks, out _, out why);
-
-        /// <summary>
-        /// The cells between a closed pocket and the open ground outside it, traced from
-        /// <paramref name="inside"/> towards <paramref name="outside"/> and turned round: the dig
-        /// starts from the floor under the open cell on the outer side.
-        /// </summary>
-        public static Context PlanInto(Vector3 inside, Vector3 outside, int maxBlocks, Transform ignore, out string why)
-        {
-            var plan = Trace(inside, outside, maxBlocks, out var past, out why);
-            if (plan == null) return null;
-            float cell = DigWorld.CellSize;
-            if (!DigWorld.GroundBelow(DigWorld.CenterOf(past) + Vector3.up * (cell * 0.45f), cell + 2.5f, ignore, out var ground))
-            {
-                why = "sem chão do lado de fora";
-                return null;
-            }
-            plan.Cells.Reverse();
-            plan.From = ground;
-            return plan;
-        }
-
-        // past: the open cell behind the rock, or the goal's cell when the line ends in rock.
-        private static Context Trace(Vector3 from, Vector3 goal, int maxBlocks, out Vector3Int past, out string why)
         {
             why = null;
             var plan = new Context { From = from };
-            past = DigWorld.BodyCellOf(from);
-            var a = DigWorld.CenterOf(past);
+            var last = DigWorld.BodyCellOf(from);
+            var a = DigWorld.CenterOf(last);
             var b = DigWorld.CenterOf(DigWorld.BodyCellOf(goal));
             // Quarter-cell steps, so the line enters every cell it crosses through a face.
             int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(a, b) / (DigWorld.CellSize * 0.25f)));
             for (int i = 1; i <= steps; i++)
             {
                 var cell = DigWorld.CellOf(Vector3.Lerp(a, b, (float)i / steps));
-                if (cell == past) continue;
-                past = cell;
+                if (cell == last) continue;
+                last = cell;
                 if (!DigWorld.TrySampleValue(DigWorld.CenterOf(cell), out _))
                 {
                     why = "terreno sem pedaço carregado no caminho";

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Gnomes.Net;
 using Mirror;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace Gnomes.Server
 {
@@ -26,6 +27,7 @@ namespace Gnomes.Server
         private const float WaitLimit = 10f;
         // A plan that came to nothing is not tried again sooner than this.
         private const float PlanRetrySeconds = 2f;
+        private const float TrapCheckSeconds = 5f;
 
         private GnomeWorker _worker;
         private GnomeMover _mover;
@@ -36,7 +38,9 @@ namespace Gnomes.Server
         private int _resumes;
         // Blocks broken this match (the gnome lives for one match).
         private int _reachBlocks, _escapeBlocks;
-        private float _nextDigAt, _nextPlanAt, _nextErrorLog;
+        private float _nextDigAt, _nextPlanAt, _nextTrapCheck, _nextErrorLog;
+        private bool _trapDue;
+        private CavePathfinder _flood;
         private readonly List<CavePathfinder.NodeRef> _nodes = new List<CavePathfinder.NodeRef>();
 
         // The cell under way.
@@ -84,19 +88,17 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// Route checker: the search back from <paramref name="target"/>'s reach point
-        /// (<paramref name="reach"/>, where the gnome would take it) towards the gnome ran out of
-        /// ground, so <paramref name="pocket"/> holds the closed pocket round the target. Plans a
-        /// reach dig from the gnome's side through the rock nearest the gnome; the next Tick begins
-        /// it. The search is read here and not kept.
+        /// Route checker: <paramref name="target"/> lies in a pocket the gnome's side does not
+        /// reach. <paramref name="route"/> leads from the gnome to the ground nearest the target
+        /// (its last point); <paramref name="stand"/> is where the gnome would take the target.
+        /// Plans a reach dig through the rock in between; the next Tick begins it.
         /// </summary>
-        public void OnPocketClosed(NetworkBehaviour target, Vector3 reach, CavePathfinder pocket)
+        public void OnPocketClosed(NetworkBehaviour target, List<Vector3> route, Vector3 stand)
         {
-            if (target == null || pocket == null || !CanPlan()) return;
+            if (target == null || route == null || route.Count == 0 || !CanPlan()) return;
             int max = NavPolicy.ReachPlanBlocks(ReachBudgetLeft, NavConfig.ReachBlocks);
-            // From the pocket's ground nearest the gnome (the search's goal is where it stood).
-            if (max <= 0 || !Nearest(pocket, pocket.Goal, out var edge)) return;
-            var plan = DigPlanner.PlanInto(edge.Pos, pocket.Goal, max, transform, out string why);
+            if (max <= 0) return;
+            var plan = DigPlanner.Plan(route[route.Count - 1], stand, max, out string why);
             if (plan != null)
             {
                 plan.Kind = DigKind.Reach;
@@ -107,59 +109,17 @@ namespace Gnomes.Server
                 Refused(DigKind.Reach, why);
                 return;
             }
+            plan.Walk = new List<Vector3>(route);
             _suspended = null;
             _resumes = 0;
             _pending = plan;
         }
 
         /// <summary>
-        /// Route checker: the flood round the gnome ran out of ground inside its radius. The gnome
-        /// counts as shut in when the pocket would also close a flood of TrapRadius and
-        /// TrapExpansions, and the way out (the cave entry, else home) is not in it. Plans a dig
-        /// from the pocket's ground nearest the way out towards it: as Trapped (only past air the
-        /// players know), else as the emergency Escape. The flood is read here and not kept.
+        /// Route checker: the flood round the gnome ran out of ground inside its radius. A flood of
+        /// the digger's own (TrapRadius, TrapExpansions) then tells whether the gnome is shut in.
         /// </summary>
-        public void OnGnomeFloodClosed(CavePathfinder flood)
-        {
-            if (flood == null || !CanPlan() || EscapeBlocksLeft <= 0 || flood.Expansions > DigConfig.TrapExpansions) return;
-            var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
-            if (!Nearest(flood, exit, out var node)) return;
-            float radius = DigConfig.TrapRadius * DigConfig.TrapRadius;
-            foreach (var n in _nodes)
-            {
-                var d = n.Pos - flood.Goal;
-                if (d.x * d.x + d.z * d.z > radius) return;
-            }
-            if ((node.Pos - exit).sqrMagnitude < 2.25f) return;
-            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
-            if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
-                && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
-                plan = null;
-            if (plan == null || !Wants(plan, out why))
-            {
-                Refused(DigKind.Trapped, why);
-                return;
-            }
-            plan.Walk = new List<Vector3>();
-            flood.BuildPathTo(node.Key, plan.Walk);
-            _pending = plan;
-        }
-
-        // The search's ground nearest a point; _nodes keeps every node of it.
-        private bool Nearest(CavePathfinder search, Vector3 p, out CavePathfinder.NodeRef nearest)
-        {
-            nearest = default;
-            float best = float.MaxValue;
-            search.CopyNodes(_nodes, int.MaxValue);
-            foreach (var n in _nodes)
-            {
-                float d = (n.Pos - p).sqrMagnitude;
-                if (d >= best) continue;
-                best = d;
-                nearest = n;
-            }
-            return best < float.MaxValue;
-        }
+        public void OnGnomeFloodClosed() => _trapDue = true;
 
         private bool CanPlan()
         {
@@ -250,11 +210,66 @@ namespace Gnomes.Server
 
         private bool TryBegin()
         {
+            if (!DigWorld.IsReady) return false;
+            StepTrapCheck();
             var plan = _pending ?? Resume();
             _pending = null;
-            if (plan == null || !DigWorld.IsReady) return false;
+            if (plan == null) return false;
             Begin(plan);
             return true;
+        }
+
+        // Floods TrapRadius round the gnome, in slices. Shut in: the flood ran out of ground
+        // before its radius and never came near the way out (the cave entry, else home).
+        private void StepTrapCheck()
+        {
+            if (_flood == null || _flood.Status != CavePathfinder.SearchStatus.Running)
+            {
+                if (!_trapDue || Time.time < _nextTrapCheck || !CanPlan()) return;
+                _trapDue = false;
+                _nextTrapCheck = Time.time + TrapCheckSeconds;
+                if (EscapeBlocksLeft <= 0) return;
+                _flood ??= new CavePathfinder(transform);
+                _flood.StartFlood(_mover.SearchOrigin(), DigConfig.TrapRadius, DigConfig.TrapExpansions);
+            }
+            _flood.Step(600, 2.5);
+            if (_flood.Status == CavePathfinder.SearchStatus.Running || !_flood.Exhausted || _flood.PrunedByRadius > 0) return;
+            var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
+            if (Nearest(exit, out var node) && (node.Pos - exit).sqrMagnitude > 2.25f) PlanWayOut(node, exit);
+        }
+
+        // From the pocket's ground nearest the way out, through the rock towards it: as Trapped
+        // (only past air the players know), else as the emergency Escape.
+        private void PlanWayOut(CavePathfinder.NodeRef node, Vector3 exit)
+        {
+            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
+            if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
+                && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
+                plan = null;
+            if (plan == null || !Wants(plan, out why))
+            {
+                Refused(DigKind.Trapped, why);
+                return;
+            }
+            plan.Walk = new List<Vector3>();
+            _flood.BuildPathTo(node.Key, plan.Walk);
+            _pending = plan;
+        }
+
+        // The flood's ground nearest a point.
+        private bool Nearest(Vector3 p, out CavePathfinder.NodeRef nearest)
+        {
+            nearest = default;
+            float best = float.MaxValue;
+            _flood.CopyNodes(_nodes, int.MaxValue);
+            foreach (var n in _nodes)
+            {
+                float d = (n.Pos - p).sqrMagnitude;
+                if (d >= best) continue;
+                best = d;
+                nearest = n;
+            }
+            return best < float.MaxValue;
         }
 
         private bool TryKind(DigPlanner.Context plan, DigKind kind, out string why, out bool temporary)
@@ -311,8 +326,8 @@ namespace Gnomes.Server
             return plan.From;
         }
 
-        // Hands the mover a route to the stand point: the one given, else a straight line. With
-        // neither, the mover finds its own way there.
+        // Hands the mover a route to the stand point: the one given (its leading corners on the
+        // NavMesh walked as such), else a straight line. With neither, the mover finds its own way.
         private void WalkTo(Vector3 stand, List<Vector3> route)
         {
             _stand = stand;
@@ -323,8 +338,10 @@ namespace Gnomes.Server
             if ((route == null || route.Count == 0) && DigWorld.CanWalkStraight(_mover.SearchOrigin(), stand, transform))
                 route = new List<Vector3> { stand };
             if (route == null || route.Count == 0) return;
-            _mover.SetRoute(stand, route, 0);
-            Worker.OnDigWalk(route, false);
+            int nav = 0;
+            while (nav < route.Count && NavMesh.SamplePosition(route[nav], out _, 0.1f, NavMesh.AllAreas)) nav++;
+            _mover.SetRoute(stand, route, nav);
+            Worker.OnDigWalk(route, nav > 0);
         }
 
         private void Dig(float dt)
