@@ -53,7 +53,7 @@ namespace Gnomes.Server
         bool _helloSent;
         float _helloSentAt;
         bool _versionWarned;
-        bool _clientWasConnected, _clientHadFairy;
+        bool _clientWasConnected, _clientHadFairy, _serverWasActive;
 
         // buffers reaproveitados entre broadcasts (evita alocação por segundo no host)
         static readonly int[] SellTiersBuffer = new int[5];
@@ -245,6 +245,9 @@ namespace Gnomes.Server
         void Tick()
         {
             GnomeFilters.Tick();
+            // The server's handlers are registered once per server session, when it starts.
+            if (NetworkServer.active && !_serverWasActive) GnomeNet.RegisterServerHandlers();
+            _serverWasActive = NetworkServer.active;
             if (NetworkClient.active && !NetworkServer.active)
             {
                 // The hello goes out once per connection, and only after some mod object has been
@@ -274,12 +277,12 @@ namespace Gnomes.Server
                 _helloSent = false;
                 _versionWarned = false;
             }
+            TickClientState();
             if (!NetworkServer.active)
             {
                 // When the server stops mid-level, the level state is dropped here. With the
                 // server inactive, ResetLevel skips the network destroys.
                 if (_levelKey != 0) ResetLevel();
-                TickClientState();
                 return;
             }
 
@@ -383,6 +386,8 @@ namespace Gnomes.Server
         void TickClientState()
         {
             bool connected = NetworkClient.active && NetworkClient.isConnected;
+            // Once per client session (the host's own client too), when it connects.
+            if (connected && !_clientWasConnected) GnomeNet.RegisterClientHandlers();
             // Clears only on the transition from connected to disconnected, not every frame while
             // offline.
             if (_clientWasConnected && !connected)
