@@ -4,17 +4,19 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>
-    /// The level's data assets: items (ores of five rarities, weapons of five families and
+    /// The level's data assets: items (ores of five rarities, weapons of seven families and
     /// rarities, a shield, potions, tomes, tools), item and tome chests, the Forge's values and
     /// levels, the dig profiles, the enemies and the projectiles.
     /// </summary>
     public sealed class Catalogue
     {
         public static readonly string[] Ores = { "STONE", "IRON", "GOLD", "EMERALD", "DIAMOND" };
+        private static readonly string[] OreNamesPt = { "Pedra", "Ferro", "Ouro", "Esmeralda", "Diamante" };
+        private static readonly string[] OreNamesEn = { "Stone", "Iron", "Gold", "Emerald", "Diamond" };
         private static readonly (string id, string pt, string en)[] Families =
         {
             ("SWORD", "Espada", "Sword"), ("AXE", "Machado", "Axe"), ("DAGGER", "Adaga", "Dagger"),
-            ("BOW", "Arco", "Bow"), ("STAFF", "Cajado", "Staff"),
+            ("BOW", "Arco", "Bow"), ("STAFF", "Cajado", "Staff"), ("MACE", "Maça", "Mace"), ("CROSSBOW", "Besta", "Crossbow"),
         };
         // Tome item → upgrade id (the source of its stat modifier), stat and modifier.
         private static readonly (string item, string source, string stat, float value, StatModType type)[] TomeTable =
@@ -37,13 +39,13 @@ namespace Host
             _prefabs = prefabs;
             var forgeValues = new List<RogueLikeDatabaseSO.SResourcesValue>();
             for (int r = 0; r < Ores.Length; r++)
-                forgeValues.Add(new RogueLikeDatabaseSO.SResourcesValue { item = Add<ItemDataSO>(Ores[r], Ores[r], (Rarity)r), value = 1 << r });
+                forgeValues.Add(new RogueLikeDatabaseSO.SResourcesValue { item = Add<ItemDataSO>(Ores[r], OreNamesPt[r], (Rarity)r, OreNamesEn[r]), value = 1 << r });
             Forge.ResourcesValues = forgeValues.ToArray();
             Forge.chargeNeededPerLevel = new int[60];
             for (int i = 0; i < 60; i++) Forge.chargeNeededPerLevel[i] = 10 + 5 * i;
 
-            Add<ItemDataSO>("WOODENPLANK", "Tábua", Rarity.Common);
-            Add<ItemDataSO>("ARROW", "Flecha", Rarity.Common);
+            Add<ItemDataSO>("WOODENPLANK", "Tábua", Rarity.Common, "Plank");
+            Add<ItemDataSO>("ARROW", "Flecha", Rarity.Common, "Arrow");
             Add<DrinkDataSO>("POTION", "Poção de vida", Rarity.Uncommon, "Health potion").maxStackSize = 10;
             Add<ParchmentDataSO>("FIREBALL_PARCHMENT", "Pergaminho de fogo", Rarity.Rare, "Fireball parchment");
             Add<DiggingToolDataSO>("PickaxeTool", "Picareta", Rarity.Common, "Pickaxe").WType = WeaponDataSO.WeaponType.Pick;
@@ -54,8 +56,9 @@ namespace Host
             Projectiles.Add(Template<Projectile>("FIREBALL_PROJECTILE", new Vector3(0.3f, 0.3f, 0.3f)));
             foreach ((string family, string pt, string en) in Families)
             {
-                GameObject model = Model(family + "_Model", family == "BOW" ? new Vector3(0.1f, 1.1f, 0.2f) : new Vector3(0.12f, 0.9f, 0.05f));
-                if (family == "BOW") model.AddComponent<BowTool>().arrowID = "ARROW_PROJECTILE";
+                bool bow = family == "BOW" || family == "CROSSBOW";
+                GameObject model = Model(family + "_Model", bow ? new Vector3(0.1f, 1.1f, 0.2f) : new Vector3(0.12f, 0.9f, 0.05f));
+                if (bow) model.AddComponent<BowTool>().arrowID = "ARROW_PROJECTILE";
                 if (family == "STAFF")
                     model.AddComponent<StaffTool>().projectileData.Add(new StaffTool.MagicProjectileData
                         { projectileID = "FIREBALL_PROJECTILE", playerClass = PlayerClass.Magic });
@@ -64,7 +67,8 @@ namespace Host
                 {
                     var weapon = Add<WeaponDataSO>(family + "_" + (r + 1), pt + " " + (r + 1), (Rarity)r, en + " " + (r + 1));
                     weapon.BaseDamage = 10f * (r + 1);
-                    weapon.WType = family == "BOW" ? WeaponDataSO.WeaponType.Bow : WeaponDataSO.WeaponType.Melee;
+                    weapon.WType = family == "BOW" ? WeaponDataSO.WeaponType.Bow
+                        : family == "CROSSBOW" ? WeaponDataSO.WeaponType.Crossbow : WeaponDataSO.WeaponType.Melee;
                     if (family == "STAFF") weapon.weaponCategories.Add(WeaponDataSO.WeaponCategory.Magic);
                     weapon.visualItemPrefabs.Add(model);
                     weapon.equippedItemPrefab = equipped;

@@ -74,9 +74,9 @@ namespace Host
                     break;
                 case "look":
                     Level.Look(V(a, 1));
-                    Transform eye = Level.Camera.transform;
-                    Console.WriteLine(Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, Player.FPSSettingsSO.interactorLayerMask)
-                        ? $"aiming at {hit.collider.name} {hit.distance:0.0} m away" : "aiming at nothing within 50 m");
+                    _session.Frames(1);
+                    ICrosshairTarget target = Player.GetComponent<PlayerInteraction>().currentTarget;
+                    Console.WriteLine(target is Component c ? $"aiming at {c.name}: {(target as IInteractable)?.GetInteractionText()}" : "aiming at nothing to interact with");
                     break;
                 case "key":
                     Engine.PressKey(Key(a[1]));
@@ -147,12 +147,16 @@ namespace Host
 
         private void Click(string text)
         {
+            // The first match, where the whole text beats a part of it and a button beats a label.
             ScreenItem? target = null;
+            int best = 0;
             foreach (ScreenItem s in Engine.Screen)
             {
                 if (s.Text == null || s.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                // A button wins over a label with the same text.
-                if (target == null || s.Kind == "Button" && target.Value.Kind != "Button") target = s;
+                int rank = 1 + (s.Text.Equals(text, StringComparison.OrdinalIgnoreCase) ? 2 : 0) + (s.Kind == "Button" ? 1 : 0);
+                if (rank <= best) continue;
+                best = rank;
+                target = s;
             }
             if (target == null)
             {
@@ -164,12 +168,16 @@ namespace Host
             _session.Frames(2);
         }
 
+        /// <summary>The drawn items (those with text, or textures when unfiltered); outline copies of a label print once.</summary>
         private static void Screen(string filter)
         {
+            ScreenItem last = default;
             foreach (ScreenItem s in Engine.Screen)
             {
                 if (string.IsNullOrEmpty(s.Text) && (filter != null || s.Texture == null)) continue;
                 if (filter != null && s.Text.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (s.Text != null && s.Kind == last.Kind && s.Text == last.Text && (s.Rect.center - last.Rect.center).sqrMagnitude <= 16f) continue;
+                last = s;
                 Console.WriteLine($"{s.Kind,-8} [{s.Rect.x:0},{s.Rect.y:0} {s.Rect.width:0}x{s.Rect.height:0}] " +
                                   (string.IsNullOrEmpty(s.Text) ? "" : "\"" + s.Text.Replace("\n", "\\n") + "\"") +
                                   (s.Texture != null ? " <" + s.Texture + ">" : ""));

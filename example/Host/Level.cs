@@ -9,8 +9,9 @@ namespace Host
     /// <summary>
     /// The plain level, built from the game's stand-in classes: flat ground from the cave mouth
     /// (x = -2) to past the wall (x = 35), the King, Forge, crafter, campfire, chest table and player
-    /// spawn between them, a block of diggable rock west of x = -2 with a tunnel, a room, closed air
-    /// pockets and ore, the managers, and one local player with a pickaxe. Needs the server running
+    /// spawn between them, a block of diggable rock west of x = -2.5 with a tunnel (x = -1 to -12)
+    /// into a room (x = -18 to -12), two closed air pockets and ore, the managers, and one local
+    /// player with a pickaxe. Needs the server running
     /// (its networked objects are spawned at once).
     /// </summary>
     public sealed class Level
@@ -153,7 +154,7 @@ namespace Host
             diggerGo.layer = LayerMask.NameToLayer("DiggableTerrain");
             var digger = diggerGo.AddComponent<DiggerSystem>();
             var rock = new Bounds();
-            rock.SetMinMax(new Vector3(-34f, -6f, -20f), new Vector3(-2f, 10f, 20f));
+            rock.SetMinMax(new Vector3(-34f, -6f, -20f), new Vector3(-2.5f, 10f, 20f));
             var pockets = new List<Bounds>
             {
                 new Bounds(new Vector3(-22f, 1.5f, 7f), new Vector3(3f, 3f, 3f)),
@@ -175,10 +176,11 @@ namespace Host
             terrain.terrainData.SetHeights(0, 0, heights);
             Manager.Terrain = terrain;
 
-            Pattern("CAVE_ENTRANCE", (new Vector3(-3.5f, 1.6f, 0f), new Vector3(3f, 2.8f, 3f)),
-                (new Vector3(-6f, 1.6f, 0f), new Vector3(3f, 2.8f, 3f)), (new Vector3(-8.5f, 1.6f, 0f), new Vector3(3f, 2.8f, 3f)),
-                (new Vector3(-11f, 1.6f, 0f), new Vector3(3f, 2.8f, 3f)));
-            Pattern("CAVE_ROOM", (new Vector3(-15f, 1.9f, 0f), new Vector3(6f, 3.4f, 6f)));
+            // Floors at y = 0.25 (the top of the voxels at 0).
+            Pattern("CAVE_ENTRANCE", (new Vector3(-3f, 1.15f, 0f), new Vector3(4f, 2.8f, 3f)),
+                (new Vector3(-6f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)), (new Vector3(-8.5f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)),
+                (new Vector3(-11f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)));
+            Pattern("CAVE_ROOM", (new Vector3(-15f, 1.45f, 0f), new Vector3(6f, 3.4f, 6f)));
 
             var digging = managers.AddComponent<DiggingManager>();
             digging.diggerSystem = digger;
