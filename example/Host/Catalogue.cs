@@ -39,10 +39,10 @@ namespace Host
             _prefabs = prefabs;
             var forgeValues = new List<RogueLikeDatabaseSO.SResourcesValue>();
             for (int r = 0; r < Ores.Length; r++)
-                forgeValues.Add(new RogueLikeDatabaseSO.SResourcesValue { item = Add<ItemDataSO>(Ores[r], OreNamesPt[r], (Rarity)r, OreNamesEn[r]), value = 1 << r });
+                forgeValues.Add(new RogueLikeDatabaseSO.SResourcesValue { item = Add<ItemDataSO>(Ores[r], OreNamesPt[r], (Rarity)r, OreNamesEn[r]), value = (int)Mathf.Pow(3f, r) });
             Forge.ResourcesValues = forgeValues.ToArray();
             Forge.chargeNeededPerLevel = new int[60];
-            for (int i = 0; i < 60; i++) Forge.chargeNeededPerLevel[i] = 10 + 5 * i;
+            for (int i = 0; i < 60; i++) Forge.chargeNeededPerLevel[i] = 5 + 5 * i;
 
             Add<ItemDataSO>("WOODENPLANK", "Tábua", Rarity.Common, "Plank");
             Add<ItemDataSO>("ARROW", "Flecha", Rarity.Common, "Arrow");
@@ -154,6 +154,8 @@ namespace Host
             item.nameEn = en ?? pt;
             item.Rarity = rarity;
             item.isStackable = !(item is WeaponDataSO);
+            // The icon's texture carries the id, so the screen record names what a tile shows.
+            item.itemIcon = Sprite.Create(new Texture2D(8, 8) { name = "Item." + id }, new Rect(0f, 0f, 8f, 8f), new Vector2(4f, 4f));
             Items.items.Add(item);
             return item;
         }

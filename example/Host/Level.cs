@@ -76,9 +76,10 @@ namespace Host
             BuildStructures();
             Digging = BuildCave(managers);
 
-            var table = Networked("ChestTable", new Vector3(10f, 0f, -12f));
-            Box(table, new Vector3(0f, 0.45f, 0f), new Vector3(2f, 0.9f, 1f), "Default");
-            ChestTable = table.AddComponent<TreasureChestNPC>();
+            // The dwarf stands in front of his table; chests are put down before him.
+            var dwarf = Networked("ChestDwarf", new Vector3(10f, 0f, -12f));
+            Box(dwarf, new Vector3(0f, 0.45f, -2f), new Vector3(2f, 0.9f, 1f), "Default");
+            ChestTable = dwarf.AddComponent<TreasureChestNPC>();
 
             foreach (GameObject go in _networked) NetworkServer.Spawn(go);
             BuildPlayer();
