@@ -48,8 +48,12 @@ namespace Host
             Add<ItemDataSO>("ARROW", "Flecha", Rarity.Common, "Arrow");
             Add<DrinkDataSO>("POTION", "Poção de vida", Rarity.Uncommon, "Health potion").maxStackSize = 10;
             Add<ParchmentDataSO>("FIREBALL_PARCHMENT", "Pergaminho de fogo", Rarity.Rare, "Fireball parchment");
-            Add<DiggingToolDataSO>("PickaxeTool", "Picareta", Rarity.Common, "Pickaxe").WType = WeaponDataSO.WeaponType.Pick;
-            Add<ItemDataSO>("HORN", "Corneta", Rarity.Common, "Horn").isStackable = false;
+            var pickaxe = Add<DiggingToolDataSO>("PickaxeTool", "Picareta", Rarity.Common, "Pickaxe");
+            pickaxe.WType = WeaponDataSO.WeaponType.Pick;
+            pickaxe.visualItemPrefabs.Add(Model("Pickaxe_Model", new Vector3(0.5f, 0.8f, 0.06f)));
+            var horn = Add<ItemDataSO>("HORN", "Corneta", Rarity.Common, "Horn");
+            horn.isStackable = false;
+            horn.visualItemPrefabs.Add(Model("Horn_Model", new Vector3(0.12f, 0.4f, 0.12f)));
             Add<WeaponDataSO>("SHIELD_1", "Escudo", Rarity.Rare, "Shield").WType = WeaponDataSO.WeaponType.Shield;
 
             Projectiles.Add(Template<Projectile>("ARROW_PROJECTILE", new Vector3(0.05f, 0.05f, 0.6f)));

@@ -280,7 +280,11 @@ namespace Host
             }
             EnemyController attacker = Level.Enemies.aliveEnemies.FirstOrDefault(e => e != null && !e.isDead);
             d.ServerApplyDamage(new DamageResult(amount, false), WeaponDataSO.WeaponType.Melee, attacker != null ? attacker.netIdentity : null);
-            Console.WriteLine($"{target}: health {d.GetHealthPercentage() * 100f:0}%");
+            King king = Level.Manager.King;
+            PlayerStats stats = Player.PlayerStats;
+            Console.WriteLine(d is King ? $"King: health {king.currentHealth:0}/{king.currentMaxHealth:0}"
+                : d is PlayerStats ? $"player: health {stats.currentHealth:0}/{stats.syncMaxHealth:0}"
+                : $"{amount} damage to {((Component)d).name}");
         }
 
         /// <summary>Destroys the plug-in's object (OnDestroy runs at the end of the frame) and reports its patches.</summary>

@@ -3,6 +3,7 @@ using Digger.Modules.Core.Sources;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UIElements;
 
 namespace Host
 {
@@ -60,6 +61,15 @@ namespace Host
                 vfx.vfxPools[id] = new VFXPoolManager.VFXPool { prefab = Prefab(id).AddComponent<ParticleSystem>() };
             var hud = new GameObject("Hud").AddComponent<Hud>();
             hud.HudCompass.compassSO = ScriptableObject.CreateInstance<CompassSO>();
+            // The HUD's layout (the game's UI asset): the currency row at the top right, icon then count.
+            VisualElement root = hud.hudDocument.rootVisualElement;
+            root.Q<VisualElement>("Currencies").style.right = 40f;
+            root.Q<VisualElement>("Currencies").style.top = 20f;
+            root.Q<VisualElement>("Currencies").style.width = 260f;
+            foreach (string row in new[] { "Currencies", "MetaCurrency", "MetaCurrencyContainer", "Icon", "Count" })
+                root.Q<VisualElement>(row).style.height = 60f;
+            root.Q<VisualElement>("Icon").style.width = 60f;
+            root.Q<VisualElement>("Count").style.left = 70f;
 
             var net = Networked("NetworkManagers", Vector3.zero);
             net.AddComponent<NetworkHelper>();
