@@ -171,6 +171,7 @@ namespace Host
         /// <summary>The drawn items (those with text, or textures when unfiltered); outline copies of a label print once.</summary>
         private static void Screen(string filter)
         {
+            Console.WriteLine($"cursor {(Cursor.visible ? "visible" : "hidden")}, input {InputManager.Instance?.CurrentInputState}");
             ScreenItem last = default;
             foreach (ScreenItem s in Engine.Screen)
             {
@@ -191,8 +192,9 @@ namespace Host
             {
                 if (filter == null ? t.parent != null : t.name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 NetworkIdentity id = t.GetComponent<NetworkIdentity>();
+                Collider collider = t.GetComponent<Collider>();
                 Console.WriteLine($"{t.name} {t.position} {(t.gameObject.activeInHierarchy ? "active" : "inactive")}" +
-                                  (id != null && id.netId != 0 ? " net id " + id.netId : ""));
+                                  (id != null && id.netId != 0 ? " net id " + id.netId : "") + (collider != null && !collider.enabled ? " (collider off)" : ""));
             }
         }
 

@@ -95,6 +95,8 @@ namespace Host
             BuildPlayer();
             game.SceneType = GameSceneType.LEVEL;
             game.IsInitialized = true;
+            // Play starts in gameplay: the cursor hides.
+            InputManager.Instance.SetState(InputManager.InputState.Gameplay, true);
         }
 
         private void BuildStructures()
