@@ -20,7 +20,7 @@ namespace Host
         private const string Help =
             "frames N | seconds S | player X Y Z | look X Y Z | key NAME | hold NAME S | click TEXT | clickat X Y [right]\n" +
             "screen [TEXT] | objects [NAME] | inventory | give ID N [bag] | item ID N X Y Z | chest ID X Y Z\n" +
-            "enemy ID X Y Z [boss|elite] | kill all|NETID | wave | gate down|up | dig X Y Z | damage king|player|NETID N | quit";
+            "enemy ID X Y Z [boss|elite] | kill all|NETID | wave | gate down|up | dig X Y Z | damage king|player|NETID N | quit (ends the level, unloads)";
 
         private readonly Session _session;
 
@@ -289,9 +289,16 @@ namespace Host
                 : $"{amount} damage to {((Component)d).name}");
         }
 
-        /// <summary>Destroys the plug-in's object (OnDestroy runs at the end of the frame) and reports its patches.</summary>
+        /// <summary>
+        /// As the game quits: the level ends (its manager goes), then the plug-in's object is destroyed
+        /// (OnDestroy runs at the end of the frame). Reports the plug-in's networked objects left and its patches.
+        /// </summary>
         private void Unload()
         {
+            UnityEngine.Object.Destroy(Level.Manager.gameObject);
+            _session.Frames(2);
+            int left = UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsSortMode.None).Count(n => n.name.StartsWith("Gnomes_"));
+            Console.WriteLine($"level ended; networked objects of the plug-in left: {left}");
             const string owner = "tordania.stonewards.gnomes";
             int Patched() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(owner));
             int before = Patched();
