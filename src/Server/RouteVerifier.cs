@@ -22,9 +22,10 @@ namespace Gnomes.Server
 
         private enum Verdict : byte { Routed, Pending, Failed }
 
-        // Flood: the near search around a gnome in the cave. Exit: its way out to the cave entry.
-        // Far: a search back from one target towards the gnome; when that target turns out shut
-        // in a pocket, the same job then searches from the gnome towards it for the digger.
+        // Flood: the search round a gnome in the cave, NearCheckRadius wide. Exit: its way out to
+        // the cave entry. Far: a search back from one target towards the gnome; when that target
+        // turns out shut in a pocket, the same job then searches from the gnome towards it for the
+        // digger (that second search no longer counts as a far one).
         private enum JobKind : byte { Flood, Exit, Far }
 
         private sealed class Job
@@ -35,20 +36,22 @@ namespace Gnomes.Server
             public uint Id;
             public Vector3 Reach;
             public Vector3 From;
-            public bool FromEntry;
+            public Vector3 Start;
+            public bool NavStart;
             public bool ForDigger;
         }
 
         /// <summary>
-        /// Corners from where the gnome stood (or from the cave entry, FromEntry) to Goal; the first
-        /// NavCorners of them are NavMesh corners. At is when the ground along it was last read.
+        /// Corners from Start to Goal; the first NavCorners of them are NavMesh corners. A Start on
+        /// the NavMesh (NavStart) serves the gnome from anywhere on it. At is when the ground along
+        /// it was last read.
         /// </summary>
         private sealed class Route
         {
             public readonly List<Vector3> Corners = new List<Vector3>();
             public int NavCorners;
-            public bool FromEntry;
-            public Vector3 From, Goal, Min, Max;
+            public bool NavStart;
+            public Vector3 Start, Goal, Min, Max;
             public float At;
 
             public void CopyFrom(Route other)
@@ -56,8 +59,8 @@ namespace Gnomes.Server
                 Corners.Clear();
                 Corners.AddRange(other.Corners);
                 NavCorners = other.NavCorners;
-                FromEntry = other.FromEntry;
-                From = other.From;
+                NavStart = other.NavStart;
+                Start = other.Start;
                 Goal = other.Goal;
                 At = other.At;
                 Fit();
@@ -80,6 +83,8 @@ namespace Gnomes.Server
         // How far the gnome may stand from the remembered way out and still join it.
         private const float JoinDistance = 1.5f;
         private const float NavSample = 1.5f;
+
+        private static float FloodRadius => Mathf.Max(1f, Plugin.NearCheckRadius);
 
         private readonly Transform _gnome;
         private readonly GnomeMover _mover;
@@ -149,6 +154,9 @@ namespace Gnomes.Server
             for (int i = 0; i < _list.Count && i < _verifyAhead; i++)
             {
                 T c = _list[i];
+                // Past the look-ahead distance only while nothing nearer is still being checked.
+                if (pending && FlatDistance(from, c.transform.position) > _lookAhead)
+                    break;
                 var availability = Rules.Check(c, maxRarity, false);
                 if (availability != ItemScanner.Availability.Ready && availability != ItemScanner.Availability.Waiting)
                     continue;
@@ -233,6 +241,17 @@ namespace Gnomes.Server
                 if (left <= 0)
                     return;
                 Job job = _running[i];
+                // A search from where the gnome stood is of no use once it walked off.
+                if (!job.NavStart && !Near(_gnome.position, job.From))
+                {
+                    job.Search.Cancel();
+                    _running.RemoveAt(i--);
+                    if (job.Kind == JobKind.Flood)
+                        _hasFlood = false;
+                    else
+                        _spare.Push(job.Search);
+                    continue;
+                }
                 Clock.Restart();
                 // Half of what is left, so the route checks of this and the other gnomes still run.
                 job.Search.Step(_searchBudget, left * 0.5);
@@ -289,9 +308,9 @@ namespace Gnomes.Server
             {
                 if (Fresh(known, from, reach, fromNav))
                 {
-                    if (known.FromEntry)
+                    if (known.NavStart)
                     {
-                        if (!AddNav(fromOnNav, _mover.CaveEntry, _pick.Corners))
+                        if (!AddNav(fromOnNav, known.Start, _pick.Corners))
                             return Verdict.Failed;
                         _pick.NavCorners = _pick.Corners.Count;
                     }
@@ -301,24 +320,32 @@ namespace Gnomes.Server
                 }
                 _routes.Remove(id);
             }
-            // A gnome in the cave floods round itself first: near targets are routed from what
-            // the flood reached.
+            // A gnome in the cave floods round itself: targets near it are routed from what the
+            // flood reached, the others get searches of their own.
             if (_nearFlood && !fromNav)
             {
+                bool near = FlatDistance(from, reach) <= FloodRadius;
                 if (!FloodFresh(from))
-                    return StartJob(JobKind.Flood, c, id, from, reach, false);
-                if (_flood.Status == CavePathfinder.SearchStatus.Running)
-                    return Verdict.Pending;
-                if (FlatDistance(from, reach) <= _lookAhead && _flood.CanStepIntoExplored(reach, _near) && _near.Count > 0
+                {
+                    StartJob(JobKind.Flood, c, id, from, reach, from, false);
+                    if (near)
+                        return Verdict.Pending;
+                }
+                else if (_flood.Status == CavePathfinder.SearchStatus.Running)
+                {
+                    if (near)
+                        return Verdict.Pending;
+                }
+                else if (near && _flood.CanStepIntoExplored(reach, _near) && _near.Count > 0
                     && _flood.BuildPathTo(_near[0].Key, _pick.Corners))
                 {
                     _pick.At = _floodAt;
                     return Picked(id);
                 }
-                // Shut in: nothing outside the pocket can be reached. The digger gets the nearest
-                // target with the way to the pocket's ground closest to it.
-                if (_flood.Exhausted && _flood.PrunedByRadius == 0)
+                else if (_flood.Exhausted && _flood.PrunedByRadius == 0)
                 {
+                    // Shut in: nothing outside the pocket can be reached. The digger gets the
+                    // nearest target with the way to the pocket's ground closest to it.
                     if (!_floodTold && PocketClosed != null && PathToNearest(reach))
                     {
                         _floodTold = true;
@@ -327,7 +354,7 @@ namespace Gnomes.Server
                     return Verdict.Failed;
                 }
             }
-            return StartJob(JobKind.Far, c, id, from, reach, fromNav && entry);
+            return StartJob(JobKind.Far, c, id, from, reach, fromNav && entry ? _mover.CaveEntry : from, fromNav);
         }
 
         /// <summary>A NavMesh target seen from the cave: the way out, then the NavMesh from the entry.</summary>
@@ -348,7 +375,7 @@ namespace Gnomes.Server
             // No way out from here: the targets are not at fault, so none is marked.
             if (_exitFailed && Near(from, _exitFailedFrom))
                 return Verdict.Failed;
-            return StartJob(JobKind.Exit, c, id, from, from, false);
+            return StartJob(JobKind.Exit, c, id, from, from, from, false);
         }
 
         private Verdict Picked(uint id)
@@ -366,7 +393,7 @@ namespace Gnomes.Server
             return Verdict.Failed;
         }
 
-        private Verdict StartJob(JobKind kind, T c, uint id, Vector3 from, Vector3 reach, bool fromEntry)
+        private Verdict StartJob(JobKind kind, T c, uint id, Vector3 from, Vector3 reach, Vector3 start, bool navStart)
         {
             int far = 0;
             for (int i = _running.Count - 1; i >= 0; i--)
@@ -374,7 +401,7 @@ namespace Gnomes.Server
                 // A flood from where the gnome no longer stands gives way to the new one.
                 if (kind == JobKind.Flood && _running[i].Kind == JobKind.Flood)
                     _running.RemoveAt(i);
-                else if (_running[i].Kind == JobKind.Far)
+                else if (_running[i].Kind == JobKind.Far && !_running[i].ForDigger)
                     far++;
             }
             if (kind == JobKind.Flood)
@@ -393,7 +420,8 @@ namespace Gnomes.Server
                 Id = kind == JobKind.Far ? id : 0u,
                 Reach = reach,
                 From = from,
-                FromEntry = fromEntry,
+                Start = start,
+                NavStart = navStart,
                 Search = kind == JobKind.Flood ? _flood : _spare.Count > 0 ? _spare.Pop() : new CavePathfinder(_gnome),
             };
             switch (kind)
@@ -403,7 +431,7 @@ namespace Gnomes.Server
                     _floodTold = false;
                     _floodFrom = from;
                     _floodAt = Time.time;
-                    job.Search.StartFlood(from, _lookAhead, _searchBudget);
+                    job.Search.StartFlood(from, FloodRadius, _searchBudget);
                     break;
                 case JobKind.Exit:
                     job.Search.Start(from, _mover.CaveEntry, false, _searchBudget, false);
@@ -412,7 +440,7 @@ namespace Gnomes.Server
                     // Backwards from the target: a target shut in a small pocket runs out of
                     // ground quickly instead of searching the whole cave.
                     _lastFarStart = Time.time;
-                    job.Search.Start(reach, fromEntry ? _mover.CaveEntry : from, true, _searchBudget, false);
+                    job.Search.Start(reach, start, true, _searchBudget, false);
                     break;
             }
             _running.Add(job);
@@ -441,7 +469,7 @@ namespace Gnomes.Server
                         _exit.Corners.Clear();
                         _exit.Corners.AddRange(search.Path);
                         _exit.Corners.Add(search.Goal);
-                        _exit.From = job.From;
+                        _exit.Start = job.From;
                         _exit.Goal = search.Goal;
                         _exit.At = Time.time;
                         _exit.Fit();
@@ -453,7 +481,7 @@ namespace Gnomes.Server
                     {
                         if (_routes.Count > 64)
                             _routes.Clear();
-                        var route = new Route { FromEntry = job.FromEntry, From = job.From, Goal = job.Reach, At = Time.time };
+                        var route = new Route { NavStart = job.NavStart, Start = job.Start, Goal = job.Reach, At = Time.time };
                         route.Corners.AddRange(search.Path);
                         route.Fit();
                         _routes[job.Id] = route;
@@ -465,7 +493,7 @@ namespace Gnomes.Server
                     {
                         // The way from the gnome to the ground the search got nearest the target.
                         _dig.Clear();
-                        if (!job.FromEntry || (OnNav(_mover.SearchOrigin(), out Vector3 onNav) && AddNav(onNav, _mover.CaveEntry, _dig)))
+                        if (!job.NavStart || (OnNav(_mover.SearchOrigin(), out Vector3 onNav) && AddNav(onNav, job.Start, _dig)))
                         {
                             _dig.AddRange(search.Path);
                             if (_dig.Count > 0)
@@ -479,7 +507,7 @@ namespace Gnomes.Server
                         if (search.Exhausted && PocketClosed != null)
                         {
                             job.ForDigger = true;
-                            search.Start(job.FromEntry ? _mover.CaveEntry : job.From, job.Reach, false, _searchBudget, false);
+                            search.Start(job.Start, job.Reach, false, _searchBudget, false);
                             _running.Add(job);
                             return;
                         }
@@ -492,7 +520,7 @@ namespace Gnomes.Server
         private bool Fresh(Route r, Vector3 from, Vector3 reach, bool fromNav)
         {
             return (reach - r.Goal).sqrMagnitude < 0.25f
-                && (r.FromEntry ? fromNav : Near(from, r.From))
+                && (r.NavStart ? fromNav : Near(from, r.Start))
                 && !ItemScanner.TerrainChangedNear(r.Min, r.Max, r.At);
         }
 
@@ -520,7 +548,7 @@ namespace Gnomes.Server
                 return false;
             }
             var corners = _exit.Corners;
-            int join = Near(from, _exit.From) ? 0 : -1;
+            int join = Near(from, _exit.Start) ? 0 : -1;
             // The last stretch the gnome stands beside, so it never walks back along the way.
             for (int i = corners.Count - 1; _pocketMemory && join < 0 && i > 0; i--)
             {
