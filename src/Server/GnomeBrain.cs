@@ -227,29 +227,35 @@ namespace Gnomes.Server
         {
             int rarity = CollectRarityForLevel(Level);
             bool room = HasRoom();
-            if (room && PickTarget(rarity))
+            bool pending = false;
+            if (room && PickTarget(rarity, out pending))
                 return;
             if (Carried.Count > 0 && Stash != null)
             {
-                // Lingers a moment where it picked while something collectable lies close, then
-                // takes the load home.
-                if (room && Time.time < _lingerUntil && ItemScanner.FindNearest(transform.position, Plugin.NearCheckRadius, rarity) != null)
+                // Lingers a moment where it picked while something collectable lies close or is
+                // still being checked, then takes the load home.
+                if (room && Time.time < _lingerUntil
+                    && (pending || ItemScanner.FindNearest(transform.position, Plugin.NearCheckRadius, rarity) != null))
                     return;
                 BeginReturn();
                 return;
             }
+            // Routes are checked from where it stands: it waits for them before going anywhere.
+            if (pending)
+                return;
             FollowOrIdle(dt);
             Diagnose(rarity);
         }
 
         /// <summary>True when it set off for an item or holds for the rest of a cluster.</summary>
-        private bool PickTarget(int rarity)
+        private bool PickTarget(int rarity, out bool pending)
         {
             PickableItem item;
+            pending = false;
             if (_clearing)
             {
-                bool routed = _routes.TryPick(rarity, _inCluster, out item, out bool pending);
-                switch (NavPolicy.ClusterNext(routed, pending, _holdSince, Time.time, NavConfig.ClusterHoldSeconds))
+                bool routed = _routes.TryPick(rarity, _inCluster, out item, out bool clusterPending);
+                switch (NavPolicy.ClusterNext(routed, clusterPending, _holdSince, Time.time, NavConfig.ClusterHoldSeconds))
                 {
                     case NavPolicy.ClusterStep.Follow:
                         BeginFetch(item);
@@ -272,7 +278,7 @@ namespace Gnomes.Server
                     return true;
                 }
             }
-            if (!_routes.TryPick(rarity, _fits, out item, out _))
+            if (!_routes.TryPick(rarity, _fits, out item, out pending))
                 return false;
             BeginFetch(item);
             return true;
