@@ -22,9 +22,10 @@ namespace Gnomes.Server
 
         private enum Verdict : byte { Routed, Pending, Failed }
 
-        // Flood: the near search around a gnome in the cave. Exit: its way out to the cave entry.
-        // Far: a search back from one target towards the gnome; when that target turns out shut
-        // in a pocket, the same job then searches from the gnome towards it for the digger.
+        // Flood: the search round a gnome in the cave, NearCheckRadius wide. Exit: its way out to
+        // the cave entry. Far: a search back from one target towards the gnome; when that target
+        // turns out shut in a pocket, the same job then searches from the gnome towards it for the
+        // digger (that second search no longer counts as a far one).
         private enum JobKind : byte { Flood, Exit, Far }
 
         private sealed class Job
