@@ -124,7 +124,7 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in guis)
             {
                 if (!mb.started || !mb.isActiveAndEnabled) continue;
-                GUI.BeginCall(e, record, mb.guiDepth);
+                GUI.BeginCall(e, record, mb.guiDepth, mb);
                 Send(mb, Msg.OnGUI);
                 mb.guiDepth = GUI.depth;
                 GUI.EndCall();

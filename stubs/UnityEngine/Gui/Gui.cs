@@ -179,9 +179,11 @@ namespace UnityEngine
 
         private static Clip Top => Clips.Count > 0 ? Clips.Peek() : new Clip { area = new Rect(-1e6f, -1e6f, 2e6f, 2e6f) };
 
-        internal static void BeginCall(Event e, List<ScreenItem> record, int depthNow)
+        internal static void BeginCall(Event e, List<ScreenItem> record, int depthNow, object owner)
         {
             Event.current = e;
+            _owner = owner;
+            _nextId = 0;
             _record = e.type == EventType.Repaint ? record : null;
             depth = depthNow;
             color = backgroundColor = contentColor = Color.white;
@@ -220,14 +222,28 @@ namespace UnityEngine
             _record.Add(new ScreenItem { Kind = kind, Rect = r, Text = text, Texture = texture?.name });
         }
 
-        // Pressed = the MouseUp of a click inside the rect (the MouseDown inside is used too).
+        // Pressed = the MouseUp inside the rect of the control that took the MouseDown (its hot
+        // control); controls are numbered in call order within one behaviour's OnGUI.
+        private static object _owner, _hotOwner;
+        private static int _nextId;
         private static bool Clicked(Rect position)
         {
+            int id = ++_nextId;
             Event e = Event.current;
-            if (!enabled || e == null || (e.type != EventType.MouseDown && e.type != EventType.MouseUp) || !MouseIn(position)) return false;
-            bool up = e.type == EventType.MouseUp;
-            e.Use();
-            return up;
+            if (!enabled || e == null) return false;
+            if (e.type == EventType.MouseDown && MouseIn(position))
+            {
+                GUIUtility.hotControl = id;
+                _hotOwner = _owner;
+                e.Use();
+            }
+            else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id && _hotOwner == _owner)
+            {
+                GUIUtility.hotControl = 0;
+                e.Use();
+                return MouseIn(position);
+            }
+            return false;
         }
 
         private static void Text(string kind, Rect position, GUIContent content, GUIStyle style)
