@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using Gnomes.Net;
 using Mirror;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace Gnomes.Server
 {
     /// <summary>
-    /// A gnome's digging, on the server. Three things start a dig: a target whose route search ran
-    /// out of ground (Reach, from the route checker's PocketClosed), a gnome shut in a closed
-    /// pocket (Trapped, or Escape through air nobody has seen, after GnomeFloodClosed and a flood
-    /// of its own) and a wall the mover could not hop over (Wall, through HopStuck). The brain
+    /// A gnome's digging, on the server. Three things start a dig: a target shut in a closed pocket
+    /// (Reach, from the route checker's PocketClosed), a gnome shut in a small closed pocket
+    /// (Trapped, or Escape through air nobody has seen, from GnomeFloodClosed) and a wall the mover
+    /// could not hop over (Wall, through HopStuck). The brain
     /// decides through the GnomeWorker dig hooks; every cell passes DigWorld.CheckDigCell, is swung
     /// at from a stand point and is broken through the game's dig command. Modded clients follow
     /// the swings through GnomeDigMsg.
@@ -87,8 +88,8 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// Route checker: the search from the gnome to <paramref name="target"/> ran out of ground.
-        /// <paramref name="route"/> leads from the gnome to the nearest ground the search reached
+        /// Route checker: <paramref name="target"/> lies in a pocket the gnome's side does not
+        /// reach. <paramref name="route"/> leads from the gnome to the ground nearest the target
         /// (its last point); <paramref name="stand"/> is where the gnome would take the target.
         /// Plans a reach dig through the rock in between; the next Tick begins it.
         /// </summary>
@@ -115,8 +116,8 @@ namespace Gnomes.Server
         }
 
         /// <summary>
-        /// Route checker: the flood from the gnome ran out of ground. The next Tick floods on its
-        /// own, wider, to tell whether the gnome is shut in.
+        /// Route checker: the flood round the gnome ran out of ground inside its radius. A flood of
+        /// the digger's own (TrapRadius, TrapExpansions) then tells whether the gnome is shut in.
         /// </summary>
         public void OnGnomeFloodClosed() => _trapDue = true;
 
@@ -218,7 +219,7 @@ namespace Gnomes.Server
             return true;
         }
 
-        // Floods TrapRadius around the gnome in slices. Shut in = the flood ran out of ground
+        // Floods TrapRadius round the gnome, in slices. Shut in: the flood ran out of ground
         // before its radius and never came near the way out (the cave entry, else home).
         private void StepTrapCheck()
         {
@@ -234,28 +235,13 @@ namespace Gnomes.Server
             _flood.Step(600, 2.5);
             if (_flood.Status == CavePathfinder.SearchStatus.Running || !_flood.Exhausted || _flood.PrunedByRadius > 0) return;
             var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
-            _flood.CollectNodesNear(exit, 1.5f, 2.6f, 2.1f, _nodes, 1);
-            if (_nodes.Count == 0) PlanWayOut(exit);
+            if (Nearest(exit, out var node) && (node.Pos - exit).sqrMagnitude > 2.25f) PlanWayOut(node, exit);
         }
 
-        // From the pocket's ground nearest the way out, through the rock towards it: first as
-        // Trapped (only through air the players know), else as the emergency Escape.
-        private void PlanWayOut(Vector3 exit)
+        // From the pocket's ground nearest the way out, through the rock towards it: as Trapped
+        // (only past air the players know), else as the emergency Escape.
+        private void PlanWayOut(CavePathfinder.NodeRef node, Vector3 exit)
         {
-            _flood.CopyNodes(_nodes, int.MaxValue);
-            int best = -1;
-            float bestSqr = float.MaxValue;
-            for (int i = 0; i < _nodes.Count; i++)
-            {
-                float d = (_nodes[i].Pos - exit).sqrMagnitude;
-                if (d < bestSqr)
-                {
-                    bestSqr = d;
-                    best = i;
-                }
-            }
-            if (best < 0) return;
-            var node = _nodes[best];
             var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
             if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
                 && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
@@ -270,6 +256,22 @@ namespace Gnomes.Server
             _pending = plan;
         }
 
+        // The flood's ground nearest a point.
+        private bool Nearest(Vector3 p, out CavePathfinder.NodeRef nearest)
+        {
+            nearest = default;
+            float best = float.MaxValue;
+            _flood.CopyNodes(_nodes, int.MaxValue);
+            foreach (var n in _nodes)
+            {
+                float d = (n.Pos - p).sqrMagnitude;
+                if (d >= best) continue;
+                best = d;
+                nearest = n;
+            }
+            return best < float.MaxValue;
+        }
+
         private bool TryKind(DigPlanner.Context plan, DigKind kind, out string why, out bool temporary)
         {
             plan.Kind = kind;
@@ -281,9 +283,19 @@ namespace Gnomes.Server
         private DigPlanner.Context Resume()
         {
             var plan = _suspended;
-            if (plan == null || (_resumes >= NavConfig.ReachQuickResumes && Time.time < _nextDigAt)) return null;
+            if (plan == null || Time.time < _nextPlanAt
+                || (_resumes >= NavConfig.ReachQuickResumes && Time.time < _nextDigAt)) return null;
+            if (Time.time > _suspendedUntil || !Worker.IsDigTargetValid(plan.Target))
+            {
+                _suspended = null;
+                return null;
+            }
+            if (!Wants(plan, out _))
+            {
+                _nextPlanAt = Time.time + PlanRetrySeconds;
+                return null;
+            }
             _suspended = null;
-            if (Time.time > _suspendedUntil || !Worker.Unlocked || !Wants(plan, out _)) return null;
             _resumes++;
             return plan;
         }
@@ -314,8 +326,8 @@ namespace Gnomes.Server
             return plan.From;
         }
 
-        // Hands the mover a route to the stand point: the one given, else a straight line. With
-        // neither, the mover finds its own way there.
+        // Hands the mover a route to the stand point: the one given (its leading corners on the
+        // NavMesh walked as such), else a straight line. With neither, the mover finds its own way.
         private void WalkTo(Vector3 stand, List<Vector3> route)
         {
             _stand = stand;
@@ -326,8 +338,10 @@ namespace Gnomes.Server
             if ((route == null || route.Count == 0) && DigWorld.CanWalkStraight(_mover.SearchOrigin(), stand, transform))
                 route = new List<Vector3> { stand };
             if (route == null || route.Count == 0) return;
-            _mover.SetRoute(stand, route, 0);
-            Worker.OnDigWalk(route, false);
+            int nav = 0;
+            while (nav < route.Count && NavMesh.SamplePosition(route[nav], out _, 0.1f, NavMesh.AllAreas)) nav++;
+            _mover.SetRoute(stand, route, nav);
+            Worker.OnDigWalk(route, nav > 0);
         }
 
         private void Dig(float dt)
@@ -343,7 +357,7 @@ namespace Gnomes.Server
             {
                 if (!_mover.MoveTo(_stand, ArriveDistance, dt, false))
                 {
-                    if (_mover.GaveUp) End(false, "não chegou aonde cavar", true);
+                    if (_mover.GaveUp) End(false, "não chegou aonde cavar", false);
                     return;
                 }
                 _walking = false;
