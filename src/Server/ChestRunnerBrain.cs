@@ -45,7 +45,7 @@ namespace Gnomes.Server
         /// <summary>True while at least one chest rides on its head.</summary>
         public bool IsCarrying => _carried.Count > 0;
         /// <summary>Chests it takes in one trip.</summary>
-        public int Capacity => UpgradeConfig.ChestCapacityFor(ChestCapacityLevel);
+        private int Capacity => UpgradeConfig.ChestCapacityFor(ChestCapacityLevel);
         public override int CarriedCount => _carried.Count;
         /// <summary>The carried chests' ids, comma-separated, for the miniatures on its head.</summary>
         public override string CarriedItemId => _carriedIds;
