@@ -304,6 +304,9 @@ namespace Gnomes.Server
             if (toNav && entry)
                 return ThroughExit(c, id, from, toOnNav);
 
+            // Near and in plain sight across walkable ground: no search needed.
+            if (FlatDistance(from, reach) <= FloodRadius && DigWorld.CanWalkStraight(from, reach, _gnome))
+                return Picked(id);
             if (_routes.TryGetValue(id, out Route known))
             {
                 if (Fresh(known, from, reach, fromNav))
