@@ -23,8 +23,8 @@ namespace Gnomes.Server
         /// y = -100, and nobody sees it there while the gnome shows it on its head.
         /// </summary>
         private const float ParkY = -500f;
-        // The chest goes down this far in front of the dwarf; the runner stands twice as far.
-        private const float TableDistance = 0.9f;
+        // The runner sets the chest down standing this far in front of the dwarf's table.
+        private const float StandDistance = 1.5f;
         private static readonly Predicate<TreasureChest> Gone = c => c == null;
 
         private readonly List<TreasureChest> _carried = new List<TreasureChest>();
@@ -214,7 +214,7 @@ namespace Gnomes.Server
             _nav?.ResetApproach();
         }
 
-        /// <summary>Every RunnerDiagnosticSeconds while idle (verbose log): why each unopened chest is left.</summary>
+        /// <summary>Every RunnerDiagnosticSeconds while idle (verbose log): why each chest on the ground is left.</summary>
         private void Diagnose()
         {
             if (!Plugin.VerboseLog || NavConfig.RunnerDiagnosticSeconds <= 0f || Time.time < _nextDiagnostic)
@@ -222,9 +222,10 @@ namespace Gnomes.Server
             _nextDiagnostic = Time.time + NavConfig.RunnerDiagnosticSeconds;
             foreach (TreasureChest chest in ChestScanner.Chests)
             {
-                if (chest == null || chest.NetworkisOpened)
-                    continue;
+                // Gone: opened, held, on the table or on its head.
                 ChestScanner.Reason reason = ChestScanner.Explain(chest, MaxRarity, out float retryIn, out int fails);
+                if (reason == ChestScanner.Reason.Gone)
+                    continue;
                 float noReach = ChestScanner.NoReachAgo(chest.netId);
                 Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} e o baú {chest.SyncCarriableID}: {reason}"
                     + (reason == ChestScanner.Reason.Backoff ? $" (de novo em {retryIn:0} s, {fails} falhas)" : "")
@@ -383,7 +384,9 @@ namespace Gnomes.Server
             TreasureChest chest = _carried[0];
             _carried.RemoveAt(0);
             CarriedChanged();
-            chest.transform.position = npc.transform.position + Forward(npc) * TableDistance;
+            // On the table: the top surface over the dwarf's spot.
+            Vector3 top = npc.transform.position;
+            chest.transform.position = ItemScanner.GroundUnder(top + Vector3.up * 2f, 3f, out Vector3 surface) ? surface : top;
             npc.NetworkcurrentChest = chest;
             ChestScanner.EnsureOwner(npc);
             ChestScanner.TrackDelivered(npc);
@@ -401,13 +404,11 @@ namespace Gnomes.Server
             }
         }
 
-        private static Vector3 StandSpot(TreasureChestNPC npc) => npc.transform.position + Forward(npc) * (2f * TableDistance);
-
-        private static Vector3 Forward(TreasureChestNPC npc)
+        private static Vector3 StandSpot(TreasureChestNPC npc)
         {
             Vector3 f = npc.transform.forward;
             f.y = 0f;
-            return f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward;
+            return npc.transform.position + (f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward) * StandDistance;
         }
 
         private void CarriedChanged()
