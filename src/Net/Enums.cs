@@ -23,7 +23,7 @@ namespace Gnomes.Net
     internal enum IdleReason : byte
     {
         None, SellerNoForge, SellerForgeMaxed, SellerNoPath, SellerStashFull, SellerNoOreMarked,
-        SellerNoOreInStash, SellerNoTier, SellerForgeLevel, RunnerNoChestMarked
+        SellerNoOreInStash, SellerNoTier, SellerForgeLevel, RunnerNoChestMarked, RarityAboveLevel
     }
 
     internal enum NoticeStyle : byte { Normal, Success, Legendary }

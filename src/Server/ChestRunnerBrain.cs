@@ -15,8 +15,6 @@ namespace Gnomes.Server
     {
         public override GnomeKind Kind => GnomeKind.ChestRunner;
 
-        // GnomeNet.IdleText words every reason it does not list as "the marked rarities are above my level".
-        private const IdleReason RarityAboveLevel = (IdleReason)byte.MaxValue;
         private const float LookHeight = 0.4f;
         /// <summary>
         /// Carried chests wait this far below the world: ChestScanner never offers a chest under
@@ -121,7 +119,7 @@ namespace Gnomes.Server
         {
             msg.WantedReason = State != GnomeState.Idle ? IdleReason.None
                 : GnomeFilters.RunnerSelectsNothing ? IdleReason.RunnerNoChestMarked
-                : GnomeFilters.RunnerHasRarityUpTo(MaxRarity) ? IdleReason.None : RarityAboveLevel;
+                : GnomeFilters.RunnerHasRarityUpTo(MaxRarity) ? IdleReason.None : IdleReason.RarityAboveLevel;
         }
 
         public override void FillBackpack(BackpackContent content)

@@ -49,8 +49,6 @@ namespace Gnomes.Server
             return tenths == null || tenths.Length == 0 ? 0f : tenths[Mathf.Clamp((int)rarity, 0, tenths.Length - 1)] / 10f;
         }
 
-        // GnomeNet.IdleText words every reason it does not list as "the marked rarities are above my level".
-        private const IdleReason RarityAboveLevel = (IdleReason)byte.MaxValue;
         private const float StashWaitSeconds = 0.9f;
         private const float LookHeight = 0.25f;
 
@@ -158,7 +156,7 @@ namespace Gnomes.Server
 
         public override void FillState(ref GnomeStateMsg msg)
         {
-            msg.WantedReason = State == GnomeState.Idle && !MarksRarityWithinLevel() ? RarityAboveLevel : IdleReason.None;
+            msg.WantedReason = State == GnomeState.Idle && !MarksRarityWithinLevel() ? IdleReason.RarityAboveLevel : IdleReason.None;
             msg.WantedItemId = _target != null ? _target.SyncItemID : null;
         }
 
