@@ -22,6 +22,9 @@ namespace UnityEngine
         private static int _nextId;
         // Every live object, by instance id (what the Find functions search).
         internal static readonly Dictionary<int, Object> Live = new Dictionary<int, Object>();
+        // Live objects by type, rebuilt when an object was born or died since (LiveVersion).
+        private static readonly Dictionary<Type, (int version, List<Object> all)> ByType = new Dictionary<Type, (int, List<Object>)>();
+        private static int LiveVersion;
 
         private int _id;
         private string _name = "";
@@ -31,6 +34,7 @@ namespace UnityEngine
         {
             _id = ++_nextId;
             Live[_id] = this;
+            LiveVersion++;
         }
 
         public string name
@@ -70,6 +74,7 @@ namespace UnityEngine
         {
             destroyed = true;
             Live.Remove(_id);
+            LiveVersion++;
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -97,10 +102,15 @@ namespace UnityEngine
 
         private static List<Object> Found(Type type, bool includeInactive, bool sorted)
         {
-            var list = new List<Object>();
-            foreach (Object o in Live.Values)
+            if (!ByType.TryGetValue(type, out var known) || known.version != LiveVersion)
             {
-                if (!type.IsInstanceOfType(o)) continue;
+                var all = new List<Object>();
+                foreach (Object o in Live.Values) if (type.IsInstanceOfType(o)) all.Add(o);
+                ByType[type] = known = (LiveVersion, all);
+            }
+            var list = new List<Object>();
+            foreach (Object o in known.all)
+            {
                 GameObject go = o as GameObject ?? (o as Component)?.gameObject;
                 if (go != null && !includeInactive && !go.activeInHierarchy) continue;
                 list.Add(o);
@@ -127,6 +137,7 @@ namespace UnityEngine
                 var copy = (Object)original.MemberwiseClone();
                 copy._id = ++_nextId;
                 Live[copy._id] = copy;
+                LiveVersion++;
                 copy._name = original._name + "(Clone)";
                 return copy;
             }
