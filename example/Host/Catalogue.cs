@@ -173,7 +173,13 @@ namespace Host
 
         private void AddChest(string id, Rarity rarity, ItemDropPoolSO pool)
         {
+            // A chest body (box collider and model) that ItemManager clones.
+            GameObject body = Prefab(id + "_Prefab");
+            body.AddComponent<Mirror.NetworkIdentity>();
+            Level.Box(body, Vector3.up * 0.4f, new Vector3(1f, 0.8f, 0.7f), "Interactable");
+            Model(id + "_Model", new Vector3(1f, 0.8f, 0.7f)).transform.SetParent(body.transform, false);
             var chest = ScriptableObject.CreateInstance<ChestDataSO>();
+            chest.CarriableObjectPrefab = body.AddComponent<TreasureChest>();
             chest.name = id;
             chest.Id = id;
             chest.Rarity = rarity;

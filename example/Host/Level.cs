@@ -170,8 +170,9 @@ namespace Host
             rock.SetMinMax(new Vector3(-34f, -6f, -20f), new Vector3(-2.5f, 10f, 20f));
             var pockets = new List<Bounds>
             {
-                new Bounds(new Vector3(-22f, 1.5f, 7f), new Vector3(3f, 3f, 3f)),
-                new Bounds(new Vector3(-26f, 1.5f, -7f), new Vector3(3f, 3f, 3f)),
+                // Voxels from y = 0 to 2 and 2 m across, inside whole dig cells (1 m).
+                new Bounds(new Vector3(-22f, 1f, 7f), new Vector3(2.5f, 2.5f, 2.5f)),
+                new Bounds(new Vector3(-26f, 1f, -7f), new Vector3(2.5f, 2.5f, 2.5f)),
             };
             var ores = new List<(Bounds box, int texture)>();
             for (int t = 1; t <= 4; t++)
