@@ -51,6 +51,7 @@ namespace Host
             managers.AddComponent<CameraManager>();
             var craftMenu = new GameObject("CraftMenu").AddComponent<BaseMenu>();
             craftMenu.toggleKey = KeyCode.C;
+            craftMenu.InputState = InputManager.InputState.CursorMenu;
             managers.AddComponent<CraftManager>().craftMenu = craftMenu;
             managers.AddComponent<UpgradeManager>().Database = Catalogue.Forge;
             managers.AddComponent<ProjectileManager>().projectiles.AddRange(Catalogue.Projectiles);
