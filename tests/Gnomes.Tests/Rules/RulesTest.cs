@@ -30,6 +30,7 @@ namespace Gnomes.Tests.Rules
             TeamTomes.Reset();
             FairyLevel.Reset(false);
             CollectorCategories.ResetCache();
+            SellerForge.Reset();
             Console.SetOut(Log);
         }
 
