@@ -34,7 +34,7 @@ namespace Gnomes.Tests.Rules
             Console.SetOut(Log);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Console.SetOut(_console);
             NetworkServer.Shutdown();
