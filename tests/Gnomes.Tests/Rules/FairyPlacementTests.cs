@@ -1,0 +1,70 @@
+using Gnomes.Server;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Gnomes.Tests.Rules
+{
+    /// <summary>Where the fairy's house goes (FairyPlacement): a map's fixed spot, the best free spot off the
+    /// corridor between the cave and the wall, or beside the King.</summary>
+    public class FairyPlacementTests : RulesTest
+    {
+        private readonly LevelManager _level;
+
+        public FairyPlacementTests()
+        {
+            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(30f, 0f, 0f), new Vector3(100f, 1f, 120f))));
+            _level = new GameObject("Level").AddComponent<LevelManager>();
+            _level.King = new GameObject("King").AddComponent<King>();
+            _level.King.transform.position = new Vector3(40f, 0f, -15f);
+            _level.Wall = new GameObject("Wall").AddComponent<Wall>();
+            _level.Wall.transform.position = new Vector3(50f, 0f, 0f);
+        }
+
+        private static void Cave() => new GameObject("Digging").AddComponent<DiggingManager>().CaveLevelGenerator =
+            new GameObject("Cave").AddComponent<CaveLevelGenerator>();
+
+        private (Vector3 at, Vector3 front, bool found, string source) Find()
+        {
+            bool found = FairyPlacement.Find(_level, out Vector3 at, out Quaternion rot, out string source);
+            Vector3 front = rot * Vector3.back;
+            return (at, new Vector3(Mathf.Round(front.x), 0f, Mathf.Round(front.z)), found, source);
+        }
+
+        [Fact]
+        public void TheHouseTakesTheClosestFreeSpotOffTheCorridorFacingIt()
+        {
+            Cave();
+            var spot = Find();
+            Assert.Equal((new Vector3(5f, 0f, -10f), Vector3.forward, true, "automático"), spot);
+
+            // Not within 7 m of the Forge, and not over anything solid.
+            new GameObject("Forge").AddComponent<Forge>().transform.position = new Vector3(5f, 0f, -14f);
+            Assert.Equal(new Vector3(5f, 0f, 11f), Find().at);
+            var rock = new GameObject("Rock").AddComponent<BoxCollider>();
+            rock.transform.position = new Vector3(5f, 1f, 11f);
+            spot = Find();
+            Assert.Equal((new Vector3(8f, 0f, 11f), Vector3.back), (spot.at, spot.front));
+        }
+
+        [Fact]
+        public void AMapsFixedSpotWinsAndWithoutAnyFreeSpotTheHouseGoesBesideTheKing()
+        {
+            // No cave generator: no corridor to search.
+            var spot = Find();
+            Assert.False(spot.found);
+            Assert.Equal(_level.King.transform.position + new Vector3(Plugin.HomeOffsetX, 0f, Plugin.HomeOffsetZ), spot.at);
+            Assert.Equal("perto do Rei (nenhum lugar livre encontrado)", spot.source);
+
+            SceneManager.ActiveName = "MAP_001";
+            Cave();
+            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(70f, 2f, 150f), new Vector3(20f, 1f, 20f))));
+            bool found = FairyPlacement.Find(_level, out Vector3 at, out Quaternion rot, out string source);
+            Assert.True(found);
+            Assert.Equal(new Vector3(69.4f, 2f, 155.8f), at);
+            Assert.Equal(270f, rot.eulerAngles.y, 3);
+            Assert.Equal("lugar fixo do MAP_001", source);
+        }
+    }
+}
