@@ -186,6 +186,42 @@ namespace Gnomes.Tests.Rules
             Assert.Equal(GnomeNet.Protocol, GnomeNet.ParseProtocol(hello.Version));
         }
 
+        [Fact]
+        public void AnotherProtocolIsWarnedOncePerConnectionAndTheRightOneAccepted()
+        {
+            StartHost();
+            GnomeNet.RegisterServerHandlers();
+            GnomeNet.RegisterClientHandlers();
+            string notice = null;
+            int joined = 0;
+            Action<GnomeNoticeMsg> onNotice = m => notice = m.Text;
+            Action<NetworkConnectionToClient> onJoin = c => joined++;
+            GnomeNet.OnNotice += onNotice;
+            GnomeNet.OnModdedClientJoined += onJoin;
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    NetworkClient.Send(new GnomeHelloMsg { Version = "0.6.0|p27" });
+                    Engine.Step(0.1f);
+                }
+                Assert.Single(Lines("usa outra versão do mod (v0.6.0, protocolo 27"));
+                Assert.Contains("Um jogador tem outra versão do Gnomes (v0.6.0 p27", notice);
+                for (int i = 0; i < 2; i++)
+                {
+                    NetworkClient.Send(new GnomeHelloMsg { Version = GnomeNet.HelloVersion });
+                    Engine.Step(0.1f);
+                }
+                Assert.Equal(1, joined);
+                Assert.Single(Lines("conexão 0 tem o mod"));
+            }
+            finally
+            {
+                GnomeNet.OnNotice -= onNotice;
+                GnomeNet.OnModdedClientJoined -= onJoin;
+            }
+        }
+
         private string[] Lines(string part) => Log.ToString().Split('\n').Where(l => l.Contains(part)).ToArray();
     }
 }
