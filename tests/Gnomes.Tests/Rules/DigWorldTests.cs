@@ -4,6 +4,7 @@ using Mirror;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
+using static Xunit.Assert;
 
 namespace Gnomes.Tests.Rules
 {
@@ -65,7 +66,7 @@ namespace Gnomes.Tests.Rules
         private static string Check(int x, int y, int z, bool trapped = false, bool escape = false)
         {
             bool ok = DigWorld.CheckDigCell(new Vector3Int(x, y, z), null, trapped, escape, out string why, out bool temporary);
-            Assert.True(ok == (why == null) && (!temporary || !ok));
+            True(ok == (why == null) && (!temporary || !ok));
             return ok ? "ok" : (temporary ? "~" : "") + why;
         }
 
@@ -81,7 +82,7 @@ namespace Gnomes.Tests.Rules
         [Fact]
         public void ACellIsRefusedUntilEveryCheckPasses()
         {
-            Assert.Equal("sem partida", Check(-20, -10, 0));
+            Equal("sem partida", Check(-20, -10, 0));
             StartHost();
             BuildCave();
             var chest = new GameObject("Chest");
@@ -90,50 +91,50 @@ namespace Gnomes.Tests.Rules
             chest.transform.position = new Vector3(-20f, -10f, 5f);
             NetworkServer.Spawn(chest);
 
-            Assert.Equal("salas da caverna ainda não mapeadas", Check(-20, -10, 0));
+            Equal("salas da caverna ainda não mapeadas", Check(-20, -10, 0));
             DigWorld.Tick();
-            Assert.Equal("fora do lado da caverna", Check(-2, -10, 0));
-            Assert.Equal("fora dos limites da caverna (caixa da geração + 40 m)", Check(-100, -10, 0));
-            Assert.Equal("perto da entrada da caverna", Check(-4, -1, 0));
-            Assert.Equal("perto de rei", Check(-20, -10, 20));
-            Assert.Equal("perto da superfície", Check(-20, -1, 0));
-            Assert.Equal("perto de sala não descoberta", Check(-20, -10, -7));
-            Assert.Equal("perto de baú que nenhum jogador viu (menos de 6 m)", Check(-20, -10, 0));
+            Equal("fora do lado da caverna", Check(-2, -10, 0));
+            Equal("fora dos limites da caverna (caixa da geração + 40 m)", Check(-100, -10, 0));
+            Equal("perto da entrada da caverna", Check(-4, -1, 0));
+            Equal("perto de rei", Check(-20, -10, 20));
+            Equal("perto da superfície", Check(-20, -1, 0));
+            Equal("perto de sala não descoberta", Check(-20, -10, -7));
+            Equal("perto de baú que nenhum jogador viu (menos de 6 m)", Check(-20, -10, 0));
             // A trapped gnome only keeps 2 m from unseen chests.
-            Assert.Equal("sem a picareta dos jogadores", Check(-20, -10, 0, trapped: true));
+            Equal("sem a picareta dos jogadores", Check(-20, -10, 0, trapped: true));
             var pickaxe = Item<DiggingToolDataSO>("PickaxeTool");
             pickaxe.hitsPerTerrain[ETerrainMaterialType.ORE] = 0f;
             Catalogue(pickaxe);
-            Assert.Equal("ok", Check(-20, -10, 0, trapped: true));
+            Equal("ok", Check(-20, -10, 0, trapped: true));
             ChestScanner.MarkDiscovered(chest.GetComponent<TreasureChest>());
-            Assert.Equal("ok", Check(-20, -10, 0));
-            Assert.Equal("a picareta dos jogadores não quebra ORE", Check(-25, -10, 0));
-            Assert.Equal("rocha-mãe (BEDROCK)", Check(-30, -10, 0));
+            Equal("ok", Check(-20, -10, 0));
+            Equal("a picareta dos jogadores não quebra ORE", Check(-25, -10, 0));
+            Equal("rocha-mãe (BEDROCK)", Check(-30, -10, 0));
 
             // Found rooms are known air.
             CompassManager.Instance.syncCompassEntriesPool.Clear();
-            Assert.Equal("ok", Check(-20, -10, -7));
-            Assert.Equal(AirKnowledge.Player, DigWorld.Knowledge(new Vector3(-20f, -10f, -10f)));
+            Equal("ok", Check(-20, -10, -7));
+            Equal(AirKnowledge.Player, DigWorld.Knowledge(new Vector3(-20f, -10f, -10f)));
 
             // Air nobody knows stops a dig unless escaping; air a gnome opened does not, but is no player's evidence.
             var pocket = new Vector3(-15f, -10f, 0f);
-            Assert.Equal(AirKnowledge.Unknown, DigWorld.Knowledge(pocket));
-            Assert.Equal("ar desconhecido perto (sala fechada, superfície ou outro buraco)", Check(-16, -10, 0));
-            Assert.Equal("ok", Check(-16, -10, 0, escape: true));
+            Equal(AirKnowledge.Unknown, DigWorld.Knowledge(pocket));
+            Equal("ar desconhecido perto (sala fechada, superfície ou outro buraco)", Check(-16, -10, 0));
+            Equal("ok", Check(-16, -10, 0, escape: true));
             Dig(pocket, gnome: true);
-            Assert.Equal(AirKnowledge.Gnome, DigWorld.Knowledge(pocket));
-            Assert.Equal("ok", Check(-16, -10, 0));
+            Equal(AirKnowledge.Gnome, DigWorld.Knowledge(pocket));
+            Equal("ok", Check(-16, -10, 0));
 
             // A player's swing is known air, and gnomes keep off it for a moment.
             Engine.Step(1f);
             Dig(pocket, gnome: false);
-            Assert.Equal(AirKnowledge.Player, DigWorld.Knowledge(pocket));
-            Assert.False(DigWorld.IsEvidenceCell(DigWorld.CellOf(pocket)));
-            Assert.Equal("~jogador cavou perto agora", Check(-16, -10, 0));
+            Equal(AirKnowledge.Player, DigWorld.Knowledge(pocket));
+            False(DigWorld.IsEvidenceCell(DigWorld.CellOf(pocket)));
+            Equal("~jogador cavou perto agora", Check(-16, -10, 0));
             Engine.Step(2.5f);
-            Assert.Equal("ok", Check(-16, -10, 0));
+            Equal("ok", Check(-16, -10, 0));
             Player(new Vector3(-16f, -10.5f, 0.5f));
-            Assert.Equal("~jogador perto do bloco", Check(-16, -10, 0));
+            Equal("~jogador perto do bloco", Check(-16, -10, 0));
         }
     }
 }

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Xunit.Assert;
 
 namespace Gnomes.Tests.Rules
 {
@@ -37,15 +38,15 @@ namespace Gnomes.Tests.Rules
         {
             Cave();
             var spot = Find();
-            Assert.Equal((new Vector3(5f, 0f, -10f), Vector3.forward, true, "automático"), spot);
+            Equal((new Vector3(5f, 0f, -10f), Vector3.forward, true, "automático"), spot);
 
             // Not within 7 m of the Forge, and not over anything solid.
             new GameObject("Forge").AddComponent<Forge>().transform.position = new Vector3(5f, 0f, -14f);
-            Assert.Equal(new Vector3(5f, 0f, 11f), Find().at);
+            Equal(new Vector3(5f, 0f, 11f), Find().at);
             var rock = new GameObject("Rock").AddComponent<BoxCollider>();
             rock.transform.position = new Vector3(5f, 1f, 11f);
             spot = Find();
-            Assert.Equal((new Vector3(8f, 0f, 11f), Vector3.back), (spot.at, spot.front));
+            Equal((new Vector3(8f, 0f, 11f), Vector3.back), (spot.at, spot.front));
         }
 
         [Fact]
@@ -53,18 +54,18 @@ namespace Gnomes.Tests.Rules
         {
             // No cave generator: no corridor to search.
             var spot = Find();
-            Assert.False(spot.found);
-            Assert.Equal(_level.King.transform.position + new Vector3(Plugin.HomeOffsetX, 0f, Plugin.HomeOffsetZ), spot.at);
-            Assert.Equal("perto do Rei (nenhum lugar livre encontrado)", spot.source);
+            False(spot.found);
+            Equal(_level.King.transform.position + new Vector3(Plugin.HomeOffsetX, 0f, Plugin.HomeOffsetZ), spot.at);
+            Equal("perto do Rei (nenhum lugar livre encontrado)", spot.source);
 
             SceneManager.ActiveName = "MAP_001";
             Cave();
             NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(70f, 2f, 150f), new Vector3(20f, 1f, 20f))));
             bool found = FairyPlacement.Find(_level, out Vector3 at, out Quaternion rot, out string source);
-            Assert.True(found);
-            Assert.Equal(new Vector3(69.4f, 2f, 155.8f), at);
-            Assert.Equal(270f, rot.eulerAngles.y, 3);
-            Assert.Equal("lugar fixo do MAP_001", source);
+            True(found);
+            Equal(new Vector3(69.4f, 2f, 155.8f), at);
+            Equal(270f, rot.eulerAngles.y, 3);
+            Equal("lugar fixo do MAP_001", source);
         }
     }
 }

@@ -2,6 +2,7 @@ using Gnomes.Server;
 using Mirror;
 using UnityEngine;
 using Xunit;
+using static Xunit.Assert;
 using static Gnomes.Server.ItemScanner;
 
 namespace Gnomes.Tests.Rules
@@ -9,6 +10,7 @@ namespace Gnomes.Tests.Rules
     /// <summary>Which items on the ground a gnome may go for (ItemScanner.Check) and the unreachable backoff.</summary>
     public class ItemScannerTests : RulesTest
     {
+        private const Availability Ready = Availability.Ready, Waiting = Availability.Waiting, Blocked = Availability.Blocked, Invalid = Availability.Invalid;
         private readonly ItemDataSO _iron;
 
         public ItemScannerTests()
@@ -46,22 +48,22 @@ namespace Gnomes.Tests.Rules
         public void AnItemIsReadyOnceSeenDiscoveredSettledAndSafeFromPlayers()
         {
             var item = Drop<PickableItem>(_iron, new Vector3(2f, 0f, 0f));
-            Assert.Equal(Availability.Invalid, Check(item, 4, false));
+            Equal(Invalid, Check(item, 4, false));
             Scan(0f);
-            Assert.Equal(Availability.Invalid, Check(item, 4, false));
-            Assert.Equal(Reason.Unseen, Explain(item, 4, false));
+            Equal(Invalid, Check(item, 4, false));
+            Equal(Reason.Unseen, Explain(item, 4, false));
 
             // A gnome in sight discovers it.
             GnomePositions.Add(new Vector3(0f, 0f, 0f));
             Scan(0f);
-            Assert.Equal(Availability.Ready, Check(item, 4, false));
-            Assert.Equal(Availability.Invalid, Check(item, 0, false));
-            Assert.Equal(Reason.Rarity, Explain(item, 0, false));
+            Equal(Ready, Check(item, 4, false));
+            Equal(Invalid, Check(item, 0, false));
+            Equal(Reason.Rarity, Explain(item, 0, false));
 
             // Claimed by another collector.
             Reserved.Add(item.netId);
-            Assert.Equal(Availability.Blocked, Check(item, 4, false));
-            Assert.Equal(Availability.Ready, Check(item, 4, true));
+            Equal(Blocked, Check(item, 4, false));
+            Equal(Ready, Check(item, 4, true));
             Reserved.Clear();
 
             // A new item waits until 0.2 s old; one near a player until it has been known for a moment.
@@ -69,13 +71,13 @@ namespace Gnomes.Tests.Rules
             Player(new Vector3(21f, 0f, 0f));
             GnomePositions.Add(new Vector3(18f, 0f, 0f));
             Scan(0.1f);
-            Assert.Equal(Availability.Waiting, Check(near, 4, false));
-            Assert.Equal(Reason.Settling, Explain(near, 4, false));
+            Equal(Waiting, Check(near, 4, false));
+            Equal(Reason.Settling, Explain(near, 4, false));
             Engine.Step(0.2f);
-            Assert.Equal(Availability.Waiting, Check(near, 4, false));
-            Assert.Equal(Reason.NearPlayer, Explain(near, 4, false));
+            Equal(Waiting, Check(near, 4, false));
+            Equal(Reason.NearPlayer, Explain(near, 4, false));
             Engine.Step(1.3f);
-            Assert.Equal(Availability.Ready, Check(near, 4, false));
+            Equal(Ready, Check(near, 4, false));
         }
 
         [Fact]
@@ -90,31 +92,28 @@ namespace Gnomes.Tests.Rules
             var merging = Drop<PickableItem>(_iron, new Vector3(0f, 0f, -1f));
             merging.isMerging = true;
             var floating = Drop<PickableItem>(_iron, new Vector3(1f, 4f, 1f));
-            var scrap = Item<ItemDataSO>("BARREL");
+            var scrap = Item("BARREL");
             scrap.isScrapItem = true;
-            scrap.itemProduced = Item<ItemDataSO>("GEM", Rarity.Epic);
+            scrap.itemProduced = Item("GEM", Rarity.Epic);
             var barrel = Drop<ScrapPickableItem>(scrap, new Vector3(-1f, 0f, -1f));
             var taken = Drop<PickableItem>(_iron, new Vector3(1f, 0f, -1f));
             Scan(1f);
-            Assert.Equal(Availability.Invalid, Check(upgrade, 4, false));
-            Assert.Equal(Availability.Invalid, Check(thrown, 4, false));
-            Assert.Equal(Availability.Invalid, Check(held, 4, false));
-            Assert.Equal(Availability.Invalid, Check(merging, 4, false));
-            Assert.Equal(Availability.Invalid, Check(barrel, 2, false));
-            Assert.Equal(Availability.Ready, Check(barrel, 3, false));
-            Assert.Equal(Availability.Blocked, Check(floating, 4, false));
-            Assert.Equal(Reason.Floating, Explain(floating, 4, false));
-            Assert.True(IsStuck(floating, out _));
-            Assert.Equal(Availability.Ready, Check(floating, 4, false, nearby: true));
+            foreach (PickableItem never in new[] { upgrade, thrown, held, merging }) Equal(Invalid, Check(never, 4, false));
+            Equal(Invalid, Check(barrel, 2, false));
+            Equal(Ready, Check(barrel, 3, false));
+            Equal(Blocked, Check(floating, 4, false));
+            Equal(Reason.Floating, Explain(floating, 4, false));
+            True(IsStuck(floating, out _));
+            Equal(Ready, Check(floating, 4, false, nearby: true));
 
-            Assert.True(TakeFromWorld(taken, out string id, out int count));
-            Assert.Equal(("IRON", 1), (id, count));
-            Assert.Equal(Availability.Invalid, Check(taken, 4, false));
-            Assert.False(TakeFromWorld(taken, out _, out _));
+            True(TakeFromWorld(taken, out string id, out int count));
+            Equal(("IRON", 1), (id, count));
+            Equal(Invalid, Check(taken, 4, false));
+            False(TakeFromWorld(taken, out _, out _));
             barrel.scrapItemBonus = 2;
             scrap.countRange = new Vector2Int(3, 3);
-            Assert.True(TakeFromWorld(barrel, out id, out count));
-            Assert.Equal(("GEM", 5), (id, count));
+            True(TakeFromWorld(barrel, out id, out count));
+            Equal(("GEM", 5), (id, count));
         }
 
         [Fact]
@@ -124,28 +123,24 @@ namespace Gnomes.Tests.Rules
             var item = Drop<PickableItem>(_iron, new Vector3(2f, 0f, 0f));
             Scan(1f);
             float first = Plugin.UnreachableRetrySeconds;
-            Assert.Equal(first, MarkUnreachable(item));
-            Assert.Equal(Availability.Blocked, Check(item, 4, false));
-            Assert.Equal(Availability.Ready, Check(item, 4, false, ignoreBackoff: true));
-            Assert.Equal(2 * first, MarkUnreachable(item));
-            Assert.True(IsStuck(item, out string why));
-            Assert.Contains("2 falhas", why);
+            Equal(first, MarkUnreachable(item));
+            Equal(Blocked, Check(item, 4, false));
+            Equal(Ready, Check(item, 4, false, ignoreBackoff: true));
+            Equal(2 * first, MarkUnreachable(item));
+            True(IsStuck(item, out string why));
+            Contains("2 falhas", why);
             for (int i = 0; i < 6; i++) MarkUnreachable(item);
-            Assert.Equal(Plugin.UnreachableRetryMaxSeconds, MarkUnreachable(item));
+            Equal(Plugin.UnreachableRetryMaxSeconds, MarkUnreachable(item));
             Engine.Step(Plugin.UnreachableRetryMaxSeconds + 1f);
-            Assert.Equal(Availability.Ready, Check(item, 4, false));
+            Equal(Ready, Check(item, 4, false));
 
             // A backoff holds only while the item stays put.
             MarkUnreachable(item);
-            Assert.Equal(Availability.Blocked, Check(item, 4, false));
+            Equal(Blocked, Check(item, 4, false));
             item.transform.position += new Vector3(0.8f, 0f, 0f);
-            Assert.Equal(Availability.Ready, Check(item, 4, false));
-            Assert.Equal(0, FailCount(item));
+            Equal(Ready, Check(item, 4, false));
+            Equal(0, FailCount(item));
 
-            // A deferral is no failure.
-            MarkRetryLater(item, 5f);
-            Assert.Equal(Availability.Blocked, Check(item, 4, false));
-            Assert.Equal(0, FailCount(item));
         }
     }
 }

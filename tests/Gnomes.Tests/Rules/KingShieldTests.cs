@@ -2,6 +2,7 @@ using Gnomes.Server;
 using Mirror;
 using UnityEngine;
 using Xunit;
+using static Xunit.Assert;
 
 namespace Gnomes.Tests.Rules
 {
@@ -45,69 +46,69 @@ namespace Gnomes.Tests.Rules
         {
             // Nothing to absorb before the first grant, which comes 5 s after the fairy can give it.
             float damage = 30f;
-            Assert.False(Hit(ref damage));
-            Assert.Equal(30f, damage);
+            False(Hit(ref damage));
+            Equal(30f, damage);
             After(0.1f);
             After(4f);
-            Assert.Equal(0f, KingShield.MaxHp);
+            Equal(0f, KingShield.MaxHp);
             After(1f);
-            Assert.Equal(100f, KingShield.Hp);
-            Assert.Contains("deu o primeiro escudo do Rei cheio (100)", Log.ToString());
+            Equal(100f, KingShield.Hp);
+            Contains("deu o primeiro escudo do Rei cheio (100)", Log.ToString());
 
-            Assert.True(Hit(ref damage));
-            Assert.Equal((0f, 70f), (damage, KingShield.Hp));
+            True(Hit(ref damage));
+            Equal((0f, 70f), (damage, KingShield.Hp));
             damage = 0f;
-            Assert.False(Hit(ref damage));
+            False(Hit(ref damage));
             damage = 90f;
-            Assert.False(Hit(ref damage));
-            Assert.Equal(20f, damage);
-            Assert.True(KingShield.Broken);
+            False(Hit(ref damage));
+            Equal(20f, damage);
+            True(KingShield.Broken);
 
             // The burst on the next tick hits each living enemy within 8 m once.
             var near = Enemy(5f);
             var far = Enemy(12f);
             After(0.1f);
-            Assert.Equal(1000f - 10f * _king.AttackPower.Value, near.currentHealth);
-            Assert.Equal(1000f, far.currentHealth);
-            Assert.Contains("absorver 100 de dano em 2 golpes; explosão de 500 em 1 monstro", Log.ToString());
+            Equal(1000f - 10f * _king.AttackPower.Value, near.currentHealth);
+            Equal(1000f, far.currentHealth);
+            Contains("absorver 100 de dano em 2 golpes; explosão de 500 em 1 monstro", Log.ToString());
 
             // Broken: the fairy's heal is sent every 4 s and lands 1.2 s later, never past the King's max.
             _king.currentHealth = 9800f;
             After(4f);
-            Assert.Equal(9800f, _king.currentHealth);
+            Equal(9800f, _king.currentHealth);
             After(1.3f);
-            Assert.Equal(10000f, _king.currentHealth);
+            Equal(10000f, _king.currentHealth);
 
             // A hit while broken restarts the 10 s wait.
             damage = 5f;
-            Assert.False(Hit(ref damage));
-            Assert.Equal(5f, damage);
+            False(Hit(ref damage));
+            Equal(5f, damage);
             After(9.5f);
-            Assert.True(KingShield.Broken);
+            True(KingShield.Broken);
             After(0.6f);
-            Assert.False(KingShield.Broken);
-            Assert.Equal(100f, KingShield.Hp);
+            False(KingShield.Broken);
+            Equal(100f, KingShield.Hp);
 
             // The wave's end refills a used shield only.
             damage = 10f;
             Hit(ref damage);
             KingShield.OnWaveEnded();
-            Assert.Equal(100f, KingShield.Hp);
+            Equal(100f, KingShield.Hp);
             KingShield.OnWaveEnded();
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(Log.ToString(), "no fim da wave"));
+            Single(System.Text.RegularExpressions.Regex.Matches(Log.ToString(), "no fim da wave"));
 
             // The shield follows the King's max health and the fairy's level.
             damage = 40f;
             Hit(ref damage);
             _king.currentMaxHealth = 20000f;
             After(0.1f);
-            Assert.Equal((200f, 160f), (KingShield.MaxHp, KingShield.Hp));
+            Equal((200f, 160f), (KingShield.MaxHp, KingShield.Hp));
             FairyLevel.Reset(false);
             After(0.1f);
-            Assert.Equal((0f, 0f), (KingShield.MaxHp, KingShield.Hp));
+            Equal((0f, 0f), (KingShield.MaxHp, KingShield.Hp));
             damage = 10f;
-            Assert.False(Hit(ref damage));
-            Assert.Equal(10f, damage);
+            False(Hit(ref damage));
+            Equal(10f, damage);
         }
     }
 }

@@ -57,6 +57,8 @@ namespace Gnomes.Tests.Rules
             return item;
         }
 
+        protected static ItemDataSO Item(string id, Rarity rarity = Rarity.Common) => Item<ItemDataSO>(id, rarity);
+
         /// <summary>The game's item manager holding these items.</summary>
         protected static ItemManager Catalogue(params ItemDataSO[] items)
         {

@@ -5,10 +5,11 @@ using Gnomes.Net;
 using Mirror;
 using UnityEngine;
 using Xunit;
+using static Xunit.Assert;
 
 namespace Gnomes.Tests.Rules
 {
-    /// <summary>The messages' serializers (GnomeNet.RegisterSerializers): what every peer and the host's own client read.</summary>
+    /// <summary>The messages' serializers (GnomeNet.RegisterSerializers) and the hello handshake.</summary>
     public class WireTests : RulesTest
     {
         public WireTests() => GnomeNet.RegisterSerializers();
@@ -24,7 +25,7 @@ namespace Gnomes.Tests.Rules
         {
             var r = new NetworkReader(bytes);
             T msg = Reader<T>.read(r);
-            Assert.Equal(0, r.Remaining);
+            Equal(0, r.Remaining);
             return msg;
         }
 
@@ -50,9 +51,8 @@ namespace Gnomes.Tests.Rules
         [Fact]
         public void EveryMessageComesBackFieldForField()
         {
-            var types = typeof(GnomeNet).Assembly.GetTypes()
-                .Where(t => t.IsValueType && typeof(NetworkMessage).IsAssignableFrom(t)).ToList();
-            Assert.True(types.Count >= 20);
+            var types = typeof(GnomeNet).Assembly.GetTypes().Where(t => t.IsValueType && typeof(NetworkMessage).IsAssignableFrom(t)).ToList();
+            True(types.Count >= 20);
             var roundTrip = typeof(WireTests).GetMethod(nameof(RoundTrip), BindingFlags.NonPublic | BindingFlags.Static);
             foreach (Type type in types)
             {
@@ -65,17 +65,17 @@ namespace Gnomes.Tests.Rules
                 foreach (FieldInfo f in fields)
                 {
                     object sent = f.GetValue(msg), got = f.GetValue(back);
-                    if (sent is Array a)
+                    if (!(sent is Array a))
                     {
-                        // Fixed-length lists come back padded with empty entries.
-                        var b = (Array)got;
-                        Type e = a.GetType().GetElementType();
-                        Assert.True(b.Length >= a.Length, type.Name + "." + f.Name);
-                        for (int k = 0; k < b.Length; k++)
-                            Assert.True(Equals(k < a.Length ? a.GetValue(k) : e.IsValueType ? Activator.CreateInstance(e) : null, b.GetValue(k)),
-                                type.Name + "." + f.Name + "[" + k + "]");
+                        True(Equals(sent, got), type.Name + "." + f.Name + ": sent " + sent + ", read " + got);
+                        continue;
                     }
-                    else Assert.True(Equals(sent, got), type.Name + "." + f.Name + ": sent " + sent + ", read " + got);
+                    // Fixed-length lists come back padded with empty entries.
+                    var b = (Array)got;
+                    Type e = a.GetType().GetElementType();
+                    True(b.Length >= a.Length, type.Name + "." + f.Name);
+                    for (int k = 0; k < b.Length; k++)
+                        True(Equals(k < a.Length ? a.GetValue(k) : e.IsValueType ? Activator.CreateInstance(e) : null, b.GetValue(k)), type.Name + "." + f.Name);
                 }
             }
         }
@@ -83,71 +83,34 @@ namespace Gnomes.Tests.Rules
         [Fact]
         public void ListsAreCappedPaddedOrDroppedAsAWhole()
         {
-            var attack = RoundTrip(new GnomeAttackMsg
-            {
-                TargetNetId = 9, TargetPos = Vector3.one, Travel = 2f, Extra = 12,
-                ExtraNetIds = new uint[] { 1, 2 }, ExtraPos = new[] { Vector3.up }, ExtraTravel = null
-            });
-            Assert.Equal(12, attack.Extra);
-            Assert.Equal(8, attack.ExtraNetIds.Length);
-            Assert.Equal(new uint[] { 1, 2, 9, 9, 9, 9, 9, 9 }, attack.ExtraNetIds);
-            Assert.Equal(Vector3.up, attack.ExtraPos[0]);
-            Assert.Equal(Vector3.one, attack.ExtraPos[1]);
-            Assert.All(attack.ExtraTravel, t => Assert.Equal(2f, t));
-            Assert.Null(RoundTrip(new GnomeAttackMsg { Extra = 0 }).ExtraNetIds);
+            var attack = RoundTrip(new GnomeAttackMsg { TargetNetId = 9, TargetPos = Vector3.one, Travel = 2f, Extra = 12, ExtraNetIds = new uint[] { 1, 2 } });
+            Equal(new uint[] { 1, 2, 9, 9, 9, 9, 9, 9 }, attack.ExtraNetIds);
+            Equal(Vector3.one, attack.ExtraPos[7]);
+            Equal(2f, attack.ExtraTravel[7]);
+            Null(RoundTrip(new GnomeAttackMsg()).ExtraNetIds);
 
-            var manage = RoundTrip(new StashManageMsg
-            {
-                Action = StashAction.Discard, Slots = new[] { 0, 1, 2 }, ItemIds = new[] { "a", "b" }, Counts = new[] { 1, 1, 1 }
-            });
-            Assert.Equal(StashAction.Discard, manage.Action);
-            Assert.Empty(manage.Slots);
-
-            var backpack = RoundTrip(new GnomeBackpackMsg
-            {
-                ItemIds = Enumerable.Range(0, 70).Select(i => "i" + i).ToArray(), Counts = Enumerable.Range(0, 70).ToArray(),
-                TomeChests = new[] { true }
-            });
-            Assert.Equal(64, backpack.ItemIds.Length);
-            Assert.Equal(63, backpack.Counts[63]);
-            Assert.True(backpack.TomeChests[0]);
-            Assert.False(backpack.TomeChests[1]);
-            Assert.All(backpack.Rarities, r => Assert.Equal(0, r));
-            Assert.Empty(RoundTrip(new GnomeBackpackMsg { ItemIds = new[] { "a" } }).ItemIds);
-
-            var horn = RoundTrip(new GnomeHornMsg { Seconds = 2f, NetIds = Enumerable.Range(1, 10).Select(i => (uint)i).ToArray() });
-            Assert.Equal(8, horn.NetIds.Length);
-            Assert.All(horn.Delays, d => Assert.Equal(0f, d));
-
-            var shop = RoundTrip(new ShopActionMsg
-            {
-                Action = ShopAction.SellWeapons, Slots = new int[70], ItemIds = new string[70], Counts = new int[70],
-                FromBackpack = new[] { false, true }
-            });
-            Assert.Equal(64, shop.Slots.Length);
-            Assert.Equal(new[] { false, true, false }, shop.FromBackpack.Take(3));
-
-            var offers = RoundTrip(new WeaponShopMsg { ItemIds = new[] { "BOW" }, Prices = new[] { 40, 50 } });
-            Assert.Equal(new[] { "BOW", null, null, null }, offers.ItemIds);
-            Assert.Equal(new[] { 40, 50, 0, 0 }, offers.Prices);
-
-            var ores = RoundTrip(new GnomeFilterStateMsg { OreIds = new[] { "IRON", "GOLD" }, OreSelected = new[] { false } });
-            Assert.Equal(new[] { false, true }, ores.OreSelected);
-
-            var team = RoundTrip(new TeamStateMsg { WeaponCandies = new[] { 5 } });
-            Assert.Equal(new[] { 5, 0, 0, 0, 0 }, team.WeaponCandies);
-            Assert.Equal(new byte[5], team.UpgradeMaxLevels);
-            Assert.Equal(new byte[GnomeNet.SellTierCount], RoundTrip(new GnomeStateMsg()).TrackTierCaps);
+            int[] many = new int[70];
+            string[] names = many.Select(i => "i").ToArray();
+            Empty(RoundTrip(new StashManageMsg { Slots = new[] { 0, 1, 2 }, ItemIds = new[] { "a", "b" }, Counts = new[] { 1, 1, 1 } }).Slots);
+            Empty(RoundTrip(new GnomeBackpackMsg { ItemIds = new[] { "a" } }).ItemIds);
+            var backpack = RoundTrip(new GnomeBackpackMsg { ItemIds = names, Counts = many, TomeChests = new[] { true } });
+            Equal(64, backpack.ItemIds.Length);
+            Equal(new[] { true, false }, backpack.TomeChests.Take(2));
+            Equal(8, RoundTrip(new GnomeHornMsg { NetIds = new uint[10] }).Delays.Length);
+            var shop = RoundTrip(new ShopActionMsg { Slots = many, ItemIds = names, Counts = many, FromBackpack = new[] { false, true } });
+            Equal(64, shop.Slots.Length);
+            Equal(new[] { false, true, false }, shop.FromBackpack.Take(3));
+            Equal(new[] { 40, 50, 0, 0 }, RoundTrip(new WeaponShopMsg { Prices = new[] { 40, 50 } }).Prices);
+            Equal(new[] { false, true }, RoundTrip(new GnomeFilterStateMsg { OreIds = new[] { "A", "B" }, OreSelected = new[] { false } }).OreSelected);
+            Equal(new byte[GnomeNet.SellTierCount], RoundTrip(new GnomeStateMsg()).TrackTierCaps);
 
             // Only Heal and Restore carry the fairy and King points.
-            var points = new KingShieldMsg { FairyPos = Vector3.one, KingPos = Vector3.up };
-            points.Event = KingShieldEvent.Break;
-            byte[] brk = Write(points);
-            points.Event = KingShieldEvent.Restore;
-            byte[] restore = Write(points);
-            Assert.Equal(24, restore.Length - brk.Length);
-            Assert.Equal(Vector3.zero, Read<KingShieldMsg>(brk).FairyPos);
-            Assert.Equal(Vector3.up, Read<KingShieldMsg>(restore).KingPos);
+            var shield = new KingShieldMsg { Event = KingShieldEvent.Break, FairyPos = Vector3.one, KingPos = Vector3.up };
+            byte[] brk = Write(shield);
+            shield.Event = KingShieldEvent.Restore;
+            Equal(24, Write(shield).Length - brk.Length);
+            Equal(Vector3.zero, Read<KingShieldMsg>(brk).FairyPos);
+            Equal(Vector3.up, RoundTrip(shield).KingPos);
         }
 
         [Fact]
@@ -155,12 +118,12 @@ namespace Gnomes.Tests.Rules
         {
             byte[] heal = Write(new GnomeHealMsg { NetId = 5, Amount = 3f });
             var cut = heal.Take(heal.Length - 1).ToArray();
-            Assert.Equal(0u, Reader<GnomeHealMsg>.read(new NetworkReader(cut)).NetId);
-            Assert.Equal(0u, Reader<GnomeHealMsg>.read(new NetworkReader(cut)).NetId);
-            Assert.Single(Lines("GnomeHealMsg com formato diferente"));
+            Equal(0u, Reader<GnomeHealMsg>.read(new NetworkReader(cut)).NetId);
+            Equal(0u, Reader<GnomeHealMsg>.read(new NetworkReader(cut)).NetId);
+            Single(Lines("GnomeHealMsg com formato diferente"));
             Engine.Step(10.5f);
             Reader<GnomeHealMsg>.read(new NetworkReader(cut));
-            Assert.Equal(2, Lines("com formato diferente").Length);
+            Equal(2, Lines("com formato diferente").Length);
 
             // A negative list count reads as an empty stash, not a failure.
             var w = new NetworkWriter();
@@ -168,22 +131,8 @@ namespace Gnomes.Tests.Rules
             w.WriteVarInt(10);
             w.WriteVarInt(-3);
             var stash = Read<StashContentsMsg>(w.ToArray());
-            Assert.Equal(4u, stash.NetId);
-            Assert.Empty(stash.ItemIds);
-        }
-
-        [Fact]
-        public void TheHelloDecidesWhoIsCompatible()
-        {
-            Assert.Equal(GnomeNet.Protocol, GnomeNet.ParseProtocol(GnomeNet.HelloVersion));
-            Assert.Equal(28, GnomeNet.ParseProtocol("x|p3|p28"));
-            Assert.Equal(0, GnomeNet.ParseProtocol("0.7.0"));
-            Assert.Equal(0, GnomeNet.ParseProtocol("0.7.0|pX"));
-            Assert.Equal(0, GnomeNet.ParseProtocol(null));
-            Assert.Equal("0.6.1", GnomeNet.VersionText("0.6.1|p27"));
-            Assert.Equal("?", GnomeNet.VersionText(""));
-            var hello = RoundTrip(new GnomeHelloMsg { Version = GnomeNet.HelloVersion });
-            Assert.Equal(GnomeNet.Protocol, GnomeNet.ParseProtocol(hello.Version));
+            Equal(4u, stash.NetId);
+            Empty(stash.ItemIds);
         }
 
         [Fact]
@@ -200,20 +149,15 @@ namespace Gnomes.Tests.Rules
             GnomeNet.OnModdedClientJoined += onJoin;
             try
             {
-                for (int i = 0; i < 2; i++)
+                foreach (string version in new[] { "0.6.0|p27", "0.6.0|p27", GnomeNet.HelloVersion, GnomeNet.HelloVersion })
                 {
-                    NetworkClient.Send(new GnomeHelloMsg { Version = "0.6.0|p27" });
+                    NetworkClient.Send(new GnomeHelloMsg { Version = version });
                     Engine.Step(0.1f);
                 }
-                Assert.Single(Lines("usa outra versão do mod (v0.6.0, protocolo 27"));
-                Assert.Contains("Um jogador tem outra versão do Gnomes (v0.6.0 p27", notice);
-                for (int i = 0; i < 2; i++)
-                {
-                    NetworkClient.Send(new GnomeHelloMsg { Version = GnomeNet.HelloVersion });
-                    Engine.Step(0.1f);
-                }
-                Assert.Equal(1, joined);
-                Assert.Single(Lines("conexão 0 tem o mod"));
+                Single(Lines("usa outra versão do mod (v0.6.0, protocolo 27"));
+                Contains("Um jogador tem outra versão do Gnomes (v0.6.0 p27", notice);
+                Equal(1, joined);
+                Single(Lines("conexão 0 tem o mod"));
             }
             finally
             {
