@@ -32,34 +32,34 @@ namespace Gnomes.Tests.Rules
                 Profile("3", ETerrainMaterialType.BEDROCK), Profile("15", ETerrainMaterialType.REGOLITH)
             };
             var gen = ScriptableObject.CreateInstance<CaveLevelGenerationSO>();
-            gen.BoundsOffset = new Vector3(-20f, -10f, 0f);
-            gen.BoundsSize = new Vector3(40f, 20f, 40f);
+            gen.BoundsOffset = V(-20f, -10f, 0f);
+            gen.BoundsSize = V(40f, 20f, 40f);
             var go = new GameObject("Digging");
             _dm = go.AddComponent<DiggingManager>();
             _dm.DiggingSettingsSO = settings;
             _dm.CaveLevelGenerator = go.AddComponent<CaveLevelGenerator>();
             _dm.CaveLevelGenerator.caveLevelGenerationSO = gen;
-            _dm.diggerSystem = new GameObject("Voxels").AddComponent<DiggerSystem>();
-            _dm.diggerSystem.Build(new Bounds(new Vector3(-20f, -10f, 0f), new Vector3(30f, 16f, 30f)), 0.5f, 0,
-                new[] { new Bounds(new Vector3(-15f, -10f, 0f), Vector3.one) },
-                new[] { (new Bounds(new Vector3(-25f, -10f, 0f), 2f * Vector3.one), 2), (new Bounds(new Vector3(-30f, -10f, 0f), 2f * Vector3.one), 3) });
-            var ground = new GameObject("Ground").AddComponent<Terrain>();
-            ground.transform.position = new Vector3(-500f, 0f, -500f);
+            _dm.diggerSystem = New<DiggerSystem>();
+            _dm.diggerSystem.Build(new Bounds(V(-20f, -10f, 0f), V(30f, 16f, 30f)), 0.5f, 0,
+                new[] { new Bounds(V(-15f, -10f, 0f), Vector3.one) },
+                new[] { (new Bounds(V(-25f, -10f, 0f), 2f * Vector3.one), 2), (new Bounds(V(-30f, -10f, 0f), 2f * Vector3.one), 3) });
+            var ground = New<Terrain>();
+            ground.transform.position = V(-500f, 0f, -500f);
             ground.terrainData = new TerrainData();
-            var level = new GameObject("Level").AddComponent<LevelManager>();
+            var level = New<LevelManager>();
             level.DiggerSystem = _dm.diggerSystem;
             level.Terrain = ground;
-            level.King = new GameObject("King").AddComponent<King>();
-            level.King.transform.position = new Vector3(-20f, -10f, 30f);
+            level.King = New<King>();
+            level.King.transform.position = V(-20f, -10f, 30f);
 
-            var room = new GameObject("Room").AddComponent<DiggingPattern>();
+            var room = New<DiggingPattern>();
             room.Id = "ROOM";
-            room.transform.position = new Vector3(-20f, -10f, -10f);
-            var point = new GameObject("Point").AddComponent<DiggingPoint>();
+            room.transform.position = V(-20f, -10f, -10f);
+            var point = New<DiggingPoint>();
             point.transform.position = room.transform.position;
             point.size = 2f * Vector3.one;
             room.DiggingPoints.Add(point);
-            new GameObject("Compass").AddComponent<CompassManager>().syncCompassEntriesPool["ROOM_0"] = room.transform.position;
+            New<CompassManager>().syncCompassEntriesPool["ROOM_0"] = room.transform.position;
             _dm.CaveLevelGenerator.Generate(_dm);
         }
 
@@ -88,7 +88,7 @@ namespace Gnomes.Tests.Rules
             var chest = new GameObject("Chest");
             chest.AddComponent<NetworkIdentity>();
             chest.AddComponent<TreasureChest>();
-            chest.transform.position = new Vector3(-20f, -10f, 5f);
+            chest.transform.position = V(-20f, -10f, 5f);
             NetworkServer.Spawn(chest);
 
             Equal("salas da caverna ainda não mapeadas", Check(-20, -10, 0));
@@ -114,10 +114,10 @@ namespace Gnomes.Tests.Rules
             // Found rooms are known air.
             CompassManager.Instance.syncCompassEntriesPool.Clear();
             Equal("ok", Check(-20, -10, -7));
-            Equal(AirKnowledge.Player, DigWorld.Knowledge(new Vector3(-20f, -10f, -10f)));
+            Equal(AirKnowledge.Player, DigWorld.Knowledge(V(-20f, -10f, -10f)));
 
             // Air nobody knows stops a dig unless escaping; air a gnome opened does not, but is no player's evidence.
-            var pocket = new Vector3(-15f, -10f, 0f);
+            var pocket = V(-15f, -10f, 0f);
             Equal(AirKnowledge.Unknown, DigWorld.Knowledge(pocket));
             Equal("ar desconhecido perto (sala fechada, superfície ou outro buraco)", Check(-16, -10, 0));
             Equal("ok", Check(-16, -10, 0, escape: true));
@@ -133,7 +133,7 @@ namespace Gnomes.Tests.Rules
             Equal("~jogador cavou perto agora", Check(-16, -10, 0));
             Engine.Step(2.5f);
             Equal("ok", Check(-16, -10, 0));
-            Player(new Vector3(-16f, -10.5f, 0.5f));
+            Player(V(-16f, -10.5f, 0.5f));
             Equal("~jogador perto do bloco", Check(-16, -10, 0));
         }
     }

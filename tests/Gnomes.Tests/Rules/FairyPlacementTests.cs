@@ -15,16 +15,16 @@ namespace Gnomes.Tests.Rules
 
         public FairyPlacementTests()
         {
-            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(30f, 0f, 0f), new Vector3(100f, 1f, 120f))));
-            _level = new GameObject("Level").AddComponent<LevelManager>();
-            _level.King = new GameObject("King").AddComponent<King>();
-            _level.King.transform.position = new Vector3(40f, 0f, -15f);
-            _level.Wall = new GameObject("Wall").AddComponent<Wall>();
-            _level.Wall.transform.position = new Vector3(50f, 0f, 0f);
+            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(V(30f, 0f, 0f), V(100f, 1f, 120f))));
+            _level = New<LevelManager>();
+            _level.King = New<King>();
+            _level.King.transform.position = V(40f, 0f, -15f);
+            _level.Wall = New<Wall>();
+            _level.Wall.transform.position = V(50f, 0f, 0f);
         }
 
-        private static void Cave() => new GameObject("Digging").AddComponent<DiggingManager>().CaveLevelGenerator =
-            new GameObject("Cave").AddComponent<CaveLevelGenerator>();
+        private static void Cave() => New<DiggingManager>().CaveLevelGenerator =
+            New<CaveLevelGenerator>();
 
         private (Vector3 at, Vector3 front, bool found, string source) Find()
         {
@@ -38,15 +38,15 @@ namespace Gnomes.Tests.Rules
         {
             Cave();
             var spot = Find();
-            Equal((new Vector3(5f, 0f, -10f), Vector3.forward, true, "automático"), spot);
+            Equal((V(5f, 0f, -10f), Vector3.forward, true, "automático"), spot);
 
             // Not within 7 m of the Forge, and not over anything solid.
-            new GameObject("Forge").AddComponent<Forge>().transform.position = new Vector3(5f, 0f, -14f);
-            Equal(new Vector3(5f, 0f, 11f), Find().at);
-            var rock = new GameObject("Rock").AddComponent<BoxCollider>();
-            rock.transform.position = new Vector3(5f, 1f, 11f);
+            New<Forge>().transform.position = V(5f, 0f, -14f);
+            Equal(V(5f, 0f, 11f), Find().at);
+            var rock = New<BoxCollider>();
+            rock.transform.position = V(5f, 1f, 11f);
             spot = Find();
-            Equal((new Vector3(8f, 0f, 11f), Vector3.back), (spot.at, spot.front));
+            Equal((V(8f, 0f, 11f), Vector3.back), (spot.at, spot.front));
         }
 
         [Fact]
@@ -55,15 +55,15 @@ namespace Gnomes.Tests.Rules
             // No cave generator: no corridor to search.
             var spot = Find();
             False(spot.found);
-            Equal(_level.King.transform.position + new Vector3(Plugin.HomeOffsetX, 0f, Plugin.HomeOffsetZ), spot.at);
+            Equal(_level.King.transform.position + V(Plugin.HomeOffsetX, 0f, Plugin.HomeOffsetZ), spot.at);
             Equal("perto do Rei (nenhum lugar livre encontrado)", spot.source);
 
             SceneManager.ActiveName = "MAP_001";
             Cave();
-            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(70f, 2f, 150f), new Vector3(20f, 1f, 20f))));
+            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(V(70f, 2f, 150f), V(20f, 1f, 20f))));
             bool found = FairyPlacement.Find(_level, out Vector3 at, out Quaternion rot, out string source);
             True(found);
-            Equal(new Vector3(69.4f, 2f, 155.8f), at);
+            Equal(V(69.4f, 2f, 155.8f), at);
             Equal(270f, rot.eulerAngles.y, 3);
             Equal("lugar fixo do MAP_001", source);
         }

@@ -64,7 +64,7 @@ namespace Gnomes.Tests.Rules
         {
             var db = ScriptableObject.CreateInstance<RogueLikeDatabaseSO>();
             db.ResourcesValues = System.Array.ConvertAll(ores, o => new RogueLikeDatabaseSO.SResourcesValue { item = o.item, value = o.heat });
-            new GameObject("Upgrades").AddComponent<RogueLikeUpgradeManager>().rogueLikeDatabase = db;
+            New<RogueLikeUpgradeManager>().rogueLikeDatabase = db;
         }
 
         private static PickableItem Pickable<T>(ItemDataSO data) where T : PickableItem
@@ -126,7 +126,7 @@ namespace Gnomes.Tests.Rules
             var scrap = Item("BARREL");
             scrap.isScrapItem = true;
             scrap.itemProduced = Item("WOODPIECE", Rarity.Epic);
-            var nameless = new GameObject("x").AddComponent<PickableItem>();
+            var nameless = New<PickableItem>();
             True(G.CollectorAllows(nameless));
             Apply(F.CollectorRarity, false, rarity: 4);
             False(G.CollectorAllows(nameless));

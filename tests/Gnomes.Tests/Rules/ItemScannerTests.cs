@@ -19,9 +19,9 @@ namespace Gnomes.Tests.Rules
             GnomePositions.Clear();
             _iron = Item<ItemDataSO>("IRON", Rarity.Uncommon);
             Catalogue(_iron);
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.size = new Vector3(100f, 1f, 100f);
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            var floor = New<BoxCollider>();
+            floor.size = V(100f, 1f, 100f);
+            floor.transform.position = V(0f, -0.5f, 0f);
         }
 
         private static T Drop<T>(ItemDataSO data, Vector3 at) where T : PickableItem
@@ -47,14 +47,14 @@ namespace Gnomes.Tests.Rules
         [Fact]
         public void AnItemIsReadyOnceSeenDiscoveredSettledAndSafeFromPlayers()
         {
-            var item = Drop<PickableItem>(_iron, new Vector3(2f, 0f, 0f));
+            var item = Drop<PickableItem>(_iron, V(2f, 0f, 0f));
             Equal(Invalid, Check(item, 4, false));
             Scan(0f);
             Equal(Invalid, Check(item, 4, false));
             Equal(Reason.Unseen, Explain(item, 4, false));
 
             // A gnome in sight discovers it.
-            GnomePositions.Add(new Vector3(0f, 0f, 0f));
+            GnomePositions.Add(V(0f, 0f, 0f));
             Scan(0f);
             Equal(Ready, Check(item, 4, false));
             Equal(Invalid, Check(item, 0, false));
@@ -67,9 +67,9 @@ namespace Gnomes.Tests.Rules
             Reserved.Clear();
 
             // A new item waits until 0.2 s old; one near a player until it has been known for a moment.
-            var near = Drop<PickableItem>(_iron, new Vector3(20f, 0f, 0f));
-            Player(new Vector3(21f, 0f, 0f));
-            GnomePositions.Add(new Vector3(18f, 0f, 0f));
+            var near = Drop<PickableItem>(_iron, V(20f, 0f, 0f));
+            Player(V(21f, 0f, 0f));
+            GnomePositions.Add(V(18f, 0f, 0f));
             Scan(0.1f);
             Equal(Waiting, Check(near, 4, false));
             Equal(Reason.Settling, Explain(near, 4, false));
@@ -84,19 +84,19 @@ namespace Gnomes.Tests.Rules
         public void HeldMergingSpecialAndOutOfReachItemsAreNotTaken()
         {
             GnomePositions.Add(Vector3.zero);
-            var upgrade = Drop<PickableUpgrade>(_iron, new Vector3(1f, 0f, 0f));
-            var thrown = Drop<PickableBomb>(_iron, new Vector3(-1f, 0f, 0f));
+            var upgrade = Drop<PickableUpgrade>(_iron, V(1f, 0f, 0f));
+            var thrown = Drop<PickableBomb>(_iron, V(-1f, 0f, 0f));
             thrown.hasBeenThrown = true;
-            var held = Drop<PickableItem>(_iron, new Vector3(0f, 0f, 1f));
+            var held = Drop<PickableItem>(_iron, V(0f, 0f, 1f));
             held.SyncPlayerID = 3;
-            var merging = Drop<PickableItem>(_iron, new Vector3(0f, 0f, -1f));
+            var merging = Drop<PickableItem>(_iron, V(0f, 0f, -1f));
             merging.isMerging = true;
-            var floating = Drop<PickableItem>(_iron, new Vector3(1f, 4f, 1f));
+            var floating = Drop<PickableItem>(_iron, V(1f, 4f, 1f));
             var scrap = Item("BARREL");
             scrap.isScrapItem = true;
             scrap.itemProduced = Item("GEM", Rarity.Epic);
-            var barrel = Drop<ScrapPickableItem>(scrap, new Vector3(-1f, 0f, -1f));
-            var taken = Drop<PickableItem>(_iron, new Vector3(1f, 0f, -1f));
+            var barrel = Drop<ScrapPickableItem>(scrap, V(-1f, 0f, -1f));
+            var taken = Drop<PickableItem>(_iron, V(1f, 0f, -1f));
             Scan(1f);
             foreach (PickableItem never in new[] { upgrade, thrown, held, merging }) Equal(Invalid, Check(never, 4, false));
             Equal(Invalid, Check(barrel, 2, false));
@@ -120,7 +120,7 @@ namespace Gnomes.Tests.Rules
         public void UnreachableItemsBackOffLongerEachTimeUntilTheyMove()
         {
             GnomePositions.Add(Vector3.zero);
-            var item = Drop<PickableItem>(_iron, new Vector3(2f, 0f, 0f));
+            var item = Drop<PickableItem>(_iron, V(2f, 0f, 0f));
             Scan(1f);
             float first = Plugin.UnreachableRetrySeconds;
             Equal(first, MarkUnreachable(item));
@@ -137,7 +137,7 @@ namespace Gnomes.Tests.Rules
             // A backoff holds only while the item stays put.
             MarkUnreachable(item);
             Equal(Blocked, Check(item, 4, false));
-            item.transform.position += new Vector3(0.8f, 0f, 0f);
+            item.transform.position += V(0.8f, 0f, 0f);
             Equal(Ready, Check(item, 4, false));
             Equal(0, FailCount(item));
 

@@ -14,9 +14,9 @@ namespace Gnomes.Tests.Rules
         public KingShieldTests()
         {
             StartHost();
-            _king = new GameObject("King").AddComponent<King>();
+            _king = New<King>();
             _king.currentMaxHealth = _king.currentHealth = 10000f;
-            new GameObject("Level").AddComponent<LevelManager>().King = _king;
+            New<LevelManager>().King = _king;
             FairyLevel.Reset(true);
         }
 
@@ -24,7 +24,7 @@ namespace Gnomes.Tests.Rules
         {
             var go = new GameObject("Enemy");
             go.layer = LayerMask.NameToLayer("Enemy");
-            go.transform.position = new Vector3(x, 0f, 0f);
+            go.transform.position = V(x, 0f, 0f);
             go.AddComponent<NetworkIdentity>();
             go.AddComponent<SphereCollider>().radius = 0.5f;
             var e = go.AddComponent<EnemyController>();

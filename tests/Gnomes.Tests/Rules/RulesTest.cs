@@ -57,6 +57,10 @@ namespace Gnomes.Tests.Rules
             return item;
         }
 
+        protected static Vector3 V(float x, float y, float z) => new Vector3(x, y, z);
+
+        protected static T New<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
+
         protected static ItemDataSO Item(string id, Rarity rarity = Rarity.Common) => Item<ItemDataSO>(id, rarity);
 
         /// <summary>The game's item manager holding these items.</summary>

@@ -90,7 +90,7 @@ namespace Gnomes.Tests.Rules
             var db = ScriptableObject.CreateInstance<RogueLikeDatabaseSO>();
             db.PickupUpgrades = new[] { Upgrade<RogueLikeEffect>("TOME_MIGHT"), Upgrade<RogueLikeEffect>("SHARED"), Upgrade<AddStatusEffect>(null) };
             db.LevelupUpgrades = new[] { Upgrade<RogueLikeEffect>("SHARED"), Upgrade<AddStatusEffect>(null) };
-            new GameObject("Upgrades").AddComponent<UpgradeManager>().Database = db;
+            New<UpgradeManager>().Database = db;
             var a = Joined(4f, 0f);
             Mod(a.AttackPower, "TOME_MIGHT", StatModType.Flat, 0.4f);
             Mod(a.AttackPower, "SHARED", StatModType.Flat, 1f);
@@ -104,7 +104,7 @@ namespace Gnomes.Tests.Rules
             // A list with no recognizable tome falls back to the known tome ids.
             var other = ScriptableObject.CreateInstance<RogueLikeDatabaseSO>();
             other.PickupUpgrades = new[] { Upgrade<RogueLikeEffect>(null) };
-            new GameObject("Upgrades2").AddComponent<UpgradeManager>().Database = other;
+            New<UpgradeManager>().Database = other;
             Engine.Step(0.5f);
             TeamTomes.Tick();
             Equal(1f * 0.5f, TeamTomes.Attack, 4);
@@ -113,8 +113,8 @@ namespace Gnomes.Tests.Rules
         [Fact]
         public void BonusesRaiseABlowOnlyPastTheirThresholds()
         {
-            var enemy = new GameObject("Enemy").AddComponent<EnemyController>();
-            enemy.transform.position = new Vector3(3f, 0f, 0f);
+            var enemy = New<EnemyController>();
+            enemy.transform.position = V(3f, 0f, 0f);
             enemy.EnemyDataSO = ScriptableObject.CreateInstance<EnemyDataSO>();
             enemy.EnemyDataSO.EnemyType = DamageableType.Elite;
             enemy.EnemyDataSO.MaxHealth = 100f;
@@ -128,7 +128,7 @@ namespace Gnomes.Tests.Rules
             Equal(1.2f * 1.1f, TeamTomes.ConditionalDamageMultiplier(enemy, Vector3.zero), 4);
             enemy.currentHealth = 81f;
             enemy.EnemyDataSO.EnemyType = DamageableType.Normal;
-            Equal(1.5f, TeamTomes.ConditionalDamageMultiplier(enemy, new Vector3(-0.5f, 0f, 0f)), 4);
+            Equal(1.5f, TeamTomes.ConditionalDamageMultiplier(enemy, V(-0.5f, 0f, 0f)), 4);
 
             TeamTomes.ProjectileBonus = 25f;
             Equal(0, TeamTomes.RollExtraProjectiles(AttackStyle.Bow));

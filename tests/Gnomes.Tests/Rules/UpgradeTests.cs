@@ -13,7 +13,7 @@ namespace Gnomes.Tests.Rules
     {
         private static W Gnome<W>(int level) where W : GnomeWorker
         {
-            var w = new GameObject(typeof(W).Name).AddComponent<W>();
+            var w = New<W>();
             w.Level = level;
             return w;
         }
@@ -83,7 +83,7 @@ namespace Gnomes.Tests.Rules
         public void CandiesComeFromWavesChestsAndNewForgeLevels()
         {
             StartHost();
-            var helper = new GameObject("Helper").AddComponent<NetworkHelper>();
+            var helper = New<NetworkHelper>();
             helper.syncEnemiesKilled = 5;
             var team = new TeamProgress();
             team.Reset();
@@ -122,7 +122,7 @@ namespace Gnomes.Tests.Rules
             Equal(5, team.KillPoints);
 
             Equal(150, TeamProgress.BuyCost(GnomeKind.Seller));
-            new GameObject("Difficulty").AddComponent<DifficultyManager>().DifficultyLevel = 7;
+            New<DifficultyManager>().DifficultyLevel = 7;
             Equal(300, TeamProgress.BuyCost(GnomeKind.ChestRunner));
         }
     }

@@ -97,7 +97,7 @@ namespace Gnomes.Tests.Rules
                     foreach (bool tome in tomes)
                     {
                         var item = Item(tome ? "TOME" : "SWORD_1");
-                        if (tome) item.pickableItemPrefab = new GameObject("tome").AddComponent<PickableUpgrade>();
+                        if (tome) item.pickableItemPrefab = New<PickableUpgrade>();
                         pool.DropEntries.Add(new ItemDropPoolSO.DropEntry { Item = item });
                     }
                     return pool;
@@ -111,7 +111,7 @@ namespace Gnomes.Tests.Rules
             True(ChestKinds.IsTome(Chest("B", new[] { true }, new[] { true })));
             False(ChestKinds.IsTome(Chest("C", new[] { true }, new[] { true, false })));
             False(ChestKinds.IsTome(Chest("D", new bool[0])));
-            var chest = new GameObject("Chest").AddComponent<TreasureChest>();
+            var chest = New<TreasureChest>();
             chest.ChestDataSO = Chest("F", new[] { false });
             False(ChestKinds.IsTomeChest(chest));
             chest.SyncCarriableID = "UpgradeChest";

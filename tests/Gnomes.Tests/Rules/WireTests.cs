@@ -42,7 +42,7 @@ namespace Gnomes.Tests.Rules
             if (t == typeof(uint)) return 0x01020304u + (uint)i;
             if (t == typeof(float)) return i + 0.25f;
             if (t == typeof(string)) return "s" + i + "é";
-            if (t == typeof(Vector3)) return new Vector3(i, -i, 0.5f * i);
+            if (t == typeof(Vector3)) return V(i, -i, 0.5f * i);
             var array = Array.CreateInstance(t.GetElementType(), 3);
             for (int k = 0; k < 3; k++) array.SetValue(Sample(t.GetElementType(), i + k), k);
             return array;
