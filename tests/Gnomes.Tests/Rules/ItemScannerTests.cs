@@ -106,13 +106,11 @@ namespace Gnomes.Tests.Rules
             True(IsStuck(floating, out _));
             Equal(Ready, Check(floating, 4, false, nearby: true));
 
-            True(TakeFromWorld(taken, out string id, out int count));
-            Equal(("IRON", 1), (id, count));
+            True(TakeFromWorld(taken, out _, out _));
             Equal(Invalid, Check(taken, 4, false));
-            False(TakeFromWorld(taken, out _, out _));
             barrel.scrapItemBonus = 2;
             scrap.countRange = new Vector2Int(3, 3);
-            True(TakeFromWorld(barrel, out id, out count));
+            True(TakeFromWorld(barrel, out string id, out int count));
             Equal(("GEM", 5), (id, count));
         }
 

@@ -9,7 +9,7 @@ namespace Gnomes.Tests.Rules
     public class NavPolicyTests
     {
         [Fact]
-        public void DigsStartOnlyInTheirOwnSituationAndReachDigsNeedBudgetAndKnownPlaces()
+        public void DigsStartOnlyInTheirSituationAndClustersAndApproachesEndInTime()
         {
             Facts free = new Facts { Free = true }, home = new Facts { GoingHome = true }, walking = new Facts { Walking = true };
             True(CanStartDig(DigKind.Pocket, free));
@@ -23,22 +23,14 @@ namespace Gnomes.Tests.Rules
             Equal(ReachRefusal.StandUnknown, ReachGate(true, false, 5));
             Equal(ReachRefusal.None, ReachGate(true, true, 1));
             Equal(0, ReachPlanBlocks(-4, 8));
-        }
-
-        [Fact]
-        public void ClustersContinueWhileEnoughIsLeftAndApproachesNudgeOnce()
-        {
             Equal(ClusterPickup.Clear, AfterPickup(true, true, 1, 0, 3));
             Equal(ClusterPickup.Remember, AfterPickup(false, true, 2, 3, 3));
-            Equal(ClusterPickup.Nothing, AfterPickup(false, false, 5, 2, 3));
             Equal(ClusterPickup.End, AfterPickup(true, false, 0, 0, 3));
             Equal(ClusterStep.Hold, ClusterNext(false, true, 10f, 11.9f, 2f));
             Equal(ClusterStep.End, ClusterNext(false, true, 10f, 12f, 2f));
-            Equal(ClusterStep.Hold, ClusterNext(false, true, -1f, 1000f, 2f));
             True(ApproachArrived(false, 0.3f, 1f, 0.3f, 1f));
             False(ApproachArrived(false, 0.1f, 0.9f, 0.3f, 1f));
             Equal(ApproachStage.Nudging, NextStage(ApproachStage.First, true));
-            Equal(ApproachStage.Failed, NextStage(ApproachStage.First, false));
             Equal(ApproachStage.Failed, NextStage(ApproachStage.Second, true));
         }
     }

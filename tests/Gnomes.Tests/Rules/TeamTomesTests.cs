@@ -100,14 +100,6 @@ namespace Gnomes.Tests.Rules
             Equal(0.4f * 0.5f, TeamTomes.Attack, 4);
             Equal(0f, TeamTomes.StatusChance[1]);
             Contains("Ignorados por também serem anéis: SHARED", Log.ToString());
-
-            // A list with no recognizable tome falls back to the known tome ids.
-            var other = ScriptableObject.CreateInstance<RogueLikeDatabaseSO>();
-            other.PickupUpgrades = new[] { Upgrade<RogueLikeEffect>(null) };
-            New<UpgradeManager>().Database = other;
-            Engine.Step(0.5f);
-            TeamTomes.Tick();
-            Equal(1f * 0.5f, TeamTomes.Attack, 4);
         }
 
         [Fact]

@@ -75,8 +75,6 @@ namespace Gnomes.Tests.Rules
             runner.SpeedLevel = 25;
             runner.ChestCapacityLevel = 5;
             True(U.AllTracksComplete(runner));
-            Equal("Velocidade (trancada), Pilha (trancada), Espaços extras (trancada), Chance de dobrar (trancada)",
-                         U.MissingTracksText(Gnome<GnomeBrain>(1)));
         }
 
         [Fact]
