@@ -196,7 +196,7 @@ public class PlayerStats : NetworkBehaviour, IDamageable
     public float currentHealth;
     public float syncMaxHealth;
     public CharacterStat MaxHealth = new CharacterStat(100f);
-    public CharacterStat AttackPower = new CharacterStat(10f);
+    public CharacterStat AttackPower = new CharacterStat(1f);
     public CharacterStat BonusDamageEliteBoss = new CharacterStat(0f);
     public CharacterStat DamageToNearbyEnemiesMultiplier = new CharacterStat(0f);
     public CharacterStat DamageToEnemiesAboveHpMultiplier = new CharacterStat(0f);
