@@ -29,45 +29,70 @@ namespace Gnomes.Server
 
         /// <summary>
         /// The cells from <paramref name="from"/> towards <paramref name="goal"/> (both ground
-        /// points), at body height. null, with <paramref name="why"/>, when there is no rock on the
-        /// way, the rock is thicker than <paramref name="maxBlocks"/> or the terrain there isn't
-        /// loaded.
+        /// points), at body height, each sharing a face with the one before: from the first rock up
+        /// to open room behind it that no gnome dug. When the line first crosses air a gnome opened,
+        /// the dig starts from the floor of the last open cell before the rock. null, with
+        /// <paramref name="why"/>, when there is no rock on the way, the rock is thicker than
+        /// <paramref name="maxBlocks"/> or the terrain there isn't loaded.
         /// </summary>
-        public static Context Plan(Vector3 from, Vector3 goal, int maxBlocks, out string why)
+        public static Context Plan(Vector3 from, Vector3 goal, int maxBlocks, Transform ignore, out string why)
         {
             why = null;
             var plan = new Context { From = from };
-            var last = DigWorld.BodyCellOf(from);
-            var a = DigWorld.CenterOf(last);
+            var start = DigWorld.BodyCellOf(from);
+            var a = DigWorld.CenterOf(start);
             var b = DigWorld.CenterOf(DigWorld.BodyCellOf(goal));
-            // Quarter-cell steps, so the line enters every cell it crosses through a face.
+            // Quarter-cell steps along the line; between two samples the cells go one axis at a time.
             int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(a, b) / (DigWorld.CellSize * 0.25f)));
-            for (int i = 1; i <= steps; i++)
+            var last = start;
+            bool first = true;
+            for (int i = 0; i <= steps; i++)
             {
-                var cell = DigWorld.CellOf(Vector3.Lerp(a, b, (float)i / steps));
-                if (cell == last) continue;
-                last = cell;
-                if (!DigWorld.TrySampleValue(DigWorld.CenterOf(cell), out _))
+                var target = DigWorld.CellOf(Vector3.Lerp(a, b, (float)i / steps));
+                while (first || last != target)
                 {
-                    why = "terreno sem pedaço carregado no caminho";
-                    return null;
+                    var cell = first ? start : Toward(last, target);
+                    first = false;
+                    if (!DigWorld.TrySampleValue(DigWorld.CenterOf(cell), out _))
+                    {
+                        why = "terreno sem pedaço carregado no caminho";
+                        return null;
+                    }
+                    if (Open(cell))
+                    {
+                        // Open air past the rock: the passage is through.
+                        if (plan.Cells.Count > 0 && !DigWorld.IsGnomeDug(cell)) return plan;
+                    }
+                    else if (plan.Cells.Count >= maxBlocks)
+                    {
+                        why = $"rocha com mais de {maxBlocks} blocos";
+                        return null;
+                    }
+                    else
+                    {
+                        if (plan.Cells.Count == 0 && cell != start
+                            && (DigWorld.TryStandInCell(last, ignore, out var stand) || DigWorld.TryStandInCell(Up(last), ignore, out stand)))
+                            plan.From = stand;
+                        plan.Cells.Add(cell);
+                    }
+                    last = cell;
                 }
-                if (DigWorld.IsAirCell(cell))
-                {
-                    // Open air past the rock: the passage is through.
-                    if (plan.Cells.Count > 0) return plan;
-                    continue;
-                }
-                if (plan.Cells.Count >= maxBlocks)
-                {
-                    why = $"rocha com mais de {maxBlocks} blocos";
-                    return null;
-                }
-                plan.Cells.Add(cell);
             }
             if (plan.Cells.Count > 0) return plan;
             why = "nenhuma rocha no caminho";
             return null;
+        }
+
+        // Room for a body: the cell is air, or it is the floor under air (a step up, not rock to break).
+        private static bool Open(Vector3Int cell) => DigWorld.IsAirCell(cell) || DigWorld.IsAirCell(Up(cell));
+
+        private static Vector3Int Up(Vector3Int cell) => new Vector3Int(cell.x, cell.y + 1, cell.z);
+
+        private static Vector3Int Toward(Vector3Int from, Vector3Int to)
+        {
+            if (from.x != to.x) return new Vector3Int(from.x + System.Math.Sign(to.x - from.x), from.y, from.z);
+            if (from.z != to.z) return new Vector3Int(from.x, from.y, from.z + System.Math.Sign(to.z - from.z));
+            return new Vector3Int(from.x, from.y + System.Math.Sign(to.y - from.y), from.z);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Gnomes.Server
     {
         private const float SwingSeconds = 0.8f;
         // From the gnome's chest to the centre of the cell it swings at.
-        private const float ReachDistance = 2.2f;
+        private const float ReachDistance = 3f;
         private const float ChestHeight = 0.6f;
         private const float ArriveDistance = 0.35f;
         // A refusal that may pass (a player or a monster near) is waited out this long.
@@ -98,7 +98,7 @@ namespace Gnomes.Server
             if (target == null || route == null || route.Count == 0 || !CanPlan()) return;
             int max = NavPolicy.ReachPlanBlocks(ReachBudgetLeft, NavConfig.ReachBlocks);
             if (max <= 0) return;
-            var plan = DigPlanner.Plan(route[route.Count - 1], stand, max, out string why);
+            var plan = DigPlanner.Plan(route[route.Count - 1], stand, max, transform, out string why);
             if (plan != null)
             {
                 plan.Kind = DigKind.Reach;
@@ -197,7 +197,7 @@ namespace Gnomes.Server
             if (dir.sqrMagnitude < 0.01f) return false;
             var feet = _mover.SearchOrigin();
             var goal = feet + dir.normalized * ((DigConfig.WallBlocks + 1) * DigWorld.CellSize);
-            var plan = DigPlanner.Plan(feet, goal, DigConfig.WallBlocks, out string why);
+            var plan = DigPlanner.Plan(feet, goal, DigConfig.WallBlocks, transform, out string why);
             if (plan != null) plan.Kind = DigKind.Wall;
             if (plan == null || !Wants(plan, out why) || !CheckCells(plan, out why, out _))
             {
@@ -242,7 +242,7 @@ namespace Gnomes.Server
         // (only past air the players know), else as the emergency Escape.
         private void PlanWayOut(CavePathfinder.NodeRef node, Vector3 exit)
         {
-            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), out string why);
+            var plan = DigPlanner.Plan(node.Pos, exit, Mathf.Min(DigConfig.EscapeBlocks, EscapeBlocksLeft), transform, out string why);
             if (plan != null && !TryKind(plan, DigKind.Trapped, out why, out bool temporary)
                 && (temporary || !DigConfig.EscapeEnabled || !TryKind(plan, DigKind.Escape, out why, out _)))
                 plan = null;
