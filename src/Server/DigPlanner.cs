@@ -7,7 +7,7 @@ namespace Gnomes.Server
     /// <summary>
     /// Picks the cells of the cave grid a dig breaks: the ones a gnome's body crosses on the
     /// straight line from the ground it stands on towards its goal, from the first rock up to the
-    /// open air behind it.
+    /// open room behind it.
     /// </summary>
     internal static class DigPlanner
     {
@@ -30,8 +30,9 @@ namespace Gnomes.Server
         /// <summary>
         /// The cells from <paramref name="from"/> towards <paramref name="goal"/> (both ground
         /// points), at body height, each sharing a face with the one before: from the first rock up
-        /// to open room behind it that no gnome dug. When the line first crosses air a gnome opened,
-        /// the dig starts from the floor of the last open cell before the rock. null, with
+        /// to open room behind it that no gnome dug. The dig starts from the floor of the last open
+        /// cell before the rock, or from <paramref name="from"/> when the rock starts at the
+        /// gnome's own cell. null, with
         /// <paramref name="why"/>, when there is no rock on the way, the rock is thicker than
         /// <paramref name="maxBlocks"/> or the terrain there isn't loaded.
         /// </summary>
