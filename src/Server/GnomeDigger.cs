@@ -11,10 +11,9 @@ namespace Gnomes.Server
     /// A gnome's digging, on the server. Three things start a dig: a target shut in a closed pocket
     /// (Reach, from the route checker's PocketClosed), a gnome shut in a small closed pocket
     /// (Trapped, or Escape through air nobody has seen, from GnomeFloodClosed) and a wall the mover
-    /// could not hop over (Wall, through HopStuck). The brain
-    /// decides through the GnomeWorker dig hooks; every cell passes DigWorld.CheckDigCell, is swung
-    /// at from a stand point and is broken through the game's dig command. Modded clients follow
-    /// the swings through GnomeDigMsg.
+    /// could not hop over (Wall, through HopStuck). The brain decides through the GnomeWorker dig
+    /// hooks; every cell passes DigWorld.CheckDigCell, is swung at from a stand point and is broken
+    /// through the game's dig command. Modded clients follow the swings through GnomeDigMsg.
     /// </summary>
     internal class GnomeDigger : MonoBehaviour
     {
