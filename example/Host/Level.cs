@@ -9,7 +9,7 @@ namespace Host
 {
     /// <summary>
     /// The plain level, built from the game's stand-in classes: flat ground from the cave mouth
-    /// (x = -2) to past the wall (x = 35), the King, Forge, crafter, campfire, chest table and player
+    /// (x = -2) to past the wall (x = 35) up to x = 58 (z from -25 to 25), the King, Forge, crafter, campfire, chest table and player
     /// spawn between them, a block of diggable rock west of x = -2.5 with a tunnel (x = -1 to -12)
     /// into a room (x = -18 to -12), two closed air pockets and ore, the managers, and one local
     /// player with a pickaxe. Needs the server running
@@ -40,8 +40,9 @@ namespace Host
             Catalogue = new Catalogue(_prefabs.transform);
 
             var ground = new GameObject("Ground");
-            Box(ground, new Vector3(38f, -0.5f, 0f), new Vector3(80f, 1f, 80f), "Default");
-            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(38f, 0f, 0f), new Vector3(80f, 0f, 80f))));
+            // 60 x 50 m: small enough that a gnome's cave search (24000 cells of 0.5 m) covers it.
+            Box(ground, new Vector3(28f, -0.5f, 0f), new Vector3(60f, 1f, 50f), "Default");
+            NavMesh.AddNavMeshData(new NavMeshData(new Bounds(new Vector3(28f, 0f, 0f), new Vector3(60f, 0f, 50f))));
 
             var managers = new GameObject("GameManagers");
             var game = managers.AddComponent<GameManager>();
@@ -138,11 +139,11 @@ namespace Host
             fire.transform.position = new Vector3(18f, 0f, 3f);
             Manager.CampFire = fire.AddComponent<CampFire>();
 
-            // The wall runs along z at x = 35 with a 6 m gate in the middle.
+            // The wall runs across the ground at x = 35 with a 6 m gate in the middle.
             Manager.Wall = new GameObject("Wall").AddComponent<Wall>();
             Manager.Wall.transform.position = new Vector3(WallX, 0f, 0f);
-            foreach (float z in new[] { -21.5f, 21.5f })
-                Box(Manager.Wall.gameObject, new Vector3(0f, 2.5f, z), new Vector3(1f, 5f, 37f), "Default");
+            foreach (float z in new[] { -14f, 14f })
+                Box(Manager.Wall.gameObject, new Vector3(0f, 2.5f, z), new Vector3(1f, 5f, 22f), "Default");
             var gate = Networked("Gate", Manager.Wall.transform.position);
             gate.transform.SetParent(Manager.Wall.transform, true);
             var piece = new GameObject("GatePiece");
