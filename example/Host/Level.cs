@@ -9,10 +9,10 @@ namespace Host
 {
     /// <summary>
     /// The plain level, built from the game's stand-in classes: flat ground from the cave mouth
-    /// (x = -2) to past the wall (x = 35) up to x = 58 (z from -25 to 25), the King, Forge, crafter, campfire, chest table and player
-    /// spawn between them, a block of diggable rock west of x = -2.5 with a tunnel (x = -1 to -12)
-    /// into a room (x = -18 to -12), two closed air pockets and ore, the managers, and one local
-    /// player with a pickaxe. Needs the server running
+    /// (x = -2) past the wall (x = 35) to x = 58, z from -25 to 25; the King, Forge, crafter,
+    /// campfire, chest dwarf and player spawn between cave and wall; a block of diggable rock west
+    /// of x = -2.5 with a tunnel (x = -1 to -12) into a room (x = -18 to -12), two closed air
+    /// pockets and ore; the managers; one local player with a pickaxe. Needs the server running
     /// (its networked objects are spawned at once).
     /// </summary>
     public sealed class Level
@@ -25,7 +25,6 @@ namespace Host
         public readonly LevelManager Manager;
         public readonly EnemyManager Enemies;
         public readonly DiggingManager Digging;
-        public readonly TreasureChestNPC ChestTable;
         public FirstPersonController Player { get; private set; }
         public Camera Camera { get; private set; }
 
@@ -65,9 +64,10 @@ namespace Host
             hud.HudCompass.compassSO = ScriptableObject.CreateInstance<CompassSO>();
             // The HUD's layout (the game's UI asset): the currency row at the top right, icon then count.
             VisualElement root = hud.hudDocument.rootVisualElement;
-            root.Q<VisualElement>("Currencies").style.right = 40f;
-            root.Q<VisualElement>("Currencies").style.top = 20f;
-            root.Q<VisualElement>("Currencies").style.width = 260f;
+            IStyle currencies = root.Q<VisualElement>("Currencies").style;
+            currencies.right = 40f;
+            currencies.top = 20f;
+            currencies.width = 260f;
             foreach (string row in new[] { "Currencies", "MetaCurrency", "MetaCurrencyContainer", "Icon", "Count" })
                 root.Q<VisualElement>(row).style.height = 60f;
             root.Q<VisualElement>("Icon").style.width = 60f;
@@ -91,7 +91,7 @@ namespace Host
             // The dwarf stands in front of his table; chests are put down before him.
             var dwarf = Networked("ChestDwarf", new Vector3(10f, 0f, -12f));
             Box(dwarf, new Vector3(0f, 0.45f, -2f), new Vector3(2f, 0.9f, 1f), "Default");
-            ChestTable = dwarf.AddComponent<TreasureChestNPC>();
+            dwarf.AddComponent<TreasureChestNPC>();
 
             foreach (GameObject go in _networked) NetworkServer.Spawn(go);
             BuildPlayer();
@@ -111,7 +111,6 @@ namespace Host
             Manager.King = king.AddComponent<King>();
 
             var forge = Networked("Forge", new Vector3(8f, 0f, 9f));
-            forge.layer = LayerMask.NameToLayer("Interactable");
             Box(forge, Vector3.up, new Vector3(2f, 2f, 2f), "Interactable");
             Manager.Forge = forge.AddComponent<Forge>();
             Manager.Forge.rogueLikeDatabase = Catalogue.Forge;
@@ -162,7 +161,7 @@ namespace Host
             Manager.Wall.Stats = stats;
         }
 
-        /// <summary>Rock from x = -34 to -2 (voxels of 0.5 m), carved by the cave generator from two patterns.</summary>
+        /// <summary>Rock from x = -34 to -2.5 (voxels of 0.5 m), carved by the cave generator from two patterns.</summary>
         private DiggingManager BuildCave(GameObject managers)
         {
             var diggerGo = new GameObject("Digger");
