@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,11 +20,11 @@ namespace Host
             ("BOW", "Arco", "Bow"), ("STAFF", "Cajado", "Staff"), ("MACE", "Maça", "Mace"), ("CROSSBOW", "Besta", "Crossbow"),
         };
         // Tome item → upgrade id (the source of its stat modifier), stat and modifier.
-        private static readonly (string item, string source, string stat, float value, StatModType type)[] TomeTable =
+        private static readonly (string item, string source, Func<PlayerStats, CharacterStat> stat, float value, StatModType type)[] TomeTable =
         {
-            ("TOME_ATTACK", "TEAM_ATTACK", nameof(PlayerStats.AttackPower), 0.4f, StatModType.PercentAdd),
-            ("TOME_HP", "TEAM_HP", nameof(PlayerStats.MaxHealth), 40f, StatModType.Flat),
-            ("TOME_REGEN", "PLAYER_REGEN_LIFE", nameof(PlayerStats.HealthRegen), 2f, StatModType.Flat),
+            ("TOME_ATTACK", "TEAM_ATTACK", s => s.AttackPower, 0.4f, StatModType.PercentAdd),
+            ("TOME_HP", "TEAM_HP", s => s.MaxHealth, 40f, StatModType.Flat),
+            ("TOME_REGEN", "PLAYER_REGEN_LIFE", s => s.HealthRegen, 2f, StatModType.Flat),
         };
 
         public readonly ItemDataBaseSO Items = ScriptableObject.CreateInstance<ItemDataBaseSO>();
@@ -129,11 +130,10 @@ namespace Host
         /// <summary>Reading a tome: its modifier goes onto the player's stat under the upgrade's id. False for other items.</summary>
         public static bool ReadTome(PlayerStats stats, string itemId)
         {
-            foreach ((string item, string source, string stat, float value, StatModType type) in TomeTable)
+            foreach ((string item, string source, Func<PlayerStats, CharacterStat> stat, float value, StatModType type) in TomeTable)
             {
                 if (item != itemId) continue;
-                var target = (CharacterStat)typeof(PlayerStats).GetField(stat).GetValue(stats);
-                target.AddModifier(new StatModifier(value, type, source));
+                stat(stats).AddModifier(new StatModifier(value, type, source));
                 return true;
             }
             return false;
