@@ -91,8 +91,12 @@ namespace Digger.Core
         }
 
         /// <summary>The nearest point of rock; the point itself when it is inside rock.</summary>
-        public override Vector3 ClosestPoint(Vector3 position)
+        public override Vector3 ClosestPoint(Vector3 position) => ClosestPoint(position, float.MaxValue, out _);
+
+        /// <summary>Searches shells of voxels only as far as maxDistance.</summary>
+        protected override Vector3 ClosestPoint(Vector3 position, float maxDistance, out float distance)
         {
+            distance = 0f;
             if (Digger == null) return position;
             var box = bounds;
             var q = box.ClosestPoint(position);
@@ -103,7 +107,8 @@ namespace Digger.Core
             float outside = (position - q).sqrMagnitude;
             var size = Digger.GridMax - Digger.GridMin;
             int maxR = Mathf.Max(size.x, Mathf.Max(size.y, size.z)) + 1;
-            var best = box.ClosestPoint(position);
+            if (maxDistance < float.MaxValue) maxR = Mathf.Min(maxR, Mathf.CeilToInt(maxDistance / cell) + 1);
+            var best = maxDistance < float.MaxValue ? position : box.ClosestPoint(position);
             float bestDist = float.MaxValue;
             // Shells of growing radius around the voxel; any voxel r shells out is at least (r - 1) cells from q.
             for (int r = 0; r <= maxR; r++)
@@ -127,6 +132,7 @@ namespace Digger.Core
                             }
                         }
             }
+            distance = bestDist < float.MaxValue ? Mathf.Sqrt(bestDist) : maxDistance;
             return best;
         }
     }

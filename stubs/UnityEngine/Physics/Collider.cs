@@ -25,6 +25,16 @@ namespace UnityEngine
         /// <summary>The point of the collider nearest to position; position itself when inside.</summary>
         public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
+        /// <summary>Stand-in hook for the physics queries: the closest point and its distance. A collider whose
+        /// ClosestPoint is a search overrides it to stop at maxDistance; finding nothing, it answers the
+        /// position itself with distance = maxDistance (a lower bound).</summary>
+        protected internal virtual Vector3 ClosestPoint(Vector3 position, float maxDistance, out float distance)
+        {
+            Vector3 q = ClosestPoint(position);
+            distance = (q - position).magnitude;
+            return q;
+        }
+
         /// <summary>A filled hit at distance along the ray.</summary>
         internal RaycastHit Hit(Ray ray, float distance, Vector3 normal)
         {

@@ -199,11 +199,11 @@ namespace UnityEngine
             if (!Shapes.Slab(origin, direction, b.min - Vector3.one * radius, b.max + Vector3.one * radius,
                 out float enter, out float exit, out _)) return false;
             float t = Mathf.Max(enter, 0f), end = Mathf.Min(exit, maxDistance);
-            for (int i = 0; i < 256 && t <= end; i++)
+            float probe = radius + Mathf.Max(radius, 0.5f);
+            for (int i = 0; i < 1024 && t <= end; i++)
             {
                 Vector3 p = origin + direction * t;
-                Vector3 q = c.ClosestPoint(p);
-                float d = (p - q).magnitude;
+                Vector3 q = c.ClosestPoint(p, probe, out float d);
                 if (d <= radius + 1e-4f)
                 {
                     hit.point = q;
@@ -266,14 +266,17 @@ namespace UnityEngine
                 Bounds b = c.bounds;
                 if (b.min.x > area.max.x || b.max.x < area.min.x || b.min.y > area.max.y || b.max.y < area.min.y
                     || b.min.z > area.max.z || b.max.z < area.min.z) continue;
+                // Any point of the shape is within the area's diagonal of another.
+                float reach = radius + area.size.magnitude;
                 Vector3 s = start;
                 for (int i = 0; i < 16; i++)
                 {
-                    Vector3 next = onShape(c.ClosestPoint(s));
+                    Vector3 next = onShape(c.ClosestPoint(s, reach, out _));
                     if ((next - s).sqrMagnitude < 1e-10f) break;
                     s = next;
                 }
-                if ((c.ClosestPoint(s) - s).magnitude <= radius + 1e-3f) found.Add(c);
+                c.ClosestPoint(s, reach, out float d);
+                if (d <= radius + 1e-3f) found.Add(c);
             }
             return found;
         }
