@@ -947,7 +947,7 @@ namespace Gnomes.Server
             }
             else if (changed)
             {
-                Plugin.Log.LogInfo($"Gnomes: filtro mudado por {player.name}: {GnomeFilters.Describe(msg)}.");
+                Plugin.Log.LogInfo($"Gnomes: filtro mudado por {PlayerName(player, true)}: {GnomeFilters.Describe(msg)}.");
                 _nextStateBroadcast = 0f; // os estados acompanham no próximo broadcast
             }
             // Sent for every accepted request from a nearby player, invalid or unchanged ones
