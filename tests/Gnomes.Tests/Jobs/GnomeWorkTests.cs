@@ -1,0 +1,75 @@
+using System.Linq;
+using Gnomes.Net;
+using Gnomes.Server;
+using UnityEngine;
+using Xunit;
+using static Xunit.Assert;
+
+namespace Gnomes.Tests.Jobs
+{
+    /// <summary>The gnomes at work: collecting, digging, feeding the Forge, selling, healing, fetching chests.</summary>
+    public class GnomeWorkTests : JobTest
+    {
+        private static StashInventory Stash => Director.Stash.Inventory;
+
+        [Fact] // job 5
+        public void TheCollectorStoresSeenItemsOfItsRarity()
+        {
+            Summon(GnomeKind.Collector);
+            Run("item STONE 5 4 0 -3", "item SWORD_1 1 5 0 -2", "item IRON 3 4.5 0 -2.5", "player 5 0 3", "look 5 0 -3", "seconds 30");
+            Equal(5, Stash.CountOf("STONE"));
+            Equal(1, Stash.CountOf("SWORD_1"));
+            Equal(0, Stash.CountOf("IRON"));
+            True(Gnome(GnomeKind.Collector).Xp > 0);
+        }
+
+        [Fact] // job 7
+        public void TheSellerCarriesOreFromTheStashIntoTheForge()
+        {
+            Summon(GnomeKind.Seller);
+            RogueLikeUpgradeManager forge = RogueLikeUpgradeManager.Instance;
+            forge.AddResources("DIAMOND", 5);
+            Stash.Add("STONE", 70);
+            int level = forge.currentLevel, candies = Team.Candies;
+            Run("seconds 20");
+            Equal(0, Stash.CountOf("STONE"));
+            Equal(level + 1, forge.currentLevel);
+            Equal(candies + 10, Team.Candies);
+        }
+
+        [Fact] // job 8
+        public void TheSellerSellsStashWeaponsAtTheFairy()
+        {
+            Summon(GnomeKind.Seller);
+            Gnome(GnomeKind.Seller).Level = 30;
+            Stash.Add("SWORD_1", 1);
+            Stash.Add("AXE_2", 1);
+            int candies = Team.Candies;
+            Run("seconds 40");
+            Equal(0, Stash.CountOf("SWORD_1") + Stash.CountOf("AXE_2"));
+            Equal(candies + 15, Team.Candies);
+            Contains("vendeu 2 armas na fada", Log.ToString());
+        }
+
+        [Fact] // job 9
+        public void TheSellerThrowsAPotionAtAHurtPlayer()
+        {
+            Summon(GnomeKind.Seller);
+            GnomeWorker seller = Gnome(GnomeKind.Seller);
+            seller.CarriedPotions = 1;
+            Player.transform.position = seller.transform.position + new Vector3(3f, 0f, 0f);
+            Run("damage player 60", "seconds 3");
+            Equal(90f, Player.PlayerStats.currentHealth);
+            Equal(0, seller.CarriedPotions);
+        }
+
+        [Fact] // job 10
+        public void TheRunnerTakesASeenChestToTheDwarfWhereItOpens()
+        {
+            Summon(GnomeKind.ChestRunner);
+            Run("chest CHEST_1 6 0 4", "player 6 0 8", "look 6 0 4", "seconds 2", "player 5 0 0", "seconds 60");
+            Contains("entregou o baú CHEST_1 ao anão", Log.ToString());
+            True(Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Single().isOpened);
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Gnomes.Net;
+using Gnomes.Server;
+using Host;
+using Mirror;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Gnomes.Tests.Jobs
+{
+    /// <summary>
+    /// Each job test plays a fresh level of the host example: the plug-in loaded as at a process start
+    /// (its filters read from a file with everything selected), driven by the typed commands; <see cref="Log"/>
+    /// holds all it printed.
+    /// </summary>
+    public abstract class JobTest : IDisposable
+    {
+        protected static readonly string Data = Path.Combine(Path.GetTempPath(), "gnomes-jobs");
+        protected static readonly string FilterFile = Path.Combine(Data, "CatedralEmChamas", "gnomes-filtros.txt");
+        protected readonly StringWriter Log = new StringWriter();
+        protected readonly Session S;
+        protected readonly Commands C;
+        private readonly TextWriter _console = Console.Out;
+
+        protected JobTest()
+        {
+            Console.SetOut(Log);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilterFile));
+            File.WriteAllText(FilterFile, "SellerExcludedOres=\nRunnerTomeChests=true\nRunnerItemChests=true\n" +
+                                          "RunnerExcludedRarities=\nCollectorExcludedCategories=\nCollectorExcludedRarities=\n");
+            S = NewSession();
+            C = new Commands(S);
+        }
+
+        /// <summary>The plug-in's settable statics as this process first saw them.</summary>
+        private static readonly (FieldInfo Field, object Value)[] Statics = typeof(Plugin).Assembly.GetTypes()
+            .Where(t => !t.ContainsGenericParameters)
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            .Where(f => !f.IsInitOnly && !f.IsLiteral)
+            .Select(f => (f, f.GetValue(null))).ToArray();
+
+        /// <summary>
+        /// As a new process (a game loads the plug-in once): the plug-in's settable statics back to their first
+        /// values, and the filters load again from the file.
+        /// </summary>
+        protected Session NewSession()
+        {
+            foreach ((FieldInfo field, object value) in Statics) field.SetValue(null, value);
+            // The host's level is the game's "Level" scene (a rules test may have left another map).
+            SceneManager.ActiveName = "Level";
+            foreach ((string field, object value) in new[] { ("_initialized", (object)false), ("_filePath", null) })
+                typeof(GnomeFilters).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            return new Session(dataDir: Data);
+        }
+
+        public void Dispose()
+        {
+            S.Dispose();
+            Console.SetOut(_console);
+        }
+
+        private protected static GnomeDirector Director => GnomeDirector.Instance;
+        private protected static TeamProgress Team => Director.Team;
+        private protected static GnomeWorker Gnome(GnomeKind kind) => Director.Workers.First(w => w.Kind == kind);
+        protected FirstPersonController Player => S.Level.Player;
+
+        protected static T Named<T>(string name) where T : Component =>
+            UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == name);
+
+        /// <summary>How many of an item the player carries in the inventory.</summary>
+        protected int Held(string id) => Player.InventorySystem.InventoryEntries.Where(e => e.itemID == id).Sum(e => e.count);
+
+        /// <summary>Clicks the last frame's picture (the catalogue's item icons are "Item." + id); the answer comes in a few frames.</summary>
+        protected void ClickPicture(string texture, bool right = false)
+        {
+            Rect tile = Engine.Screen.Last(s => s.Texture == texture).Rect;
+            Run($"clickat {tile.center.x} {tile.center.y}" + (right ? " right" : ""), "frames 5");
+        }
+
+        /// <summary>Whether the last frame drew this text.</summary>
+        protected static bool Shows(string text) => Engine.Screen.Any(s => s.Text == text);
+
+        /// <summary>A point as the commands take it.</summary>
+        protected static string At(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
+
+        /// <summary>Whether an active object of this name is in the scene.</summary>
+        protected static bool Exists(string name) => Named<Transform>(name) != null;
+
+        /// <summary>Runs command lines; returns what they printed.</summary>
+        protected string Run(params string[] lines)
+        {
+            var output = new StringBuilder();
+            foreach (string line in lines) output.Append(C.Execute(line));
+            Log.Write(output);
+            return output.ToString();
+        }
+
+        /// <summary>Setup: bosses die until the three hats lie on the ground; the player picks up those of <paramref name="kinds"/>.</summary>
+        private protected void Hats(params GnomeKind[] kinds)
+        {
+            for (int i = 0; i < 12 && GnomeHats.OnGroundMask != 7; i++)
+                Run($"enemy OGRE 20 0 {i * 4 - 20} boss", "kill all");
+            foreach (GnomeKind kind in kinds)
+            {
+                NetworkIdentity hat = Named<NetworkIdentity>("Gnomes_Hat_" + kind);
+                Player.transform.position = hat.transform.position + Vector3.forward;
+                GnomeNet.SendToServer(new GnomeHatPickupMsg { NetId = hat.netId });
+                S.Frames(2);
+            }
+            Player.transform.position = Level.Spawn;
+        }
+
+        /// <summary>Setup for the jobs of awake gnomes: their hats handed to the fairy (the shop's message), candies given.</summary>
+        private protected void Summon(params GnomeKind[] kinds)
+        {
+            Hats(kinds);
+            Player.transform.position = NearFairy;
+            foreach (GnomeKind kind in kinds)
+            {
+                Team.AddCandies(TeamProgress.BuyCost(kind), "teste", "test", false);
+                GnomeNet.SendToServer(new ShopActionMsg { Action = ShopAction.GiveHat, Target = kind });
+                S.Frames(2);
+            }
+            S.Seconds(GnomeDirector.SummonChargeSeconds + GnomeDirector.SummonAppearSeconds);
+        }
+
+        /// <summary>Where the player stands to use the fairy (at 1, 0, -10) of the host's level.</summary>
+        protected static readonly Vector3 NearFairy = new Vector3(1f, 0f, -5f);
+
+        private protected static readonly GnomeKind[] All = { GnomeKind.Collector, GnomeKind.Seller, GnomeKind.ChestRunner };
+    }
+}
