@@ -67,9 +67,11 @@ namespace Gnomes.Tests.Jobs
         public void TheRunnerTakesASeenChestToTheDwarfWhereItOpens()
         {
             Summon(GnomeKind.ChestRunner);
+            int candies = Team.Candies;
             Run("chest CHEST_1 6 0 4", "player 6 0 8", "look 6 0 4", "seconds 2", "player 5 0 0", "seconds 60");
             Contains("entregou o baú CHEST_1 ao anão", Log.ToString());
             True(Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Single().isOpened);
+            True(Team.Candies > candies);
         }
     }
 }

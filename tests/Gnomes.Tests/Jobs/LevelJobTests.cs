@@ -64,8 +64,9 @@ namespace Gnomes.Tests.Jobs
             Summon(All);
             int candies = Team.Candies;
             Run("wave");
-            True(Team.Candies > candies);
-            Contains("+50 XP para 3 gnomos", Log.ToString());
+            Equal(candies + Plugin.CandyPerWaveBase + Plugin.CandyPerWave * S.Level.Enemies.CurrentWaveIndex, Team.Candies);
+            // 50 XP lift a gnome of level 1 (35 XP) to level 2.
+            All(Director.Workers, w => Equal((2, 15), (w.Level, w.Xp)));
         }
 
         [Fact] // job 27
