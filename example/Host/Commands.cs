@@ -19,7 +19,7 @@ namespace Host
     {
         private const string Help =
             "frames N | seconds S | player X Y Z | look X Y Z | key NAME | hold NAME S | click TEXT | clickat X Y [right]\n" +
-            "screen [TEXT] | objects [NAME] | inventory | give ID N [bag] | item ID N X Y Z | chest ID X Y Z\n" +
+            "screen [TEXT] | objects [NAME] | inventory [CONNECTION] | give ID N [bag] | item ID N X Y Z | chest ID X Y Z\n" +
             "enemy ID X Y Z [boss|elite] | kill all|NETID | wave | gate down|up | dig X Y Z | damage king|player|NETID N | quit (ends the level, unloads)";
 
         private readonly Session _session;
@@ -100,7 +100,7 @@ namespace Host
                     Objects(a.Length > 1 ? a[1] : null);
                     break;
                 case "inventory":
-                    Inventory();
+                    Inventory(a.Length > 1 ? RemotePlayer(int.Parse(a[1])) : Player);
                     break;
                 case "give":
                     Give(a[1], int.Parse(a[2]), a.Length > 3 && a[3] == "bag");
@@ -198,19 +198,25 @@ namespace Host
             }
         }
 
-        private void Inventory()
+        /// <summary>On the server: the player object of a remote client's connection.</summary>
+        private static FirstPersonController RemotePlayer(int connectionId) =>
+            NetworkServer.connections.TryGetValue(connectionId, out NetworkConnectionToClient conn) && conn.identity != null
+                ? conn.identity.GetComponent<FirstPersonController>()
+                : throw new ArgumentException("no player for connection " + connectionId);
+
+        private static void Inventory(FirstPersonController player)
         {
-            List<InventorySystem.InventoryEntry> slots = Player.InventorySystem.InventoryEntries;
-            PlayerEquipment equipment = Player.PlayerEquipment;
+            List<InventorySystem.InventoryEntry> slots = player.InventorySystem.InventoryEntries;
+            PlayerEquipment equipment = player.PlayerEquipment;
             for (int i = 0; i < slots.Count; i++)
                 if (!slots[i].IsEmpty) Console.WriteLine($"slot {i}: {slots[i].count} {slots[i].itemID}" + (i == equipment.CurrentSlot ? " (held)" : ""));
             for (int i = 0; i < equipment.SpecialItemDataList.Count; i++)
                 Console.WriteLine($"special {InventorySystem.SlotCount + i}: {equipment.SpecialItemDataList[i].itemID}" +
                                   (InventorySystem.SlotCount + i == equipment.CurrentSlot ? " (held)" : ""));
             var bag = new List<(int, string, int)>();
-            Backpack.BackpackApi.TryGetItems(Player, bag);
+            Backpack.BackpackApi.TryGetItems(player, bag);
             foreach ((int slot, string id, int count) in bag) Console.WriteLine($"backpack {slot}: {count} {id}");
-            PlayerStats stats = Player.PlayerStats;
+            PlayerStats stats = player.PlayerStats;
             Console.WriteLine($"health {stats.currentHealth:0}/{stats.syncMaxHealth:0}" + (stats.isDead ? " (dead)" : ""));
         }
 
@@ -299,6 +305,7 @@ namespace Host
             _session.Frames(2);
             int left = UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsSortMode.None).Count(n => n.name.StartsWith("Gnomes_"));
             Console.WriteLine($"level ended; networked objects of the plug-in left: {left}");
+            if (_session.Plugin == null) return;
             const string owner = "tordania.stonewards.gnomes";
             int Patched() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(owner));
             int before = Patched();

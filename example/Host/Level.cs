@@ -12,8 +12,8 @@ namespace Host
     /// (x = -2) past the wall (x = 35) to x = 58, z from -25 to 25; the King, Forge, crafter,
     /// campfire, chest dwarf and player spawn between cave and wall; a block of diggable rock west
     /// of x = -2.5 with a tunnel (x = -1 to -12) into a room (x = -18 to -12), two closed air
-    /// pockets and ore; the managers; one local player with a pickaxe. Needs the server running
-    /// (its networked objects are spawned at once).
+    /// pockets and ore; the managers; one local player with a pickaxe. On the server its networked
+    /// objects are spawned at once; a remote client builds the same level as its own scene.
     /// </summary>
     public sealed class Level
     {
@@ -31,7 +31,7 @@ namespace Host
         private readonly GameObject _prefabs;
         private readonly List<GameObject> _networked = new List<GameObject>();
 
-        public Level()
+        public Level(string playerName = "Host")
         {
             // Templates live under an inactive root: they never run, clones of them do.
             _prefabs = new GameObject("Prefabs");
@@ -93,8 +93,13 @@ namespace Host
             Box(dwarf, new Vector3(0f, 0.45f, -2f), new Vector3(2f, 0.9f, 1f), "Default");
             dwarf.AddComponent<TreasureChestNPC>();
 
-            foreach (GameObject go in _networked) NetworkServer.Spawn(go);
-            BuildPlayer();
+            if (NetworkServer.active)
+                foreach (GameObject go in _networked) NetworkServer.Spawn(go);
+            Player = BuildPlayer("Player", playerName);
+            Camera = Player.fpsCameraTarget.GetComponent<Camera>();
+            Camera.tag = "MainCamera";
+            CameraManager.Instance.MainCamera = Camera;
+            if (NetworkServer.active) NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, Player.gameObject);
             game.SceneType = GameSceneType.LEVEL;
             game.IsInitialized = true;
             // Play starts in gameplay: the cursor hides.
@@ -231,9 +236,16 @@ namespace Host
             }
         }
 
-        private void BuildPlayer()
+        /// <summary>On the server: a remote client's player object, built as the local one.</summary>
+        public void AddRemotePlayer(NetworkConnectionToClient conn)
         {
-            var go = new GameObject("Player");
+            string name = "Client " + conn.connectionId;
+            NetworkServer.AddPlayerForConnection(conn, BuildPlayer(name, name).gameObject);
+        }
+
+        private FirstPersonController BuildPlayer(string objectName, string playerName)
+        {
+            var go = new GameObject(objectName);
             go.layer = LayerMask.NameToLayer("Player");
             go.transform.position = Spawn;
             go.AddComponent<NetworkIdentity>();
@@ -241,20 +253,18 @@ namespace Host
             body.center = Vector3.up * 0.9f;
             body.height = 1.8f;
             body.radius = 0.4f;
-            Camera = new GameObject("Main Camera").AddComponent<Camera>();
-            Camera.tag = "MainCamera";
-            Camera.transform.SetParent(go.transform, false);
-            Camera.transform.localPosition = Vector3.up * 1.6f;
-            CameraManager.Instance.MainCamera = Camera;
+            Transform camera = new GameObject("Main Camera").AddComponent<Camera>().transform;
+            camera.SetParent(go.transform, false);
+            camera.localPosition = Vector3.up * 1.6f;
 
             var settings = ScriptableObject.CreateInstance<FPSSettingsSO>();
             settings.diggableLayerMask = LayerMask.GetMask("DiggableTerrain");
             settings.interactorLayerMask = Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Player", "PlayerHitbox");
-            Player = go.AddComponent<FirstPersonController>();
-            Player.playerName = "Host";
-            Player.fpsCameraTarget = Camera.transform;
-            Player.FPSSettingsSO = settings;
-            Player.PlayerArchetypeSO = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
+            var player = go.AddComponent<FirstPersonController>();
+            player.playerName = playerName;
+            player.fpsCameraTarget = camera;
+            player.FPSSettingsSO = settings;
+            player.PlayerArchetypeSO = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
             go.AddComponent<InventorySystem>();
             go.AddComponent<PlayerStats>();
             go.AddComponent<PlayerEquipment>().SpecialItemDataList.AddRange(new[] { Catalogue.Item("PickaxeTool"), Catalogue.Item("HORN") });
@@ -262,9 +272,9 @@ namespace Host
             go.AddComponent<FPSAudioPlayer>().networkedAudioDataSo = Catalogue.Sounds("PICKAXE_HIT_ORE", "PICKAXE_HIT_GEM",
                 "SWORD_HIT", "SWORD_USE_01", "SWORD_USE_02", "SWORD_USE_03", "BOW_SHOOT", "BOW_LOADING", "HORN_USE", "PICKUP_ITEM", "DRINK");
             var interaction = go.AddComponent<PlayerInteraction>();
-            interaction.raycastSource = Camera.transform;
+            interaction.raycastSource = camera;
             interaction.fpsSettingsSO = settings;
-            NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, go);
+            return player;
         }
 
         /// <summary>Turns the player towards a point (yaw) and its camera onto it.</summary>

@@ -8,17 +8,22 @@ namespace Mirror
         /// <summary>The player object of this connection (NetworkServer.AddPlayerForConnection).</summary>
         public NetworkIdentity identity { get; internal set; }
 
-        internal NetworkConnectionToClient(int connectionId)
+        /// <summary>The remote client's TCP connection; null for the host's local connection.</summary>
+        internal readonly TcpPeer peer;
+
+        internal NetworkConnectionToClient(int connectionId, TcpPeer peer)
         {
             this.connectionId = connectionId;
+            this.peer = peer;
         }
 
         /// <summary>Serializes now; the client handles it in the next network update.</summary>
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
         {
             byte[] data = MessagePacking.Pack(message);
-            // Only the host's local connection exists: its client is in this process.
-            if (data != null) NetworkClient.Enqueue(data);
+            if (data == null) return;
+            if (peer != null) peer.Send(data);
+            else NetworkClient.Enqueue(data);
         }
     }
 }

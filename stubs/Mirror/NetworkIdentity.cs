@@ -31,7 +31,11 @@ namespace Mirror
         /// <summary>Leaves both spawned lists (also when destroyed without NetworkServer.Destroy).</summary>
         internal void Unspawn()
         {
-            if (IsIn(NetworkServer.spawned)) NetworkServer.spawned.Remove(netId);
+            if (IsIn(NetworkServer.spawned))
+            {
+                NetworkServer.spawned.Remove(netId);
+                NetworkServer.Unspawned(this);
+            }
             if (IsIn(NetworkClient.spawned)) NetworkClient.spawned.Remove(netId);
         }
 

@@ -25,6 +25,8 @@ namespace Mirror
 
         private void Update()
         {
+            NetworkServer.Poll();
+            NetworkClient.Poll();
             // Counted first so that replies sent while handling wait for the next update.
             int toServer = NetworkServer.Pending;
             int toClient = NetworkClient.Pending;

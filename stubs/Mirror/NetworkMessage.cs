@@ -26,6 +26,11 @@ namespace Mirror
 
     internal static class MessagePacking
     {
+        static MessagePacking()
+        {
+            BuiltinMessages.Register();
+        }
+
         /// <summary>Stable id of a message type: FNV-1a hash of its full name, the same in every process.</summary>
         public static int Id<T>()
         {

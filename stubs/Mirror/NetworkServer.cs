@@ -1,15 +1,25 @@
 // Stand-in for Mirror's NetworkServer: connections, message handlers and spawned objects of the server.
 //
 // Host mode (server plus this process's client) — what the host program does:
-//   NetworkServer.Listen(maxConnections);   // server active
+//   NetworkServer.Listen(maxConnections, port);   // server active; with a port > 0 also on 127.0.0.1:port
 //   NetworkClient.ConnectHost();            // local client: connected and ready; connection 0 on the server
 //   NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, playerObject);  // optional: the local player
 //   Engine.Step(dt) ...                     // each frame's network update delivers the messages sent before it
 //   NetworkServer.Shutdown();               // stops server and host client; resets all static state
 // Messages are packed with Writer<T>.write (type id + payload) when sent and read with Reader<T>.read
 // when delivered; a message of a type without a handler is logged and dropped.
+//
+// Remote clients (other processes, see NetworkClient.Connect): each network update accepts them
+// (connections 1, 2, ...) and reads their frames. A client's ReadyMessage makes its connection ready
+// and brings it a SpawnMessage for every spawned object with an asset id (and later spawns and
+// destroys of such objects); objects without one belong to the client's own level. Its
+// AddPlayerMessage goes to the host program's handler, which calls AddPlayerForConnection; the
+// player then follows the client's PlayerMoveMessages. A client that goes away loses its player.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 
 namespace Mirror
@@ -27,10 +37,21 @@ namespace Mirror
         private static readonly Queue<(NetworkConnectionToClient conn, byte[] data)> Inbox =
             new Queue<(NetworkConnectionToClient conn, byte[] data)>();
         private static uint _nextNetId = 1;
+        private static int _nextConnectionId = 1;
+        private static TcpListener _listener;
 
-        public static void Listen(int maxConnections)
+        /// <summary>Starts the server; a port above 0 also takes remote clients on 127.0.0.1:port.</summary>
+        public static void Listen(int maxConnections, int port = 0)
         {
             active = true;
+            ReplaceHandler<ReadyMessage>(OnReady);
+            ReplaceHandler<PlayerMoveMessage>(OnPlayerMove);
+            if (port > 0)
+            {
+                _listener = new TcpListener(IPAddress.Loopback, port);
+                _listener.Start();
+                Debug.Log("NetworkServer: listening on 127.0.0.1:" + port);
+            }
             NetworkLoop.Ensure();
         }
 
@@ -62,6 +83,7 @@ namespace Mirror
             identity.assetId = assetId;
             spawned[identity.netId] = identity;
             if (localConnection != null) NetworkClient.spawned[identity.netId] = identity;
+            if (assetId != 0) SendToRemote(SpawnMessageOf(identity));
         }
 
         /// <summary>Removes the object from the server's and the client's spawned lists and destroys it.</summary>
@@ -92,6 +114,10 @@ namespace Mirror
         public static void Shutdown()
         {
             if (localConnection != null) NetworkClient.Shutdown();
+            _listener?.Stop();
+            _listener = null;
+            foreach (NetworkConnectionToClient conn in connections.Values) conn.peer?.Close();
+            _nextConnectionId = 1;
             active = false;
             connections.Clear();
             spawned.Clear();
@@ -101,9 +127,62 @@ namespace Mirror
             NetworkLoop.StopIfIdle();
         }
 
+        /// <summary>Accepts waiting remote clients, queues the frames they sent and drops those that left.</summary>
+        internal static void Poll()
+        {
+            if (_listener == null) return;
+            while (_listener.Pending())
+            {
+                var conn = new NetworkConnectionToClient(_nextConnectionId++, new TcpPeer(_listener.AcceptTcpClient()));
+                connections[conn.connectionId] = conn;
+                Debug.Log("NetworkServer: remote client connected as connection " + conn.connectionId);
+            }
+            foreach (NetworkConnectionToClient conn in connections.Values.Where(c => c.peer != null).ToList())
+            {
+                foreach (byte[] frame in conn.peer.Receive()) Enqueue(conn, frame);
+                if (!conn.peer.Closed) continue;
+                connections.Remove(conn.connectionId);
+                Debug.Log("NetworkServer: connection " + conn.connectionId + " left");
+                if (conn.identity != null) Destroy(conn.identity.gameObject);
+            }
+        }
+
+        /// <summary>Tells the ready remote clients that a spawned object with an asset id is gone.</summary>
+        internal static void Unspawned(NetworkIdentity identity)
+        {
+            if (identity.assetId != 0) SendToRemote(new ObjectDestroyMessage { netId = identity.netId });
+        }
+
+        private static void SendToRemote<T>(T message) where T : struct, NetworkMessage
+        {
+            foreach (NetworkConnectionToClient conn in connections.Values)
+                if (conn.peer != null && conn.isReady) conn.Send(message);
+        }
+
+        private static SpawnMessage SpawnMessageOf(NetworkIdentity identity) => new SpawnMessage
+        {
+            netId = identity.netId,
+            assetId = identity.assetId,
+            position = identity.transform.position,
+            rotation = identity.transform.rotation,
+        };
+
+        private static void OnReady(NetworkConnectionToClient conn, ReadyMessage msg)
+        {
+            if (conn.isReady) return;
+            conn.isReady = true;
+            foreach (NetworkIdentity identity in spawned.Values)
+                if (identity != null && identity.assetId != 0) conn.Send(SpawnMessageOf(identity));
+        }
+
+        private static void OnPlayerMove(NetworkConnectionToClient conn, PlayerMoveMessage msg)
+        {
+            if (conn.identity != null) conn.identity.transform.SetPositionAndRotation(msg.position, msg.rotation);
+        }
+
         internal static NetworkConnectionToClient AddLocalConnection()
         {
-            localConnection = new NetworkConnectionToClient(0) { isReady = true };
+            localConnection = new NetworkConnectionToClient(0, null) { isReady = true };
             connections[0] = localConnection;
             return localConnection;
         }

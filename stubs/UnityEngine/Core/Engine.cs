@@ -431,6 +431,7 @@ namespace UnityEngine
 
     public static class Debug
     {
+        public static void Log(object message) => Console.Out.WriteLine("[Info:Unity] " + message);
         public static void LogWarning(object message) => Console.Out.WriteLine("[Warning:Unity] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error:Unity] " + message);
         public static void LogException(Exception exception) => Console.Out.WriteLine("[Error:Unity] " + exception);
