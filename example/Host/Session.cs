@@ -63,7 +63,7 @@ namespace Host
         }
 
         /// <summary>A remote client, or a server with a remote client connected.</summary>
-        public bool Remote => _client || NetworkServer.connections.Count > (NetworkServer.localConnection != null ? 1 : 0);
+        private bool Remote => _client || NetworkServer.connections.Count > (NetworkServer.localConnection != null ? 1 : 0);
 
         public void Frames(int count)
         {
