@@ -54,6 +54,7 @@ namespace Gnomes.Tests.Jobs
             while (!client.WaitForExit((int)(Session.FrameSeconds * 1000)) && clock.Elapsed.TotalSeconds < 90) session.Frames(1);
             if (!client.HasExited) client.Kill(true);
             client.WaitForExit();
+            if (Directory.Exists(data)) Directory.Delete(data, true);
 
             string log;
             lock (output) log = output.ToString();
