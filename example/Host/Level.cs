@@ -161,7 +161,11 @@ namespace Host
             Manager.Wall.Stats = stats;
         }
 
-        /// <summary>Rock from x = -34 to -2.5 (voxels of 0.5 m), carved by the cave generator from two patterns.</summary>
+        /// <summary>
+        /// Rock from x = -34 to -2.5, carved by the cave generator from two patterns. Voxels of 0.25 m
+        /// under dig cells of 1 m: a broken cell is air 0.75 m round its centre, so neighbouring cells
+        /// make a passage a gnome walks through.
+        /// </summary>
         private DiggingManager BuildCave(GameObject managers)
         {
             var diggerGo = new GameObject("Digger");
@@ -171,14 +175,16 @@ namespace Host
             rock.SetMinMax(new Vector3(-34f, -6f, -20f), new Vector3(-2.5f, 10f, 20f));
             var pockets = new List<Bounds>
             {
-                // Voxels from y = 0 to 2 and 2 m across, inside whole dig cells (1 m).
-                new Bounds(new Vector3(-22f, 1f, 7f), new Vector3(2.5f, 2.5f, 2.5f)),
-                new Bounds(new Vector3(-26f, 1f, -7f), new Vector3(2.5f, 2.5f, 2.5f)),
+                // Air voxels from y = 0 to 1.25 (floor as the tunnel's) and 2.5 m across, up to the faces
+                // of whole dig cells: a broken cell beside one opens into it, and all of its air lies in
+                // the cells (y 0 and 1) a player standing inside has seen.
+                new Bounds(new Vector3(-22f, 0.6f, 7f), new Vector3(2.6f, 1.4f, 2.6f)),
+                new Bounds(new Vector3(-26f, 0.6f, -7f), new Vector3(2.6f, 1.4f, 2.6f)),
             };
             var ores = new List<(Bounds box, int texture)>();
             for (int t = 1; t <= 4; t++)
                 ores.Add((new Bounds(new Vector3(-6f - 3f * t, 1f, t % 2 == 0 ? 2f : -2f), new Vector3(1.5f, 2f, 1.5f)), t));
-            digger.Build(rock, 0.5f, 0, pockets, ores);
+            digger.Build(rock, 0.25f, 0, pockets, ores);
             Manager.DiggerSystem = digger;
 
             // The ground's height for the digger: the rock's top over the cave, 0 elsewhere.
@@ -191,7 +197,7 @@ namespace Host
             terrain.terrainData.SetHeights(0, 0, heights);
             Manager.Terrain = terrain;
 
-            // Floors at y = 0.25 (the top of the voxels at 0).
+            // Floors at y = -0.125 (the top of the voxels at -0.25).
             Pattern("CAVE_ENTRANCE", (new Vector3(-3f, 1.15f, 0f), new Vector3(4f, 2.8f, 3f)),
                 (new Vector3(-6f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)), (new Vector3(-8.5f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)),
                 (new Vector3(-11f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)));

@@ -68,6 +68,8 @@ namespace Digger.Modules.Core.Sources
     public class DiggerSystem : MonoBehaviour
     {
         public Dictionary<Vector3i, Chunk> chunks = new Dictionary<Vector3i, Chunk>();
+        private Chunk _lastChunk;
+        private int _lastX, _lastY, _lastZ, _lastCount;
         // Size of a voxel along each axis.
         public Vector3 HeightmapScale = Vector3.one;
         public int SizeOfMesh = 16;
@@ -84,25 +86,34 @@ namespace Digger.Modules.Core.Sources
                                           IList<Bounds> airPockets, IList<(Bounds box, int texture)> ores)
         {
             chunks.Clear();
+            _lastChunk = null;
             HeightmapScale = new Vector3(voxelSize, voxelSize, voxelSize);
             GridMin = VoxelOf(rock.min) - new Vector3Int(1, 1, 1);
             GridMax = VoxelOf(rock.max) + new Vector3Int(1, 1, 1);
+            int s = SizeOfMesh;
+            for (int cx = FloorDiv(GridMin.x, s); cx <= FloorDiv(GridMax.x, s); cx++)
+                for (int cy = FloorDiv(GridMin.y, s); cy <= FloorDiv(GridMax.y, s); cy++)
+                    for (int cz = FloorDiv(GridMin.z, s); cz <= FloorDiv(GridMax.z, s); cz++)
+                        chunks[new Vector3i(cx, cy, cz)] = new Chunk(this, new Vector3i(cx * s, cy * s, cz * s));
+            // Each box as the voxels it holds along each axis (its Contains test on the voxel positions).
+            var solidBox = Voxels(rock);
+            var pockets = new List<bool[][]>();
+            if (airPockets != null)
+                foreach (var pocket in airPockets) pockets.Add(Voxels(pocket));
+            var veins = new List<(bool[][] box, int texture)>();
+            if (ores != null)
+                foreach (var ore in ores) veins.Add((Voxels(ore.box), ore.texture));
             for (int x = GridMin.x; x <= GridMax.x; x++)
                 for (int y = GridMin.y; y <= GridMax.y; y++)
                     for (int z = GridMin.z; z <= GridMax.z; z++)
                     {
-                        var p = WorldOf(x, y, z);
-                        bool solid = rock.Contains(p);
-                        if (airPockets != null)
-                            foreach (var pocket in airPockets)
-                                if (pocket.Contains(p)) solid = false;
+                        int ix = x - GridMin.x, iy = y - GridMin.y, iz = z - GridMin.z;
+                        bool solid = In(solidBox, ix, iy, iz);
+                        foreach (var pocket in pockets)
+                            if (In(pocket, ix, iy, iz)) solid = false;
                         int texture = rockTexture;
-                        if (ores != null)
-                            foreach (var ore in ores)
-                                if (ore.box.Contains(p)) texture = ore.texture;
-                        int s = SizeOfMesh;
-                        var key = new Vector3i(FloorDiv(x, s), FloorDiv(y, s), FloorDiv(z, s));
-                        if (!chunks.ContainsKey(key)) chunks[key] = new Chunk(this, new Vector3i(key.x * s, key.y * s, key.z * s));
+                        foreach (var vein in veins)
+                            if (In(vein.box, ix, iy, iz)) texture = vein.texture;
                         TryGet(x, y, z, out var array, out int i);
                         array[i].Value = solid ? -voxelSize : voxelSize;
                         array[i].FirstTextureIndex = array[i].SecondTextureIndex = (uint)texture;
@@ -190,19 +201,52 @@ namespace Digger.Modules.Core.Sources
                                   Mathf.RoundToInt(l.z / HeightmapScale.z));
         }
 
-        // The array and index of a voxel; false when no chunk holds it (air).
+        // The array and index of a voxel; false when no chunk holds it (air). The last chunk found is
+        // kept while the chunk table keeps its size, as neighbouring voxels are mostly asked in a row.
         private bool TryGet(int x, int y, int z, out Voxel[] array, out int index)
         {
             int s = SizeOfMesh;
             array = null;
             index = 0;
-            if (!chunks.TryGetValue(new Vector3i(FloorDiv(x, s), FloorDiv(y, s), FloorDiv(z, s)), out var chunk)) return false;
+            int cx = FloorDiv(x, s), cy = FloorDiv(y, s), cz = FloorDiv(z, s);
+            Chunk chunk = _lastChunk;
+            if (chunk == null || cx != _lastX || cy != _lastY || cz != _lastZ || _lastCount != chunks.Count)
+            {
+                if (!chunks.TryGetValue(new Vector3i(cx, cy, cz), out chunk)) return false;
+                (_lastX, _lastY, _lastZ) = (cx, cy, cz);
+                _lastChunk = chunk;
+                _lastCount = chunks.Count;
+            }
             chunk.LazyLoad();
             array = chunk.VoxelChunk.VoxelArray;
             var o = chunk.VoxelPosition;
             index = ((x - o.x) * s + (y - o.y)) * s + (z - o.z);
             return true;
         }
+
+        // Per axis, whether the grid's voxels (from GridMin) lie within the box.
+        private bool[][] Voxels(Bounds box)
+        {
+            Vector3 o = transform.position, v = HeightmapScale, min = box.min, max = box.max;
+            return new[]
+            {
+                Axis(o.x, v.x, GridMin.x, GridMax.x, min.x, max.x), Axis(o.y, v.y, GridMin.y, GridMax.y, min.y, max.y),
+                Axis(o.z, v.z, GridMin.z, GridMax.z, min.z, max.z)
+            };
+        }
+
+        private static bool[] Axis(float origin, float size, int from, int to, float min, float max)
+        {
+            var inside = new bool[to - from + 1];
+            for (int i = 0; i < inside.Length; i++)
+            {
+                float p = origin + (from + i) * size;
+                inside[i] = p >= min && p <= max;
+            }
+            return inside;
+        }
+
+        private static bool In(bool[][] box, int x, int y, int z) => box[0][x] && box[1][y] && box[2][z];
 
         private static int FloorDiv(int a, int b) => a >= 0 ? a / b : (a - b + 1) / b;
     }

@@ -6,11 +6,11 @@ using UnityEngine;
 namespace Digger.Core
 {
     /// <summary>
-    /// Each rock voxel is a cube of one voxel size centred on the voxel. Rays walk the grid cell by
-    /// cell and hit the first rock cube they enter; like a one-sided mesh, a ray that starts inside
-    /// rock passes through it until it is back in air.
+    /// A mesh collider, as the chunks' are. Each rock voxel is a cube of one voxel size centred on the
+    /// voxel. Rays walk the grid cell by cell and hit the first rock cube they enter; like a one-sided
+    /// mesh, a ray that starts inside rock passes through it until it is back in air.
     /// </summary>
-    public class VoxelTerrainCollider : Collider
+    public class VoxelTerrainCollider : MeshCollider
     {
         public DiggerSystem Digger;
 
@@ -110,6 +110,8 @@ namespace Digger.Core
             if (maxDistance < float.MaxValue) maxR = Mathf.Min(maxR, Mathf.CeilToInt(maxDistance / cell) + 1);
             var best = maxDistance < float.MaxValue ? position : box.ClosestPoint(position);
             float bestDist = float.MaxValue;
+            var origin = Digger.transform.position;
+            var scale = Digger.HeightmapScale;
             // Shells of growing radius around the voxel; any voxel r shells out is at least (r - 1) cells from q.
             for (int r = 0; r <= maxR; r++)
             {
@@ -120,10 +122,10 @@ namespace Digger.Core
                         for (int z = c.z - r; z <= c.z + r; z += (Math.Abs(x - c.x) == r || Math.Abs(y - c.y) == r) ? 1 : 2 * r)
                         {
                             if (!Digger.IsSolid(x, y, z)) continue;
-                            var w = Digger.WorldOf(x, y, z);
-                            var p = new Vector3(Mathf.Clamp(position.x, w.x - half.x, w.x + half.x),
-                                                Mathf.Clamp(position.y, w.y - half.y, w.y + half.y),
-                                                Mathf.Clamp(position.z, w.z - half.z, w.z + half.z));
+                            float wx = origin.x + x * scale.x, wy = origin.y + y * scale.y, wz = origin.z + z * scale.z;
+                            var p = new Vector3(Mathf.Clamp(position.x, wx - half.x, wx + half.x),
+                                                Mathf.Clamp(position.y, wy - half.y, wy + half.y),
+                                                Mathf.Clamp(position.z, wz - half.z, wz + half.z));
                             float d = (p - position).sqrMagnitude;
                             if (d < bestDist)
                             {

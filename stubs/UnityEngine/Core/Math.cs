@@ -516,31 +516,32 @@ namespace UnityEngine
             get
             {
                 // Gauss-Jordan elimination with partial pivoting; singular matrices give zero.
-                var a = new float[4, 8];
+                // Row i, column j of [this | identity] is a[i * 8 + j].
+                Span<float> a = stackalloc float[32];
                 for (int i = 0; i < 4; i++)
                 {
-                    for (int j = 0; j < 4; j++) a[i, j] = this[i, j];
-                    a[i, 4 + i] = 1f;
+                    for (int j = 0; j < 4; j++) a[i * 8 + j] = this[i, j];
+                    a[i * 8 + 4 + i] = 1f;
                 }
                 for (int c = 0; c < 4; c++)
                 {
                     int p = c;
-                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                    if (Math.Abs(a[p, c]) < 1e-12f) return zero;
-                    for (int j = 0; j < 8; j++) (a[c, j], a[p, j]) = (a[p, j], a[c, j]);
-                    float d = a[c, c];
-                    for (int j = 0; j < 8; j++) a[c, j] /= d;
+                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r * 8 + c]) > Math.Abs(a[p * 8 + c])) p = r;
+                    if (Math.Abs(a[p * 8 + c]) < 1e-12f) return zero;
+                    for (int j = 0; j < 8; j++) (a[c * 8 + j], a[p * 8 + j]) = (a[p * 8 + j], a[c * 8 + j]);
+                    float d = a[c * 8 + c];
+                    for (int j = 0; j < 8; j++) a[c * 8 + j] /= d;
                     for (int r = 0; r < 4; r++)
                     {
-                        if (r == c || a[r, c] == 0f) continue;
-                        float f = a[r, c];
-                        for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j];
+                        if (r == c || a[r * 8 + c] == 0f) continue;
+                        float f = a[r * 8 + c];
+                        for (int j = 0; j < 8; j++) a[r * 8 + j] -= f * a[c * 8 + j];
                     }
                 }
                 var res = new Matrix4x4();
                 for (int i = 0; i < 4; i++)
                     for (int j = 0; j < 4; j++)
-                        res[i, j] = a[i, 4 + j];
+                        res[i, j] = a[i * 8 + 4 + j];
                 return res;
             }
         }

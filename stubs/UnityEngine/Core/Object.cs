@@ -24,7 +24,7 @@ namespace UnityEngine
         internal static readonly Dictionary<int, Object> Live = new Dictionary<int, Object>();
         // Live objects by type, rebuilt when an object was born or died since (LiveVersion).
         private static readonly Dictionary<Type, (int version, List<Object> all)> ByType = new Dictionary<Type, (int, List<Object>)>();
-        private static int LiveVersion;
+        internal static int LiveVersion;
 
         private int _id;
         private string _name = "";

@@ -13,6 +13,10 @@ namespace UnityEngine
         private Vector3 _localPosition;
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = Vector3.one;
+        // Bumped by every change of a pose or parent: matrices (and collider bounds) cached before it are stale.
+        internal static int Epoch;
+        private int _toWorldEpoch = -1, _toLocalEpoch = -1;
+        private Matrix4x4 _toWorld, _toLocal;
 
         internal Transform() { }
 
@@ -48,13 +52,14 @@ namespace UnityEngine
             Quaternion rot = rotation;
             _parent?._children.Remove(this);
             _parent = p;
+            Epoch++;
             p?._children.Add(this);
             if (worldPositionStays)
             {
                 position = pos;
                 rotation = rot;
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
-                _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+                localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             hasChanged = true;
         }
@@ -82,9 +87,15 @@ namespace UnityEngine
             return t;
         }
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; Changed(); } }
+        public Quaternion localRotation { get => _localRotation; set { _localRotation = value.normalized; Changed(); } }
+        public Vector3 localScale { get => _localScale; set { _localScale = value; Changed(); } }
+
+        private void Changed()
+        {
+            hasChanged = true;
+            Epoch++;
+        }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -108,11 +119,23 @@ namespace UnityEngine
         {
             get
             {
+                if (_toWorldEpoch == Epoch) return _toWorld;
                 Matrix4x4 local = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
-                return _parent != null ? _parent.localToWorldMatrix * local : local;
+                _toWorld = _parent != null ? _parent.localToWorldMatrix * local : local;
+                _toWorldEpoch = Epoch;
+                return _toWorld;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                if (_toLocalEpoch == Epoch) return _toLocal;
+                _toLocal = localToWorldMatrix.inverse;
+                _toLocalEpoch = Epoch;
+                return _toLocal;
+            }
+        }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));

@@ -1,5 +1,4 @@
 // Stand-in for Unity's Collider (UnityEngine): the shape queries that Physics asks every collider.
-using System;
 
 namespace UnityEngine
 {
@@ -75,17 +74,15 @@ namespace UnityEngine
             return enter <= exit;
         }
 
-        /// <summary>World bounds of a box given in some local frame.</summary>
-        internal static Bounds BoxBounds(Vector3 center, Vector3 half, Func<Vector3, Vector3> toWorld)
+        /// <summary>World bounds of a box given in some local frame: its centre carried over, and along each
+        /// world axis the reach of its half-extents through the absolute matrix row.</summary>
+        internal static Bounds BoxBounds(Vector3 center, Vector3 half, Matrix4x4 m)
         {
-            Vector3 first = toWorld(center - half);
-            var b = new Bounds(first, Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                b.Encapsulate(toWorld(center + new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y,
-                    (i & 4) == 0 ? -half.z : half.z)));
-            }
-            return b;
+            var extents = new Vector3(
+                Mathf.Abs(m.m00) * half.x + Mathf.Abs(m.m01) * half.y + Mathf.Abs(m.m02) * half.z,
+                Mathf.Abs(m.m10) * half.x + Mathf.Abs(m.m11) * half.y + Mathf.Abs(m.m12) * half.z,
+                Mathf.Abs(m.m20) * half.x + Mathf.Abs(m.m21) * half.y + Mathf.Abs(m.m22) * half.z);
+            return new Bounds(m.MultiplyPoint3x4(center), 2f * extents);
         }
 
         internal static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p)

@@ -6,24 +6,38 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
+        // The world bounds, kept while no transform moved and the box kept its shape.
+        private Bounds _bounds;
+        private int _boundsEpoch = -1;
+        private Vector3 _boundsCenter, _boundsSize;
+
         private Vector3 Half => new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z)) * 0.5f;
 
         public override Bounds bounds
         {
             get
             {
-                Transform t = transform;
-                return Shapes.BoxBounds(center, Half, t.TransformPoint);
+                if (_boundsEpoch != Transform.Epoch || !_boundsCenter.Equals(center) || !_boundsSize.Equals(size))
+                {
+                    _bounds = Shapes.BoxBounds(center, Half, transform.localToWorldMatrix);
+                    (_boundsEpoch, _boundsCenter, _boundsSize) = (Transform.Epoch, center, size);
+                }
+                return _bounds;
             }
         }
 
         public override bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
+            Bounds b = bounds;
+            // A ray that misses the world bounds misses the box.
+            if (!Shapes.Slab(ray.origin, ray.direction, b.min, b.max, out float near, out float far, out _)
+                || far < 0f || near > maxDistance) return false;
             Transform t = transform;
             // In the box's own frame a world distance along the ray keeps its parameter.
-            Vector3 o = t.InverseTransformPoint(ray.origin);
-            Vector3 d = t.InverseTransformPoint(ray.origin + ray.direction) - o;
+            Matrix4x4 toLocal = t.worldToLocalMatrix;
+            Vector3 o = toLocal.MultiplyPoint3x4(ray.origin);
+            Vector3 d = toLocal.MultiplyVector(ray.direction);
             if (!Shapes.Slab(o, d, center - Half, center + Half, out float enter, out _, out Vector3 face)
                 || enter < 0f || enter > maxDistance) return false;
             hitInfo = Hit(ray, enter, t.rotation * face);

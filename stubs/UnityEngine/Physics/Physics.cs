@@ -119,23 +119,39 @@ namespace UnityEngine
             return Copy(Sweep(All(), point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         }
 
-        internal static Collider[] All() => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
+        private static Collider[] _all = new Collider[0];
+        private static int _allVersion = -1;
+        private static readonly List<RaycastHit> Found = new List<RaycastHit>();
+
+        /// <summary>Every live collider, inactive ones too (the queries skip them); gathered again only when an
+        /// object was born or died since.</summary>
+        internal static Collider[] All()
+        {
+            if (_allVersion != Object.LiveVersion)
+            {
+                _all = Object.FindObjectsByType<Collider>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+                _allVersion = Object.LiveVersion;
+            }
+            return _all;
+        }
 
         private static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction triggers)
         {
-            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return false;
-            if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
-            if (!c.isTrigger) return true;
-            return triggers == QueryTriggerInteraction.Collide
-                || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            if (c == null || !c.enabled) return false;
+            if (c.isTrigger && triggers != QueryTriggerInteraction.Collide
+                && (triggers != QueryTriggerInteraction.UseGlobal || !queriesHitTriggers)) return false;
+            GameObject go = c.gameObject;
+            return (layerMask & (1 << go.layer)) != 0 && go.activeInHierarchy;
         }
 
         /// <summary>Every accepted collider hit by the ray (radius 0, through Collider.Raycast) or by the capsule
-        /// from point1 to point2 swept along direction; unsorted, as Unity's multi-hit queries.</summary>
+        /// from point1 to point2 swept along direction; unsorted, as Unity's multi-hit queries. The list is
+        /// reused by the next query.</summary>
         internal static List<RaycastHit> Sweep(Collider[] all, Vector3 point1, Vector3 point2, float radius, Vector3 direction,
             float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
-            var hits = new List<RaycastHit>();
+            var hits = Found;
+            hits.Clear();
             float length = direction.magnitude;
             if (length < 1e-6f) return hits;
             direction /= length;
@@ -176,11 +192,12 @@ namespace UnityEngine
         {
             best = default;
             bool any = false;
+            Bounds bounds = c.bounds;
             int n = Mathf.CeilToInt((point2 - point1).magnitude / radius);
             for (int i = 0; i <= n; i++)
             {
                 Vector3 origin = n == 0 ? point1 : Vector3.Lerp(point1, point2, (float)i / n);
-                if (SphereSweep(c, origin, radius, direction, maxDistance, out RaycastHit hit) && (!any || hit.distance < best.distance))
+                if (SphereSweep(c, bounds, origin, radius, direction, maxDistance, out RaycastHit hit) && (!any || hit.distance < best.distance))
                 {
                     best = hit;
                     any = true;
@@ -191,11 +208,10 @@ namespace UnityEngine
 
         /// <summary>Sphere tracing with the collider's ClosestPoint: steps by the free distance until the
         /// sphere touches. A sphere that already touches at the start hits at distance 0.</summary>
-        private static bool SphereSweep(Collider c, Vector3 origin, float radius, Vector3 direction, float maxDistance,
+        private static bool SphereSweep(Collider c, Bounds b, Vector3 origin, float radius, Vector3 direction, float maxDistance,
             out RaycastHit hit)
         {
             hit = default;
-            Bounds b = c.bounds;
             if (!Shapes.Slab(origin, direction, b.min - Vector3.one * radius, b.max + Vector3.one * radius,
                 out float enter, out float exit, out _)) return false;
             float t = Mathf.Max(enter, 0f), end = Mathf.Min(exit, maxDistance);
@@ -249,7 +265,7 @@ namespace UnityEngine
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             Quaternion inverse = Quaternion.Inverse(orientation);
-            Bounds area = Shapes.BoxBounds(Vector3.zero, halfExtents, p => center + orientation * p);
+            Bounds area = Shapes.BoxBounds(Vector3.zero, halfExtents, Matrix4x4.TRS(center, orientation, Vector3.one));
             Vector3 OnBox(Vector3 p) => center + orientation * Vector3.Min(Vector3.Max(inverse * (p - center), -halfExtents), halfExtents);
             return Copy(Overlap(area, center, OnBox, 0f, layerMask, queryTriggerInteraction), results);
         }
