@@ -12,8 +12,8 @@ namespace Host
     /// (x = -2) past the wall (x = 35) to x = 58, z from -25 to 25; the King, Forge, crafter,
     /// campfire, chest dwarf and player spawn between cave and wall; a block of diggable rock west
     /// of x = -2.5 with a tunnel (x = -1 to -12) into a room (x = -18 to -12), two closed air
-    /// pockets and ore; the managers; one local player with a pickaxe. Needs the server running
-    /// (its networked objects are spawned at once).
+    /// pockets and ore; the managers; one local player with a pickaxe. On the server its networked
+    /// objects are spawned at once; a remote client builds the same level as its own scene.
     /// </summary>
     public sealed class Level
     {
@@ -31,7 +31,7 @@ namespace Host
         private readonly GameObject _prefabs;
         private readonly List<GameObject> _networked = new List<GameObject>();
 
-        public Level()
+        public Level(string playerName = "Host")
         {
             // Templates live under an inactive root: they never run, clones of them do.
             _prefabs = new GameObject("Prefabs");
@@ -93,8 +93,13 @@ namespace Host
             Box(dwarf, new Vector3(0f, 0.45f, -2f), new Vector3(2f, 0.9f, 1f), "Default");
             dwarf.AddComponent<TreasureChestNPC>();
 
-            foreach (GameObject go in _networked) NetworkServer.Spawn(go);
-            BuildPlayer();
+            if (NetworkServer.active)
+                foreach (GameObject go in _networked) NetworkServer.Spawn(go);
+            Player = BuildPlayer("Player", playerName);
+            Camera = Player.fpsCameraTarget.GetComponent<Camera>();
+            Camera.tag = "MainCamera";
+            CameraManager.Instance.MainCamera = Camera;
+            if (NetworkServer.active) NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, Player.gameObject);
             game.SceneType = GameSceneType.LEVEL;
             game.IsInitialized = true;
             // Play starts in gameplay: the cursor hides.
@@ -161,7 +166,11 @@ namespace Host
             Manager.Wall.Stats = stats;
         }
 
-        /// <summary>Rock from x = -34 to -2.5 (voxels of 0.5 m), carved by the cave generator from two patterns.</summary>
+        /// <summary>
+        /// Rock from x = -34 to -2.5, carved by the cave generator from two patterns. Voxels of 0.25 m
+        /// under dig cells of 1 m: a broken cell is air 0.75 m round its centre, so neighbouring cells
+        /// make a passage a gnome walks through.
+        /// </summary>
         private DiggingManager BuildCave(GameObject managers)
         {
             var diggerGo = new GameObject("Digger");
@@ -171,14 +180,16 @@ namespace Host
             rock.SetMinMax(new Vector3(-34f, -6f, -20f), new Vector3(-2.5f, 10f, 20f));
             var pockets = new List<Bounds>
             {
-                // Voxels from y = 0 to 2 and 2 m across, inside whole dig cells (1 m).
-                new Bounds(new Vector3(-22f, 1f, 7f), new Vector3(2.5f, 2.5f, 2.5f)),
-                new Bounds(new Vector3(-26f, 1f, -7f), new Vector3(2.5f, 2.5f, 2.5f)),
+                // Air voxels from y = 0 to 1.25 (floor as the tunnel's) and 2.5 m across, up to the faces
+                // of whole dig cells: a broken cell beside one opens into it, and all of its air lies in
+                // the cells (y 0 and 1) a player standing inside has seen.
+                new Bounds(new Vector3(-22f, 0.6f, 7f), new Vector3(2.6f, 1.4f, 2.6f)),
+                new Bounds(new Vector3(-26f, 0.6f, -7f), new Vector3(2.6f, 1.4f, 2.6f)),
             };
             var ores = new List<(Bounds box, int texture)>();
             for (int t = 1; t <= 4; t++)
                 ores.Add((new Bounds(new Vector3(-6f - 3f * t, 1f, t % 2 == 0 ? 2f : -2f), new Vector3(1.5f, 2f, 1.5f)), t));
-            digger.Build(rock, 0.5f, 0, pockets, ores);
+            digger.Build(rock, 0.25f, 0, pockets, ores);
             Manager.DiggerSystem = digger;
 
             // The ground's height for the digger: the rock's top over the cave, 0 elsewhere.
@@ -191,7 +202,7 @@ namespace Host
             terrain.terrainData.SetHeights(0, 0, heights);
             Manager.Terrain = terrain;
 
-            // Floors at y = 0.25 (the top of the voxels at 0).
+            // Floors at y = -0.125 (the top of the voxels at -0.25).
             Pattern("CAVE_ENTRANCE", (new Vector3(-3f, 1.15f, 0f), new Vector3(4f, 2.8f, 3f)),
                 (new Vector3(-6f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)), (new Vector3(-8.5f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)),
                 (new Vector3(-11f, 1.15f, 0f), new Vector3(3f, 2.8f, 3f)));
@@ -231,9 +242,16 @@ namespace Host
             }
         }
 
-        private void BuildPlayer()
+        /// <summary>On the server: a remote client's player object, built as the local one.</summary>
+        public void AddRemotePlayer(NetworkConnectionToClient conn)
         {
-            var go = new GameObject("Player");
+            string name = "Client " + conn.connectionId;
+            NetworkServer.AddPlayerForConnection(conn, BuildPlayer(name, name).gameObject);
+        }
+
+        private FirstPersonController BuildPlayer(string objectName, string playerName)
+        {
+            var go = new GameObject(objectName);
             go.layer = LayerMask.NameToLayer("Player");
             go.transform.position = Spawn;
             go.AddComponent<NetworkIdentity>();
@@ -241,20 +259,18 @@ namespace Host
             body.center = Vector3.up * 0.9f;
             body.height = 1.8f;
             body.radius = 0.4f;
-            Camera = new GameObject("Main Camera").AddComponent<Camera>();
-            Camera.tag = "MainCamera";
-            Camera.transform.SetParent(go.transform, false);
-            Camera.transform.localPosition = Vector3.up * 1.6f;
-            CameraManager.Instance.MainCamera = Camera;
+            Transform camera = new GameObject("Main Camera").AddComponent<Camera>().transform;
+            camera.SetParent(go.transform, false);
+            camera.localPosition = Vector3.up * 1.6f;
 
             var settings = ScriptableObject.CreateInstance<FPSSettingsSO>();
             settings.diggableLayerMask = LayerMask.GetMask("DiggableTerrain");
             settings.interactorLayerMask = Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Player", "PlayerHitbox");
-            Player = go.AddComponent<FirstPersonController>();
-            Player.playerName = "Host";
-            Player.fpsCameraTarget = Camera.transform;
-            Player.FPSSettingsSO = settings;
-            Player.PlayerArchetypeSO = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
+            var player = go.AddComponent<FirstPersonController>();
+            player.playerName = playerName;
+            player.fpsCameraTarget = camera;
+            player.FPSSettingsSO = settings;
+            player.PlayerArchetypeSO = ScriptableObject.CreateInstance<PlayerArchetypeSO>();
             go.AddComponent<InventorySystem>();
             go.AddComponent<PlayerStats>();
             go.AddComponent<PlayerEquipment>().SpecialItemDataList.AddRange(new[] { Catalogue.Item("PickaxeTool"), Catalogue.Item("HORN") });
@@ -262,9 +278,9 @@ namespace Host
             go.AddComponent<FPSAudioPlayer>().networkedAudioDataSo = Catalogue.Sounds("PICKAXE_HIT_ORE", "PICKAXE_HIT_GEM",
                 "SWORD_HIT", "SWORD_USE_01", "SWORD_USE_02", "SWORD_USE_03", "BOW_SHOOT", "BOW_LOADING", "HORN_USE", "PICKUP_ITEM", "DRINK");
             var interaction = go.AddComponent<PlayerInteraction>();
-            interaction.raycastSource = Camera.transform;
+            interaction.raycastSource = camera;
             interaction.fpsSettingsSO = settings;
-            NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, go);
+            return player;
         }
 
         /// <summary>Turns the player towards a point (yaw) and its camera onto it.</summary>
