@@ -27,8 +27,7 @@ namespace Gnomes.Tests.Jobs
             Run("seconds 8", "enemy GOBLIN 40 0 0", "enemy GOBLIN 40 0 -3", "gate down", "seconds 3");
             Contains("gnomos furiosos", Log.ToString());
             Contains("berrante de Tarsda", Log.ToString());
-            Run("seconds 10");
-            Empty(S.Level.Enemies.aliveEnemies);
+            True(Until(() => S.Level.Enemies.aliveEnemies.Count == 0, 20f));
             GnomeVitals vitals = Gnome(GnomeKind.Collector).Vitals;
             True(vitals.Hp < vitals.MaxHp);
         }

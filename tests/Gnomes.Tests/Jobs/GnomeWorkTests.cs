@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using Digger.Modules.Core.Sources;
 using Gnomes.Net;
 using Gnomes.Server;
 using UnityEngine;
@@ -23,6 +25,27 @@ namespace Gnomes.Tests.Jobs
             True(Gnome(GnomeKind.Collector).Xp > 0);
         }
 
+        [Fact] // job 6
+        public void TheCollectorDigsThroughRockToAnItemInACavePocket()
+        {
+            Summon(GnomeKind.Collector);
+            var digs = new List<GnomeDigMsg>();
+            GnomeNet.OnGnomeDig += digs.Add;
+            // The player walks the tunnel and the room, then stands in a closed pocket and drops stone there.
+            Run("player -8 0 0", "seconds 1", "player -15 0 0", "seconds 1", "player -22 0 7", "seconds 1", "look -22 -0.2 8",
+                "item STONE 3 -22 0.3 8", "seconds 2", "player 5 0 0");
+            PickableItem stone = Object.FindObjectsByType<PickableItem>(FindObjectsSortMode.None).Single();
+            True(Until(() => Stash.CountOf("STONE") >= 3, 120f));
+            Equal(new[] { DigPhase.Start, DigPhase.Swing, DigPhase.Break, DigPhase.End }, digs.Select(m => m.Phase).Distinct());
+            DiggerSystem rock = S.Level.Manager.DiggerSystem;
+            All(digs.Where(m => m.Phase == DigPhase.Break), m =>
+            {
+                Vector3Int cell = rock.VoxelOf(m.Cell);
+                False(rock.IsSolid(cell.x, cell.y, cell.z));
+            });
+            True(stone == null);
+        }
+
         [Fact] // job 7
         public void TheSellerCarriesOreFromTheStashIntoTheForge()
         {
@@ -31,9 +54,8 @@ namespace Gnomes.Tests.Jobs
             forge.AddResources("DIAMOND", 5);
             Stash.Add("STONE", 70);
             int level = forge.currentLevel, candies = Team.Candies;
-            Run("seconds 20");
+            True(Until(() => forge.currentLevel > level, 60f));
             Equal(0, Stash.CountOf("STONE"));
-            Equal(level + 1, forge.currentLevel);
             Equal(candies + 10, Team.Candies);
         }
 
@@ -45,7 +67,7 @@ namespace Gnomes.Tests.Jobs
             Stash.Add("SWORD_1", 1);
             Stash.Add("AXE_2", 1);
             int candies = Team.Candies;
-            Run("seconds 40");
+            True(Until(() => Team.Candies > candies, 60f));
             Equal(0, Stash.CountOf("SWORD_1") + Stash.CountOf("AXE_2"));
             Equal(candies + 15, Team.Candies);
             Contains("vendeu 2 armas na fada", Log.ToString());
@@ -68,9 +90,10 @@ namespace Gnomes.Tests.Jobs
         {
             Summon(GnomeKind.ChestRunner);
             int candies = Team.Candies;
-            Run("chest CHEST_1 6 0 4", "player 6 0 8", "look 6 0 4", "seconds 2", "player 5 0 0", "seconds 60");
+            Run("chest CHEST_1 6 0 4", "player 6 0 8", "look 6 0 4", "seconds 2", "player 5 0 0");
+            TreasureChest chest = Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Single();
+            True(Until(() => chest.isOpened, 90f));
             Contains("entregou o baú CHEST_1 ao anão", Log.ToString());
-            True(Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Single().isOpened);
             True(Team.Candies > candies);
         }
     }

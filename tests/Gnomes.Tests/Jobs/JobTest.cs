@@ -90,6 +90,13 @@ namespace Gnomes.Tests.Jobs
         /// <summary>Whether an active object of this name is in the scene.</summary>
         protected static bool Exists(string name) => Named<Transform>(name) != null;
 
+        /// <summary>Runs the game in steps of a third of a second until <paramref name="done"/> holds or the time is up; returns it.</summary>
+        protected bool Until(Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 10 * Session.FrameSeconds) S.Frames(10);
+            return done();
+        }
+
         /// <summary>Runs command lines; returns what they printed.</summary>
         protected string Run(params string[] lines)
         {

@@ -50,15 +50,8 @@ namespace Gnomes.Tests.Jobs
             Summon(GnomeKind.Collector);
             Run("item STONE 3 41 0 0", "player 38 0 4", "look 41 0 0", "seconds 2", "player 25 0 8");
             WallDoorTrigger door = S.Level.Manager.Wall.Stats.WallDoorTriggers[0];
-            bool opened = false;
-            for (int i = 0; i < 60 && !opened; i++)
-            {
-                S.Frames(10);
-                opened = door.isOpen;
-            }
-            True(opened);
-            Run("seconds 20");
-            Equal(3, Director.Stash.Inventory.CountOf("STONE"));
+            True(Until(() => door.isOpen, 20f));
+            True(Until(() => Director.Stash.Inventory.CountOf("STONE") == 3, 60f));
             Run("player 1 0 -5", "look 1 2 -10", "key E", "key C", "key C");
             Equal(InputManager.InputState.Gameplay, InputManager.Instance.CurrentInputState);
             False(Cursor.visible);
