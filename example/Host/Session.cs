@@ -32,6 +32,8 @@ namespace Host
         public Session(string lang = "pt", int seed = 1, string dataDir = null, int port = 0, string server = null, bool plugin = true)
         {
             Engine.Reset();
+            // The level is the game's "Level" scene.
+            UnityEngine.SceneManagement.SceneManager.ActiveName = "Level";
             UnityEngine.Random.InitState(seed);
             Catedral.Lang.Pt = lang != "en";
             Engine.PersistentDataPath = dataDir ?? Path.Combine(Path.GetTempPath(), "GnomesHost");

@@ -9,17 +9,6 @@ namespace Gnomes.Tests.Jobs
     /// <summary>The gnomes in a fight: the gate's fall, their health and revives, the King's shield, the team's tomes.</summary>
     public class FightJobTests : JobTest
     {
-        [Fact] // job 23
-        public void GnomesGetHalfOfThePlayersTomeBonuses()
-        {
-            Summon(GnomeKind.Collector);
-            GnomeVitals vitals = Gnome(GnomeKind.Collector).Vitals;
-            float hp = vitals.MaxHp;
-            Run("give TOME_HP 2", "give TOME_ATTACK 1", "seconds 2");
-            Equal(hp * 1.4f, vitals.MaxHp, 3);
-            Equal(1.2f, TeamTomes.AttackMultiplier, 3);
-        }
-
         [Fact] // job 19
         public void WhenTheGateFallsTheGnomesBlowTheHornAndHuntTheMonsters()
         {
@@ -59,6 +48,17 @@ namespace Gnomes.Tests.Jobs
             Single(S.Level.Enemies.aliveEnemies);
             Run("wave", "frames 2");
             Equal((false, KingShield.MaxHp), (KingShield.Broken, KingShield.Hp));
+        }
+
+        [Fact] // job 23
+        public void GnomesGetHalfOfThePlayersTomeBonuses()
+        {
+            Summon(GnomeKind.Collector);
+            GnomeVitals vitals = Gnome(GnomeKind.Collector).Vitals;
+            float hp = vitals.MaxHp;
+            Run("give TOME_HP 2", "give TOME_ATTACK 1", "seconds 2");
+            Equal(hp * 1.4f, vitals.MaxHp, 3);
+            Equal(1.2f, TeamTomes.AttackMultiplier, 3);
         }
     }
 }

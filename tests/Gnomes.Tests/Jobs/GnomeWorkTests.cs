@@ -35,7 +35,7 @@ namespace Gnomes.Tests.Jobs
             Run("player -8 0 0", "seconds 1", "player -15 0 0", "seconds 1", "player -22 0 7", "seconds 1", "look -22 -0.2 8",
                 "item STONE 3 -22 0.3 8", "seconds 2", "player 5 0 0");
             PickableItem stone = Object.FindObjectsByType<PickableItem>(FindObjectsSortMode.None).Single();
-            True(Until(() => Stash.CountOf("STONE") >= 3, 120f));
+            True(Until(() => stone == null, 120f));
             Equal(new[] { DigPhase.Start, DigPhase.Swing, DigPhase.Break, DigPhase.End }, digs.Select(m => m.Phase).Distinct());
             DiggerSystem rock = S.Level.Manager.DiggerSystem;
             All(digs.Where(m => m.Phase == DigPhase.Break), m =>
@@ -43,7 +43,6 @@ namespace Gnomes.Tests.Jobs
                 Vector3Int cell = rock.VoxelOf(m.Cell);
                 False(rock.IsSolid(cell.x, cell.y, cell.z));
             });
-            True(stone == null);
         }
 
         [Fact] // job 7

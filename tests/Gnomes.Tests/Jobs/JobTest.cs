@@ -2,20 +2,19 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Gnomes.Net;
 using Gnomes.Server;
 using Host;
 using Mirror;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Gnomes.Tests.Jobs
 {
     /// <summary>
-    /// Each job test plays a fresh level of the host example: the plug-in loaded as at a process start
-    /// (its filters read from a file with everything selected), driven by the typed commands; <see cref="Log"/>
-    /// holds all it printed.
+    /// Each job test plays a fresh level of the host example, the plug-in loaded as at a process start, driven by
+    /// the typed commands (or the messages the plug-in's windows send); <see cref="Log"/> holds all it printed.
     /// </summary>
     public abstract class JobTest : IDisposable
     {
@@ -29,31 +28,36 @@ namespace Gnomes.Tests.Jobs
         protected JobTest()
         {
             Console.SetOut(Log);
-            Directory.CreateDirectory(Path.GetDirectoryName(FilterFile));
-            File.WriteAllText(FilterFile, "SellerExcludedOres=\nRunnerTomeChests=true\nRunnerItemChests=true\n" +
-                                          "RunnerExcludedRarities=\nCollectorExcludedCategories=\nCollectorExcludedRarities=\n");
+            ForgetFilters();
             S = NewSession();
             C = new Commands(S);
         }
 
-        /// <summary>The plug-in's settable statics as this process first saw them.</summary>
+        /// <summary>The plug-in's settable statics as this process first saw them (taken as the test assembly loads).</summary>
         private static readonly (FieldInfo Field, object Value)[] Statics = typeof(Plugin).Assembly.GetTypes()
             .Where(t => !t.ContainsGenericParameters)
             .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             .Where(f => !f.IsInitOnly && !f.IsLiteral)
             .Select(f => (f, f.GetValue(null))).ToArray();
 
-        /// <summary>
-        /// As a new process (a game loads the plug-in once): the plug-in's settable statics back to their first
-        /// values, and the filters load again from the file.
-        /// </summary>
-        protected Session NewSession()
+        [ModuleInitializer]
+        internal static void AtProcessStart() => RuntimeHelpers.RunClassConstructor(typeof(JobTest).TypeHandle);
+
+        /// <summary>As a new process would find them (a game loads the plug-in once): the plug-in's settable statics at their first values.</summary>
+        private static void FreshProcess()
         {
             foreach ((FieldInfo field, object value) in Statics) field.SetValue(null, value);
-            // The host's level is the game's "Level" scene (a rules test may have left another map).
-            SceneManager.ActiveName = "Level";
-            foreach ((string field, object value) in new[] { ("_initialized", (object)false), ("_filePath", null) })
-                typeof(GnomeFilters).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+        }
+
+        private static void ForgetFilters()
+        {
+            if (File.Exists(FilterFile)) File.Delete(FilterFile);
+        }
+
+        /// <summary>A new process's session; it reads the saved filters.</summary>
+        protected Session NewSession()
+        {
+            FreshProcess();
             return new Session(dataDir: Data);
         }
 
@@ -61,6 +65,8 @@ namespace Gnomes.Tests.Jobs
         {
             S.Dispose();
             Console.SetOut(_console);
+            FreshProcess();
+            ForgetFilters();
         }
 
         private protected static GnomeDirector Director => GnomeDirector.Instance;
@@ -78,7 +84,7 @@ namespace Gnomes.Tests.Jobs
         protected void ClickPicture(string texture, bool right = false)
         {
             Rect tile = Engine.Screen.Last(s => s.Texture == texture).Rect;
-            Run($"clickat {tile.center.x} {tile.center.y}" + (right ? " right" : ""), "frames 5");
+            Run(FormattableString.Invariant($"clickat {tile.center.x} {tile.center.y}") + (right ? " right" : ""), "frames 5");
         }
 
         /// <summary>Whether the last frame drew this text.</summary>

@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Gnomes.Net;
 using Gnomes.Server;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 using static Xunit.Assert;
 
@@ -20,6 +22,7 @@ namespace Gnomes.Tests.Jobs
             Contains("Gnomes: filtros — ", Log.ToString());
             Contains("Gnomes v0.7.0 carregado", Log.ToString());
             Equal(23, Patched());
+            NotNull(Mirror.Writer<GnomeStateMsg>.write);
             NotNull(S.Plugin.GetComponent<UI.ShopWindow>());
             NotNull(S.Plugin.GetComponent<World.GnomeDigFx>());
         }
@@ -28,10 +31,10 @@ namespace Gnomes.Tests.Jobs
         public void ALevelGetsTheFairyStashAndSleepingCollectorAndLosesThemAtItsEnd()
         {
             Contains("handlers do servidor registrados", Log.ToString());
-            UnityEngine.Vector3 fairy = Director.Fairy.transform.position;
-            True(UnityEngine.Vector3.Distance(fairy, Director.Stash.transform.position) < 4f);
+            Vector3 fairy = Director.Fairy.transform.position;
+            True(Vector3.Distance(fairy, Director.Stash.transform.position) < 4f);
             False(Director.Collector.Unlocked);
-            True(UnityEngine.Vector3.Distance(fairy, Director.Collector.transform.position) < 5f);
+            True(Vector3.Distance(fairy, Director.Collector.transform.position) < 5f);
             Contains("networked objects of the plug-in left: 0", Run("quit"));
         }
 
@@ -52,10 +55,13 @@ namespace Gnomes.Tests.Jobs
             Hats(GnomeKind.Collector);
             Team.AddCandies(200, "teste", "test", false);
             int candies = Team.Candies;
-            Run("player 1 0 -5", "look 1 2 -10", "key E", "click Tarsda", "frames 40", "click Entregar o chapéu", "frames 70");
+            var summons = new List<GnomeSummonMsg>();
+            GnomeNet.OnGnomeSummon += summons.Add;
+            Run("player 1 0 -5", "look 1 2 -10", "key E", "click Tarsda", "frames 10", "click Entregar o chapéu", "frames 70");
             True(Director.Collector.Unlocked);
             Equal(candies - 150, Team.Candies);
             Contains("Tarsda invocado", Log.ToString());
+            Equal(GnomeKind.Collector, Single(summons).Kind);
         }
 
         [Fact] // job 22
@@ -75,7 +81,7 @@ namespace Gnomes.Tests.Jobs
             Player.transform.position = NearFairy;
             GnomeNet.SendToServer(new GnomeFilterMsg { Field = FilterField.CollectorCategory, Selected = false, Category = (byte)CollectorCategory.Wood });
             S.Frames(1);
-            DoesNotContain("WOOD", File.ReadAllText(FilterFile));
+            False(File.Exists(FilterFile));
             Contains("23 before, 0 after", Run("quit"));
             Contains("CollectorExcludedCategories=WOOD", File.ReadAllText(FilterFile));
         }

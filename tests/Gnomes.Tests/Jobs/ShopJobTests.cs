@@ -9,7 +9,7 @@ using static Xunit.Assert;
 
 namespace Gnomes.Tests.Jobs
 {
-    /// <summary>The windows a player works in: the stash, the fairy shop's pages, the filters, a gnome's dialog.</summary>
+    /// <summary>The windows a player works in: the stash and the fairy shop's pages, the filters among them.</summary>
     public class ShopJobTests : JobTest
     {
         private static StashInventory Stash => Director.Stash.Inventory;

@@ -57,18 +57,21 @@ namespace Gnomes.Tests.Jobs
             False(Cursor.visible);
         }
 
+        /// <summary>The active objects under an effect's root.</summary>
+        private static int Parts(string root) => Named<Transform>(root)?.GetComponentsInChildren<Transform>().Length ?? 0;
+
         [Fact] // job 25
         public void TheEffectsBuildTheirObjectsWithoutErrors()
         {
             Summon(GnomeKind.Collector, GnomeKind.Seller);
-            Run("wave", "seconds 1");
-            True(Exists("Gnomes_LevelFx"));
-            Run("seconds 8", "enemy GOBLIN 10 0 -7", "gate down", "seconds 1");
-            True(Exists("Gnomes_Horn"));
-            Run("seconds 3");
-            True(Exists("Gnomes_CombatFx"));
-            Run("damage king 50", "frames 2");
-            True(Exists("Gnomes_KingShield"));
+            int sparks = Parts("Gnomes_LevelFx");
+            Run("wave", "frames 5");
+            True(Parts("Gnomes_LevelFx") > sparks);
+            // The fairy's first shield on the King.
+            True(Until(() => Exists("Gnomes_KingShield"), 10f));
+            Run("seconds 3", "enemy GOBLIN 10 0 -7", "gate down");
+            True(Until(() => Exists("Gnomes_Horn"), 3f));
+            True(Until(() => Exists("Gnomes_CombatFx"), 10f));
             True(Exists("Gnomes_FairyGarden") && Exists("Gnomes_MossCarpet"));
             DoesNotContain("[Warning", Log.ToString());
             DoesNotContain("[Error", Log.ToString());
