@@ -7,25 +7,26 @@ namespace Host
 {
     /// <summary>
     /// dotnet run --project example/Host -- [--lang pt|en] [--seed N] [--data DIR] [--script FILE]
-    ///     [--port N | --client 127.0.0.1:N] [--no-plugin]
+    ///     [--port N | --client 127.0.0.1:N] [--no-plugin | --other-version]
     /// Starts a session and runs one command a line from standard input or FILE. With --port (a host
     /// that takes remote clients) or --client (a remote client joining such a host), frames keep
     /// running in real time while no command is pending, so the network goes on between commands.
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage: Host [--lang pt|en] [--seed N] [--data DIR] [--script FILE] [--port N | --client 127.0.0.1:N] [--no-plugin]";
+        private const string Usage = "usage: Host [--lang pt|en] [--seed N] [--data DIR] [--script FILE] [--port N | --client 127.0.0.1:N] [--no-plugin | --other-version]";
 
         public static int Main(string[] args)
         {
             string lang = "pt", data = null, script = null, server = null;
             int seed = 1, port = 0;
-            bool plugin = true;
+            bool plugin = true, otherVersion = false;
             for (int i = 0; i < args.Length; i++)
             {
-                if (args[i] == "--no-plugin")
+                if (args[i] == "--no-plugin" || args[i] == "--other-version")
                 {
-                    plugin = false;
+                    plugin = args[i] != "--no-plugin";
+                    otherVersion = args[i] == "--other-version";
                     continue;
                 }
                 if (i + 1 >= args.Length)
@@ -49,7 +50,7 @@ namespace Host
             TextReader input = script != null ? new StreamReader(script) : Console.In;
             bool echo = script != null || Console.IsInputRedirected;
             bool networked = port > 0 || server != null;
-            using var session = new Session(lang, seed, data, port, server, plugin);
+            using var session = new Session(lang, seed, data, port, server, plugin, otherVersion);
             var commands = new Commands(session);
             var lines = new BlockingCollection<string>();
             Task.Run(() =>

@@ -15,6 +15,8 @@ namespace Host
     /// this process's client, and with a port above 0 also takes remote clients on 127.0.0.1:port;
     /// with a server address ("127.0.0.1:N") it joins that host as a remote client instead. While a
     /// remote peer is connected, frames keep to real time so both processes run at the same pace.
+    /// otherVersion makes the host act as one whose plug-in speaks another protocol: it drops the
+    /// clients' hello unanswered.
     /// Dispose quits the game and stops the network, so a new session can start.
     /// </summary>
     public sealed class Session : IDisposable
@@ -29,7 +31,8 @@ namespace Host
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private double _nextFrameAt;
 
-        public Session(string lang = "pt", int seed = 1, string dataDir = null, int port = 0, string server = null, bool plugin = true)
+        public Session(string lang = "pt", int seed = 1, string dataDir = null, int port = 0, string server = null, bool plugin = true,
+            bool otherVersion = false)
         {
             Engine.Reset();
             // The level is the game's "Level" scene.
@@ -62,6 +65,8 @@ namespace Host
                 NetworkServer.ReplaceHandler<AddPlayerMessage>((conn, msg) => Level.AddRemotePlayer(conn));
             }
             Frames(2);
+            // The plug-in registered its server handlers in those frames.
+            if (otherVersion) NetworkServer.ReplaceHandler<Gnomes.Net.GnomeHelloMsg>((conn, msg) => { }, false);
         }
 
         /// <summary>A remote client, or a server with a remote client connected.</summary>

@@ -31,6 +31,30 @@ namespace Gnomes.Tests.Jobs
             string script = $"frames 30\nobjects Gnomes_\nplayer {s.x:0.##} 0 {s.z + 2f:0.##}\nlook {s.x:0.##} 0.5 {s.z:0.##}\n" +
                             "key E\nseconds 2\nclick 5\nseconds 2\nquit\n";
 
+            string log = RunClient(session, port, script);
+            Contains("Gnomes: o host confirmou o protocolo", log);
+            foreach (string spawned in new[] { "Gnomes_Fairy", "Gnomes_Stash", "Gnomes_Gnome_Collector" })
+                Matches(spawned + @" \(.*\) active net id \d+", log);
+            Contains("clicked Label \"5\"", log);
+            // The take reached the host: the stack went from the stash into the client's player there.
+            Equal(0, stash.CountOf("STONE"));
+        }
+
+        /// <summary>A host whose plug-in speaks another protocol drops the hello: the client warns.</summary>
+        [Fact]
+        public void ClientOfAHostOfAnotherVersionWarns()
+        {
+            int port = FreePort();
+            using var session = new Session(port: port, otherVersion: true);
+            string log = RunClient(session, port, "seconds 12\nquit\n");
+            Contains("o host não confirmou o protocolo do mod", log);
+            DoesNotContain("o host confirmou o protocolo", log);
+        }
+
+        /// <summary>Runs a host-example client process against the session's port; the session runs
+        /// its frames meanwhile. Returns what the client printed.</summary>
+        private static string RunClient(Session session, int port, string script)
+        {
             var output = new StringBuilder();
             string data = Path.Combine(Path.GetTempPath(), "GnomesRemoteClient" + port);
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -55,15 +79,7 @@ namespace Gnomes.Tests.Jobs
             if (!client.HasExited) client.Kill(true);
             client.WaitForExit();
             if (Directory.Exists(data)) Directory.Delete(data, true);
-
-            string log;
-            lock (output) log = output.ToString();
-            Contains("Gnomes: o host confirmou o protocolo", log);
-            foreach (string spawned in new[] { "Gnomes_Fairy", "Gnomes_Stash", "Gnomes_Gnome_Collector" })
-                Matches(spawned + @" \(.*\) active net id \d+", log);
-            Contains("clicked Label \"5\"", log);
-            // The take reached the host: the stack went from the stash into the client's player there.
-            Equal(0, stash.CountOf("STONE"));
+            lock (output) return output.ToString();
         }
 
         private static int FreePort()
