@@ -58,6 +58,12 @@ namespace Gnomes.World
         {
             public Mesh Near, Far;
             public Material Material;
+
+            public void Out(out Mesh mesh, out Material material)
+            {
+                mesh = Near;
+                material = Material;
+            }
         }
 
         private static readonly Dictionary<string, Part> Cache = new Dictionary<string, Part>();
@@ -149,7 +155,7 @@ namespace Gnomes.World
 
         private static int Stage(int stage) => Mathf.Clamp(stage, 1, 3);
 
-        // Stage 2 (top level) and 3 (fury) are the same model, larger.
+        // Stage 2 (top level) and 3 (fury) are the stage-1 model, 15 % larger a stage (fury with red eyes).
         private static float StageScale(int stage) => 1f + 0.15f * (Stage(stage) - 1);
 
         private static float Side(bool right) => right ? -1f : 1f;
@@ -185,9 +191,8 @@ namespace Gnomes.World
             stage = Stage(stage);
             Part p = Get("Gnome" + stage + "_" + kind + "_" + part, GnomeVoxel * StageScale(stage),
                 part == GnomePart.HatGlow ? Opt.Glow | Opt.Lod : Opt.Lod, () => Gnome(kind, part, stage));
-            full = p.Near;
             far = p.Far;
-            material = p.Material;
+            p.Out(out full, out material);
         }
 
         public static bool GnomeStageReady(int stage) => StageWarm[Stage(stage)];
@@ -205,14 +210,12 @@ namespace Gnomes.World
             out Material glowMaterial)
         {
             // The hat as it sits on a stage-1 gnome; HatMeshDrop brings its brim down to 0.
-            Part p = Get("Hat_" + kind, GnomeVoxel, Opt.None, () =>
+            Get("Hat_" + kind, GnomeVoxel, Opt.None, () =>
             {
                 var m = new VoxelModel(16, 30, 16);
                 Hat(m, HatColors[(int)kind]);
                 return m;
-            });
-            hat = p.Near;
-            hatMaterial = p.Material;
+            }).Out(out hat, out hatMaterial);
             GetGnomePart(1, kind, GnomePart.HatGlow, out glow, out _, out glowMaterial);
         }
 
@@ -269,9 +272,8 @@ namespace Gnomes.World
         {
             bool glow = part == StashPart.BodyGlow || part == StashPart.LidGlow;
             Part p = Get("Stash_" + part, StashVoxel, glow ? Opt.Glow | Opt.Lod : Opt.Lod, () => Stash(part));
-            near = p.Near;
             far = p.Far;
-            material = p.Material;
+            p.Out(out near, out material);
         }
 
         // One 41×51×41 grid for all four parts: body y 0-35, lid y 36-50, glow pieces on the
@@ -309,59 +311,34 @@ namespace Gnomes.World
         }
 
         /// <summary>Carried chest body: 16×10×11 blocks of 0.07; the lid adds 6 blocks on top.</summary>
-        public static void GetWoodChest(out Mesh mesh, out Material material)
+        public static void GetWoodChest(out Mesh mesh, out Material material) => Get("WoodChest", ChestVoxel, Opt.None, () =>
         {
-            Part p = Get("WoodChest", ChestVoxel, Opt.None, () =>
-            {
-                var m = new VoxelModel(16, 10, 11);
-                m.Fill(0, 0, 0, 15, 9, 10, Wood);
-                m.Fill(0, 0, 0, 15, 0, 10, Iron);
-                m.Fill(0, 9, 0, 15, 9, 10, Iron);
-                m.Fill(7, 5, 0, 8, 7, 0, Gold);
-                return m;
-            });
-            mesh = p.Near;
-            material = p.Material;
-        }
+            var m = new VoxelModel(16, 10, 11);
+            m.Fill(0, 0, 0, 15, 9, 10, Wood);
+            m.Fill(0, 0, 0, 15, 0, 10, Iron);
+            m.Fill(0, 9, 0, 15, 9, 10, Iron);
+            m.Fill(7, 5, 0, 8, 7, 0, Gold);
+            return m;
+        }).Out(out mesh, out material);
 
         /// <summary>Carried chest lid, pivot at its bottom centre (the body's top centre).</summary>
-        public static void GetWoodChestLid(out Mesh mesh, out Material material)
+        public static void GetWoodChestLid(out Mesh mesh, out Material material) => Get("WoodChestLid", ChestVoxel, Opt.None, () =>
         {
-            Part p = Get("WoodChestLid", ChestVoxel, Opt.None, () =>
-            {
-                var m = new VoxelModel(16, 6, 11);
-                m.Fill(0, 0, 0, 15, 3, 10, Wood);
-                m.Fill(0, 4, 1, 15, 5, 9, Wood);
-                m.Fill(0, 0, 0, 15, 0, 10, Iron);
-                m.Fill(7, 0, 0, 8, 1, 0, Gold);
-                return m;
-            });
-            mesh = p.Near;
-            material = p.Material;
-        }
+            var m = new VoxelModel(16, 6, 11);
+            m.Fill(0, 0, 0, 15, 3, 10, Wood);
+            m.Fill(0, 4, 1, 15, 5, 9, Wood);
+            m.Fill(0, 0, 0, 15, 0, 10, Iron);
+            m.Fill(7, 0, 0, 8, 1, 0, Gold);
+            return m;
+        }).Out(out mesh, out material);
 
         // ---------------------------------------------------------------- fairy
 
-        public static void GetFairyBody(out Mesh mesh, out Material material)
-        {
-            Part p = FairyBody();
-            mesh = p.Near;
-            material = p.Material;
-        }
+        public static void GetFairyBody(out Mesh mesh, out Material material) => FairyBody().Out(out mesh, out material);
 
-        public static void GetFairyWing(out Mesh mesh, out Material material)
-        {
-            Part p = FairyWing();
-            mesh = p.Near;
-            material = p.Material;
-        }
+        public static void GetFairyWing(out Mesh mesh, out Material material) => FairyWing().Out(out mesh, out material);
 
-        public static void GetFairyCore(out Mesh mesh, out Material material)
-        {
-            Part p = FairyCore();
-            mesh = p.Near;
-            material = p.Material;
-        }
+        public static void GetFairyCore(out Mesh mesh, out Material material) => FairyCore().Out(out mesh, out material);
 
         /// <summary>The half-resolution meshes of body, wing and core.</summary>
         public static void GetFairyLod(out Mesh body, out Mesh wing, out Mesh core)
@@ -445,12 +422,8 @@ namespace Gnomes.World
             size = max - min;
         }
 
-        public static void GetFairySparkle(out Mesh mesh, out Material material)
-        {
-            Part p = Get("FairySparkle", 0.02f, Opt.Glow | Opt.Centre, () => Plus(White));
-            mesh = p.Near;
-            material = p.Material;
-        }
+        public static void GetFairySparkle(out Mesh mesh, out Material material) =>
+            Get("FairySparkle", 0.02f, Opt.Glow | Opt.Centre, () => Plus(White)).Out(out mesh, out material);
 
         /// <summary>Texel centre of a firefly colour in the dot atlas: hue across, glow level up.</summary>
         public static Vector2 FairyDotUv(int hue, int level) => new Vector2((hue + 0.5f) / 16f, (level + 0.5f) / 16f);
@@ -498,9 +471,7 @@ namespace Gnomes.World
         public static void GetGardenPlant(int variant, out Mesh mesh, out Material material)
         {
             variant = Mathf.Clamp(variant, 0, 6);
-            Part p = Get("Plant" + variant, PlantVoxel, Opt.None, () => Plant(variant));
-            mesh = p.Near;
-            material = p.Material;
+            Get("Plant" + variant, PlantVoxel, Opt.None, () => Plant(variant)).Out(out mesh, out material);
         }
 
         private static VoxelModel Plant(int variant)

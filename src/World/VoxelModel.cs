@@ -130,9 +130,6 @@ namespace Gnomes.World
                     }
         }
 
-        /// <summary>The palette texture of this model (point-filtered, no mipmaps).</summary>
-        public Texture2D BuildAtlas(string name) => PaletteTexture(_palette, name);
-
         /// <summary>
         /// The mesh of the visible faces and its palette texture. The mesh stays readable unless
         /// markNoLongerReadable is set, which uploads it and frees the CPU copy.
@@ -154,7 +151,7 @@ namespace Gnomes.World
             mesh.RecalculateBounds();
             if (markNoLongerReadable)
                 mesh.UploadMeshData(true);
-            atlas = BuildAtlas(name + "_Atlas");
+            atlas = PaletteTexture(_palette, name + "_Atlas");
             return mesh;
         }
 
