@@ -57,8 +57,8 @@ namespace Gnomes.World
         {
             int i = (int)icon;
             // The three steps are prime to 11, 7 and 5, so every icon gets its own colour.
-            return Icons[i] != null ? Icons[i]
-                : Icons[i] = Flat("Icon." + icon, 16, 16, new Color(0.35f + 0.065f * (i * 37 % 11), 0.35f + 0.108f * (i * 53 % 7), 0.35f + 0.16f * (i * 29 % 5)));
+            return Art(ref Icons[i], "Icon." + icon, 16, 16,
+                new Color(0.35f + 0.065f * (i * 37 % 11), 0.35f + 0.108f * (i * 53 % 7), 0.35f + 0.16f * (i * 29 % 5)));
         }
 
         public static Sprite Chest => Whole(ref _chest, "PixelArt.Chest", 14, 14, new Color(0.62f, 0.4f, 0.2f));
@@ -68,7 +68,7 @@ namespace Gnomes.World
         public static Texture2D ExclaimBadge => Art(ref _exclaimBadge, "PixelArt.ExclaimBadge", 14, 14, new Color(1f, 0.78f, 0.2f));
         public static Texture2D Exclaim => Art(ref _exclaim, "PixelArt.Exclaim", 9, 20, new Color(1f, 0.86f, 0.35f));
         // The chain is tiled along its length: one repeat is 54 px.
-        public static Texture2D Chain => _chain != null ? _chain : _chain = Flat("PixelArt.Chain", 54, 30, new Color(0.55f, 0.56f, 0.6f), TextureWrapMode.Repeat);
+        public static Texture2D Chain => Art(ref _chain, "PixelArt.Chain", 54, 30, new Color(0.55f, 0.56f, 0.6f), TextureWrapMode.Repeat);
         public static Texture2D ChainAnchor => Art(ref _chainAnchor, "PixelArt.ChainAnchor", 30, 30, new Color(0.4f, 0.41f, 0.45f));
         // The padlock is drawn at 5 px per art pixel: the shackle 80x70, the body 120x100.
         public static Texture2D LockShackle => Art(ref _shackle, "PixelArt.LockShackle", 16, 14, new Color(0.72f, 0.74f, 0.78f));
@@ -99,16 +99,14 @@ namespace Gnomes.World
         public static Texture2D HatIcon(GnomeKind kind, bool knocked = false)
         {
             int k = Kind(kind), i = k * 2 + (knocked ? 1 : 0);
-            return Hats[i] != null ? Hats[i]
-                : Hats[i] = Flat("Hat." + kind + (knocked ? ".Knocked" : ""), 12, 12, knocked ? Grey(HatMain[k]) : HatMain[k]);
+            return Art(ref Hats[i], "Hat." + kind + (knocked ? ".Knocked" : ""), 12, 12, knocked ? Grey(HatMain[k]) : HatMain[k]);
         }
 
         /// <summary>The hat as an item; dim while the team does not own it.</summary>
         public static Texture2D HatItemIcon(GnomeKind kind, bool dim)
         {
             int k = Kind(kind), i = k * 2 + (dim ? 1 : 0);
-            return HatItems[i] != null ? HatItems[i]
-                : HatItems[i] = Flat("HatItem." + kind + (dim ? ".Dim" : ""), 12, 12, dim ? Grey(HatBand[k]) : HatBand[k]);
+            return Art(ref HatItems[i], "HatItem." + kind + (dim ? ".Dim" : ""), 12, 12, dim ? Grey(HatBand[k]) : HatBand[k]);
         }
 
         /// <summary>The hat item as a sprite, for the game's compass.</summary>
@@ -145,8 +143,8 @@ namespace Gnomes.World
             return new Color(v, v, v);
         }
 
-        private static Texture2D Art(ref Texture2D slot, string name, int w, int h, Color color)
-            => slot != null ? slot : slot = Flat(name, w, h, color);
+        private static Texture2D Art(ref Texture2D slot, string name, int w, int h, Color color,
+            TextureWrapMode wrap = TextureWrapMode.Clamp) => slot != null ? slot : slot = Flat(name, w, h, color, wrap);
 
         // A sprite that owns its whole texture.
         private static Sprite Whole(ref Sprite slot, string name, int w, int h, Color color)
