@@ -46,17 +46,17 @@ namespace Gnomes.Server
         public static float OreXp(Rarity rarity)
         {
             int[] tenths = Plugin.CollectorXpTenthsPerOreByRarity;
-            return tenths == null || tenths.Length == 0 ? 0f : tenths[Mathf.Clamp((int)rarity, 0, tenths.Length - 1)] / 10f;
+            return tenths == null || tenths.Length == 0 ? 0f : TeamProgress.ByRarity(tenths, rarity) / 10f;
         }
 
         private const float StashWaitSeconds = 0.9f;
         private const float LookHeight = 0.25f;
 
-        public readonly List<StashInventory.Stack> Carried = new List<StashInventory.Stack>();
+        private readonly List<StashInventory.Stack> _carried = new List<StashInventory.Stack>();
 
-        public override int CarriedCount => Carried.Count;
+        public override int CarriedCount => _carried.Count;
         public override int CarrySlots => BackpackSlots;
-        public override string CarriedItemId => Carried.Count > 0 ? Carried[Carried.Count - 1].Id : null;
+        public override string CarriedItemId => _carried.Count > 0 ? _carried[_carried.Count - 1].Id : null;
         /// <summary>Only once it stands at the Stash putting the load in: the lid opens.</summary>
         public override bool IsDepositing => State == GnomeState.Returning && _stashWait >= 0f;
         public override PickableItem CurrentItemTarget => _target;
@@ -161,7 +161,7 @@ namespace Gnomes.Server
         }
 
         public override void FillBackpack(BackpackContent content) =>
-            content.AddStacks(Carried, CarrySlots);
+            content.AddStacks(_carried, CarrySlots);
 
         // ---- Dig hooks ----------------------------------------------------
 
@@ -228,7 +228,7 @@ namespace Gnomes.Server
             bool pending = false;
             if (room && PickTarget(rarity, out pending))
                 return;
-            if (Carried.Count > 0 && Stash != null)
+            if (_carried.Count > 0 && Stash != null)
             {
                 // Lingers a moment where it picked while something collectable lies close or is
                 // still being checked, then takes the load home.
@@ -458,7 +458,7 @@ namespace Gnomes.Server
             _xpTenths %= 10;
             if (Plugin.VerboseLog)
                 Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} pegou {count} {id}" + (extra > 0 ? $" (+{extra} em dobro)" : "")
-                    + $" ({Carried.Count}/{CarrySlots} espaços).");
+                    + $" ({_carried.Count}/{CarrySlots} espaços).");
             return true;
         }
 
@@ -495,7 +495,7 @@ namespace Gnomes.Server
 
         private void TickReturning(float dt)
         {
-            if (Carried.Count == 0 || Stash == null || Stash.Inventory == null)
+            if (_carried.Count == 0 || Stash == null || Stash.Inventory == null)
             {
                 SetState(GnomeState.Idle);
                 return;
@@ -514,24 +514,24 @@ namespace Gnomes.Server
             int stored = StoreCarried();
             if (Plugin.VerboseLog)
                 Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} guardou {stored} itens no baú.");
-            if (Carried.Count == 0)
+            if (_carried.Count == 0)
             {
                 SetState(GnomeState.Idle);
                 return;
             }
             SetState(GnomeState.StashFull);
-            Plugin.Log.LogInfo($"Gnomes: baú dos gnomos cheio; {GnomeNet.KindName(Kind)} espera com {Carried.Count} pilhas na mochila.");
+            Plugin.Log.LogInfo($"Gnomes: baú dos gnomos cheio; {GnomeNet.KindName(Kind)} espera com {_carried.Count} pilhas na mochila.");
         }
 
         /// <summary>Waits at the Stash until some of the load fits again.</summary>
         private void TickStashFull(float dt)
         {
-            if (Carried.Count == 0 || Stash == null || Stash.Inventory == null)
+            if (_carried.Count == 0 || Stash == null || Stash.Inventory == null)
             {
                 SetState(GnomeState.Idle);
                 return;
             }
-            foreach (var st in Carried)
+            foreach (var st in _carried)
             {
                 if (Stash.Inventory.HasRoomFor(st.Id))
                 {
@@ -546,18 +546,18 @@ namespace Gnomes.Server
         private int StoreCarried()
         {
             int stored = 0;
-            for (int i = 0; i < Carried.Count;)
+            for (int i = 0; i < _carried.Count;)
             {
-                StashInventory.Stack st = Carried[i];
+                StashInventory.Stack st = _carried[i];
                 int left = Stash.Inventory.Add(st.Id, st.Count);
                 stored += st.Count - left;
                 if (left <= 0)
                 {
-                    Carried.RemoveAt(i);
+                    _carried.RemoveAt(i);
                     continue;
                 }
                 st.Count = left;
-                Carried[i] = st;
+                _carried[i] = st;
                 i++;
             }
             return stored;
@@ -567,9 +567,9 @@ namespace Gnomes.Server
 
         private bool HasRoom()
         {
-            if (Carried.Count < CarrySlots)
+            if (_carried.Count < CarrySlots)
                 return true;
-            foreach (var st in Carried)
+            foreach (var st in _carried)
             {
                 if (st.Count < StackLimitFor(st.Id))
                     return true;
@@ -589,12 +589,12 @@ namespace Gnomes.Server
         {
             int limit = StackLimitFor(id);
             long room = 0;
-            foreach (var st in Carried)
+            foreach (var st in _carried)
             {
                 if (st.Id == id && st.Count < limit)
                     room += limit - st.Count;
             }
-            room += (long)Mathf.Max(0, CarrySlots - Carried.Count) * limit;
+            room += (long)Mathf.Max(0, CarrySlots - _carried.Count) * limit;
             return (int)Math.Min(room, 1073741824L);
         }
 
@@ -602,20 +602,20 @@ namespace Gnomes.Server
         private void AddCarried(string id, int count)
         {
             int limit = StackLimitFor(id);
-            for (int i = 0; i < Carried.Count && count > 0; i++)
+            for (int i = 0; i < _carried.Count && count > 0; i++)
             {
-                StashInventory.Stack st = Carried[i];
+                StashInventory.Stack st = _carried[i];
                 if (st.Id != id || st.Count >= limit)
                     continue;
                 int n = Mathf.Min(limit - st.Count, count);
                 st.Count += n;
                 count -= n;
-                Carried[i] = st;
+                _carried[i] = st;
             }
             while (count > 0)
             {
                 int n = Mathf.Min(limit, count);
-                Carried.Add(new StashInventory.Stack { Id = id, Count = n });
+                _carried.Add(new StashInventory.Stack { Id = id, Count = n });
                 count -= n;
             }
         }
