@@ -26,7 +26,6 @@ namespace Gnomes.Server
         private static readonly Predicate<TreasureChest> Gone = c => c == null;
 
         private readonly List<TreasureChest> _carried = new List<TreasureChest>();
-        private string _carriedIds;
         private ChestRoutes _routes;
         private GnomeNav<TreasureChest> _nav;
         private GnomeNav<TreasureChest>.TakeFrom _takeFrom;
@@ -46,7 +45,8 @@ namespace Gnomes.Server
         private int Capacity => UpgradeConfig.ChestCapacityFor(ChestCapacityLevel);
         public override int CarriedCount => _carried.Count;
         /// <summary>The carried chests' ids, comma-separated, for the miniatures on its head.</summary>
-        public override string CarriedItemId => _carriedIds;
+        public override string CarriedItemId =>
+            _carried.Count > 0 ? string.Join(",", _carried.ConvertAll(c => c.SyncCarriableID)) : null;
         public override float LevelSpeedMultiplier => ChestRunnerConfig.LevelSpeedMultiplier(Level);
         protected override float TemporarySpeedMultiplier => IsCarrying ? ChestRunnerConfig.CarrySpeedMultiplier : 1f;
         private int MaxRarity => RarityForLevel(Level);
@@ -63,8 +63,7 @@ namespace Gnomes.Server
         protected override void TickWork(float dt)
         {
             _routes.Tick();
-            if (_carried.RemoveAll(Gone) > 0)
-                CarriedChanged();
+            _carried.RemoveAll(Gone);
             switch (State)
             {
                 case GnomeState.Idle: TickIdle(dt); break;
@@ -104,7 +103,6 @@ namespace Gnomes.Server
             if (n > 0)
                 Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} caiu e deixou {n} baú(s) no chão.");
             _carried.Clear();
-            CarriedChanged();
             _nextScan = 0f;
         }
 
@@ -334,7 +332,6 @@ namespace Gnomes.Server
             Vector3 p = chest.transform.position;
             chest.transform.position = new Vector3(p.x, ParkY, p.z);
             _carried.Add(chest);
-            CarriedChanged();
             if (Plugin.VerboseLog)
                 Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} pegou o baú {chest.SyncCarriableID} ({_carried.Count}/{Capacity}).");
             return true;
@@ -381,7 +378,6 @@ namespace Gnomes.Server
         {
             TreasureChest chest = _carried[0];
             _carried.RemoveAt(0);
-            CarriedChanged();
             // On the table: the top surface over the dwarf's spot.
             Vector3 top = npc.transform.position;
             chest.transform.position = ItemScanner.GroundUnder(top + Vector3.up * 2f, 3f, out Vector3 surface) ? surface : top;
@@ -407,13 +403,6 @@ namespace Gnomes.Server
             Vector3 f = npc.transform.forward;
             f.y = 0f;
             return npc.transform.position + (f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward) * StandDistance;
-        }
-
-        private void CarriedChanged()
-        {
-            _carriedIds = null;
-            foreach (TreasureChest chest in _carried)
-                _carriedIds = _carriedIds == null ? chest.SyncCarriableID : _carriedIds + "," + chest.SyncCarriableID;
         }
     }
 }
