@@ -300,22 +300,9 @@ namespace Gnomes.Server
                 <= ChestRunnerConfig.ExtraDetour;
         }
 
-        /// <summary>Another place to stand if the rules know one; otherwise the chest is backed off.</summary>
         private void Missed(TreasureChest chest, string why)
         {
-            var rules = _routes.Rules;
-            if (rules.TryAlternativeReach(chest))
-            {
-                _routes.Forget(chest);
-                if (Plugin.VerboseLog)
-                    Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} {why} em {rules.Label(chest)}; tenta de outro lugar.");
-            }
-            else
-            {
-                float retry = rules.MarkUnreachable(chest);
-                if (Plugin.VerboseLog)
-                    Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} {why} em {rules.Label(chest)}; tenta de novo em {retry:0} s.");
-            }
+            _routes.Missed(chest, Kind, why);
             SetState(IsCarrying ? GnomeState.FetchingChest : GnomeState.Idle);
         }
 

@@ -419,22 +419,9 @@ namespace Gnomes.Server
             }
         }
 
-        /// <summary>Another place to stand if the rules know one; otherwise the item is backed off.</summary>
         private void Missed(PickableItem item, string why)
         {
-            var rules = _routes.Rules;
-            if (rules.TryAlternativeReach(item))
-            {
-                _routes.Forget(item);
-                if (Plugin.VerboseLog)
-                    Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} {why} em {rules.Label(item)}; tenta de outro lugar.");
-            }
-            else
-            {
-                float retry = rules.MarkUnreachable(item);
-                if (Plugin.VerboseLog)
-                    Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} {why} em {rules.Label(item)}; tenta de novo em {retry:0} s.");
-            }
+            _routes.Missed(item, Kind, why);
             SetState(GnomeState.Idle);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Gnomes.Net;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
@@ -208,6 +209,21 @@ namespace Gnomes.Server
         {
             if (target != null)
                 _routes.Remove(target.netId);
+        }
+
+        /// <summary>
+        /// The gnome could not take the target: another place to stand if the rules know one,
+        /// otherwise the target is backed off.
+        /// </summary>
+        public void Missed(T target, GnomeKind kind, string why)
+        {
+            bool elsewhere = Rules.TryAlternativeReach(target);
+            if (elsewhere)
+                Forget(target);
+            float retry = elsewhere ? 0f : Rules.MarkUnreachable(target);
+            if (Plugin.VerboseLog)
+                Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(kind)} {why} em {Rules.Label(target)}; "
+                    + (elsewhere ? "tenta de outro lugar." : $"tenta de novo em {retry:0} s."));
         }
 
         /// <summary>Stops the searches in flight (knocked out, fighting); what was found stays.</summary>
