@@ -84,6 +84,26 @@ namespace Gnomes.Server
             return null;
         }
 
+        /// <summary>
+        /// The ground a flood reached nearest <paramref name="p"/>: where a dig out of the flooded
+        /// pocket, or into the pocket of a target, starts. <paramref name="scratch"/> is overwritten.
+        /// </summary>
+        public static bool NearestGround(CavePathfinder flood, Vector3 p, List<CavePathfinder.NodeRef> scratch,
+            out CavePathfinder.NodeRef nearest)
+        {
+            nearest = default;
+            float best = float.MaxValue;
+            flood.CopyNodes(scratch, int.MaxValue);
+            foreach (var n in scratch)
+            {
+                float d = (n.Pos - p).sqrMagnitude;
+                if (d >= best) continue;
+                best = d;
+                nearest = n;
+            }
+            return best < float.MaxValue;
+        }
+
         // Room for a body: the cell is air, or it is the floor under air (a step up, not rock to break).
         private static bool Open(Vector3Int cell) => DigWorld.IsAirCell(cell) || DigWorld.IsAirCell(Up(cell));
 

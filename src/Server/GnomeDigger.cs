@@ -97,17 +97,8 @@ namespace Gnomes.Server
             if (target == null || route == null || route.Count == 0 || !CanPlan()) return;
             int max = NavPolicy.ReachPlanBlocks(ReachBudgetLeft, NavConfig.ReachBlocks);
             if (max <= 0) return;
-            var plan = DigPlanner.Plan(route[route.Count - 1], stand, max, transform, out string why);
-            if (plan != null)
-            {
-                plan.Kind = DigKind.Reach;
-                plan.Target = target;
-            }
-            if (plan == null || !Wants(plan, out why) || !CheckCells(plan, out why, out _))
-            {
-                Refused(DigKind.Reach, why);
-                return;
-            }
+            var plan = PlanDig(DigKind.Reach, target, route[route.Count - 1], stand, max);
+            if (plan == null) return;
             plan.Walk = new List<Vector3>(route);
             _suspended = null;
             _resumes = 0;
@@ -125,6 +116,21 @@ namespace Gnomes.Server
             return NetworkServer.active && DigConfig.IsEnabled && _plan == null && _pending == null
                 && Time.time >= _nextDigAt && Time.time >= _nextPlanAt
                 && Worker != null && Worker.Unlocked && DigWorld.IsReady;
+        }
+
+        // A dig of the kind from one ground point towards another; null (and logged) when the
+        // planner, the brain or one of the cells says no.
+        private DigPlanner.Context PlanDig(DigKind kind, NetworkBehaviour target, Vector3 from, Vector3 goal, int maxBlocks)
+        {
+            var plan = DigPlanner.Plan(from, goal, maxBlocks, transform, out string why);
+            if (plan != null)
+            {
+                plan.Kind = kind;
+                plan.Target = target;
+                if (Wants(plan, out why) && CheckCells(plan, out why, out _)) return plan;
+            }
+            Refused(kind, why);
+            return null;
         }
 
         private void Refused(DigKind kind, string why)
@@ -196,15 +202,8 @@ namespace Gnomes.Server
             if (dir.sqrMagnitude < 0.01f) return false;
             var feet = _mover.SearchOrigin();
             var goal = feet + dir.normalized * ((DigConfig.WallBlocks + 1) * DigWorld.CellSize);
-            var plan = DigPlanner.Plan(feet, goal, DigConfig.WallBlocks, transform, out string why);
-            if (plan != null) plan.Kind = DigKind.Wall;
-            if (plan == null || !Wants(plan, out why) || !CheckCells(plan, out why, out _))
-            {
-                Refused(DigKind.Wall, why);
-                return false;
-            }
-            _pending = plan;
-            return true;
+            _pending = PlanDig(DigKind.Wall, null, feet, goal, DigConfig.WallBlocks);
+            return _pending != null;
         }
 
         private bool TryBegin()
@@ -234,7 +233,8 @@ namespace Gnomes.Server
             _flood.Step(600, 2.5);
             if (_flood.Status == CavePathfinder.SearchStatus.Running || !_flood.Exhausted || _flood.PrunedByRadius > 0) return;
             var exit = _mover.HasCaveEntry ? _mover.CaveEntry : _mover.Home;
-            if (Nearest(exit, out var node) && (node.Pos - exit).sqrMagnitude > 2.25f) PlanWayOut(node, exit);
+            if (DigPlanner.NearestGround(_flood, exit, _nodes, out var node) && (node.Pos - exit).sqrMagnitude > 2.25f)
+                PlanWayOut(node, exit);
         }
 
         // From the pocket's ground nearest the way out, through the rock towards it: as Trapped
@@ -253,22 +253,6 @@ namespace Gnomes.Server
             plan.Walk = new List<Vector3>();
             _flood.BuildPathTo(node.Key, plan.Walk);
             _pending = plan;
-        }
-
-        // The flood's ground nearest a point.
-        private bool Nearest(Vector3 p, out CavePathfinder.NodeRef nearest)
-        {
-            nearest = default;
-            float best = float.MaxValue;
-            _flood.CopyNodes(_nodes, int.MaxValue);
-            foreach (var n in _nodes)
-            {
-                float d = (n.Pos - p).sqrMagnitude;
-                if (d >= best) continue;
-                best = d;
-                nearest = n;
-            }
-            return best < float.MaxValue;
         }
 
         private bool TryKind(DigPlanner.Context plan, DigKind kind, out string why, out bool temporary)

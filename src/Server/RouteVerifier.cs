@@ -584,21 +584,7 @@ namespace Gnomes.Server
 
         /// <summary>The flood's way to its ground nearest <paramref name="p"/>, into _dig.</summary>
         private bool PathToNearest(Vector3 p)
-        {
-            _flood.CopyNodes(_near, int.MaxValue);
-            int best = -1;
-            float bestSqr = float.MaxValue;
-            for (int i = 0; i < _near.Count; i++)
-            {
-                float d = (_near[i].Pos - p).sqrMagnitude;
-                if (d < bestSqr)
-                {
-                    bestSqr = d;
-                    best = i;
-                }
-            }
-            return best >= 0 && _flood.BuildPathTo(_near[best].Key, _dig);
-        }
+            => DigPlanner.NearestGround(_flood, p, _near, out var node) && _flood.BuildPathTo(node.Key, _dig);
 
         private static bool OnNav(Vector3 p, out Vector3 onNav)
         {
