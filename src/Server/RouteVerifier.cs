@@ -99,7 +99,6 @@ namespace Gnomes.Server
         private readonly List<Job> _running = new List<Job>();
         private readonly Stack<CavePathfinder> _spare = new Stack<CavePathfinder>();
         private readonly CavePathfinder _flood;
-        private bool _hasFlood;
         private Vector3 _floodFrom;
         private float _floodAt;
         // The digger hears of one target per flood that found the gnome shut in.
@@ -236,8 +235,6 @@ namespace Gnomes.Server
                     _spare.Push(job.Search);
             }
             _running.Clear();
-            if (_flood.Status != CavePathfinder.SearchStatus.Found && _flood.Status != CavePathfinder.SearchStatus.Failed)
-                _hasFlood = false;
         }
 
         /// <summary>
@@ -262,9 +259,7 @@ namespace Gnomes.Server
                 {
                     job.Search.Cancel();
                     _running.RemoveAt(i--);
-                    if (job.Kind == JobKind.Flood)
-                        _hasFlood = false;
-                    else
+                    if (job.Kind != JobKind.Flood)
                         _spare.Push(job.Search);
                     continue;
                 }
@@ -424,10 +419,7 @@ namespace Gnomes.Server
                     far++;
             }
             if (kind == JobKind.Flood)
-            {
                 _flood.Cancel();
-                _hasFlood = false;
-            }
             if (_running.Count >= _jobs)
                 return Verdict.Pending;
             if (kind == JobKind.Far && (far >= _farJobs || Time.time - _lastFarStart < _farStartCooldown))
@@ -446,7 +438,6 @@ namespace Gnomes.Server
             switch (kind)
             {
                 case JobKind.Flood:
-                    _hasFlood = true;
                     _floodTold = false;
                     _floodFrom = from;
                     _floodAt = Time.time;
@@ -545,7 +536,8 @@ namespace Gnomes.Server
 
         private bool FloodFresh(Vector3 from)
         {
-            if (!_hasFlood || !Near(from, _floodFrom))
+            // A flood cancelled (or never started) is back to Idle.
+            if (_flood.Status == CavePathfinder.SearchStatus.Idle || !Near(from, _floodFrom))
                 return false;
             if (_flood.Status == CavePathfinder.SearchStatus.Running)
                 return true;
