@@ -32,9 +32,8 @@ namespace Gnomes.Server
         /// points), at body height, each sharing a face with the one before: from the first rock up
         /// to open room behind it that no gnome dug. The dig starts from the floor of the last open
         /// cell before the rock, or from <paramref name="from"/> when the rock starts at the
-        /// gnome's own cell. null, with
-        /// <paramref name="why"/>, when there is no rock on the way, the rock is thicker than
-        /// <paramref name="maxBlocks"/> or the terrain there isn't loaded.
+        /// gnome's own cell. null, with <paramref name="why"/>, when there is no rock on the way,
+        /// the rock is thicker than <paramref name="maxBlocks"/> or the terrain there isn't loaded.
         /// </summary>
         public static Context Plan(Vector3 from, Vector3 goal, int maxBlocks, Transform ignore, out string why)
         {
