@@ -64,7 +64,7 @@ namespace Gnomes.Server
         private CollectorRoutes _routes;
         private GnomeNav<PickableItem> _nav;
         private GnomeNav<PickableItem>.TakeFrom _takeFrom;
-        private Predicate<PickableItem> _fits, _inCluster, _inMemory, _counts;
+        private Predicate<PickableItem> _fits, _inCluster, _inMemory, _takeable, _takeableFits;
         private readonly List<PickableItem> _counted = new List<PickableItem>();
 
         private PickableItem _target;
@@ -83,7 +83,6 @@ namespace Gnomes.Server
         private float _holdSince = -1f;
         private Vector3 _memoryAt;
         private float _memoryUntil;
-        private bool _countFitsOnly;
 
         private Vector3 _followAt;
         private float _nextWeaponPick;
@@ -99,7 +98,8 @@ namespace Gnomes.Server
             _fits = Fits;
             _inCluster = item => Fits(item) && Within(item, _clusterAt);
             _inMemory = item => Fits(item) && Within(item, _memoryAt);
-            _counts = item => GnomeFilters.CollectorAllows(item) && (!_countFitsOnly || Fits(item));
+            _takeable = GnomeFilters.CollectorAllows;
+            _takeableFits = item => GnomeFilters.CollectorAllows(item) && Fits(item);
         }
 
         /// <summary>The hat was delivered: wakes up with the summon seen by everyone.</summary>
@@ -612,9 +612,8 @@ namespace Gnomes.Server
         /// <summary>Items within the cluster radius of a point that the collector may take (and that fit, if asked).</summary>
         private int CountNear(Vector3 at, bool fitsOnly)
         {
-            _countFitsOnly = fitsOnly;
-            ItemScanner.GetCandidates(at, CollectRarityForLevel(Level), _counted, NavConfig.ItemCandidates, _counts,
-                NavConfig.ClusterRadius);
+            ItemScanner.GetCandidates(at, CollectRarityForLevel(Level), _counted, NavConfig.ItemCandidates,
+                fitsOnly ? _takeableFits : _takeable, NavConfig.ClusterRadius);
             return _counted.Count;
         }
 
