@@ -1,7 +1,5 @@
-// Stand-in for BepInEx's BaseUnityPlugin: a MonoBehaviour with its own log source and config file.
-using System.IO;
+// Stand-in for BepInEx's BaseUnityPlugin: a MonoBehaviour with its own log source.
 using System.Reflection;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -10,14 +8,12 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected ManualLogSource Logger { get; }
-        public ConfigFile Config { get; }
 
         protected BaseUnityPlugin()
         {
             // Set here, before Awake runs, as the plug-in's Awake logs through it.
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", (meta != null ? meta.GUID : GetType().Name) + ".cfg"));
         }
     }
 }

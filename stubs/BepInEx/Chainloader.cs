@@ -12,7 +12,6 @@ namespace BepInEx.Bootstrap
 {
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -103,7 +102,7 @@ namespace BepInEx.Bootstrap
                 UnityEngine.Object.DontDestroyOnLoad(_manager);
             }
             Log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-            var info = new PluginInfo { Metadata = meta };
+            var info = new PluginInfo();
             PluginInfos[meta.GUID] = info;
             try
             {

@@ -1,13 +1,7 @@
-// Stand-in for BepInEx.Configuration's ConfigFile: the plug-in's config file path (no entries are bound).
+// Stand-in for BepInEx.Configuration's ConfigFile: no entries are bound; src imports the namespace.
 namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        public string ConfigFilePath { get; }
-
-        public ConfigFile(string configPath)
-        {
-            ConfigFilePath = configPath;
-        }
     }
 }

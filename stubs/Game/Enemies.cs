@@ -37,10 +37,8 @@ public struct DamageResult
 public interface IDamageable
 {
     IDamageable Owner { get; }
-    NetworkIdentity NetworkIdentity { get; }
     DamageableType Type { get; }
     bool CanTakeDamage(DamageType _Type);
-    float GetHealthPercentage();
     void ServerApplyDamage(DamageResult _Damage, WeaponDataSO.WeaponType _WeaponType, NetworkIdentity _Attacker);
 }
 
@@ -106,7 +104,6 @@ public class EnemyController : NetworkBehaviour, IDamageable
     private float _removeAt;
 
     public IDamageable Owner => this;
-    public NetworkIdentity NetworkIdentity => netIdentity;
     public DamageableType Type => EnemyDataSO != null ? EnemyDataSO.EnemyType : DamageableType.Normal;
 
     /// <summary>Slow and freeze effects scale movement.</summary>

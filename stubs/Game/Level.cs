@@ -84,7 +84,6 @@ public class King : NetworkBehaviour, IDamageable
     public bool IsDestroyed => currentHealth <= 0f;
 
     public IDamageable Owner => this;
-    public NetworkIdentity NetworkIdentity => netIdentity;
     public DamageableType Type => DamageableType.Player;
 
     private void Awake()
@@ -130,17 +129,11 @@ public class WallStats : NetworkBehaviour, IDamageable
     public bool IsDestroyed;
 
     public IDamageable Owner => this;
-    public NetworkIdentity NetworkIdentity => netIdentity;
     public DamageableType Type => DamageableType.Normal;
 
     public bool CanTakeDamage(DamageType _Type)
     {
         return !IsDestroyed;
-    }
-
-    public float GetHealthPercentage()
-    {
-        return maxHealth > 0f ? currentHealth / maxHealth : 0f;
     }
 
     public void ServerApplyDamage(DamageResult _Damage, WeaponDataSO.WeaponType _WeaponType, NetworkIdentity _Attacker)
@@ -271,15 +264,6 @@ public class Forge : NetworkBehaviour, ICrosshairTarget, IInteractable
         return Catedral.Lang.T("Colocar na Forja", "Put in the Forge");
     }
 
-    public string GetInteractionInput()
-    {
-        return "<style=Player/Interact> ";
-    }
-
-    public string GetInteractionStatInfo()
-    {
-        return Catedral.Lang.T("Nível ", "Level ") + displayedLevel;
-    }
 
     public float GetInteractionDistance()
     {
@@ -437,8 +421,7 @@ public class NetworkHelper : NetworkBehaviour
 {
     public enum BlockingState
     {
-        None,
-        Loading
+        None
     }
 
     public static NetworkHelper Instance { get; private set; }

@@ -125,16 +125,6 @@ public class PickableItem : NetworkBehaviour, ICrosshairTarget, IInteractable
         return ItemDataSO != null ? ItemDataSO.GetLocalizedName() : SyncItemID;
     }
 
-    public string GetInteractionInput()
-    {
-        return "<style=Player/Interact> ";
-    }
-
-    public string GetInteractionStatInfo()
-    {
-        return syncCount > 1 ? "x" + syncCount : string.Empty;
-    }
-
     public float GetInteractionDistance()
     {
         return 3f;
@@ -230,16 +220,6 @@ public class TreasureChest : CarriableObject, ICrosshairTarget, IInteractable
     public string GetInteractionText()
     {
         return Catedral.Lang.T("Abrir o baú", "Open the chest");
-    }
-
-    public string GetInteractionInput()
-    {
-        return "<style=Player/Interact> ";
-    }
-
-    public string GetInteractionStatInfo()
-    {
-        return string.Empty;
     }
 
     public float GetInteractionDistance()

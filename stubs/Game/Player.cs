@@ -72,10 +72,6 @@ public class FirstPersonController : NetworkBehaviour
             ItemManager.Instance.ServerInstantiatePickableItem(entry.itemID, count, transform.position + transform.forward * 0.8f + Vector3.up * 0.5f, true);
     }
 
-    public void CmdThrowEquipment(Vector3 _Direction)
-    {
-        UserCode_CmdThrowEquipment__Vector3(_Direction);
-    }
 
     /// <summary>Throws one of the held item: it lands a few metres ahead.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -210,7 +206,6 @@ public class PlayerStats : NetworkBehaviour, IDamageable
     public float NetworksyncMaxHealth { get { return syncMaxHealth; } set { syncMaxHealth = value; } }
 
     public IDamageable Owner => this;
-    public NetworkIdentity NetworkIdentity => netIdentity;
     public DamageableType Type => DamageableType.Player;
 
     private void Start()
@@ -245,10 +240,6 @@ public class PlayerStats : NetworkBehaviour, IDamageable
         return currentHealth;
     }
 
-    public float GetHealthPercentage()
-    {
-        return syncMaxHealth > 0f ? currentHealth / syncMaxHealth : 0f;
-    }
 
     public bool CanTakeDamage(DamageType _Type)
     {
@@ -373,8 +364,6 @@ public interface IInteractable
 {
     void Interact(FirstPersonController _Owner);
     string GetInteractionText();
-    string GetInteractionInput();
-    string GetInteractionStatInfo();
     float GetInteractionDistance();
 }
 

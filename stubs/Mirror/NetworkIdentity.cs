@@ -6,8 +6,7 @@ namespace Mirror
     public enum Visibility
     {
         Default,
-        ForceHidden,
-        ForceShown,
+        ForceShown = 2,
     }
 
     public class NetworkIdentity : MonoBehaviour

@@ -10,7 +10,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
@@ -52,16 +51,6 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-            => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 dir = orthographic ? transform.forward : near - transform.position;
-            return new Ray(near, dir);
-        }
-        public Ray ScreenPointToRay(Vector3 position)
-            => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
     }
 
     public static class GeometryUtility

@@ -159,7 +159,7 @@ namespace UnityEngine
         internal static void Remove(MonoBehaviour mb)
         {
             Behaviours.Remove(mb);
-            Coroutine.StopAll(mb, null);
+            Coroutine.StopAll(mb);
         }
 
         // Awake (once) and OnEnable of a component whose GameObject is active.
@@ -189,7 +189,7 @@ namespace UnityEngine
                 else if (c is Behaviour b && b.enabled && b.awoken)
                 {
                     Send(b, Msg.OnDisable);
-                    if (b is MonoBehaviour mb) Coroutine.StopAll(mb, null);
+                    if (b is MonoBehaviour mb) Coroutine.StopAll(mb);
                 }
             }
             Transform t = go.transform;
@@ -250,7 +250,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> Running = new List<Coroutine>();
 
         private readonly MonoBehaviour _owner;
-        private readonly IEnumerator _root;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private float _untilTime = float.NegativeInfinity, _untilRealtime = float.NegativeInfinity;
         private bool _endOfFrame;
@@ -260,7 +259,6 @@ namespace UnityEngine
         private Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
-            _root = routine;
             _stack.Push(routine);
         }
 
@@ -277,10 +275,10 @@ namespace UnityEngine
             done = true;
             Running.Remove(this);
         }
-        internal static void StopAll(MonoBehaviour owner, IEnumerator root)
+        internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine c in Running.ToArray())
-                if (c._owner == (object)owner && (root == null || c._root == root)) c.Stop();
+                if (c._owner == (object)owner) c.Stop();
         }
         internal static void Clear() => Running.Clear();
 

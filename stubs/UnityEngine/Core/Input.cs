@@ -26,13 +26,9 @@ namespace UnityEngine
         // GUI coordinates of the mouse (top-left origin), as Event.mousePosition sees it.
         internal static Vector2 GuiMouse => _guiMouse;
 
-        public static Vector3 mousePosition => new Vector3(_guiMouse.x, Screen.height - _guiMouse.y, 0f);
         public static bool GetKey(KeyCode key) => Held.ContainsKey(key) || Down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void Queue(KeyCode key, float seconds) => Queued.Add((key, seconds));
         internal static void QueueClick(Vector2 pos, int button) => Clicks.Enqueue((pos, button));
@@ -48,14 +44,14 @@ namespace UnityEngine
                 {
                     Held.Remove(pair.Key);
                     Up.Add(pair.Key);
-                    if (pair.Key < KeyCode.Mouse0) events.Add(new Event(EventType.KeyUp) { keyCode = pair.Key });
+                    if (pair.Key < KeyCode.Mouse0) events.Add(new Event(EventType.KeyUp));
                 }
             foreach (var (key, seconds) in Queued)
             {
                 if (Held.ContainsKey(key)) continue;
                 Held[key] = seconds > 0f ? Time.unscaledTime + seconds : 0f;
                 Down.Add(key);
-                events.Add(new Event(EventType.KeyDown) { keyCode = key });
+                events.Add(new Event(EventType.KeyDown));
             }
             Queued.Clear();
             if (Clicks.Count > 0)

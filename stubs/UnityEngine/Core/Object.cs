@@ -10,8 +10,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, HideAndDontSave = 61
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
@@ -215,10 +214,8 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
@@ -390,9 +387,6 @@ namespace UnityEngine
             }
             return Coroutine.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Coroutine.StopAll(this, routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this, null);
     }
 
     public class ScriptableObject : Object

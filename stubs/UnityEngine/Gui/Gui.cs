@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
 
     public sealed class Event
     {
@@ -13,7 +13,6 @@ namespace UnityEngine
         public static Event current { get; internal set; }
         public EventType type { get; set; }
         public int button { get; set; }
-        public KeyCode keyCode { get; set; }
         public bool control => Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         // The mouse in the current GUI space (through the inverse GUI.matrix and the open groups).
         public Vector2 mousePosition => GUI.ToLocal(Input.GuiMouse);
@@ -23,7 +22,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
         public string text { get; set; } = "";
         public Texture image { get; set; }
     }
@@ -115,25 +113,6 @@ namespace UnityEngine
         {
             wordWrap = true, padding = new RectOffset(2, 2, 1, 2), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
         };
-        public GUIStyle button { get; set; } = new GUIStyle
-        {
-            alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4),
-            border = new RectOffset(6, 6, 4, 4), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
-        };
-        public GUIStyle box { get; set; } = new GUIStyle
-        {
-            alignment = TextAnchor.UpperCenter, wordWrap = true, padding = new RectOffset(4, 4, 4, 4),
-            border = new RectOffset(6, 6, 6, 6), normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f) }
-        };
-        public GUIStyle toggle { get; set; } = new GUIStyle
-        {
-            padding = new RectOffset(15, 0, 3, 0), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) }
-        };
-        public GUIStyle textField { get; set; } = new GUIStyle
-        {
-            padding = new RectOffset(3, 3, 3, 3), border = new RectOffset(3, 3, 3, 3), clipping = TextClipping.Clip,
-            normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f) }
-        };
     }
 
     public static class GUIUtility
@@ -158,10 +137,7 @@ namespace UnityEngine
 
         public static int depth { get; set; }
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static GUISkin skin
         {
             get
@@ -186,9 +162,8 @@ namespace UnityEngine
             _nextId = 0;
             _record = e.type == EventType.Repaint ? record : null;
             depth = depthNow;
-            color = backgroundColor = contentColor = Color.white;
+            color = Color.white;
             enabled = true;
-            changed = false;
             matrix = Matrix4x4.identity;
             Clips.Clear();
         }
@@ -251,43 +226,16 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(content.text) || content.image != null) Text("Label", position, content, style);
         }
 
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style)
-            => Record("Box", position, style.Plain(content.text), content.image ?? style.normal.background);
-
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, new GUIContent(image), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             Text("Button", position, content, style);
             return Clicked(position);
-        }
-
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, new GUIContent(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, new GUIContent(text), style);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
-        {
-            Record("Toggle", position, (value ? "[x] " : "[ ] ") + style.Plain(content.text), content.image);
-            if (!Clicked(position)) return value;
-            changed = true;
-            return !value;
-        }
-
-        public static string TextField(Rect position, string text) => TextField(position, text, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style)
-        {
-            Record("TextField", position, text ?? "", null);
-            Clicked(position);
-            return text;
         }
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
@@ -296,7 +244,7 @@ namespace UnityEngine
             if (image == null || Event.current?.type != EventType.Repaint) return;
             if (scaleMode == ScaleMode.ScaleToFit && image.height > 0 && position.height > 0f)
             {
-                // The image keeps its aspect inside the rect (ScaleAndCrop fills the rect and crops).
+                // The image keeps its aspect inside the rect.
                 float aspect = imageAspect > 0f ? imageAspect : (float)image.width / image.height;
                 Vector2 size = aspect > position.width / position.height
                     ? new Vector2(position.width, position.width / aspect) : new Vector2(position.height * aspect, position.height);
@@ -320,15 +268,6 @@ namespace UnityEngine
         {
             if (Clips.Count > 0) Clips.Pop();
         }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
-        {
-            BeginGroup(position);
-            Clip c = Clips.Pop();
-            c.offset -= scrollPosition;
-            Clips.Push(c);
-            return scrollPosition;
-        }
-        public static void EndScrollView() => EndGroup();
 
         private static Rect Intersect(Rect a, Rect b)
             => Rect.MinMaxRect(Mathf.Max(a.xMin, b.xMin), Mathf.Max(a.yMin, b.yMin), Mathf.Max(Mathf.Max(a.xMin, b.xMin), Mathf.Min(a.xMax, b.xMax)),

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Auto = 2 }
     public enum PickingMode { Position, Ignore }
     public enum Position { Relative, Absolute }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum Overflow { Visible, Hidden }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
+    public enum FlexDirection { Column }
+    public enum Align { Auto, Stretch = 4 }
     public enum LengthUnit { Pixel, Percent }
 
     public struct Length
@@ -80,22 +80,18 @@ namespace UnityEngine.UIElements
     public struct StyleFloat
     {
         public float value { get; set; }
-        public StyleKeyword keyword { get; set; }
         internal bool IsSet => set;
         private bool set;
         public static implicit operator StyleFloat(float v) => new StyleFloat { value = v, set = true };
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat { keyword = k };
     }
 
     // Also used for the non-enum values (colour, background, transforms, font) to keep the set small.
     public struct StyleEnum<T>
     {
         public T value { get; set; }
-        public StyleKeyword keyword { get; set; }
         internal bool IsSet => set;
         private bool set;
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T> { value = v, set = true };
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T> { keyword = k };
         internal T Or(T fallback) => IsSet ? value : fallback;
     }
 
@@ -319,7 +315,6 @@ namespace UnityEngine.UIElements
 
     public class Label : VisualElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
         public string text { get; set; } = "";
     }

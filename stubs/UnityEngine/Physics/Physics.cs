@@ -66,16 +66,6 @@ namespace UnityEngine
             return x < y ? (x, y) : (y, x);
         }
 
-        /// <summary>Whether two colliders push each other apart (layer matrix, include/exclude masks, IgnoreCollision).</summary>
-        internal static bool Collide(Collider a, Collider b)
-        {
-            if (IgnoredPairs.Contains(Pair(a, b))) return false;
-            int la = a.gameObject.layer, lb = b.gameObject.layer;
-            bool on = !IgnoredLayers[la, lb];
-            if ((a.includeLayers.value & (1 << lb)) != 0 || (b.includeLayers.value & (1 << la)) != 0) on = true;
-            if ((a.excludeLayers.value & (1 << lb)) != 0 || (b.excludeLayers.value & (1 << la)) != 0) on = false;
-            return on;
-        }
 
         // ---- raycasts and sweeps
 

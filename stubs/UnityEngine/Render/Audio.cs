@@ -72,7 +72,6 @@ namespace UnityEngine
         private AnimationCurve _customRolloff;
         private float _startedAt;          // Time.unscaledTime at which time 0 played
         private bool _playing;
-        private float _oneShotsEnd;        // when the last PlayOneShot sound ends
 
         public AudioClip clip { get; set; }
 
@@ -107,11 +106,6 @@ namespace UnityEngine
             set => _startedAt = Time.unscaledTime - value / Rate;
         }
 
-        // A disabled source is silent, as in Unity.
-        public bool isPlaying => isActiveAndEnabled
-            && (Time.unscaledTime < _oneShotsEnd
-                || (_playing && clip != null && (loop || (Time.unscaledTime - _startedAt) * Rate < clip.length)));
-
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _customRolloff = curve;
 
         public void Play()
@@ -123,8 +117,6 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            if (!isActiveAndEnabled || clip == null) return;
-            _oneShotsEnd = Mathf.Max(_oneShotsEnd, Time.unscaledTime + clip.length / Rate);
         }
     }
 }
