@@ -25,6 +25,7 @@ namespace Host
             ("TOME_ATTACK", "TEAM_ATTACK", s => s.AttackPower, 0.4f, StatModType.PercentAdd),
             ("TOME_HP", "TEAM_HP", s => s.MaxHealth, 40f, StatModType.Flat),
             ("TOME_REGEN", "PLAYER_REGEN_LIFE", s => s.HealthRegen, 2f, StatModType.Flat),
+            ("TOME_PROJECTILE", "PROJECTILE_BONUS", s => s.ProjectileBonusChance, 0.5f, StatModType.Flat),
         };
 
         public readonly ItemDataBaseSO Items = ScriptableObject.CreateInstance<ItemDataBaseSO>();

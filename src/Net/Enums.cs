@@ -14,7 +14,7 @@ namespace Gnomes.Net
     /// <summary>How an attack looks and times; Fist = no weapon.</summary>
     internal enum AttackStyle : byte
     {
-        Fist, Melee, Slash, Chop, DualChop, Stab, Smash, Bow, Crossbow, Staff, Scroll, Wand, Rifle, Shotgun, Pistol
+        Fist, Melee, Slash, Chop, DualChop, Stab, Smash, Bow, Crossbow, Staff, Scroll, Wand
     }
 
     internal enum AttackResult : byte { Hit, Missed, Cancelled }

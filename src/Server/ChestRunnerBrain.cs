@@ -376,8 +376,8 @@ namespace Gnomes.Server
             AddXp(ChestRunnerConfig.XpForChest(rarity));
             Plugin.Log.LogInfo($"Gnomes: {GnomeNet.KindName(Kind)} entregou o baú {chest.SyncCarriableID} ao anão.");
             if (ChestRunnerConfig.AnnounceDeliveries)
-                GnomeNet.NotifyAllRarity($"{GnomeNet.KindName(Kind)} levou um baú ao anão.",
-                    $"{GnomeNet.KindName(Kind)} brought a chest to the dwarf.", rarity);
+                GnomeNet.NotifyAllRarity($"{GnomeNet.KindName(Kind)} levou um baú {{r}} ao anão.",
+                    $"{GnomeNet.KindName(Kind)} brought a {{r}} chest to the dwarf.", rarity);
             if (!IsCarrying)
             {
                 SetState(GnomeState.Idle);

@@ -316,7 +316,7 @@ namespace Gnomes.Server
                 // Only physical damage is applied, and only once per gnome per projectile through
                 // AlreadyHit.
                 if (gnome != null && __instance.DamageType == DamageType.Physical
-                    && !__instance.AlreadyHit.Contains(gnome) && gnome.CanTakeDamage(DamageType.Physical))
+                    && !__instance.AlreadyHit.Contains(gnome) && gnome.CanBeDamaged)
                 {
                     __instance.AlreadyHit.Add(gnome);
                     gnome.ServerApplyDamage(__instance.Damage, __instance.WeaponType, __instance.SpawnerIdentity);

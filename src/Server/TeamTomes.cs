@@ -544,7 +544,7 @@ namespace Gnomes.Server
 
         private static bool HasExtraProjectiles(AttackStyle style)
         {
-            return style == AttackStyle.Rifle || style == AttackStyle.Shotgun || style == AttackStyle.Pistol;
+            return WeaponFamilies.IsProjectileStyle(style);
         }
 
         /// <summary>Quanto cada tomo aumenta o dano de um golpe, pelo alvo e pela posição do gnomo.</summary>

@@ -159,8 +159,9 @@ internal class GnomeSummonFx : MonoBehaviour
         float life = Mathf.Lerp(0.55f, 0.3f, t);
         // The inward speed of -radius/life carries the spark to the core just as it expires; for
         // example 1.55 / 0.425 gives about -3.65.
+        float h = UnityEngine.Random.Range(-0.8f, 0.8f);
         fx.SpawnWorldSpark(s.Core, ang, radius, -radius / life,
-            UnityEngine.Random.Range(-0.8f, 0.8f), -UnityEngine.Random.Range(-0.8f, 0.8f) / life,
+            h, -h / life,
             life, UnityEngine.Random.Range(0.05f, 0.10f),
             UnityEngine.Random.value < 0.5f ? Light : Gold, 3.5f);
     }

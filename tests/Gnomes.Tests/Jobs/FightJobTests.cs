@@ -26,7 +26,9 @@ namespace Gnomes.Tests.Jobs
         {
             Summon(GnomeKind.Collector);
             GnomeWorker collector = Gnome(GnomeKind.Collector);
-            Run("seconds 2", $"damage {collector.Entity.NetId} 500", "seconds 1");
+            Run("player 1 0 5", "enemy ARCHER 6 0 -14", "seconds 7", "kill all");
+            True(collector.Vitals.Hp < collector.Vitals.MaxHp); // an archer's arched shots hurt gnomes
+            Run($"damage {collector.Entity.NetId} 500", "seconds 1");
             True(collector.Vitals.IsKnockedOut);
             Contains("Tarsda caiu em", Log.ToString());
             Vector3 at = collector.transform.position;

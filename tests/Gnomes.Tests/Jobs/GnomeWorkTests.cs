@@ -91,7 +91,8 @@ namespace Gnomes.Tests.Jobs
             int candies = Team.Candies;
             Run("chest CHEST_1 6 0 4", "player 6 0 8", "look 6 0 4", "seconds 2", "player 5 0 0");
             TreasureChest chest = Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Single();
-            True(Until(() => chest.isOpened, 90f));
+            bool rarityNamed = false; // the delivery notice names the chest's rarity
+            True(Until(() => (rarityNamed |= Shows("Comum")) && chest.isOpened, 90f));
             Contains("entregou o baú CHEST_1 ao anão", Log.ToString());
             True(Team.Candies > candies);
         }

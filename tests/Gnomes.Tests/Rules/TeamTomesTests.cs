@@ -123,8 +123,8 @@ namespace Gnomes.Tests.Rules
             Equal(1.5f, TeamTomes.ConditionalDamageMultiplier(enemy, V(-0.5f, 0f, 0f)), 4);
 
             TeamTomes.ProjectileBonus = 25f;
-            Equal(0, TeamTomes.RollExtraProjectiles(AttackStyle.Bow));
-            Equal(TeamTomes.MaxExtraProjectiles, TeamTomes.RollExtraProjectiles(AttackStyle.Rifle));
+            Equal(TeamTomes.MaxExtraProjectiles, TeamTomes.RollExtraProjectiles(AttackStyle.Bow));
+            Equal(0, TeamTomes.RollExtraProjectiles(AttackStyle.Slash));
 
             // Burn and poison deal the blow's damage per second; other weapon kinds apply nothing.
             TeamTomes.StatusChance[1] = 1f;
