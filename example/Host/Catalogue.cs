@@ -24,7 +24,7 @@ namespace Host
         {
             ("TOME_ATTACK", "TEAM_ATTACK", s => s.AttackPower, 0.4f, StatModType.PercentAdd),
             ("TOME_HP", "TEAM_HP", s => s.MaxHealth, 40f, StatModType.Flat),
-            ("TOME_REGEN", "PLAYER_REGEN_LIFE", s => s.HealthRegen, 2f, StatModType.Flat),
+            ("TOME_REGEN", "PLAYER_REGEN_LIFE", s => s.HealthRegen, 0.02f, StatModType.Flat),
             ("TOME_PROJECTILE", "PROJECTILE_BONUS", s => s.ProjectileBonusChance, 0.5f, StatModType.Flat),
         };
 
@@ -73,8 +73,8 @@ namespace Host
                 {
                     var weapon = Add<WeaponDataSO>(family + "_" + (r + 1), pt + " " + (r + 1), (Rarity)r, en + " " + (r + 1));
                     weapon.BaseDamage = 10f * (r + 1);
-                    weapon.WType = family == "BOW" ? WeaponDataSO.WeaponType.Bow
-                        : family == "CROSSBOW" ? WeaponDataSO.WeaponType.Crossbow : WeaponDataSO.WeaponType.Melee;
+                    weapon.WType = bow || family == "STAFF" ? WeaponDataSO.WeaponType.Ranged : WeaponDataSO.WeaponType.Melee;
+                    if (bow) weapon.weaponCategories.Add(WeaponDataSO.WeaponCategory.Ranged);
                     if (family == "STAFF") weapon.weaponCategories.Add(WeaponDataSO.WeaponCategory.Magic);
                     weapon.visualItemPrefabs.Add(model);
                     weapon.equippedItemPrefab = equipped;

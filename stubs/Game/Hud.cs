@@ -100,8 +100,9 @@ public class Hud : MonoBehaviour
         coin.Add(box);
         currencies.Add(coin);
         root.Add(currencies);
-        UIKingHealthBar.Container = new VisualElement { name = "KingHealthBar" };
-        _kingBar = new VisualElement { name = "KingHealthMainBar" };
+        // A health bar across the top of the screen; the main bar fills its height.
+        UIKingHealthBar.Container = new VisualElement { name = "KingHealthBar", style = { left = Length.Percent(30f), top = 40f, width = Length.Percent(40f), height = 16f } };
+        _kingBar = new VisualElement { name = "KingHealthMainBar", style = { height = Length.Percent(100f) } };
         UIKingHealthBar.Container.Add(_kingBar);
         root.Add(UIKingHealthBar.Container);
     }

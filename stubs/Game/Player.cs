@@ -224,7 +224,7 @@ public class PlayerStats : NetworkBehaviour, IDamageable
             NetworksyncMaxHealth = max;
             currentHealth = Mathf.Min(currentHealth, max);
         }
-        if (!isDead && HealthRegen.Value > 0f) currentHealth = Mathf.Min(syncMaxHealth, currentHealth + HealthRegen.Value * Time.deltaTime);
+        if (!isDead && HealthRegen.Value > 0f) currentHealth = Mathf.Min(syncMaxHealth, currentHealth + HealthRegen.Value * syncMaxHealth * Time.deltaTime);
     }
 
     /// <summary>Whole extra hits from a chance above 1: 1.5 gives one, and a second half the time.</summary>

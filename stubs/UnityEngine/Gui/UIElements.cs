@@ -296,7 +296,7 @@ namespace UnityEngine.UIElements
         public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
         public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
 
-        // Geometry callbacks and the labels that show, for one Repaint.
+        // Geometry callbacks and the labels and named filled boxes that show, for one Repaint.
         internal void Record(List<ScreenItem> record, bool shown)
         {
             Rect bound = worldBound;
@@ -309,6 +309,8 @@ namespace UnityEngine.UIElements
             shown &= resolvedStyle.display != DisplayStyle.None && resolvedStyle.opacity > 0f;
             if (shown && this is Label label && resolvedStyle.visibility == Visibility.Visible && !string.IsNullOrEmpty(label.text))
                 record.Add(new ScreenItem { Kind = "UILabel", Rect = bound, Text = label.text });
+            else if (shown && resolvedStyle.backgroundColor.a > 0f && !string.IsNullOrEmpty(name))
+                record.Add(new ScreenItem { Kind = "UIBox", Rect = bound, Texture = name }); // a filled box, by its name
             foreach (VisualElement c in _children.ToArray()) c.Record(record, shown);
         }
     }

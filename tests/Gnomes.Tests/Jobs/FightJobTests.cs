@@ -1,3 +1,4 @@
+using System.Linq;
 using Gnomes.Net;
 using Gnomes.Server;
 using UnityEngine;
@@ -41,9 +42,11 @@ namespace Gnomes.Tests.Jobs
         [Fact] // job 21
         public void TheKingShieldAbsorbsBreaksWithABurstAndReturnsAtTheWaveEnd()
         {
-            Run("seconds 6", "damage king 10");
+            Run("seconds 6", "damage king 10", "frames 2");
             King king = S.Level.Manager.King;
             Equal((2000f, 10f), (king.currentHealth, KingShield.Hp));
+            float Width(string box) => Engine.Screen.Last(s => s.Texture == box).Rect.width;
+            Equal(0.5f, Width("GnomesKingShieldFill") / Width("GnomesKingShieldBar"), 2); // the HUD's shield bar, half full
             Run("enemy GOBLIN 15 0 -3", "enemy GOBLIN 40 0 0", "damage king 30", "frames 2");
             Equal(1980f, king.currentHealth);
             True(KingShield.Broken);
