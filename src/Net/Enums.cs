@@ -44,7 +44,7 @@ namespace Gnomes.Net
     {
         GiveHat, SellWeapons, EquipWeaponSlot, BuyPotion, EquipWeapon, UnequipWeapon, UpgradeSpeed, UpgradeStack,
         UpgradeSlots, UpgradeChestCapacity, UpgradeSellSpeed, UnlockUpgrade, SellPlatinum, MergeWeapons,
-        BuyShopWeapon, UpgradeForgeMultiplier, UpgradeDoubleCollect
+        BuyShopWeapon, UpgradeForgeMultiplier, UpgradeDoubleCollect, UpgradeStashStack
     }
 
     /// <summary>List (0) is dropped by the server.</summary>

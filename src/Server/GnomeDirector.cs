@@ -1024,6 +1024,9 @@ namespace Gnomes.Server
                 case ShopAction.UpgradeDoubleCollect:
                     UpgradeGnome(conn, msg.Target, UpgradeTrack.DoubleCollect, msg.ExpectedLevel);
                     break;
+                case ShopAction.UpgradeStashStack:
+                    UpgradeStashStack(conn);
+                    break;
             }
         }
 
@@ -1099,6 +1102,36 @@ namespace Gnomes.Server
                                NoticeStyle.Legendary);
             Plugin.Log.LogInfo($"Gnomes: Velocidade de venda platinada por {price} doces.");
             _nextStateBroadcast = 0f;
+            _nextTeamBroadcast = 0f;
+        }
+
+        // o baú empilha mais: os três gnomos no nível do Rare, pago com doces
+        void UpgradeStashStack(NetworkConnectionToClient conn)
+        {
+            if (!StashStackAvailable())
+            {
+                string missing = StashStackMissing();
+                GnomeNet.Notify(conn, "Para o baú empilhar mais falta: " + missing + ".",
+                                      "For the chest to stack more it still needs: " + missing + ".");
+                return;
+            }
+            int price = UpgradeConfig.StashStackCost(_team.StashStackLevel);
+            if (price < 0)
+            {
+                GnomeNet.Notify(conn, "As pilhas do baú já estão no máximo.", "The chest's stacks are already maxed.");
+                return;
+            }
+            if (!_team.TrySpendCandies(price))
+            {
+                NotifyMissingCandies(conn, price - _team.Candies);
+                return;
+            }
+            _team.StashStackLevel++;
+            _stash.Inventory.StackSize = UpgradeConfig.StashStackSizeAt(_team.StashStackLevel);
+            _stash.Inventory.Dirty = true;
+            GnomeNet.NotifyAll($"Baú dos gnomos: pilhas de {_stash.Inventory.StackSize}.",
+                               $"Gnome chest: stacks of {_stash.Inventory.StackSize}.", NoticeStyle.Success);
+            Plugin.Log.LogInfo($"Gnomes: baú com pilhas de {_stash.Inventory.StackSize} por {price} doces.");
             _nextTeamBroadcast = 0f;
         }
 

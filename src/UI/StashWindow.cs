@@ -312,7 +312,10 @@ namespace Gnomes.UI
             Ui.EndScroll();
 
             if (ClientState.HasTeam)
+            {
                 DrawStatus(status, slotsTotal, ClientState.Team.StashStackSize);
+                DrawStackUpgrade(status);
+            }
 
             DrawFooter(footer, ids, counts);
 
@@ -456,6 +459,20 @@ namespace Gnomes.UI
                 : _statusText.Text;
 
             Ui.Label(r, label, Ui.Small, Ui.Dim, TextAnchor.MiddleRight);
+        }
+
+        // Pilhas maiores, à esquerda da linha de status: o nível que libera enquanto trancado, depois o
+        // próximo tamanho e o preço; no máximo, nada.
+        void DrawStackUpgrade(Rect r)
+        {
+            var team = ClientState.Team;
+            if (team.StashStackCost < 0) return;
+            string label = team.StashStackUnlocked
+                ? Catedral.Lang.T("Pilhas de " + team.StashStackNextSize, "Stacks of " + team.StashStackNextSize)
+                : Catedral.Lang.T("Pilhas maiores: Nv " + team.StashStackUnlockLevel, "Bigger stacks: Lv " + team.StashStackUnlockLevel);
+            if (Ui.Button(new Rect(r.x, r.y - 4f, 250f, StatusHeight + 8f), label, ButtonKind.Gold,
+                    cost: team.StashStackUnlocked ? team.StashStackCost : -1, small: true))
+                GnomeNet.SendToServer(new ShopActionMsg { Action = ShopAction.UpgradeStashStack });
         }
 
         // A marca de jogar fora no canto de cada pilha, no modo normal.

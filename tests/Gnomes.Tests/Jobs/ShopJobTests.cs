@@ -34,6 +34,23 @@ namespace Gnomes.Tests.Jobs
             Equal((0, 20), (Stash.CountOf("ARROW"), Held("ARROW")));
         }
 
+        [Fact] // job 11: the stash's stack-size upgrade
+        public void TheStashStacksMoreOnceTheThreeGnomesReachTheRareTier()
+        {
+            Summon(All);
+            int price = UpgradeConfig.StashStackCost(0);
+            Team.AddCandies(price, "teste", "test", false);
+            int candies = Team.Candies;
+            Run("seconds 6", "player 1 0 -4", "look -0.8 0.8 -7.34", "key E", "frames 30", "click Pilhas maiores", "frames 5");
+            Contains(Engine.Screen, s => s.Text != null && s.Text.StartsWith("Para o baú empilhar mais falta: Tarsda no nível 1/"));
+            foreach (GnomeKind kind in All)
+                while (Gnome(kind).Level < UpgradeConfig.RareTierLevel) Gnome(kind).AddXp(Gnome(kind).XpNext);
+            Run("frames 30", "click Pilhas de 199", "frames 30");
+            Stash.Add("STONE", 199);
+            Equal((candies - price, 199), (Team.Candies, Stash.Stacks.Single().Count));
+            True(Shows("10 espaços  ·  pilhas de 199"));
+        }
+
         [Fact] // job 12
         public void TheGnomePageUnlocksAndBuysUpgradesPotionsAndSwapsTheWeapon()
         {
