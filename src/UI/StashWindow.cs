@@ -68,6 +68,7 @@ namespace Gnomes.UI
         CachedText _confirmMore;
         string _hoverId;
         CachedText _statusText;
+        CachedText _stackUpgradeText;
 
         public bool IsOpen { get { return _open; } }
 
@@ -467,9 +468,12 @@ namespace Gnomes.UI
         {
             var team = ClientState.Team;
             if (team.StashStackCost < 0) return;
-            string label = team.StashStackUnlocked
-                ? Catedral.Lang.T("Pilhas de " + team.StashStackNextSize, "Stacks of " + team.StashStackNextSize)
-                : Catedral.Lang.T("Pilhas maiores: Nv " + team.StashStackUnlockLevel, "Bigger stacks: Lv " + team.StashStackUnlockLevel);
+            // Locked, the key is the unlock level negated, so it never meets a next size.
+            long key = LangKey(team.StashStackUnlocked ? team.StashStackNextSize : -team.StashStackUnlockLevel);
+            string label = !_stackUpgradeText.Needs(key) ? _stackUpgradeText.Text
+                : _stackUpgradeText.Set(key, team.StashStackUnlocked
+                    ? Catedral.Lang.T("Pilhas de " + team.StashStackNextSize, "Stacks of " + team.StashStackNextSize)
+                    : Catedral.Lang.T("Pilhas maiores: Nv " + team.StashStackUnlockLevel, "Bigger stacks: Lv " + team.StashStackUnlockLevel));
             if (Ui.Button(new Rect(r.x, r.y - 4f, 250f, StatusHeight + 8f), label, ButtonKind.Gold,
                     cost: team.StashStackUnlocked ? team.StashStackCost : -1, small: true))
                 GnomeNet.SendToServer(new ShopActionMsg { Action = ShopAction.UpgradeStashStack });
