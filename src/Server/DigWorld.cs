@@ -611,6 +611,11 @@ namespace Gnomes.Server
                 PlayerAirCells.Clear();
                 GnomeDugCells.Clear();
                 RoomHitBoxes.Clear();
+                Visited.Clear();
+                Rooms.Clear();
+                RoomBuckets.Clear();
+                _roomsBuilt = false;
+                _nextRoomsTry = 0;
                 _consumed = 0;
             }
             int from = _consumed;
