@@ -65,6 +65,7 @@ namespace Gnomes.UI
         CachedText _selectedText;
         CachedText _discardText;
         CachedText _confirmTitle;
+        string _confirmTitleId;
         CachedText _confirmMore;
         string _hoverId;
         CachedText _statusText;
@@ -691,9 +692,12 @@ namespace Gnomes.UI
                     var info = ItemInfo.Get(slot.Value);
                     var color = info != null ? PixelArt.RarityColor(info.Rarity) : Ui.Text;
                     long titleKey = LangKey(CachedText.Key(slot.Key, count));
-                    var title = _confirmTitle.Needs(titleKey)
-                        ? _confirmTitle.Set(titleKey, string.Format("{0}x {1}", count, ItemInfo.Name(slot.Value)))
-                        : _confirmTitle.Text;
+                    if (_confirmTitle.Needs(titleKey) || _confirmTitleId != slot.Value)
+                    {
+                        _confirmTitleId = slot.Value;
+                        _confirmTitle.Set(titleKey, string.Format("{0}x {1}", count, ItemInfo.Name(slot.Value)));
+                    }
+                    var title = _confirmTitle.Text;
                     Ui.Label(new Rect(left, y, width, 44f), title, Ui.H2, color, TextAnchor.MiddleCenter);
                     Ui.Label(new Rect(left, y + 44f, width, 28f), info != null ? PixelArt.RarityName(info.Rarity) : "",
                         Ui.Small, Ui.WithAlpha(color, 0.8f), TextAnchor.MiddleCenter);
@@ -704,7 +708,9 @@ namespace Gnomes.UI
             else
             {
                 long titleKey = LangKey(CachedText.Key(stacks, items));
-                var title = _confirmTitle.Needs(titleKey)
+                bool staleTitle = _confirmTitle.Needs(titleKey) || _confirmTitleId != null;
+                _confirmTitleId = null;
+                var title = staleTitle
                     ? _confirmTitle.Set(titleKey, Catedral.Lang.T(
                         string.Format("{0} pilhas  ·  {1} {2}", stacks, items, items == 1 ? "item" : "itens"),
                         string.Format("{0} stacks  ·  {1} {2}", stacks, items, items == 1 ? "item" : "items")))

@@ -30,6 +30,12 @@ namespace Gnomes.Tests.Jobs
             Equal(1, Stash.CountOf("SWORD_1"));
             Run("click Jogar fora");
             Equal((0, 0), (Stash.CountOf("SWORD_1"), Held("SWORD_1")));
+            Stash.Add("AXE_1", 1);
+            Run("frames 30", "click Selecionar");
+            ClickPicture("Item.AXE_1");
+            Run("click Jogar fora");
+            True(Shows("1x Machado 1"));
+            Run("click Jogar fora");
             Run("click Pegar tudo");
             Equal((0, 20), (Stash.CountOf("ARROW"), Held("ARROW")));
         }
