@@ -201,12 +201,12 @@ namespace Gnomes.Server {
         };
 
         void Expand(long key, Node node) {
-            float flood = _floodRadius * _floodRadius;
+            float floodRadiusSq = _floodRadius * _floodRadius;
             foreach (var d in Dirs) {
                 Vector3 cand = node.Pos + new Vector3(d.x, 0, d.y) * CellSize;
                 if ((cand - _start).sqrMagnitude > 300f * 300f) continue;     // runaway guard, not a tuned measure
                 // The radius is measured flat, and height is ignored.
-                if (_flood && (new Vector2(cand.x - _start.x, cand.z - _start.z)).sqrMagnitude > flood) { PrunedByRadius++; continue; }
+                if (_flood && (new Vector2(cand.x - _start.x, cand.z - _start.z)).sqrMagnitude > floodRadiusSq) { PrunedByRadius++; continue; }
                 TryStep(key, node, cand);
             }
         }

@@ -241,9 +241,9 @@ namespace Gnomes.Server
                     // por baú, para não medir todos juntos
                     float ttl = (info.Ok ? ReachValidSeconds : 5f)
                                 + (key % 8u) * 0.25f;
-                    float quake = ChestScanner.TerrainChangedAt(key);
+                    float terrainChangedAt = ChestScanner.TerrainChangedAt(key);
                     // terreno mudou desde a medição: reconsiderar já
-                    bool stale = quake > info.MeasuredAt && now >= quake;
+                    bool stale = terrainChangedAt > info.MeasuredAt && now >= terrainChangedAt;
                     if (now - info.MeasuredAt < ttl && !stale)
                     {
                         reach = info.Reach;
@@ -274,10 +274,10 @@ namespace Gnomes.Server
         /// abertos primeiro, e escolhe pelo número de falhas — a cada nova
         /// tentativa, outro lugar.
         /// </summary>
-        private bool MeasureReach(TreasureChest chest, Vector3 cp, int fails,
+        private bool MeasureReach(TreasureChest chest, Vector3 chestPos, int fails,
                                   out Vector3 reach)
         {
-            reach = cp;
+            reach = chestPos;
             var ignore = chest.transform;
 
             // altura dos pés do baú
@@ -285,9 +285,9 @@ namespace Gnomes.Server
             Vector3 hit;
             // The chest's own colliders are skipped so its floor is found, not its lid. With no
             // ground within 3 m, the chest's own height is used.
-            y = GroundUnderIgnoring(cp + Vector3.up * 0.5f, 3f, ignore, out hit)
-                ? hit.y : cp.y;
-            var twin = new Vector3(cp.x, y, cp.z);
+            y = GroundUnderIgnoring(chestPos + Vector3.up * 0.5f, 3f, ignore, out hit)
+                ? hit.y : chestPos.y;
+            var chestFloor = new Vector3(chestPos.x, y, chestPos.z);
 
             var facing = ignore.forward;
             facing.y = 0f;
@@ -311,7 +311,7 @@ namespace Gnomes.Server
                     int k = (i + 1) / 2;
                     float angle = (i % 2 == 1 ? k : -k) * sweepStep;
                     var dir = Quaternion.Euler(0f, angle, 0f) * facing;
-                    var guess = twin + dir * radius;
+                    var guess = chestFloor + dir * radius;
 
                     Vector3 ground;
                     // Casts from 0.9 m above the chest's floor over 2 m, so only ground between

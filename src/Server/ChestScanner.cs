@@ -381,10 +381,10 @@ internal static class ChestScanner
         if (chest.NetworkisOpened || !chest.NetworkSyncCanBePickedUp || chest.NetworkSyncPlayerID != 0)
             return ItemScanner.Availability.Invalid;
 
-        var owner = _npc;
+        var npc = _npc;
         // The chest on the gnome's table is excluded. _npc is null until FindNpc has found the
         // gnome.
-        if (owner != null && owner.NetworkcurrentChest == chest) return ItemScanner.Availability.Invalid;
+        if (npc != null && npc.NetworkcurrentChest == chest) return ItemScanner.Availability.Invalid;
 
         if (ChestRunnerConfig.OnlyChestsPlayersSaw && !Discovered.Contains(chest.netId))
             return ItemScanner.Availability.Invalid;

@@ -240,15 +240,15 @@ internal static class FairyPlacement
     private static List<Vector3> CollectInteractables()
     {
         var list = new List<Vector3>();
-        foreach (var go in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        foreach (var behaviour in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
-            if (go == null || !go.isActiveAndEnabled) continue;
+            if (behaviour == null || !behaviour.isActiveAndEnabled) continue;
             // Exclusions are checked before inclusion, so an excluded type that also matches an
             // included one is skipped.
-            if (go is PickableItem || go is CarriableObject || go is FirstPersonController || go is DestructibleProp) continue;
-            if (go is GnomeEntity or StashEntity or FairyEntity) continue;
-            if (go is ICrosshairTarget or IItemInteractable or King or Forge)
-                list.Add(go.transform.position);
+            if (behaviour is PickableItem || behaviour is CarriableObject || behaviour is FirstPersonController || behaviour is DestructibleProp) continue;
+            if (behaviour is GnomeEntity or StashEntity or FairyEntity) continue;
+            if (behaviour is ICrosshairTarget or IItemInteractable or King or Forge)
+                list.Add(behaviour.transform.position);
         }
         return list;
     }

@@ -700,11 +700,11 @@ internal class GnomeCombat : MonoBehaviour
             // Stop distance is measured to the monster's foot, so the horizontal depth from its
             // nearest face to its center is added. Reach 6 and depth 1: the gnome stops 5.8 m from
             // the foot, about 4.8 m from the nearest face.
-            float penetration = Mathf.Max(0.4f, reach * 0.8f + depth.magnitude);
+            float stopDistance = Mathf.Max(0.4f, reach * 0.8f + depth.magnitude);
             // Sem linha de visão: chega tão perto quanto um ataque corpo a corpo.
             if (ranged && PhysicsUtil.IsBlocked(eye + Vector3.up * 0.8f, b.center, transform))
-                penetration = Mathf.Max(0.4f, CombatConfig.MeleeRange + depth.magnitude);
-            mover.MoveTo(foot, penetration, dt);
+                stopDistance = Mathf.Max(0.4f, CombatConfig.MeleeRange + depth.magnitude);
+            mover.MoveTo(foot, stopDistance, dt);
             if (mover.GaveUp) GiveUpOn(_target, "sem caminho");
             return;
         }
@@ -780,13 +780,13 @@ internal class GnomeCombat : MonoBehaviour
             else if (extraIds != null && j - 1 < maxProj) { extraIds[j - 1] = tgt.Enemy.netId; extraPos[j - 1] = point; extraTravels[j - 1] = flight; }
         }
 
-        uint atk = (uint)(_identity != null ? _identity.netId : 0);
+        uint attackerNetId = (uint)(_identity != null ? _identity.netId : 0);
         // Without a network id no visual is sent, but the queued hits still resolve.
-        if (atk != 0)
+        if (attackerNetId != 0)
         {
             var msg = new GnomeAttackMsg
             {
-                NetId = atk, Style = style,
+                NetId = attackerNetId, Style = style,
                 TargetNetId = target.netId, TargetPos = aim, Windup = windup, Travel = travel,
                 Hit = damage > 0f, Extra = (byte)extra, ExtraInterval = spread,
                 ExtraNetIds = extraIds, ExtraPos = extraPos, ExtraTravel = extraTravels,
@@ -881,9 +881,9 @@ internal class GnomeCombat : MonoBehaviour
     private void Resolve(PendingHit p)
     {
         var enemy = p.Enemy;
-        var mainlySucceed = !IsAlive(enemy) || enemy.netId != p.EnemyNetId;
+        var targetGone = !IsAlive(enemy) || enemy.netId != p.EnemyNetId;
         // Tiro cujo alvo morreu/sumiu: redireciona para outro alvo vivo da rajada perto do ponto mirado.
-        if (mainlySucceed && !p.Melee && p.Damage > 0f)
+        if (targetGone && !p.Melee && p.Damage > 0f)
         {
             int swap = NearestBurstTargetTo(p.Burst, p.Aim);
             if (swap >= 0)
@@ -892,10 +892,10 @@ internal class GnomeCombat : MonoBehaviour
                 p.Enemy = enemy = t.Enemy;
                 p.Collider = t.Collider;
                 p.EnemyNetId = t.NetId;
-                mainlySucceed = false;
+                targetGone = false;
             }
         }
-        if (mainlySucceed || p.Damage <= 0f)
+        if (targetGone || p.Damage <= 0f)
         {
             if (p.Melee) SendResult(AttackResult.Missed);
             return;
@@ -905,13 +905,13 @@ internal class GnomeCombat : MonoBehaviour
             // Corpo a corpo: o monstro ainda precisa estar ao alcance no instante do golpe.
             Vector3 eye = transform.position;
             Bounds bnd = p.Collider != null && p.Collider.enabled ? p.Collider.bounds : new Bounds(enemy.transform.position, Vector3.one);
-            Vector3 roar = bnd.ClosestPoint(eye) - eye;
-            float vert = Mathf.Abs(roar.y);
-            roar.y = 0f;
+            Vector3 offset = bnd.ClosestPoint(eye) - eye;
+            float vert = Mathf.Abs(offset.y);
+            offset.y = 0f;
             // The strike window is wider than the one that starts the swing (+0.8 m horizontally,
             // 3 m against 2.5 m vertically), so a monster that shifts a little during the windup
             // is still hit. Ranged hits get no range check at impact.
-            if (roar.magnitude > Mathf.Max(0.5f, CombatConfig.MeleeRange) + 0.8f || vert > 3f)
+            if (offset.magnitude > Mathf.Max(0.5f, CombatConfig.MeleeRange) + 0.8f || vert > 3f)
             {
                 SendResult(AttackResult.Missed);
                 return;
@@ -922,8 +922,8 @@ internal class GnomeCombat : MonoBehaviour
         {
             // Status effects get the base p.Damage, not the conditionally multiplied value, and
             // are skipped if the damage killed the monster.
-            float at = p.Damage * TeamTomes.ConditionalDamageMultiplier(enemy, transform.position);
-            enemy.UserCode_ServerApplyDamage__DamageResult__WeaponType__NetworkIdentity(new DamageResult(at, false), p.Type, _identity);
+            float scaledDamage = p.Damage * TeamTomes.ConditionalDamageMultiplier(enemy, transform.position);
+            enemy.UserCode_ServerApplyDamage__DamageResult__WeaponType__NetworkIdentity(new DamageResult(scaledDamage, false), p.Type, _identity);
             if (IsAlive(enemy)) TeamTomes.TryApplyStatusEffects(enemy, p.Type, p.Damage, _identity);
         }
         catch (Exception ex)

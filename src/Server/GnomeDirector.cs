@@ -509,8 +509,8 @@ namespace Gnomes.Server
             catch
             {
                 // já registrado na rede: destrói pela rede; senão, só localmente
-                var netId = go != null ? go.GetComponent<NetworkIdentity>() : null;
-                if (netId != null && netId.netId != 0 && NetworkServer.active) NetworkServer.Destroy(go);
+                var identity = go != null ? go.GetComponent<NetworkIdentity>() : null;
+                if (identity != null && identity.netId != 0 && NetworkServer.active) NetworkServer.Destroy(go);
                 else if (go != null) UnityEngine.Object.Destroy(go);
                 throw;
             }

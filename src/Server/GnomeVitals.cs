@@ -160,8 +160,8 @@ namespace Gnomes.Server
             float diff = 1f;
             if (DifficultyManager.Instance != null) diff = DifficultyManager.Instance.GetDifficulty();
             GnomeWorker w = Worker;
-            float level = w != null ? w.ExtraLevelHealthMultiplier : 1f;
-            float newMax = Mathf.Max(1f, CombatConfig.MaxHpForDifficulty(diff) * TeamTomes.HealthMultiplier * level);
+            float levelMultiplier = w != null ? w.ExtraLevelHealthMultiplier : 1f;
+            float newMax = Mathf.Max(1f, CombatConfig.MaxHpForDifficulty(diff) * TeamTomes.HealthMultiplier * levelMultiplier);
             // Changes under 0.01 are ignored to avoid float churn.
             if (Mathf.Abs(newMax - MaxHp) < 0.01f) return;
 
@@ -267,15 +267,15 @@ namespace Gnomes.Server
         {
             GnomeMover mover = Worker != null ? Worker.Mover : null;
             if (mover == null) return "";
-            Vector3 home = transform.position;
-            float dist = Vector3.Distance(home, mover.Home);
+            Vector3 fallenAt = transform.position;
+            float dist = Vector3.Distance(fallenAt, mover.Home);
             NavMeshHit hit;
-            bool onRoad = NavMesh.SamplePosition(home, out hit, 2f, NavMesh.AllAreas);
+            bool onNavMesh = NavMesh.SamplePosition(fallenAt, out hit, 2f, NavMesh.AllAreas);
             // Within 12 m only "near the fairy" is shown. Farther away, the distance is rounded to
             // whole metres. No navmesh within 2 m is reported as being in the cave.
             if (dist < 12f) return pt ? "perto da fada" : "near the fairy";
-            if (pt) return onRoad ? string.Format("a {0:0} m da fada", dist) : string.Format("na caverna, a {0:0} m da fada", dist);
-            return onRoad ? string.Format("{0:0} m from the fairy", dist) : string.Format("in the cave, {0:0} m from the fairy", dist);
+            if (pt) return onNavMesh ? string.Format("a {0:0} m da fada", dist) : string.Format("na caverna, a {0:0} m da fada", dist);
+            return onNavMesh ? string.Format("{0:0} m from the fairy", dist) : string.Format("in the cave, {0:0} m from the fairy", dist);
         }
 
         private void Revive()

@@ -699,11 +699,11 @@ namespace Gnomes.Server
         {
             if (owner == null)
                 return;
-            uint connectionId = owner.netId;
+            uint playerNetId = owner.netId;
             // force skips the cooldown check, but it still restarts the 1.5 s cooldown.
-            if (!force && _nextNoticeByPlayer.TryGetValue(connectionId, out float next) && Time.time < next)
+            if (!force && _nextNoticeByPlayer.TryGetValue(playerNetId, out float next) && Time.time < next)
                 return;
-            _nextNoticeByPlayer[connectionId] = Time.time + 1.5f;
+            _nextNoticeByPlayer[playerNetId] = Time.time + 1.5f;
             GnomeNet.Notify(owner.connectionToClient, pt, en);
         }
         public int Xp;

@@ -50,12 +50,12 @@ namespace Gnomes.Server
 
             Vector3 pos = transform.position;
             Vector3 push = Vector3.zero;
-            foreach (var state in FirstPersonController.LocalPlayers)
+            foreach (var player in FirstPersonController.LocalPlayers)
             {
-                if (state == null || state.netId == 0)
+                if (player == null || player.netId == 0)
                     continue;
-                Vector3 playerPos = state.transform.position;
-                Vector3 velocity = PlayerVelocity(state.netId, playerPos);
+                Vector3 playerPos = player.transform.position;
+                Vector3 velocity = PlayerVelocity(player.netId, playerPos);
                 Vector3 away = pos - playerPos;
                 float dy = away.y;
                 away.y = 0f;
@@ -77,10 +77,10 @@ namespace Gnomes.Server
                     Vector3 perp = new Vector3(heading.z, 0f, -heading.x);
                     if (Vector3.Dot(away, heading) > -0.3f)
                     {
-                        float side2 = Vector3.Dot(away, perp) >= 0f ? 1f : -1f;
+                        float sideSign = Vector3.Dot(away, perp) >= 0f ? 1f : -1f;
                         // The push is mostly sideways, toward the side the gnome is already on,
                         // with a little forward so it clears the path.
-                        side = (perp * side2 * 0.85f + heading * 0.15f).normalized;
+                        side = (perp * sideSign * 0.85f + heading * 0.15f).normalized;
                     }
                 }
                 else if (side == Vector3.zero)
@@ -143,10 +143,10 @@ namespace Gnomes.Server
             var target = pos + dir * step;
             // Parede no caminho: nao anda. Se o lado esta bloqueado, o lateral e o oposto assumem
             // (o gnomo contorna, nao atravessa).
-            var feet = pos + Vector3.up * 0.5f;
+            var probeFrom = pos + Vector3.up * 0.5f;
             // The probe starts 0.5 m above the feet and reaches past the step by the body radius
             // plus a 0.35 m margin.
-            if (PhysicsUtil.IsBlocked(feet, feet + dir * (step + BodyRadius + 0.35f), transform))
+            if (PhysicsUtil.IsBlocked(probeFrom, probeFrom + dir * (step + BodyRadius + 0.35f), transform))
                 return false;
             // O chao nao pode ficar longe demais da altura em que o gnomo esta de pe.
             if (!_worker.Mover.TryGroundHeight(target, out float ground) ||

@@ -414,9 +414,9 @@ namespace Gnomes.Server
             if (Plugin.VerboseLog)
             {
                 int had = _reportFrom;
-                int now2 = CountItems();
-                string rm = _reportRemoved > 0 ? ", apagou " + _reportRemoved + " presos" : "";
-                Plugin.Log.LogInfo("Gnomes: juntou " + _reportMerged + " pilhas" + rm + " (" + Mathf.Max(0, had) + " → " + now2 + " itens no chão, " + _reportMs.ToString("0") + " ms)");
+                int itemsNow = CountItems();
+                string removedText = _reportRemoved > 0 ? ", apagou " + _reportRemoved + " presos" : "";
+                Plugin.Log.LogInfo("Gnomes: juntou " + _reportMerged + " pilhas" + removedText + " (" + Mathf.Max(0, had) + " → " + itemsNow + " itens no chão, " + _reportMs.ToString("0") + " ms)");
             }
 
             // The totals are cleared even when verbose logging is off, so they never build up.

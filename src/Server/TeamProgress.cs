@@ -52,16 +52,16 @@ namespace Gnomes.Server
             if (level == _forgeLevelSeen) return 0;              // nada novo
 
             // Example: seen 3, now 6 gives from 4. It pays ForgeLevelCandies(4)+(5)+(6) and
-            // returns 3 stacks.
+            // returns 3 levels.
             int from = _forgeLevelSeen + 1;
             int candies = 0;
             for (int l = from; l <= level; l++) candies += ForgeLevelCandies(l);
-            int stacks = level - _forgeLevelSeen;                // níveis novos desde a última leitura
+            int levelsGained = level - _forgeLevelSeen;          // níveis novos desde a última leitura
             _forgeLevelSeen = level;
             AddCandies(candies,
                 from == level ? $"Forja nível {level}" : $"Forja níveis {from} a {level}",
                 from == level ? $"Forge level {level}" : $"Forge levels {from} to {level}");
-            return stacks;
+            return levelsGained;
         }
 
         /// <summary>Doces de UM nível da Forja (pela escada de Plugin.CandyForgeLevelTiers).</summary>
@@ -71,7 +71,7 @@ namespace Gnomes.Server
             // Tiers must be in ascending threshold order; the last threshold at or below the level
             // wins. Example: tiers (1,5),(5,10) give level 4 → 5 and level 7 → 10. Below the first
             // threshold the result is 0.
-            foreach (var (hitsFromLevel, level2) in Plugin.CandyForgeLevelTiers) if (level >= hitsFromLevel) candies = level2;
+            foreach (var (tierLevel, tierCandies) in Plugin.CandyForgeLevelTiers) if (level >= tierLevel) candies = tierCandies;
             // Negative tier values pay 0.
             return Mathf.Max(0, candies);
         }
@@ -126,14 +126,14 @@ namespace Gnomes.Server
         public void TrackKills()
         {
             if (NetworkHelper.Instance == null) return;
-            int now = NetworkHelper.Instance.syncEnemiesKilled;
-            if (now > _lastEnemiesKilled)
+            int killed = NetworkHelper.Instance.syncEnemiesKilled;
+            if (killed > _lastEnemiesKilled)
             {
-                KillPoints += now - _lastEnemiesKilled;
+                KillPoints += killed - _lastEnemiesKilled;
             }
             // If the counter drops, no points are given, but the reference still moves so later
             // kills count from the new value.
-            _lastEnemiesKilled = now;
+            _lastEnemiesKilled = killed;
         }
 
         // ---------------- custos ----------------
@@ -255,10 +255,10 @@ namespace Gnomes.Server
         static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             // Only the methods that exist are patched. If neither exists, nothing is patched.
-            var m1 = AccessTools.Method(typeof(RogueLikeUpgradeManager), "AddResources");
-            if (m1 != null) yield return m1;
-            var m2 = AccessTools.Method(typeof(RogueLikeUpgradeManager), "OnXPModifierChanged");
-            if (m2 != null) yield return m2;
+            var addResources = AccessTools.Method(typeof(RogueLikeUpgradeManager), "AddResources");
+            if (addResources != null) yield return addResources;
+            var onXpModifierChanged = AccessTools.Method(typeof(RogueLikeUpgradeManager), "OnXPModifierChanged");
+            if (onXpModifierChanged != null) yield return onXpModifierChanged;
         }
 
         /// <summary>
