@@ -556,7 +556,7 @@ internal class GnomeCombat : MonoBehaviour
     private static bool TryGroundBelow(Bounds bounds, Transform ignore, out float groundY)
     {
         groundY = 0f;
-        Vector3 from = new Vector3(bounds.center.x, bounds.min.y + SearchInterval, bounds.center.z);
+        Vector3 from = new Vector3(bounds.center.x, bounds.min.y + 0.3f, bounds.center.z);
         int n = Physics.RaycastNonAlloc(from, Vector3.down, GroundHits, 12f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float best = float.MaxValue;
         for (int i = 0; i < n; i++)

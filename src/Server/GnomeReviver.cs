@@ -443,7 +443,7 @@ namespace Gnomes.Server
 
                     // The mover is asked to stop at 0.6 × the hold range, for example 1.32 m for a
                     // 2.2 m range, so arrival lands well inside it.
-                    if (mover.MoveTo(target, distance * HoldSlack, dt, false) && !mover.Hopping)
+                    if (mover.MoveTo(target, distance * 0.6f, dt, false) && !mover.Hopping)
                     {
                         if (CanHoldFrom(transform.position, target, distance)) { StartHold(fallen); return true; }
                         // Arrival with no clear line, or a height gap over 1.5, counts as
