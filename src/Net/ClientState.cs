@@ -197,8 +197,8 @@ internal static class ClientState
 
     /// <summary>No category or no rarity selected: the collector collects nothing at all.</summary>
     public static bool CollectorSelectsNothing => HasFilters
-        && ((Filters.CollectorCategoryMask & 511) == 0
-            || (Filters.CollectorRarityMask & 31) == 0);
+        && ((Filters.CollectorCategoryMask & CollectorCategories.AllMask) == 0
+            || (Filters.CollectorRarityMask & GnomeFilters.AllRarities) == 0);
 
     /// <summary>Potion price and capacity, as last told by the server.</summary>
     public static int PotionCost => HasTeam ? Mathf.Max(0, Team.PotionCost) : PotionConfig.Cost;
@@ -441,7 +441,7 @@ internal static class ClientState
 
     public static int ForgeLevel => HasTeam ? Team.ForgeLevel : 0;
     /// <summary>Server parameter with a default before the first team packet.</summary>
-    public static int MaxGnomeLevel => HasTeam && Team.MaxGnomeLevel > 0 ? Team.MaxGnomeLevel : 99;
+    public static int MaxGnomeLevel => HasTeam && Team.MaxGnomeLevel > 0 ? Team.MaxGnomeLevel : GnomeWorker.MaxLevel;
     public static int UpgradeUnlockCost => HasTeam
         ? Mathf.Max(0, Team.UpgradeUnlockCost)
         : UpgradeConfig.UnlockCostValue;
@@ -481,7 +481,7 @@ internal static class ClientState
 
     /// <summary>Forge levels per sell tier (falls back to defaults before the first team packet).</summary>
     public static int[] SellTiers => HasTeam && Team.SellTierForgeLevels != null
-        && Team.SellTierForgeLevels.Length == 5
+        && Team.SellTierForgeLevels.Length == GnomeNet.SellTierCount
             ? Team.SellTierForgeLevels : SellerConfig.SellTierLevels;
 
     /// <summary>

@@ -518,8 +518,8 @@ namespace Gnomes.Net
                 w.WriteVarInt(m.StashStackUnlockLevel);
                 w.WriteVarInt(m.PotionCost);
                 w.WriteByte(m.PotionCapacity);
-                // Fixed 5 entries. The literal must match the reader's 5.
-                for (int i = 0; i < 5; i++)
+                // Fixed GnomeStateMsg.TrackCount entries, with missing ones written as 0.
+                for (int i = 0; i < GnomeStateMsg.TrackCount; i++)
                     w.WriteByte(m.UpgradeMaxLevels != null && i < m.UpgradeMaxLevels.Length ? m.UpgradeMaxLevels[i] : (byte)0);
                 // Fixed RarityCount entries, with missing ones written as 0.
                 for (int i = 0; i < RarityCount; i++)
@@ -610,8 +610,8 @@ namespace Gnomes.Net
                 m.StashStackUnlockLevel = x.ReadVarInt();
                 m.PotionCost = x.ReadVarInt();
                 m.PotionCapacity = x.ReadByte();
-                m.UpgradeMaxLevels = new byte[5];
-                for (int i = 0; i < 5; i++)
+                m.UpgradeMaxLevels = new byte[GnomeStateMsg.TrackCount];
+                for (int i = 0; i < GnomeStateMsg.TrackCount; i++)
                     m.UpgradeMaxLevels[i] = x.ReadByte();
                 m.WeaponCandies = new int[RarityCount];
                 for (int i = 0; i < RarityCount; i++)
@@ -753,7 +753,7 @@ namespace Gnomes.Net
             {
                 w.WriteVarInt(m.Roll);
                 // Always 4 offers on the wire. A missing offer goes out as a null id with price 0.
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Gnomes.Server.WeaponShop.SlotCount; i++)
                 {
                     w.WriteString(m.ItemIds != null && i < m.ItemIds.Length ? m.ItemIds[i] : null);
                     w.WriteVarInt(m.Prices != null && i < m.Prices.Length ? m.Prices[i] : 0);
@@ -764,10 +764,10 @@ namespace Gnomes.Net
                 var m = new WeaponShopMsg
                 {
                     Roll = x.ReadVarInt(),
-                    ItemIds = new string[4],
-                    Prices = new int[4],
+                    ItemIds = new string[Gnomes.Server.WeaponShop.SlotCount],
+                    Prices = new int[Gnomes.Server.WeaponShop.SlotCount],
                 };
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Gnomes.Server.WeaponShop.SlotCount; i++)
                 {
                     m.ItemIds[i] = x.ReadString();
                     m.Prices[i] = x.ReadVarInt();
@@ -831,7 +831,7 @@ namespace Gnomes.Net
             {
                 w.WriteFloat(m.Seconds);
                 // At most 8 gnomes. A missing delay is sent as 0.
-                int count = Mathf.Min(m.NetIds?.Length ?? 0, 8);
+                int count = Mathf.Min(m.NetIds?.Length ?? 0, GnomeHornMsg.MaxGnomes);
                 w.WriteVarInt(count);
                 for (int i = 0; i < count; i++)
                 {
@@ -844,7 +844,7 @@ namespace Gnomes.Net
                 var m = new GnomeHornMsg { Seconds = x.ReadFloat() };
                 // Same cap of 8 as the writer. The client handler ignores the message when the
                 // list comes back empty.
-                int count = Mathf.Clamp(x.ReadVarInt(), 0, 8);
+                int count = Mathf.Clamp(x.ReadVarInt(), 0, GnomeHornMsg.MaxGnomes);
                 m.NetIds = new uint[count];
                 m.Delays = new float[count];
                 for (int i = 0; i < count; i++)

@@ -69,7 +69,7 @@ namespace Gnomes.Server {
         float _lastLargeAt = -1000f;
         const int LargeCollection = 16384;
         const float ShrinkIdleSeconds = 60f;
-        int _maxExpansions = 80_000;
+        int _maxExpansions = MaxExpansions;
         bool _flood;
         float _floodRadius;
         Vector3 _min, _max;
@@ -85,7 +85,7 @@ namespace Gnomes.Server {
 
         public CavePathfinder(Transform ignore) { _ignore = ignore; }
 
-        public void Start(Vector3 from, Vector3 to, bool reverse = false, int maxExpansions = 80_000, bool checkGoal = false) => Begin(from, to, reverse, maxExpansions, checkGoal, false, 0f);
+        public void Start(Vector3 from, Vector3 to, bool reverse = false, int maxExpansions = MaxExpansions, bool checkGoal = false) => Begin(from, to, reverse, maxExpansions, checkGoal, false, 0f);
         // Explores everything within a radius of the start. The goal is the
         // start, the heuristic is zero so cost tracks distance walked, and the
         // expansion cap is the usual back-stop.

@@ -825,7 +825,7 @@ internal class GnomeCombat : MonoBehaviour
             Vector3 flat = aim - eye;
             float vert = Mathf.Abs(flat.y);
             flat.y = 0f;
-            if (flat.magnitude > shootRange || vert > 8f) continue;
+            if (flat.magnitude > shootRange || vert > RangedVerticalReach) continue;
             // Um candidato por monstro, com a parte mais próxima dele.
             float sqr = (aim - eye).sqrMagnitude;
             Candidate c = new Candidate { Enemy = enemy, Collider = col, Sqr = sqr, NetId = enemy.netId };

@@ -571,7 +571,7 @@ namespace Gnomes.Server
         /// Configured start levels are clamped to 1..99: 0 becomes 1 and 150 becomes 99. The 99
         /// matches MaxGnomeLevel in the team state.
         /// </summary>
-        static int StartLevel(int configured) => Mathf.Clamp(configured, 1, 99);
+        static int StartLevel(int configured) => Mathf.Clamp(configured, 1, GnomeWorker.MaxLevel);
 
         /// <summary>
         /// Invocação vista por todos: o gnomo aparece no ponto de invocação olhando para a fada. Só no host.
@@ -754,7 +754,7 @@ namespace Gnomes.Server
                 SellerLevel = seller != null ? seller.Level : 0,
                 RunnerLevel = chestRunner != null ? chestRunner.Level : 0,
                 GateDestroyed = GateDestroyed,
-                MaxGnomeLevel = 99,
+                MaxGnomeLevel = GnomeWorker.MaxLevel,
                 UpgradeUnlockCost = UpgradeConfig.UnlockCostValue,
                 // valores negativos saem zerados
                 ExtraLevelDamage = Mathf.Max(0f, Plugin.ExtraLevelDamagePercent),
@@ -1057,7 +1057,7 @@ namespace Gnomes.Server
             WeaponShop.TakeSlot(slotIndex);
             bool inBag = GiveOrDrop(player, itemId);
             // Rarity values 4 and up use the legendary notice style.
-            var style = (int)def.Rarity >= 4 ? NoticeStyle.Legendary : NoticeStyle.Success;
+            var style = def.Rarity >= Rarity.Legendary ? NoticeStyle.Legendary : NoticeStyle.Success;
             GnomeNet.Notify(conn, inBag ? "{i} no seu inventário." : "{i} caiu aos seus pés: inventário cheio.",
                                  inBag ? "{i} in your inventory." : "{i} dropped at your feet: inventory full.",
                                  style, itemId);

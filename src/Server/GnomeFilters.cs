@@ -41,7 +41,7 @@ namespace Gnomes.Server
         private static byte _rarityMask = AllRarities;
 
         /// <summary>Bits de CollectorCategory que o Coletor apanha.</summary>
-        private static ushort _collectorCategories = 0b1_1111_1111;
+        private static ushort _collectorCategories = CollectorCategories.AllMask;
         /// <summary>Raridades do item apanhado pelo Coletor (bits 0..4 = Comum..Lendário).</summary>
         private static byte _collectorRarities = AllRarities;
 
@@ -105,7 +105,7 @@ namespace Gnomes.Server
             if (item == null) return false;
             // When everything is selected, the template is not resolved, so items without a
             // resolvable template are picked up only in this case.
-            if ((_collectorCategories & 511) == 511 && (_collectorRarities & AllRarities) == AllRarities) return true;
+            if ((_collectorCategories & CollectorCategories.AllMask) == CollectorCategories.AllMask && (_collectorRarities & AllRarities) == AllRarities) return true;
             ItemDataSO template = Gnomes.Server.ItemScanner.ResolveProduced(item);
             // Once any filter is active, an item whose template cannot be resolved is rejected.
             return template != null && CollectorAllowsRarity(template.Rarity)
@@ -121,7 +121,7 @@ namespace Gnomes.Server
             return value < 0 || value > 4 || ((_collectorRarities >> value) & 1) != 0;
         }
 
-        public static bool CollectorSelectsNothing => (_collectorCategories & 511) == 0 || (_collectorRarities & AllRarities) == 0;
+        public static bool CollectorSelectsNothing => (_collectorCategories & CollectorCategories.AllMask) == 0 || (_collectorRarities & AllRarities) == 0;
         public static bool SellerSelectsNone
         {
             get
@@ -219,7 +219,7 @@ namespace Gnomes.Server
                 OreIds = new string[Ores.Count],
                 OreHeat = new int[Ores.Count],
                 OreSelected = new bool[Ores.Count],
-                CollectorCategoryMask = (ushort)(_collectorCategories & 511),
+                CollectorCategoryMask = (ushort)(_collectorCategories & CollectorCategories.AllMask),
                 CollectorRarityMask = (byte)(_collectorRarities & AllRarities)
             };
             for (int i = 0; i < Ores.Count; i++)
@@ -271,14 +271,14 @@ namespace Gnomes.Server
                     break;
                 case FilterField.CollectorCategory:
                     // Categories are 0..8, matching the 511 mask.
-                    if (msg.Category >= 9) return false;
+                    if (msg.Category >= CollectorCategories.Count) return false;
                     ushort flag = (ushort)(1 << msg.Category);
                     ushort nextCategories = msg.Selected ? (ushort)(_collectorCategories | flag) : (ushort)(_collectorCategories & ~flag);
-                    nextCategories &= 511;
+                    nextCategories &= CollectorCategories.AllMask;
                     changed = nextCategories != _collectorCategories; _collectorCategories = nextCategories;
                     break;
                 case FilterField.CollectorAllCategories:
-                    ushort nextAll = msg.Selected ? (ushort)511 : (ushort)0;
+                    ushort nextAll = msg.Selected ? CollectorCategories.AllMask : (ushort)0;
                     changed = nextAll != _collectorCategories; _collectorCategories = nextAll;
                     break;
                 case FilterField.CollectorRarity:
@@ -318,7 +318,7 @@ namespace Gnomes.Server
                 case FilterField.RunnerRarity: return $"Caçador {(msg.Selected ? "busca" : "não busca")} baús {(Rarity)msg.Rarity}";
                 // Category indices that are out of range are shown as numbers instead of being
                 // passed to Label.
-                case FilterField.CollectorCategory: return "Coletor " + (msg.Selected ? "pega" : "não pega") + " " + (msg.Category < 9 ? CollectorCategories.Label((CollectorCategory)msg.Category, true) : msg.Category.ToString());
+                case FilterField.CollectorCategory: return "Coletor " + (msg.Selected ? "pega" : "não pega") + " " + (msg.Category < CollectorCategories.Count ? CollectorCategories.Label((CollectorCategory)msg.Category, true) : msg.Category.ToString());
                 case FilterField.CollectorAllCategories: return msg.Selected ? "Coletor pega todas as categorias" : "Coletor não pega nenhuma categoria";
                 case FilterField.CollectorRarity: return $"Coletor {(msg.Selected ? "pega" : "não pega")} itens {(Rarity)msg.Rarity}";
                 default: return msg.Field.ToString();
@@ -411,7 +411,7 @@ namespace Gnomes.Server
                 // Rare) is written as excluded 0b11010, which gives "Uncommon,Epic,Legendary".
                 text.Append(KeyRunnerRarities).Append('=').Append(RarityListText((byte)(~_rarityMask & AllRarities), allWord: false)).Append('\n');
                 text.Append(KeyCollectorCategories).Append('=')
-                    .Append(CollectorCategories.MaskText((ushort)(~_collectorCategories & 511), allWord: false)).Append('\n');
+                    .Append(CollectorCategories.MaskText((ushort)(~_collectorCategories & CollectorCategories.AllMask), allWord: false)).Append('\n');
                 text.Append(KeyCollectorRarities).Append('=')
                     .Append(RarityListText((byte)(~_collectorRarities & AllRarities), allWord: false)).Append('\n');
                 File.WriteAllText(path, text.ToString());
@@ -475,7 +475,7 @@ namespace Gnomes.Server
             }
             // Categories are stored as exclusions, like rarities, and only the nine bits 0..8 are
             // kept.
-            _collectorCategories = (ushort)(~excluded & 511);
+            _collectorCategories = (ushort)(~excluded & CollectorCategories.AllMask);
         }
 
         /// <summary>"0".."4" ou o nome da raridade em inglês ou português, com ou sem acento; -1 quando não reconhece.</summary>

@@ -414,7 +414,7 @@ namespace Gnomes.Server
             // Sopra virado para o portao.
             Mover.FaceTowards(gate);
             // A negative delay counts as 0.
-            HornUntil = Time.time + GnomeHornMsg.HoldSeconds(Mathf.Max(0f, delay), 2f);
+            HornUntil = Time.time + GnomeHornMsg.HoldSeconds(Mathf.Max(0f, delay), GnomeHorn.BlowSeconds);
             Mover.HoldStillUntil = HornUntil;   // fica parado de verdade ate acabar de soprar
             State = GnomeState.BlowingHorn;
         }
