@@ -378,7 +378,7 @@ internal static class ClientState
     /// <summary>Weapon rarity a hat produces. Before the first team packet falls back to the default
     /// wake rarity.</summary>
     public static Rarity HatWeaponRarity => HasTeam
-        ? (Rarity)Mathf.Clamp((int)Team.WakeRarity, 0, 4)
+        ? (Rarity)Mathf.Clamp(Team.WakeRarity, 0, 4)
         : DifficultyScaling.WakeRarity;
 
     /// <summary>The horn play for a gnome while it is still running.</summary>

@@ -1216,9 +1216,8 @@ namespace Gnomes.Net
                 m => { if (ServerCompatible && m.Seq != 0) OnKingShield?.Invoke(m); }, false);
             // Each gnome kind gets two handlers: one for the gnome and one for its hat, keyed by
             // the asset ids from AssetIdFor and HatAssetIdFor.
-            foreach (var k in AllKinds)
+            foreach (var kind in AllKinds)
             {
-                var kind = k;
                 // Spawned objects are built locally from the spawn message's position and
                 // rotation. Unspawn destroys the GameObject.
                 NetworkClient.RegisterSpawnHandler(AssetIdFor(kind),

@@ -234,8 +234,7 @@ internal class GnomeCombat : MonoBehaviour
                 {
                     // Keeping Aim on the monster's current center lets a redirect search around
                     // where it is now, not where it was at launch.
-                    var acq = BoundsOf(p.Enemy, p.Collider);
-                    p.Aim = acq.center;
+                    p.Aim = BoundsOf(p.Enemy, p.Collider).center;
                 }
                 if (!p.Released)
                 {
@@ -598,7 +597,7 @@ internal class GnomeCombat : MonoBehaviour
     private void GiveUpOn(EnemyController enemy, string reason)
     {
         if (enemy == null) return;
-        int strikes = 1; _giveUps.TryGetValue(enemy, out int s); strikes = s + 1; _giveUps[enemy] = strikes;
+        _giveUps.TryGetValue(enemy, out int s); int strikes = s + 1; _giveUps[enemy] = strikes;
         float baseIgnore = Mathf.Max(1f, CombatConfig.GiveUpIgnoreSeconds);
         // The cooldown doubles per give-up, with the shift capped at 6 (x64), then is clamped to
         // the larger of base and max. With base 5 s and max 60 s it goes 5, 10, 20, 40, 60, 60.
@@ -780,7 +779,7 @@ internal class GnomeCombat : MonoBehaviour
             else if (extraIds != null && j - 1 < maxProj) { extraIds[j - 1] = tgt.Enemy.netId; extraPos[j - 1] = point; extraTravels[j - 1] = flight; }
         }
 
-        uint attackerNetId = (uint)(_identity != null ? _identity.netId : 0);
+        uint attackerNetId = _identity != null ? _identity.netId : 0;
         // Without a network id no visual is sent, but the queued hits still resolve.
         if (attackerNetId != 0)
         {
@@ -844,11 +843,10 @@ internal class GnomeCombat : MonoBehaviour
         _shootIndex.Clear();
         _shootable.Sort((a, b) => a.Sqr.CompareTo(b.Sqr));
         int kept = 0;
-        const int maxLineChecks = MaxShotLineChecks; // avalia só os poucos mais próximos
         int examined = 0;
         // Line-of-sight raycasts are spent only on the 8 nearest. Survivors are compacted in place
         // at the front of the list.
-        for (int i = 0; i < _shootable.Count && kept < max && examined < maxLineChecks; i++)
+        for (int i = 0; i < _shootable.Count && kept < max && examined < MaxShotLineChecks; i++)
         {
             var c = _shootable[i];
             examined++;
@@ -957,7 +955,7 @@ internal class GnomeCombat : MonoBehaviour
 
     private void SendResult(AttackResult result)
     {
-        uint netId = (uint)(_identity != null ? _identity.netId : 0);
+        uint netId = _identity != null ? _identity.netId : 0;
         if (netId == 0)
         {
             return;

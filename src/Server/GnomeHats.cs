@@ -59,7 +59,7 @@ namespace Gnomes.Server
                 byte m = 0;
                 for (int i = 0; i < KindCount; i++)
                     if (OnGround[i] != null)
-                        m |= GnomeNet.KindBit((GnomeKind)(byte)i);
+                        m |= GnomeNet.KindBit((GnomeKind)i);
                 return m;
             }
         }
@@ -118,7 +118,7 @@ namespace Gnomes.Server
                 // TryPickup. TryPickup clears both fields, so a pickup never shows up here.
                 if (OnGroundNetId[i] == 0 || OnGround[i] != null)
                     continue;
-                GnomeKind kind = (GnomeKind)(byte)i;
+                GnomeKind kind = (GnomeKind)i;
                 // The id is zeroed before the match check, so each vanished hat is handled only
                 // once, even outside a match.
                 OnGroundNetId[i] = 0;
@@ -161,9 +161,9 @@ namespace Gnomes.Server
             int remaining = 0;
             for (int i = 0; i < KindCount; i++)
             {
-                if ((_dropped & GnomeNet.KindBit((GnomeKind)(byte)i)) != 0)
+                if ((_dropped & GnomeNet.KindBit((GnomeKind)i)) != 0)
                     continue;
-                Candidates[remaining++] = (GnomeKind)(byte)i;
+                Candidates[remaining++] = (GnomeKind)i;
             }
             if (remaining == 0)
             {
@@ -410,7 +410,7 @@ namespace Gnomes.Server
                 return false;
 
             GameObject hat = OnGround[slot];
-            GnomeKind kind = (GnomeKind)(byte)slot;
+            GnomeKind kind = (GnomeKind)slot;
             float dist = Vector3.Distance(player.transform.position, hat.transform.position);
             // Full 3D distance, so height counts toward the 6 m.
             if (dist > PickupMaxDistance)
@@ -441,7 +441,7 @@ namespace Gnomes.Server
             string text = null;
             for (int i = 0; i < KindCount; i++)
             {
-                GnomeKind kind = (GnomeKind)(byte)i;
+                GnomeKind kind = (GnomeKind)i;
                 byte bit = GnomeNet.KindBit(kind);
                 // Ground takes precedence over owned, and owned over dropped. "entregue" means
                 // dropped, delivered and not held.
