@@ -1,4 +1,4 @@
-// Server/Runner/ChestRunnerConfig.cs
+// ChestRunnerConfig.cs
 using UnityEngine;
 
 namespace Gnomes.Server;

@@ -1,4 +1,4 @@
-// Server/Runner/ChestScanner.cs - find TreasureChest candidates (server).
+// ChestScanner.cs - find TreasureChest candidates (server).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
