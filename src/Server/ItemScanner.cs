@@ -457,8 +457,8 @@ namespace Gnomes.Server
                 ChestScanner.Tick();
             }
 
-            float itemsNow = Time.time < FastScanUntil ? ItemsIntervalFast : ItemsInterval;
-            if (Time.time - _itemsTime < itemsNow) return;
+            float itemsInterval = Time.time < FastScanUntil ? ItemsIntervalFast : ItemsInterval;
+            if (Time.time - _itemsTime < itemsInterval) return;
             _itemsTime = Time.time;
             _items = Object.FindObjectsByType<PickableItem>(FindObjectsSortMode.None);
             // The grid is rebuilt from this scan, so its indices follow ItemGrid.Items.
@@ -598,10 +598,10 @@ namespace Gnomes.Server
                 // Only the own item is checked with mine, so its reservation does not block it.
                 if (Check(it, maxRarity, own != null && it == own) is not (Availability.Ready or Availability.Waiting)) continue;
                 if (filter != null && !filter(it)) continue;
-                int i2 = CandidateDistances.Count;
-                while (i2 > 0 && CandidateDistances[i2 - 1] > sqr) i2--;
-                result.Insert(i2, it);
-                CandidateDistances.Insert(i2, sqr);
+                int insertAt = CandidateDistances.Count;
+                while (insertAt > 0 && CandidateDistances[insertAt - 1] > sqr) insertAt--;
+                result.Insert(insertAt, it);
+                CandidateDistances.Insert(insertAt, sqr);
                 if (result.Count > max) { result.RemoveAt(max); CandidateDistances.RemoveAt(max); }
             }
         }
@@ -793,11 +793,11 @@ namespace Gnomes.Server
                 if (player.PlayerStats != null && player.PlayerStats.isDead) continue;
                 Vector3 playerEye = player.transform.position + Vector3.up * 1.6f;
                 Vector3 toItem = itemWaistPos - playerEye;
-                float dist = toItem.sqrMagnitude;
-                if (dist > maxSqr) continue;
+                float sqrDist = toItem.sqrMagnitude;
+                if (sqrDist > maxSqr) continue;
 
                 // Within 1.5 m (2.25 squared) a player sees the item regardless of view or walls.
-                if (dist < 2.25f) return true;
+                if (sqrDist < 2.25f) return true;
                 else if (InFieldOfView(player, toItem) && !PhysicsUtil.IsBlocked(playerEye, itemWaistPos, ignoreRoot) && !PhysicsUtil.IsBlocked(itemWaistPos, playerEye, ignoreRoot))
                     return true;
             }

@@ -119,7 +119,7 @@ namespace Gnomes.Server
     }
     internal static class PatchLog
     {
-        private static float _next;
+        private static float _nextErrorLog;
         public static bool Has(Type type, string method)
         {
             if (AccessTools.DeclaredMethod(type, method) != null) return true;
@@ -130,8 +130,8 @@ namespace Gnomes.Server
         {
             // At most one error is logged every 10 seconds across all patches, and errors in
             // between are dropped. Unscaled time keeps this working while the game is paused.
-            if (Time.unscaledTime < _next) return;
-            _next = Time.unscaledTime + 10f;
+            if (Time.unscaledTime < _nextErrorLog) return;
+            _nextErrorLog = Time.unscaledTime + 10f;
             Plugin.Log.LogError($"Gnomes: erro no patch ({what}): {ex}");
         }
     }

@@ -743,18 +743,18 @@ namespace Gnomes.Server
             {
                 return false;
             }
-            StashInventory.Stack gear = Carried[give];
-            int left = inv.Add(gear.Id, gear.Count);
+            StashInventory.Stack excluded = Carried[give];
+            int left = inv.Add(excluded.Id, excluded.Count);
             // Only what the Stash took counts as returned. The rest stays in the same hand slot.
-            returned = gear.Count - left;
+            returned = excluded.Count - left;
             if (left <= 0)
             {
                 Carried.RemoveAt(give);
             }
             else
             {
-                gear.Count = left;
-                Carried[give] = gear;
+                excluded.Count = left;
+                Carried[give] = excluded;
             }
             int toCarry = Mathf.Min(RoomFor(sellId, CarrySlots), removed);
             if (toCarry > 0)
@@ -767,11 +767,11 @@ namespace Gnomes.Server
             if (back > 0)
             {
                 // Units the Stash can't take back stay in the hands rather than being lost.
-                int again = inv.Add(sellId, back);
-                if (again > 0)
+                int notStored = inv.Add(sellId, back);
+                if (notStored > 0)
                 {
-                    AddCarried(sellId, again);
-                    taken += again;
+                    AddCarried(sellId, notStored);
+                    taken += notStored;
                 }
             }
             if (taken > 0)
@@ -935,10 +935,10 @@ namespace Gnomes.Server
             bool preBlocked = false;
 
             // Forge multiplier bonus, in hundredths above 1x; fractions are kept in _forgeCarry.
-            int xpMult = UpgradeConfig.ForgeMultiplierHundredths(ForgeMultLevel);
+            int forgeMultiplierHundredths = UpgradeConfig.ForgeMultiplierHundredths(ForgeMultLevel);
             // Bonus in hundredths above 1x: a multiplier of 150 gives 50, one of 100 or less gives
             // 0.
-            int bonusHundredths = xpMult > 100 ? xpMult - 100 : 0;
+            int bonusHundredths = forgeMultiplierHundredths > 100 ? forgeMultiplierHundredths - 100 : 0;
             Quaternion faceYaw = Quaternion.Euler(0f, Mover.Yaw, 0f); // animation — strictly visual, no balance effect
             Vector3 visualOrigin = transform.position + Vector3.up * 0.9f + faceYaw * new Vector3(0f, 0f, 0.35f);
             // Several stacks may be used in one cycle until `units` are fed. A block or max level

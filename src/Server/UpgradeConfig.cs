@@ -270,9 +270,9 @@ namespace Gnomes.Server {
 
         // Venda em platinado libera ao atingir o maximo na piramide de SellSpeed, so para o vendedor.
         public static bool CanPlatinum(GnomeWorker w) {
-            SellerBrain o = w as SellerBrain;
+            SellerBrain seller = w as SellerBrain;
             // Only a SellerBrain that has not already switched to platinum can qualify.
-            return o != null && !o.SellPlatinum && IsMax(w, UpgradeTrack.SellSpeed);
+            return seller != null && !seller.SellPlatinum && IsMax(w, UpgradeTrack.SellSpeed);
         }
 
         private static int BaseStashStackSize { get { return Mathf.Max(1, Plugin.StashStackSize); } }

@@ -66,8 +66,8 @@ namespace Gnomes.Server
             }
             // Only the drawn weapon's rarity sets the chance. With Common, Common and Epic in,
             // there is a 2/3 chance of 50% and a 1/3 chance of 10%.
-            int w = Random.Range(0, WeaponsPerMerge);
-            string weaponId = Picked[w]; Rarity weaponRarity = PickedRarity[w];
+            int drawn = Random.Range(0, WeaponsPerMerge);
+            string weaponId = Picked[drawn]; Rarity weaponRarity = PickedRarity[drawn];
             int chance = UpChancePercent(weaponRarity);
             // Range yields 0..99, so a chance of 50 succeeds on 50 of 100 values and a chance of 0
             // never does.
