@@ -175,10 +175,9 @@ namespace Gnomes.Server
         private static bool IsBackedOff(PickableItem item, Vector3 pos)
         {
             if (!Unreachable.TryGetValue(item.netId, out Backoff b)) return false;
-            // ItemsIntervalFast (0.25) is compared with a squared distance here, so an item counts
-            // as moved beyond 0.5 m. Its whole backoff entry, fail count included, is then
-            // dropped.
-            if ((pos - b.Pos).sqrMagnitude > ItemsIntervalFast)
+            // The limit 0.25 is 0.5 m squared, so an item counts as moved beyond 0.5 m. Its whole
+            // backoff entry, fail count included, is then dropped.
+            if ((pos - b.Pos).sqrMagnitude > 0.25f)
             { Unreachable.Remove(item.netId); return false; }   // o item se moveu
             return Time.time < b.RetryAt;
         }
@@ -362,7 +361,7 @@ namespace Gnomes.Server
         /// por segurança quando o buffer já deu a volta.</summary>
         public static bool TerrainChangedNear(Vector3 min, Vector3 max, float since)
         {
-            const float tol = DigRemeasureDelay;
+            const float tol = 1.5f;
             int cleared = 0;
             for (int i = 0; i < RecentDigPoints.Length; i++)
                 {
@@ -408,7 +407,7 @@ namespace Gnomes.Server
             if (Stands.TryGetValue(item.netId, out var s) && !s.Ok && (s.ItemPos - pos).sqrMagnitude < 0.0625f)
             { why = "flutuando fora de alcance"; return true; }
             // Two or more failures without the item moving beyond 0.5 m, whatever RetryAt says.
-            if (Unreachable.TryGetValue(item.netId, out var b) && b.Fails >= 2 && (pos - b.Pos).sqrMagnitude <= ItemsIntervalFast)
+            if (Unreachable.TryGetValue(item.netId, out var b) && b.Fails >= 2 && (pos - b.Pos).sqrMagnitude <= 0.25f)
             { why = $"sem caminho ({b.Fails} falhas)"; return true; }
             return false;
         }
@@ -694,7 +693,7 @@ namespace Gnomes.Server
             if (!mine && Reserved.Contains(item.netId)) return Reason.Reserved;
             // Reads the backoff without removing it, using the same 0.5 m move limit as
             // IsBackedOff.
-            if (Unreachable.TryGetValue(item.netId, out var ubo) && (ip - ubo.Pos).sqrMagnitude <= ItemsIntervalFast && Time.time < ubo.RetryAt) return Reason.Backoff;
+            if (Unreachable.TryGetValue(item.netId, out var ubo) && (ip - ubo.Pos).sqrMagnitude <= 0.25f && Time.time < ubo.RetryAt) return Reason.Backoff;
             // An item with no cached stand is not measured here, so it can reach later reasons
             // that Check would block.
             if (Stands.TryGetValue(item.netId, out var sinfo) && !sinfo.Ok && (sinfo.ItemPos - ip).sqrMagnitude < 0.0625f) return Reason.Floating;

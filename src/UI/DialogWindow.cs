@@ -274,7 +274,7 @@ namespace Gnomes.UI
             if (s.MaxHp > 1f)
             {
                 GnomeSheet.HpBar(new Rect(x, meterY, meterWidth, 32f), s, _texts);
-                meterY += BottomMargin;
+                meterY += 40f;
             }
             GnomeSheet.DpsLine(new Rect(x, meterY, meterWidth, 32f), s, _texts);
             meterY += 42f;
