@@ -452,7 +452,7 @@ namespace Gnomes.Server
             // Spots are ranked from the Stash because an empty-handed trip visits the Stash first.
             Vector3 origin = Stash != null ? Stash.transform.position : transform.position;
             SellerForge.FindSpots(forge, origin, _spots);
-            WorkSpots.Forge.SortFreeFirst(GetInstanceID(), _spots, 0.8f); // tries a place nobody has claimed first
+            WorkSpots.Forge.SortFreeFirst(GetInstanceID(), _spots, WorkSpots.Spacing); // tries a place nobody has claimed first
             _spotIndex = 0;
             ProbeCurrentSpot();
         }

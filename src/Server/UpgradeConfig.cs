@@ -116,7 +116,7 @@ namespace Gnomes.Server {
         public static int MaxLevel(UpgradeTrack track) {
             // There are five tiers per track. Speed gets 5 * 5 = 25 levels, and Slots gets 1 * 5 =
             // 5. ChestCapacity falls to the default of 1 per tier, so it also gets 5.
-            return Mathf.Clamp(LevelsPerTier(track) * 5, 0, HardMaxLevel);
+            return Mathf.Clamp(LevelsPerTier(track) * GnomeWorker.RarityTierCount, 0, HardMaxLevel);
         }
 
         // Teto de tier: quantos niveis dessa piramide o gnomo de `gnomeLevel` pode ter agora.
@@ -294,7 +294,7 @@ namespace Gnomes.Server {
                 // A value of 0 means not found yet. If no level up to 9999 reaches rarity 2,
                 // nothing is cached, so the loop runs again on every call and 41 is returned.
                 if (_rareTierLevel > 0) return _rareTierLevel;
-                for (int lvl = 1; lvl <= 9999; lvl++) {
+                for (int lvl = 1; lvl <= GnomeWorker.LevelCeiling; lvl++) {
                     if (GnomeBrain.CollectRarityForLevel(lvl) >= 2) { _rareTierLevel = lvl; break; }
                 }
                 return _rareTierLevel > 0 ? _rareTierLevel : 41;

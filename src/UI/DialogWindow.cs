@@ -116,7 +116,7 @@ namespace Gnomes.UI
             GUI.depth = -1000;
             // O modal usa o tamanho real da tela. A escala é só nitidez
             // mínima em resoluções altas; nunca um layout absoluto forçado.
-            float fit = Mathf.Min((Screen.width - 16f) / PanelWidth, (Screen.height - 16f) / (PanelHeight + 40f));
+            float fit = Mathf.Min((Screen.width - 16f) / PanelWidth, (Screen.height - 16f) / (PanelHeight + BottomMargin));
             // Height sets the base scale (never under 0.78), and fit caps it so the panel plus 16
             // of margin stays on screen. At 1280x720: fit = min(1264/980, 704/356) = 1.29, base =
             // max(0.78, 0.67) = 0.78, so the scale is 0.78. At 3840x2160: base 2, fit 3.90, so the
@@ -218,7 +218,7 @@ namespace Gnomes.UI
             if (!hasState)
             {
                 // Sem estado recebido: só reticências no balão.
-                Rect bubble = new Rect(x, panel.y + 92f, panel.xMax - 22f - x, 70f);
+                Rect bubble = new Rect(x, panel.y + 92f, panel.xMax - pad - x, 70f);
                 Ui.Speech(bubble, 22f);
                 Ui.Label(new Rect(bubble.x + 18f, bubble.y + 6f, bubble.width - 36f, bubble.height - 14f),
                     "...", Ui.BodyWrap, Ui.SpeechText, false);
