@@ -357,10 +357,9 @@ namespace Gnomes.Server
 
         private static string Label(T target)
         {
-            string label = target is PickableItem pickable ? pickable.SyncItemID
+            return target is PickableItem pickable ? pickable.SyncItemID
                 : target is TreasureChest chest ? $"o baú {chest.SyncCarriableID}"
                 : target != null ? target.name : "?";
-            return label;
         }
 
         private static float FlatDistance(Vector3 a, Vector3 b)
@@ -465,7 +464,7 @@ namespace Gnomes.Server
             float healed = vitals != null
                 ? vitals.Heal(vitals.MaxHp * Mathf.Clamp(PotionConfig.HealPercent, 1f, 100f) / 100f)
                 : 0f;
-            uint netId = worker.Entity != null ? (uint)worker.Entity.NetId : 0;
+            uint netId = worker.Entity != null ? worker.Entity.NetId : 0;
             // The heal is sent only when something was healed and the entity has a net id.
             if (healed > 0f && netId != 0) GnomeNet.SendToModded(new GnomeHealMsg { NetId = netId, Amount = healed });
             if (Plugin.VerboseLog)

@@ -263,7 +263,7 @@ namespace Gnomes.Server {
             for (int i = 0; i < TrackCount; i++) {
                 // Tracks that do not apply to this gnome kind count as max, so only the kind's own
                 // tracks can block completion.
-                if (!IsMax(w, (UpgradeTrack)(byte)i)) return false;
+                if (!IsMax(w, (UpgradeTrack)i)) return false;
             }
             return true;
         }
@@ -312,7 +312,7 @@ namespace Gnomes.Server {
         public static string MissingTracksText(GnomeWorker w) {
             string text = null;
             for (int i = 0; i < TrackCount; i++) {
-                UpgradeTrack track = (UpgradeTrack)(byte)i;
+                UpgradeTrack track = (UpgradeTrack)i;
                 if (IsMax(w, track)) continue;
                 string name = TrackName(track) + (IsUnlocked(w, track) ? "" : Catedral.Lang.T(" (trancada)", " (locked)"));
                 text = text == null ? name : text + ", " + name;
@@ -472,12 +472,12 @@ namespace Gnomes.Server {
         public static void FillState(GnomeWorker w, ref GnomeStateMsg msg) {
             int unlocked = 0;
             // Bit i marks track i as unlocked. Seven tracks fit in the byte.
-            for (int i = 0; i < TrackCount; i++) if (IsUnlocked(w, (UpgradeTrack)(byte)i)) unlocked |= 1 << i;
+            for (int i = 0; i < TrackCount; i++) if (IsUnlocked(w, (UpgradeTrack)i)) unlocked |= 1 << i;
             msg.UnlockedTracks = (byte)unlocked;
             msg.RarityTier = (byte)GnomeWorker.RarityForLevel(w.Level);
             msg.TrackTierCaps = TierCapsBuffer;
             for (int i = 0; i < TrackCount; i++) {
-                UpgradeTrack track = (UpgradeTrack)(byte)i;
+                UpgradeTrack track = (UpgradeTrack)i;
                 // A track that does not apply sends cap 0. Otherwise the cap is clamped to 255 to
                 // fit the byte.
                 TierCapsBuffer[i] = (byte)(Applies(w.Kind, track) ? Mathf.Clamp(TierCap(track, w.Level), 0, HardMaxLevel) : 0);
@@ -538,7 +538,7 @@ namespace Gnomes.Server {
         public static byte[] MaxLevelsForTeamState() {
             // Shares one buffer across calls, so each returned array is overwritten by the next
             // call.
-            for (int i = 0; i < TrackCount; i++) MaxLevelsBuffer[i] = (byte)MaxLevel((UpgradeTrack)(byte)i);
+            for (int i = 0; i < TrackCount; i++) MaxLevelsBuffer[i] = (byte)MaxLevel((UpgradeTrack)i);
             return MaxLevelsBuffer;
         }
     }
