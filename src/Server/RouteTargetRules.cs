@@ -8,7 +8,7 @@ namespace Gnomes.Server
 
 /// <summary>
 /// What a gnome needs to know about a target class in order to scan, approach
-/// and hold it - the part that differs between an item, an ore and a cauldron.
+/// and hold it - the part that differs between an item and a chest.
 /// The scanner is one loop and this is the seam it walks.
 /// </summary>
 internal abstract class RouteTargetRules<T> where T : NetworkBehaviour
