@@ -45,7 +45,7 @@ namespace Gnomes.UI
             Ui.Icon(new Rect(x + 168f, y + 5f, 40f, 40f), PixelArt.HatIcon(kind), 1f);
             Ui.Label(new Rect(x + 216f, y, w - 216f, 50f), title, Ui.H2, Ui.Title, TextAnchor.MiddleLeft);
 
-            y += HatButtonH;
+            y += 62f;
 
             // An explanation line, when the filter needs one.
             if (!string.IsNullOrEmpty(explanation))
@@ -56,7 +56,7 @@ namespace Gnomes.UI
                 y += h + 6f;
             }
 
-            // The result is r.y plus HatButtonH, plus the explanation height and 6 when there is
+            // The result is r.y plus 62, plus the explanation height and 6 when there is
             // one, plus 10.
             return y + 10f;
         }
@@ -168,14 +168,14 @@ namespace Gnomes.UI
                         Ui.Small, Ui.Bad, TextAnchor.MiddleLeft);
                 }
 
-                y += SellFooterH;
+                y += 58f;
                 Rect viewR = new Rect(x, y, w, r.yMax - y);
-                float contentH = n * MergeButtonH - 6f;
+                float contentH = n * 64f - 6f;
                 float vw = Ui.BeginScroll(viewR, contentH, ref _filterScroll);
                 for (int i = 0; i < n; i++)
                 {
-                    Rect rowR = new Rect(0f, i * MergeButtonH - _filterScroll, vw, SellFooterH);
-                    // Rows are laid out MergeButtonH apart in scroll-content space, shifted up by
+                    Rect rowR = new Rect(0f, i * 64f - _filterScroll, vw, 58f);
+                    // Rows are laid out 64 apart in scroll-content space, shifted up by
                     // the scroll offset. A row counts as visible if any part of it overlaps the
                     // view.
                     DrawOreRow(rowR, f, i, forge, tiers, tier, rowR.yMax >= 0f && rowR.y <= viewR.height);
@@ -281,11 +281,11 @@ namespace Gnomes.UI
                 // The lock line, at full opacity against the row's right edge.
                 string unlock = OreUnlockText(rarity, tiers, forgeLevel, sellerTier);
                 float uw = Ui.TextWidth(unlock, Ui.Small);
-                // The lock text is right-aligned BagGapH in from the row's edge, with its icon
-                // TileValueH to the left of the text.
-                float uxMax = row.xMax - BagGapH;
+                // The lock text is right-aligned 16 in from the row's edge, with its icon
+                // 30 to the left of the text.
+                float uxMax = row.xMax - 16f;
                 float ux = uxMax - uw;
-                Ui.Icon(new Rect(ux - TileValueH, row.y + BagGapH, 26f, 26f),
+                Ui.Icon(new Rect(ux - 30f, row.y + 16f, 26f, 26f),
                     PixelArt.Icon(UiIcon.Lock), 0.9f);
                 Ui.Label(new Rect(ux, row.y, uw + 4f, row.height), unlock,
                     Ui.Small, new Color(1f, 0.72f, 0.86f, 0.95f), TextAnchor.MiddleLeft);
@@ -326,7 +326,7 @@ namespace Gnomes.UI
                     T("Baús de relíquias", "Relic chests"), T("não dão doces", "no candies"),
                     Color.white, tomeIcon: true))
                 SendFilter("tome", FilterField.RunnerTomeChests, !tomeOn);
-            sy += SellFooterH;
+            sy += 58f;
 
             bool itemsOn = ShownValue("items", f.RunnerItemChests);
             if (DrawChestRow(new Rect(0f, sy, viewW, 52f), itemsOn,
@@ -358,7 +358,7 @@ namespace Gnomes.UI
                         on, PixelArt.RarityName(r2), "", PixelArt.RarityColor(r2), false,
                         rarity > allowed ? LevelUnlockTexts[rarity] : null))
                     SendFilter(key, FilterField.RunnerRarity, !on, rarity: (byte)rarity);
-                sy += SellFooterH;
+                sy += 58f;
             }
 
             // && binds tighter than ||, so this reads (neither chest type checked) or (no rarity
@@ -390,9 +390,9 @@ namespace Gnomes.UI
 
             bool locked = lockText != null;
             Color saveTint = GUI.color;
-            // Locked rows scale the current alpha by EnterFadeUntil. The lock line drawn after the
+            // Locked rows scale the current alpha by 0.55. The lock line drawn after the
             // tint is restored stays at full opacity.
-            if (locked) GUI.color = new Color(saveTint.r, saveTint.g, saveTint.b, saveTint.a * EnterFadeUntil);
+            if (locked) GUI.color = new Color(saveTint.r, saveTint.g, saveTint.b, saveTint.a * 0.55f);
 
             Ui.Check(new Rect(row.x + 14f, row.y + (row.height - 32f) / 2f, 32f, 32f), on, flash);
 
@@ -411,9 +411,9 @@ namespace Gnomes.UI
             if (locked)
             {
                 float lw = Ui.TextWidth(lockText, Ui.Small);
-                float lxMax = row.xMax - BagGapH;
+                float lxMax = row.xMax - 16f;
                 float lx = lxMax - lw;
-                Ui.Icon(new Rect(lx - TileValueH, row.y + (row.height - 26f) / 2f, 26f, 26f),
+                Ui.Icon(new Rect(lx - 30f, row.y + (row.height - 26f) / 2f, 26f, 26f),
                     PixelArt.Icon(UiIcon.Lock), 0.9f);
                 Ui.Label(new Rect(lx, row.y, lw + 4f, row.height), lockText,
                     Ui.Small, new Color(1f, 0.72f, 0.86f, 0.95f), TextAnchor.MiddleLeft);
@@ -508,8 +508,8 @@ namespace Gnomes.UI
                     Ui.Small, Ui.Bad, TextAnchor.MiddleLeft);
             }
 
-            y += SellFooterH;
-            float contentH = BagTitleH + categories * SellFooterH + TileGap
+            y += 58f;
+            float contentH = BagTitleH + categories * 58f + TileGap
                 + BagTitleH + 290f - 6f;
             float viewW = Ui.BeginScroll(new Rect(x, y, w, r.yMax - y), contentH, ref _filterScroll);
             float sy = -_filterScroll;
@@ -523,7 +523,7 @@ namespace Gnomes.UI
                 bool on = ShownValue(categoryKey, (f.CollectorCategoryMask >> c & 1) != 0);
                 if (DrawCategoryRow(new Rect(0f, sy, viewW, 52f), on, (CollectorCategory)c))
                     SendFilter(categoryKey, FilterField.CollectorCategory, !on, category: (byte)c);
-                sy += SellFooterH;
+                sy += 58f;
             }
 
             sy += TileGap;
@@ -538,7 +538,7 @@ namespace Gnomes.UI
                         on, (Rarity)rar,
                         rar > allowed ? LevelUnlockTexts[rar] : null))
                     SendFilter(rarityKey, FilterField.CollectorRarity, !on, rarity: (byte)rar);
-                sy += SellFooterH;
+                sy += 58f;
             }
 
             Ui.EndScroll();
@@ -597,7 +597,7 @@ namespace Gnomes.UI
                     new Color(1f, 0.9f, 0.6f, 0.07f * flash));
             bool locked = lockText != null;
             Color saveTint = GUI.color;
-            if (locked) GUI.color = new Color(saveTint.r, saveTint.g, saveTint.b, saveTint.a * EnterFadeUntil);
+            if (locked) GUI.color = new Color(saveTint.r, saveTint.g, saveTint.b, saveTint.a * 0.55f);
 
             Color color = PixelArt.RarityColor(rarity);
             Ui.Check(new Rect(row.x + 14f, row.y + (row.height - 32f) / 2f, 32f, 32f), on, flash);
@@ -610,9 +610,9 @@ namespace Gnomes.UI
             if (locked)
             {
                 float lw = Ui.TextWidth(lockText, Ui.Small);
-                float lxMax = row.xMax - BagGapH;
+                float lxMax = row.xMax - 16f;
                 float lx = lxMax - lw;
-                Ui.Icon(new Rect(lx - TileValueH, row.y + (row.height - 26f) / 2f, 26f, 26f),
+                Ui.Icon(new Rect(lx - 30f, row.y + (row.height - 26f) / 2f, 26f, 26f),
                     PixelArt.Icon(UiIcon.Lock), 0.9f);
                 Ui.Label(new Rect(lx, row.y, lw + 4f, row.height), lockText,
                     Ui.Small, new Color(1f, 0.72f, 0.86f, 0.95f), TextAnchor.MiddleLeft);

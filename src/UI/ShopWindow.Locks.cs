@@ -124,7 +124,7 @@ internal partial class ShopWindow : MonoBehaviour
         // back-out curve is skipped and the size is held.
         float raw = (now - _hatBadgeAt[k]) / 0.3f;
         // Entrada com elástico
-        float size = EnterSlide * (raw >= 1f ? 1f : FairyQuest.BackOut(raw));
+        float size = 28f * (raw >= 1f ? 1f : FairyQuest.BackOut(raw));
         // Below 1 px nothing is drawn, including the glow.
         if (size < 1f)
             return;
@@ -135,7 +135,7 @@ internal partial class ShopWindow : MonoBehaviour
 
         // O halo que pulsa atrás do aviso
         Color g = FairyQuest.GlowColor;
-        Ui.Glow(new Rect(p.x - size * 1.1f, p.y - size * 1.1f, size * 2.2f, size * 2.2f), new Color(g.r, g.g, g.b, EnterSeconds + SwingPeriod * pulse));
+        Ui.Glow(new Rect(p.x - size * 1.1f, p.y - size * 1.1f, size * 2.2f, size * 2.2f), new Color(g.r, g.g, g.b, 0.22f + 0.2f * pulse));
         Ui.Icon(new Rect(p.x - size / 2f, p.y - size / 2f, size, size), PixelArt.ExclaimBadge, 1f);
     }
 
@@ -171,8 +171,8 @@ internal partial class ShopWindow : MonoBehaviour
         if (!buttonBlocked)
             Ui.UnblockMouse();
 
-        // Cortina: cobre a aba e some a partir da metade da quebra, em PendingSettleSeconds
-        float curt = t < 0.5f ? 0f : Mathf.Clamp01((t - 0.5f) / PendingSettleSeconds);
+        // Cortina: cobre a aba e some a partir da metade da quebra, em 0.6 s
+        float curt = t < 0.5f ? 0f : Mathf.Clamp01((t - 0.5f) / 0.6f);
 
         Rect veilRect = new Rect(card.x + 3f, card.y + 3f, card.width - 6f, card.height - 6f);
 
@@ -181,7 +181,7 @@ internal partial class ShopWindow : MonoBehaviour
 
         Vector2 lockCenter = card.center;
 
-        Ui.Glow(new Rect(lockCenter.x - 190f, lockCenter.y - 190f, 380f, 380f), new Color(LockGlow.r, LockGlow.g, LockGlow.b, OpenSeconds * (1f - curt)));
+        Ui.Glow(new Rect(lockCenter.x - 190f, lockCenter.y - 190f, 380f, 380f), new Color(LockGlow.r, LockGlow.g, LockGlow.b, 0.16f * (1f - curt)));
 
         // Durante a quebra o cadeado não balança
         float swing = breaking ? 0f : PadlockSwing();
@@ -215,7 +215,7 @@ internal partial class ShopWindow : MonoBehaviour
 
         Texture2D chain = PixelArt.Chain;
         Texture2D anchor = PixelArt.ChainAnchor;
-        float size = TileValueH;
+        float size = 30f;
         // Comprimento da imagem da corrente em pixels
         float src = 54f;
 
@@ -225,7 +225,7 @@ internal partial class ShopWindow : MonoBehaviour
         shrink *= shrink;
 
         // Somem depois de 0.75 s de quebra, e tremem enquanto o cadeado treme
-        float fade = t < 0.75f ? 1f : Mathf.Clamp01(1f - (t - 0.75f) / ShakeEnd);
+        float fade = t < 0.75f ? 1f : Mathf.Clamp01(1f - (t - 0.75f) / 0.35f);
         if (fade <= 0f)
             return;
 
@@ -255,7 +255,7 @@ internal partial class ShopWindow : MonoBehaviour
                 DrawTiled(new Rect(anchorPos.x, anchorPos.y - size / 2f + shake, length, size), chain,
                     new Rect((full - length) / src, 0f, length / src, 1f), angle, anchorPos, fade);
 
-            float a = TileValueH;
+            float a = 30f;
             DrawArt(new Rect(anchorPos.x - a / 2f, anchorPos.y - a / 2f, a, a), anchor, 0f, anchorPos, fade);
         }
     }
@@ -289,8 +289,8 @@ internal partial class ShopWindow : MonoBehaviour
 
         if (t < 0.5f)
         {
-            // The shake is a 7 Hz shake of up to 8 degrees, ramping in over SwingDelay.
-            float shake = t >= 0f && t < ShakeEnd ? Mathf.Sin(t * Mathf.PI * 2f * 7f) * 8f * Mathf.Min(1f, t / SwingDelay) : 0f;
+            // The shake is a 7 Hz shake of up to 8 degrees, ramping in over 0.08 s.
+            float shake = t >= 0f && t < ShakeEnd ? Mathf.Sin(t * Mathf.PI * 2f * 7f) * 8f * Mathf.Min(1f, t / 0.08f) : 0f;
 
             // A haste sobe um pouco depois do tremor, antes de virar
             const float rise = 20f;
@@ -345,7 +345,7 @@ internal partial class ShopWindow : MonoBehaviour
         float flashFade = st < 0.15f ? 1f - st / 0.15f : 0f;
         // The flash shows only for the first 0.15 s of the fall.
         if (flashFade > 0f)
-            Ui.Glow(new Rect(center.x - 170f, center.y - 170f, HatButtonW, HatButtonW), new Color(FlashColor.r, FlashColor.g, FlashColor.b, 0.8f * flashFade));
+            Ui.Glow(new Rect(center.x - 170f, center.y - 170f, 340f, 340f), new Color(FlashColor.r, FlashColor.g, FlashColor.b, 0.8f * flashFade));
     }
 
     /// <summary>A oferta do chapéu do gnomo abaixo do cadeado: o chapéu, o preço em doces e o botão de entregar.</summary>
@@ -386,7 +386,7 @@ internal partial class ShopWindow : MonoBehaviour
         {
             Color tint = PixelArt.HatItemColor(kind);
             float shine = 0.75f + 0.25f * Mathf.Sin(Time.unscaledTime * 3f);
-            Ui.Glow(new Rect(hat.x - BagTitleH, hat.y - TileValueH, hat.width + RowH, hat.height + 60f), new Color(tint.r, tint.g, tint.b, 0.4f * shine));
+            Ui.Glow(new Rect(hat.x - 36f, hat.y - 30f, hat.width + 72f, hat.height + 60f), new Color(tint.r, tint.g, tint.b, 0.4f * shine));
         }
 
         Ui.Icon(hat, PixelArt.HatItemIcon(kind, !owned), owned ? 1f : 0.9f);
@@ -413,7 +413,7 @@ internal partial class ShopWindow : MonoBehaviour
         // pending.
         string hatReason = !hasTeam ? WaitingServer : !owned ? Catedral.Lang.T("Falta o chapéu", "Hat missing") : !afford ? HatMissingCandies(cost - candies) : deliverPending ? Catedral.Lang.T("Entregando...", "Delivering...") : null;
 
-        Rect okBtn = new Rect(center.x - 170f, rowY + hatSize + BenchPad, HatButtonW, HatButtonH);
+        Rect okBtn = new Rect(center.x - 170f, rowY + hatSize + 18f, HatButtonW, HatButtonH);
         // The button is drawn enabled during the animation but blocked, so it cannot be clicked.
         // Only a block made here is released.
         bool btnMissing = Ui.MouseBlocked;
@@ -584,7 +584,7 @@ internal partial class ShopWindow : MonoBehaviour
                         removeSlot = i;
                     Ui.WeaponSlot(slotR, id, Gnomes.World.ItemInfo.Name(id), true);
                     if (settle > 0.01f)
-                        Ui.Solid(new Rect(slotR.x + 4f, slotR.y + 4f, slotR.width - 8f, slotR.height - 8f), new Color(1f, 0.9f, PendingSettleSeconds, 0.12f * settle));
+                        Ui.Solid(new Rect(slotR.x + 4f, slotR.y + 4f, slotR.width - 8f, slotR.height - 8f), new Color(1f, 0.9f, 0.6f, 0.12f * settle));
 
                     ItemDataSO data = Gnomes.World.ItemInfo.Get(id);
                     if (data != null)
@@ -602,11 +602,11 @@ internal partial class ShopWindow : MonoBehaviour
         if (removeSlot >= 0)
             _mergeSelected.RemoveAt(removeSlot);
 
-        Rect mergeBtn = new Rect(bag.xMax - BenchPad - MergeButtonW, bag.y + MinRowH, MergeButtonW, MergeButtonH);
+        Rect mergeBtn = new Rect(bag.xMax - BenchPad - MergeButtonW, bag.y + 34f, MergeButtonW, MergeButtonH);
 
         // O texto ocupa o espaço entre a terceira casa e o botão Juntar
         float avail = bag.x + BenchPad + 366f + 2f;
-        Rect metaRect = new Rect(avail, bag.y, Mathf.Max(0f, mergeBtn.x - BagGapH - avail), BenchH);
+        Rect metaRect = new Rect(avail, bag.y, Mathf.Max(0f, mergeBtn.x - 16f - avail), BenchH);
 
         using (Enter(3))
         {
@@ -752,7 +752,7 @@ internal partial class ShopWindow : MonoBehaviour
                 : 0f;
             // A altura natural, sem passar do fim do painel
             float y = panel.y + 196f;
-            return new Rect(panel.x + MergeButtonH, y, 580f, Mathf.Min(natural, panel.yMax - TileGap - y));
+            return new Rect(panel.x + 64f, y, 580f, Mathf.Min(natural, panel.yMax - TileGap - y));
         }
 
         if (_popup == Popup.Backpack)
@@ -771,7 +771,7 @@ internal partial class ShopWindow : MonoBehaviour
         if (sell)
         {
             RefreshBag();
-            height += BagHeight(708f) + BenchPad + SellFooterH;
+            height += BagHeight(708f) + 18f + SellFooterH;
         }
         else if (!HasWeapon(inv))
             // Espaço do aviso de "sem arma"
@@ -793,11 +793,11 @@ internal partial class ShopWindow : MonoBehaviour
                     ClosePopup();
                 break;
             case Popup.Equip:
-                Ui.Solid(panel, new Color(0.02f, 0.03f, 0.05f, PendingSettleSeconds));
+                Ui.Solid(panel, new Color(0.02f, 0.03f, 0.05f, 0.6f));
                 DrawEquipCard(card);
                 break;
             case Popup.Sell:
-                Ui.Solid(panel, new Color(0.02f, 0.03f, 0.05f, PendingSettleSeconds));
+                Ui.Solid(panel, new Color(0.02f, 0.03f, 0.05f, 0.6f));
                 DrawSellCard(card);
                 break;
             case Popup.Backpack:
@@ -841,7 +841,7 @@ internal partial class ShopWindow : MonoBehaviour
             return;
         }
 
-        Ui.Icon(new Rect(card.x + 26f, card.y + 26f + 4f, BagTitleH, BagTitleH), PixelArt.HatIcon(_popupKind, false), 1f);
+        Ui.Icon(new Rect(card.x + 26f, card.y + 26f + 4f, 36f, 36f), PixelArt.HatIcon(_popupKind, false), 1f);
 
         InventorySystem inv = LocalInventory();
         bool hasWeapon = HasWeapon(inv);

@@ -121,12 +121,12 @@ namespace Gnomes.UI
                 float valueWidth = Ui.TextWidth(tome.Value, Ui.H3) + 8f;
                 // The name leaves room for the icon column and the right-aligned value, so a long
                 // name is fitted and does not run under the value.
-                FitLabel(new Rect(rect.x + 76f, rect.y + 4f, rect.width - TileSize - valueWidth, 32f),
+                FitLabel(new Rect(rect.x + 76f, rect.y + 4f, rect.width - 92f - valueWidth, 32f),
                     tome.Name, Ui.H3, Ui.Text);
-                Ui.Label(new Rect(rect.xMax - BagGapH - valueWidth, rect.y + 4f, valueWidth, 32f),
+                Ui.Label(new Rect(rect.xMax - 16f - valueWidth, rect.y + 4f, valueWidth, 32f),
                     tome.Value, Ui.H3, Ui.Good, TextAnchor.MiddleRight);
                 if (!string.IsNullOrEmpty(tome.Detail))
-                    FitLabel(new Rect(rect.x + 76f, rect.y + 34f, rect.width - TileSize, 28f),
+                    FitLabel(new Rect(rect.x + 76f, rect.y + 34f, rect.width - 92f, 28f),
                         tome.Detail, Ui.Small, Ui.Muted);
             }
             Ui.EndScroll();

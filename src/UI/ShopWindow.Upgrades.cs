@@ -15,14 +15,14 @@ namespace Gnomes.UI
             float rowH = RowH;
             float rowGap = 10f;
             bool compact = false;
-            // Rows shrink only when the full-size rows and gaps do not fit. Below MergeButtonH
+            // Rows shrink only when the full-size rows and gaps do not fit. Below 64px
             // they switch to compact layout with 4px gaps. The clamp to MinRowH means compact rows
             // can overflow a very short area.
             if (area.height < tracks * (rowH + rowGap) - rowGap)
             {
                 // Example: four tracks in 200px give (200 - 30) / 4 = 42.5px per row.
                 rowH = (area.height - rowGap * (tracks - 1)) / tracks;
-                if (rowH < MergeButtonH)
+                if (rowH < 64f)
                 {
                     compact = true;
                     rowGap = 4f;
@@ -146,24 +146,24 @@ namespace Gnomes.UI
             string trackName = UpgradeConfig.TrackName(track);
 
             Ui.Inset(r);
-            float tileH = compact ? TileValueH : 44f;
+            float tileH = compact ? 30f : 44f;
             Rect tile = new Rect(r.x + (compact ? 8f : 14f), r.y + (r.height - tileH) / 2f, tileH, tileH);
             Ui.Icon(tile, TrackIcon(track), locked ? 0.4f : 1f);
             if (locked)
             {
-                float vh = tileH * VeilAlpha;
+                float vh = tileH * 0.62f;
                 Ui.Icon(new Rect(tile.xMax - vh + 2f, tile.yMax - vh + 2f, vh, vh), PixelArt.Icon(UiIcon.Lock), 1f);
             }
 
             // These are the states whose button shows something other than the plain cost button,
             // and in compact layout they get a wider one.
             bool atColumn = locked || atCap || (maxed && track == UpgradeTrack.SellSpeed && !s.SellPlatinum);
-            float btnW = compact ? (atColumn ? 176f : BenchH) : 184f;
+            float btnW = compact ? (atColumn ? 176f : 132f) : 184f;
             float btnH = compact ? r.height - 6f : 54f;
             Rect button = new Rect(r.xMax - btnW - (compact ? 3f : 9f), r.y + (r.height - btnH) / 2f, btnW, btnH);
 
             GUIStyle textStyle = compact ? Ui.Small : Ui.Body;
-            float textX = r.x + (compact ? 46f : RowH);
+            float textX = r.x + (compact ? 46f : 72f);
             float textW = Mathf.Max(0f, button.x - 8f - textX);
             Color titleColour = locked ? Ui.Muted : Ui.Text;
             Color levelColour = maxed ? Ui.Good : atCap ? Ui.Warn : Ui.Muted;
@@ -198,8 +198,8 @@ namespace Gnomes.UI
                     DrawPlatinumButton(button, candies, compact);
                 else
                 {
-                    float badgeH = Mathf.Min(BagTitleH, r.height - 6f);
-                    float badgeW = compact ? BenchSlot : 120f;
+                    float badgeH = Mathf.Min(36f, r.height - 6f);
+                    float badgeW = compact ? 96f : 120f;
                     // The platinum badge text is longer than the max badge, so it gets a wider
                     // badge.
                     if (track == UpgradeTrack.SellSpeed && s.SellPlatinum)
@@ -308,10 +308,10 @@ namespace Gnomes.UI
             GUIStyle fit = style;
             // One step smaller when both values and the arrow gap do not fit: Body becomes Small,
             // and any other style becomes Tiny.
-            if (Ui.TextWidth(now, fit) + EnterSlide + Ui.TextWidth(next, fit) > r.width)
+            if (Ui.TextWidth(now, fit) + 28f + Ui.TextWidth(next, fit) > r.width)
                 fit = style == Ui.Body ? Ui.Small : Ui.Tiny;
             // The current value gets at most half the width, so the next value always keeps room.
-            float nowW = Mathf.Min(Ui.TextWidth(now, fit), Mathf.Max(0f, r.width - EnterSlide) * 0.5f);
+            float nowW = Mathf.Min(Ui.TextWidth(now, fit), Mathf.Max(0f, r.width - 28f) * 0.5f);
             FitLabel(new Rect(r.x, r.y, nowW + 4f, r.height), now, fit, Ui.Muted);
             float arrowX = r.x + nowW + 8f;
             Ui.Label(new Rect(arrowX, r.y, 20f, r.height), "»", fit, Ui.GoldLight, TextAnchor.MiddleLeft);
@@ -359,7 +359,7 @@ namespace Gnomes.UI
         private void StartEnter(int side)
         {
             _enterAt = Time.unscaledTime;
-            _enterFrom = side > 0 ? new Vector2(1f, 0f) : side < 0 ? new Vector2(-1f, 0f) : new Vector2(0f, PendingSettleSeconds);
+            _enterFrom = side > 0 ? new Vector2(1f, 0f) : side < 0 ? new Vector2(-1f, 0f) : new Vector2(0f, 0.6f);
             StartSwing(_enterAt);
         }
 
@@ -434,9 +434,9 @@ namespace Gnomes.UI
                     ? _fairyDifficulty.Set(diffKey, "+" + difficulty + "%") : _fairyDifficulty.Text;
                 float w = 25f + Ui.TextWidth(text, Ui.Tiny);
                 Rect anchor = new Rect(right - w, y, w, 26f);
-                Ui.Icon(new Rect(anchor.x, anchor.y + 2f, AnchorInset, AnchorInset), PixelArt.Icon(UiIcon.Skull));
-                Ui.Label(new Rect(anchor.x + AnchorInset + 3f, anchor.y - 1f,
-                        w - AnchorInset - 3f + 4f, 26f), text, Ui.Tiny, Ui.Bad, TextAnchor.MiddleLeft);
+                Ui.Icon(new Rect(anchor.x, anchor.y + 2f, 22f, 22f), PixelArt.Icon(UiIcon.Skull));
+                Ui.Label(new Rect(anchor.x + 22f + 3f, anchor.y - 1f,
+                        w - 22f - 3f + 4f, 26f), text, Ui.Tiny, Ui.Bad, TextAnchor.MiddleLeft);
                 if (Event.current.type == EventType.Repaint && Ui.MouseOver(anchor))
                 {
                     long tipKey = LangKey(difficulty);
@@ -458,9 +458,9 @@ namespace Gnomes.UI
                     ? _fairyShield.Set(shieldKey, shield + "%") : _fairyShield.Text;
                 float w = 25f + Ui.TextWidth(text, Ui.Tiny);
                 Rect anchor = new Rect(right - w, y, w, 26f);
-                Ui.Icon(new Rect(anchor.x, anchor.y + 2f, AnchorInset, AnchorInset), PixelArt.Icon(UiIcon.Shield));
-                Ui.Label(new Rect(anchor.x + AnchorInset + 3f, anchor.y - 1f,
-                        w - AnchorInset - 3f + 4f, 26f), text, Ui.Tiny, ShieldBlue, TextAnchor.MiddleLeft);
+                Ui.Icon(new Rect(anchor.x, anchor.y + 2f, 22f, 22f), PixelArt.Icon(UiIcon.Shield));
+                Ui.Label(new Rect(anchor.x + 22f + 3f, anchor.y - 1f,
+                        w - 22f - 3f + 4f, 26f), text, Ui.Tiny, ShieldBlue, TextAnchor.MiddleLeft);
                 if (Event.current.type == EventType.Repaint && Ui.MouseOver(anchor))
                 {
                     long tipKey = LangKey(shield);
@@ -493,7 +493,7 @@ namespace Gnomes.UI
             {
                 // The medallion count turning over, drawn over the shop.
                 float levelW = Ui.TextWidth(levelText, levelStyle);
-                Ui.Glow(new Rect(r.x - 14f, y - 8f, levelW + EnterSlide, 42f),
+                Ui.Glow(new Rect(r.x - 14f, y - 8f, levelW + 28f, 42f),
                     new Color(1f, 0.85f, 0.4f, 0.5f * (1f - popT)));
                 levelColour = Color.Lerp(Color.white, Ui.Title, popT);
             }
@@ -502,7 +502,7 @@ namespace Gnomes.UI
                 levelText, levelStyle, levelColour, TextAnchor.MiddleLeft);
 
             // The experience bar, under all of it.
-            Rect barRect = new Rect(r.x + 6f, r.y + 38f, r.width - 6f, AnchorInset);
+            Rect barRect = new Rect(r.x + 6f, r.y + 38f, r.width - 6f, 22f);
             string xpText = xpMax
                 ? MaxBadge
                 : xpNext > 0

@@ -108,7 +108,7 @@ namespace Gnomes.UI
             var w = card.width - 52f;
             var gridTop = card.y + 26f + 44f + 14f;
             var actionY = card.yMax - 26f - SellFooterH;
-            DrawSellTiles(new Rect(x, gridTop, w, Mathf.Max(0f, actionY - BenchPad - gridTop)), inv);
+            DrawSellTiles(new Rect(x, gridTop, w, Mathf.Max(0f, actionY - 18f - gridTop)), inv);
             // "All" means every sellable weapon is picked. The button clears the selection when
             // everything is picked and otherwise selects everything, including after a partial
             // pick.
@@ -456,7 +456,7 @@ namespace Gnomes.UI
                 if (DrawTile(tile, entry.IsEmpty ? null : entry.itemID, entry.count, data, isWeapon, usable, selected, labelled)) picked = i;
                 if (usable && mode == TileMode.Sell) DrawSellValue(tile, data, entry.count, selected);
                 else if (usable && mode == TileMode.Merge)
-                    Ui.Label(new Rect(tile.x, tile.yMax + 2f, TileSize, EnterSlide), PercentText(ClientState.MergeChance(data.Rarity)), Ui.Small, selected ? Ui.Good : Ui.Muted, TextAnchor.MiddleCenter);
+                    Ui.Label(new Rect(tile.x, tile.yMax + 2f, TileSize, 28f), PercentText(ClientState.MergeChance(data.Rarity)), Ui.Small, selected ? Ui.Good : Ui.Muted, TextAnchor.MiddleCenter);
             }
 
             return picked;
@@ -467,8 +467,8 @@ namespace Gnomes.UI
             var label = Plus(ClientState.WeaponCandies(data.Rarity) * Mathf.Max(1, count));
             var textW = Ui.TextWidth(label, Ui.Small);
             var x = tile.x + (TileSize - (26f + textW)) / 2f;
-            Ui.Sprite(new Rect(x, tile.yMax + 5f, AnchorInset, AnchorInset), PixelArt.CandySmall);
-            Ui.Label(new Rect(x + 26f, tile.yMax + 2f, textW + 4f, EnterSlide), label, Ui.Small, selected ? Ui.Good : Ui.Muted);
+            Ui.Sprite(new Rect(x, tile.yMax + 5f, 22f, 22f), PixelArt.CandySmall);
+            Ui.Label(new Rect(x + 26f, tile.yMax + 2f, textW + 4f, 28f), label, Ui.Small, selected ? Ui.Good : Ui.Muted);
         }
 
         /// <summary>
@@ -590,10 +590,10 @@ namespace Gnomes.UI
 
             // The icon shrinks on short cards to leave room for the name and
             // the buy button.
-            var floorH = r.height - 14f - HatButtonH;
-            // The icon size is floorH - 158 clamped to [BenchH, 168], and never wider than the
+            var floorH = r.height - 14f - 62f;
+            // The icon size is floorH - 158 clamped to [132, 168], and never wider than the
             // card minus 40 px.
-            var iconSize = Mathf.Min(r.width - 40f, Mathf.Clamp(floorH - 98f - 60f, BenchH, 168f));
+            var iconSize = Mathf.Min(r.width - 40f, Mathf.Clamp(floorH - 98f - 60f, 132f, 168f));
             // The icon sits at 45% of the leftover height, but never less than 26 px from the top.
             var floorY = r.y + Mathf.Max(26f, (floorH - iconSize - 98f) * 0.45f);
             var iconRect = new Rect(r.center.x - iconSize / 2f, floorY, iconSize, iconSize);
@@ -635,7 +635,7 @@ namespace Gnomes.UI
                     Ui.Label(new Rect(lineX + rarityW, lineY, typeW + 4f, 28f), type, Ui.Small, Ui.Muted, TextAnchor.MiddleLeft);
             }
 
-            var buy = new Rect(r.x + 14f, r.yMax - 14f - HatButtonH, r.width - 28f, HatButtonH);
+            var buy = new Rect(r.x + 14f, r.yMax - 14f - 62f, r.width - 28f, 62f);
             // A purchase stays pending for one second after the click, and only while the slot
             // still offers the same id, so a new offer in that slot re-enables the button at once.
             var pending = Time.unscaledTime < _pendingShopUntil[slot] && _pendingShopId[slot] == id;

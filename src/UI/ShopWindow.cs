@@ -144,7 +144,7 @@ namespace Gnomes.UI
             // Required: Update closes the window on the next frame if the input state is not
             // GeneralMenu.
             InputManager.Instance.SetState(InputManager.InputState.GeneralMenu, true);
-            GameSounds.PlayUi("UPGRADE_UI_SHOW", PendingSettleSeconds);
+            GameSounds.PlayUi("UPGRADE_UI_SHOW", 0.6f);
         }
         public void Close(bool restoreInput = true)
         {
@@ -186,7 +186,7 @@ namespace Gnomes.UI
         }
         private static float PanelScale
         {
-            get { return Ui.WindowScale(PanelWidth, PanelHeight, BagGapH); }
+            get { return Ui.WindowScale(PanelWidth, PanelHeight, 16f); }
         }
 
         /// <summary>The shop window's true on-screen rect (the overlay scale applied) -- for laying
@@ -295,8 +295,8 @@ namespace Gnomes.UI
                 OpenPopup(Popup.Sell, GnomeKind.Collector);
 
             // The fairy's level fills the header between the title and the sell button.
-            float levelX = header.x + 68f + Mathf.Min(440f, Ui.TextWidth(fairyTitle, Ui.TitleStyle)) + AnchorInset;
-            DrawFairyLevel(new Rect(levelX, header.y, sell.x - BenchPad - levelX, header.height));
+            float levelX = header.x + 68f + Mathf.Min(440f, Ui.TextWidth(fairyTitle, Ui.TitleStyle)) + 22f;
+            DrawFairyLevel(new Rect(levelX, header.y, sell.x - 18f - levelX, header.height));
             var window = new Rect(rect.x + 24f, rect.y + 138f, width - 48f, height - 138f - 54f);
             Ui.Card(window);
 
@@ -449,7 +449,7 @@ namespace Gnomes.UI
         /// centred on the reserved strip.</summary>
         private static void DrawSectionTitle(Rect r, string text, Sprite icon)
         {
-            Ui.Sprite(new Rect(r.x - 2f, r.center.y - 36f * 0.5f, BagTitleH, BagTitleH), icon);
+            Ui.Sprite(new Rect(r.x - 2f, r.center.y - 36f * 0.5f, 36f, 36f), icon);
             Ui.Label(new Rect(r.x + 40f, r.y, r.width - 40f, r.height), text, Ui.H2, Ui.Title);
         }
 
@@ -553,7 +553,7 @@ namespace Gnomes.UI
             height = Mathf.Min(height, panel.height - 24f);
             // Aims for an offset from the panel's left edge, but is pulled left so the right edge
             // stays TileGap inside the panel.
-            float x = Mathf.Min(panel.x + 44f + 150f + BagGapH, panel.xMax - TileGap - width);
+            float x = Mathf.Min(panel.x + 44f + 150f + 16f, panel.xMax - TileGap - width);
             float y = Mathf.Min(panel.y + 150f, panel.yMax - TileGap - height);
             return new Rect(x, y, width, height);
         }
@@ -655,7 +655,7 @@ namespace Gnomes.UI
             Ui.Icon(new Rect(r.x + 10f, r.y + 10f, r.width - 20f, r.height - 20f),
                 PixelArt.Chest.texture, PixelArt.RarityColor((Rarity)rarity));
             if (tome)
-                Ui.Icon(new Rect(r.xMax - 34f, r.yMax - 34f, TileValueH, TileValueH),
+                Ui.Icon(new Rect(r.xMax - 34f, r.yMax - 34f, 30f, 30f),
                     PixelArt.Icon(UiIcon.Book));
             if (Event.current.type == EventType.Repaint && Ui.MouseOver(r))
             {

@@ -253,7 +253,7 @@ namespace Gnomes.UI
 
             Ui.Window(panel);
 
-            var header = new Rect(panel.x + 12f, panel.y + 12f, panel.width - DiscardMarkSize, 68f);
+            var header = new Rect(panel.x + 12f, panel.y + 12f, panel.width - 24f, 68f);
             Ui.Header(header);
             Ui.Sprite(new Rect(header.x + 14f, header.y + 12f, 42f, 42f), PixelArt.Chest);
             Ui.Label(new Rect(header.x + 66f, header.y + 2f, 300f, 60f),
@@ -275,17 +275,17 @@ namespace Gnomes.UI
             Ui.Label(new Rect(usedPill.x + 44f, usedPill.y - 1f, usedPill.width - 54f, usedPill.height), usedLabel,
                 Ui.H3, used >= slotsTotal ? Ui.Bad : Ui.Text, TextAnchor.MiddleCenter);
 
-            DrawToolbar(new Rect(panel.x + DiscardMarkSize, panel.y + 92f, panel.width - 48f, 52f), ids);
+            DrawToolbar(new Rect(panel.x + 24f, panel.y + 92f, panel.width - 48f, 52f), ids);
 
             // O rodapé fica fixo embaixo do painel e a lista de slots rola
             // na área acima dele.
-            var footer = new Rect(panel.x + 26f, panel.yMax - SlotSize,
+            var footer = new Rect(panel.x + 26f, panel.yMax - 80f,
                 panel.width - 52f, 56f);
 
             // Linha de espaços e tamanho de pilha, logo acima do rodapé.
             var status = new Rect(panel.x + 26f, footer.y - 6f - StatusHeight,
                 panel.width - 52f, StatusHeight);
-            var area = new Rect(panel.x + DiscardMarkSize, panel.y + 156f,
+            var area = new Rect(panel.x + 24f, panel.y + 156f,
                 panel.width - 48f, status.y - 8f - (panel.y + 156f));
             Ui.Card(area);
             var inner = new Rect(area.x + 14f, area.y + 14f, area.width - 28f, area.height - 28f);
