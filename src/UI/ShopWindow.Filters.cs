@@ -353,9 +353,9 @@ namespace Gnomes.UI
                     // and that count drives the "above level" warning.
                     if (rarity <= allowed) shownAllowed++;
                 }
-                Rarity r2 = (Rarity)rarity;
+                Rarity tier = (Rarity)rarity;
                 if (DrawChestRow(new Rect(0f, sy, viewW, 52f),
-                        on, PixelArt.RarityName(r2), "", PixelArt.RarityColor(r2), false,
+                        on, PixelArt.RarityName(tier), "", PixelArt.RarityColor(tier), false,
                         rarity > allowed ? LevelUnlockTexts[rarity] : null))
                     SendFilter(key, FilterField.RunnerRarity, !on, rarity: (byte)rarity);
                 sy += 58f;

@@ -164,11 +164,11 @@ internal partial class ShopWindow : MonoBehaviour
         bool peek = !unlocked || t < 0.5f;
 
         // O retrato por baixo não recebe o mouse; só desarma o bloqueio que foi ligado aqui
-        bool buttonBlocked = Ui.MouseBlocked;
+        bool wasBlocked = Ui.MouseBlocked;
         // The previous blocked state is kept so an outer block is not released here.
         Ui.BlockMouse();
         DrawGnomeProfile(inner, kind, peek);
-        if (!buttonBlocked)
+        if (!wasBlocked)
             Ui.UnblockMouse();
 
         // Cortina: cobre a aba e some a partir da metade da quebra, em 0.6 s
@@ -217,7 +217,7 @@ internal partial class ShopWindow : MonoBehaviour
         Texture2D anchor = PixelArt.ChainAnchor;
         float size = 30f;
         // Comprimento da imagem da corrente em pixels
-        float src = 54f;
+        float chainArtLength = 54f;
 
         // The chains start shrinking at 0.5 s, with quadratic easing over 0.5 s, and are gone by
         // 1.0 s.
@@ -253,7 +253,7 @@ internal partial class ShopWindow : MonoBehaviour
             if (length > 1f)
                 // A corrente cortada encurta puxando a ponta pro cadeado
                 DrawTiled(new Rect(anchorPos.x, anchorPos.y - size / 2f + shake, length, size), chain,
-                    new Rect((full - length) / src, 0f, length / src, 1f), angle, anchorPos, fade);
+                    new Rect((full - length) / chainArtLength, 0f, length / chainArtLength, 1f), angle, anchorPos, fade);
 
             float a = 30f;
             DrawArt(new Rect(anchorPos.x - a / 2f, anchorPos.y - a / 2f, a, a), anchor, 0f, anchorPos, fade);
@@ -323,15 +323,15 @@ internal partial class ShopWindow : MonoBehaviour
         {
             // Each piece texture is drawn at full body size, so only the offset moves it. The
             // pivot is the piece's own spot, with tile coordinates times 5 px.
-            Vector2 now = new Vector2(bodyRect.x + tiles[i].x * 5f, bodyRect.y + tiles[i].y * 5f);
-            Vector2 rel = now - center;
+            Vector2 piecePivot = new Vector2(bodyRect.x + tiles[i].x * 5f, bodyRect.y + tiles[i].y * 5f);
+            Vector2 rel = piecePivot - center;
             float outX = rel.x * 3.2f * st;
             // There is an upward start of −260 px/s and a 1300 term that pulls it down. A piece
             // level with the centre is back at its start height at st = 0.2 (−52 + 52).
             float outY = (-260f + rel.y * 2f) * st + 1300f * st * st;
             // Pieces alternate spin direction by index, and later ones spin faster.
             float rot = (i % 2 == 1 ? 1f : -1f) * (200f + 40f * i) * st;
-            DrawArt(new Rect(bodyRect.x + outX, bodyRect.y + outY, w, h), pieces[i], rot, new Vector2(now.x + outX, now.y + outY), fade);
+            DrawArt(new Rect(bodyRect.x + outX, bodyRect.y + outY, w, h), pieces[i], rot, new Vector2(piecePivot.x + outX, piecePivot.y + outY), fade);
         }
 
         // A haste sobe um pouco e cai, rodando
@@ -354,25 +354,25 @@ internal partial class ShopWindow : MonoBehaviour
     private void DrawHatOffer(Vector2 center, GnomeKind kind, int k, float t)
     {
         // The offer is fully visible until 0.3 s into the break and gone by 0.55 s.
-        float inter = t < 0.3f ? 1f : Mathf.Clamp01(1f - (t - 0.3f) / 0.25f);
-        if (inter <= 0.01f)
+        float offerAlpha = t < 0.3f ? 1f : Mathf.Clamp01(1f - (t - 0.3f) / 0.25f);
+        if (offerAlpha <= 0.01f)
             return;
 
         // During the animation the hat is shown as owned and paid, whatever the state says.
-        bool early = t >= 0f;
+        bool animating = t >= 0f;
 
         bool hasTeam = ClientState.HasTeam;
-        bool owned = ClientState.HatOwned(kind) || early;
+        bool owned = ClientState.HatOwned(kind) || animating;
         bool ground = ClientState.HatOnGround(kind);
 
         int cost = ClientState.HatCandyCost(kind);
         int candies = hasTeam ? ClientState.Team.Candies : 0;
-        bool afford = candies >= cost || early;
+        bool afford = candies >= cost || animating;
 
         // Every early return happens before this point, so GUI.color is always restored at the
         // end.
         Color saved = GUI.color;
-        GUI.color = new Color(saved.r, saved.g, saved.b, saved.a * inter);
+        GUI.color = new Color(saved.r, saved.g, saved.b, saved.a * offerAlpha);
 
         // O chapéu à esquerda do preço em doces; sem preço, o chapéu sozinho no meio
         float hatSize = 80f;
@@ -408,7 +408,7 @@ internal partial class ShopWindow : MonoBehaviour
         // Enquanto a entrega está pendente o botão fica desligado e avisa "Entregando...".
         // Durante a animação de abertura o botão só aparece, sem receber cliques.
         bool deliverPending = Time.unscaledTime < _pendingHat[k];
-        bool canDeliver = hasTeam && owned && afford && !deliverPending && !early;
+        bool canDeliver = hasTeam && owned && afford && !deliverPending && !animating;
         // The reason is picked in this order: no team, no hat, not enough candies, then delivery
         // pending.
         string hatReason = !hasTeam ? WaitingServer : !owned ? Catedral.Lang.T("Falta o chapéu", "Hat missing") : !afford ? HatMissingCandies(cost - candies) : deliverPending ? Catedral.Lang.T("Entregando...", "Delivering...") : null;
@@ -416,18 +416,18 @@ internal partial class ShopWindow : MonoBehaviour
         Rect okBtn = new Rect(center.x - 170f, rowY + hatSize + 18f, HatButtonW, HatButtonH);
         // The button is drawn enabled during the animation but blocked, so it cannot be clicked.
         // Only a block made here is released.
-        bool btnMissing = Ui.MouseBlocked;
-        if (early)
+        bool wasBlocked = Ui.MouseBlocked;
+        if (animating)
             Ui.BlockMouse();
-        // canDeliver is checked again because the button is also enabled when early.
-        if (Ui.Button(okBtn, Catedral.Lang.T("Entregar o chapéu", "Deliver the hat"), ButtonKind.Green, canDeliver || early, null, -1, early ? null : hatReason) && canDeliver)
+        // canDeliver is checked again because the button is also enabled when animating.
+        if (Ui.Button(okBtn, Catedral.Lang.T("Entregar o chapéu", "Deliver the hat"), ButtonKind.Green, canDeliver || animating, null, -1, animating ? null : hatReason) && canDeliver)
         {
             // For 1 s the button stays off, so repeated clicks do not send the action twice. It
             // comes back after that even with no reply.
             _pendingHat[k] = Time.unscaledTime + 1f;
             Send(ShopAction.GiveHat, kind, 0, 0);
         }
-        if (early && !btnMissing)
+        if (animating && !wasBlocked)
             Ui.UnblockMouse();
 
         GUI.color = saved;
@@ -579,12 +579,12 @@ internal partial class ShopWindow : MonoBehaviour
                 {
                     string id = _mergeSelected[i].Item2;
 
-                    float settle;
-                    if (Ui.RowButton(slotR, out settle) && !busy)
+                    float hover;
+                    if (Ui.RowButton(slotR, out hover) && !busy)
                         removeSlot = i;
                     Ui.WeaponSlot(slotR, id, Gnomes.World.ItemInfo.Name(id), true);
-                    if (settle > 0.01f)
-                        Ui.Solid(new Rect(slotR.x + 4f, slotR.y + 4f, slotR.width - 8f, slotR.height - 8f), new Color(1f, 0.9f, 0.6f, 0.12f * settle));
+                    if (hover > 0.01f)
+                        Ui.Solid(new Rect(slotR.x + 4f, slotR.y + 4f, slotR.width - 8f, slotR.height - 8f), new Color(1f, 0.9f, 0.6f, 0.12f * hover));
 
                     ItemDataSO data = Gnomes.World.ItemInfo.Get(id);
                     if (data != null)

@@ -341,9 +341,9 @@ namespace Gnomes.UI
             {
                 if (GnomeSheet.ProfilePortrait(portrait, kind, false, texts.Level(level),
                         has ? s.RarityTier : GnomeWorker.RarityForLevel(level), reachable, reachable,
-                        out bool featherHover))
+                        out bool backpackClicked))
                     OpenPopup(Popup.Evolution, kind);
-                else if (featherHover) OpenBackpack(kind, s.NetId);
+                else if (backpackClicked) OpenBackpack(kind, s.NetId);
                 if (has) GnomeSheet.XpBar(new Rect(x, portrait.yMax + 22f, portrait.width, 30f), s, texts);
             }
             using (Enter(1))

@@ -553,10 +553,10 @@ namespace Gnomes.UI
             var cardW = (grid.width - gap * (columns - 1)) / columns;
             // Without a team, candies count as 0, and the buy button is also disabled by the
             // HasTeam check.
-            var team = ClientState.HasTeam ? ClientState.Team.Candies : 0;
+            var candies = ClientState.HasTeam ? ClientState.Team.Candies : 0;
             for (var slot = 0; slot < columns; slot++)
                 using (Enter(1 + slot))
-                    DrawShopSlot(new Rect(grid.x + slot * (cardW + gap), grid.y, cardW, grid.height), slot, team);
+                    DrawShopSlot(new Rect(grid.x + slot * (cardW + gap), grid.y, cardW, grid.height), slot, candies);
         }
 
         private string ShopClockText()
@@ -571,9 +571,9 @@ namespace Gnomes.UI
             // The text is rebuilt only when its key changes, not on every draw.
             if (!_shopClock.Needs(key)) return _shopClock.Text;
             // For example, 125 seconds reads "2:05".
-            var next = rounded / 60;
+            var minutes = rounded / 60;
             var secs = rounded % 60;
-            return _shopClock.Set(key, Lang.T($"Armas novas em {next}:{secs:00}", $"New weapons in {next}:{secs:00}"));
+            return _shopClock.Set(key, Lang.T($"Armas novas em {minutes}:{secs:00}", $"New weapons in {minutes}:{secs:00}"));
         }
 
         private readonly float[] _pendingShopUntil = new float[4];
@@ -611,13 +611,13 @@ namespace Gnomes.UI
                 return;
             }
 
-            var rarity = data != null ? PixelArt.RarityColor(data.Rarity) : Ui.Text;
+            var rarityColor = data != null ? PixelArt.RarityColor(data.Rarity) : Ui.Text;
             Ui.Card(r);
             // A strip in the rarity colour along the top.
-            Ui.Solid(new Rect(r.x + 8f, r.y + 6f, r.width - 16f, 4f), Ui.WithAlpha(rarity, 0.85f));
+            Ui.Solid(new Rect(r.x + 8f, r.y + 6f, r.width - 16f, 4f), Ui.WithAlpha(rarityColor, 0.85f));
             var name = ItemInfo.Name(id);
             Ui.WeaponSlot(iconRect, id, name, true);
-            FitCentered(nameRect, name, rarity);
+            FitCentered(nameRect, name, rarityColor);
             if (data != null)
             {
                 // Rarity and damage type on one line: the rarity in its colour,
@@ -630,7 +630,7 @@ namespace Gnomes.UI
                 // Centres the rarity and type together as one line.
                 var lineX = r.center.x - (rarityW + typeW) / 2f;
                 var lineY = nameRect.yMax + 2f;
-                Ui.Label(new Rect(lineX, lineY, rarityW + 4f, 28f), rarityName, Ui.Small, rarity, TextAnchor.MiddleLeft);
+                Ui.Label(new Rect(lineX, lineY, rarityW + 4f, 28f), rarityName, Ui.Small, rarityColor, TextAnchor.MiddleLeft);
                 if (type != null)
                     Ui.Label(new Rect(lineX + rarityW, lineY, typeW + 4f, 28f), type, Ui.Small, Ui.Muted, TextAnchor.MiddleLeft);
             }

@@ -288,9 +288,9 @@ namespace Gnomes.UI
             var close = new Rect(header.xMax - 64f, header.y + 10f, 52f, 48f);
             // Return at once: the window is closed and the fairy is cleared.
             if (Ui.Button(close, null, ButtonKind.Red, true, PixelArt.Icon(UiIcon.Close), tooltip: Lang.T("Fechar", "Close"))) { Close(); return; }
-            var ore = new Rect(close.x - 14f - 214f, header.y + 10f, 214f, 48f);
-            DrawCandyTotal(ore);
-            var sell = new Rect(ore.x - 14f - 236f, header.y + 10f, 236f, 48f);
+            var candyRect = new Rect(close.x - 14f - 214f, header.y + 10f, 214f, 48f);
+            DrawCandyTotal(candyRect);
+            var sell = new Rect(candyRect.x - 14f - 236f, header.y + 10f, 236f, 48f);
             if (Ui.Button(sell, SellWeaponsLabel, ButtonKind.Gold, true, PixelArt.Candy.texture, -1, null, true, PixelArt.UV(PixelArt.Candy)))
                 OpenPopup(Popup.Sell, GnomeKind.Collector);
 
@@ -435,14 +435,14 @@ namespace Gnomes.UI
             // The label is skipped when the box is 1 px wide or less.
             if (r.width <= 1f) return; // degenerate: a column too narrow to host this line
             // Body and H3 step down to Small. Every other style steps down to Tiny.
-            bool base13 = style == Ui.Body || style == Ui.H3;
-            GUIStyle one = base13 ? Ui.Small : Ui.Tiny;
-            GUIStyle two = Ui.TextWidth(text, style) <= r.width ? style
-                : Ui.TextWidth(text, one) <= r.width ? one
-                : base13 ? Ui.SmallWrap : Ui.TinyWrap;
-            Ui.Label(r, text, two, color);
+            bool stepsToSmall = style == Ui.Body || style == Ui.H3;
+            GUIStyle smaller = stepsToSmall ? Ui.Small : Ui.Tiny;
+            GUIStyle fitted = Ui.TextWidth(text, style) <= r.width ? style
+                : Ui.TextWidth(text, smaller) <= r.width ? smaller
+                : stepsToSmall ? Ui.SmallWrap : Ui.TinyWrap;
+            Ui.Label(r, text, fitted, color);
             // The tooltip appears only when the text had to wrap.
-            if (two.wordWrap && Event.current.type == EventType.Repaint && Ui.MouseOver(r)) Ui.Tooltip(text);
+            if (fitted.wordWrap && Event.current.type == EventType.Repaint && Ui.MouseOver(r)) Ui.Tooltip(text);
         }
 
         /// <summary>A filter page's section title: a 36px sprite next to the title, vertically

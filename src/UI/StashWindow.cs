@@ -291,8 +291,8 @@ namespace Gnomes.UI
             var inner = new Rect(area.x + 14f, area.y + 14f, area.width - 28f, area.height - 28f);
             // There is always at least one row, even with 0 slots. Example: 10 slots give ceil(10
             // / 6) = 2 rows and a view height of 2 x 88 - 8 = 168.
-            float visibleRows = Mathf.Max(1, Mathf.CeilToInt(slotsTotal / (float)Columns));
-            float viewHeight = visibleRows * (SlotSize + Gap) - Gap;
+            float rows = Mathf.Max(1, Mathf.CeilToInt(slotsTotal / (float)Columns));
+            float viewHeight = rows * (SlotSize + Gap) - Gap;
 
             // Cleared before the grid and set again by DrawSlot, so the footer drawn afterwards
             // reads the hover of this same pass.
