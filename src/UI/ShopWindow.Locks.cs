@@ -62,10 +62,10 @@ internal partial class ShopWindow : MonoBehaviour
         // Once a swing has run its 0.3 s, the next one is scheduled. The gap is 3 s plus a
         // fraction from multiples of 0.618034, which never repeats in a short cycle. For example,
         // count 1 gives 3.618 s and count 2 gives 3.236 s.
-        if (now - _swingAt >= 0.3f)
+        if (now - _swingAt >= SwingSeconds)
         {
             _swingCount += 1;
-            _swingAt = now + 3f + Mathf.Repeat(_swingCount * 0.618034f, 1f);
+            _swingAt = now + SwingEvery + Mathf.Repeat(_swingCount * 0.618034f, 1f);
         }
 
         float t = now - _swingAt;
@@ -75,9 +75,9 @@ internal partial class ShopWindow : MonoBehaviour
 
         // The fade goes from 1 to 0 over the 0.3 s and is squared. The sine runs at 10π rad/s,
         // which is 1.5 cycles in the swing, with a peak of 9 degrees.
-        float fade = 1f - t / 0.3f;
+        float fade = 1f - t / SwingSeconds;
         // Alterna o sentido a cada batida, pra ele parecer ir e voltar
-        return ((_swingCount & 1) == 0 ? 1f : -1f) * 9f * Mathf.Sin(t * 31.415928f) * fade * fade;
+        return ((_swingCount & 1) == 0 ? 1f : -1f) * SwingAngle * Mathf.Sin(t * 31.415928f) * fade * fade;
     }
 
     /// <summary>O ponto por onde o cadeado balança, acima dele.</summary>
@@ -122,7 +122,7 @@ internal partial class ShopWindow : MonoBehaviour
         float now = Time.unscaledTime;
         // raw is 0 when the badge starts entering and reaches 1 after 0.3 s. Past that the
         // back-out curve is skipped and the size is held.
-        float raw = (now - _hatBadgeAt[k]) / 0.3f;
+        float raw = (now - _hatBadgeAt[k]) / HatBadgePopSeconds;
         // Entrada com elástico
         float size = 28f * (raw >= 1f ? 1f : FairyQuest.BackOut(raw));
         // Below 1 px nothing is drawn, including the glow.
@@ -130,7 +130,7 @@ internal partial class ShopWindow : MonoBehaviour
             return;
 
         // The bob is rounded so the badge moves in whole pixels and does not blur.
-        Vector2 p = new Vector2(tab.xMax - 8f, tab.y + 4f + Mathf.Round(Mathf.Sin(now * 2.4f)));
+        Vector2 p = new Vector2(tab.xMax - 8f, tab.y + 4f + Mathf.Round(Mathf.Sin(now * FairyQuest.BobSpeed)));
         float pulse = FairyQuest.Pulse(now);
 
         // O halo que pulsa atrás do aviso
@@ -323,7 +323,7 @@ internal partial class ShopWindow : MonoBehaviour
         {
             // Each piece texture is drawn at full body size, so only the offset moves it. The
             // pivot is the piece's own spot, with tile coordinates times 5 px.
-            Vector2 piecePivot = new Vector2(bodyRect.x + tiles[i].x * 5f, bodyRect.y + tiles[i].y * 5f);
+            Vector2 piecePivot = new Vector2(bodyRect.x + tiles[i].x * LockArt, bodyRect.y + tiles[i].y * LockArt);
             Vector2 rel = piecePivot - center;
             float outX = rel.x * 3.2f * st;
             // There is an upward start of −260 px/s and a 1300 term that pulls it down. A piece
@@ -815,15 +815,15 @@ internal partial class ShopWindow : MonoBehaviour
     {
         Ui.Window(card);
 
-        float left = card.x + 26f;
-        float width = card.width - 52f;
-        float top = card.y + 26f;
+        float left = card.x + CardPad;
+        float width = card.width - CardPad * 2f;
+        float top = card.y + CardPad;
 
-        Rect closeBtn = new Rect(left + width - 50f, top, 50f, 44f);
+        Rect closeBtn = new Rect(left + width - 50f, top, 50f, CardTitleH);
         bool close = Ui.Button(closeBtn, null, ButtonKind.Red, true, PixelArt.Icon(UiIcon.Close), -1, null, true);
 
         // The title starts 48 px in, leaving room for an icon at the left.
-        Ui.Label(new Rect(left + 48f, top, Mathf.Max(0f, closeBtn.x - TileGap - left - 48f), 44f), title, Ui.H2, Ui.Title, TextAnchor.MiddleLeft, true);
+        Ui.Label(new Rect(left + 48f, top, Mathf.Max(0f, closeBtn.x - TileGap - left - 48f), CardTitleH), title, Ui.H2, Ui.Title, TextAnchor.MiddleLeft, true);
 
         return close;
     }
@@ -841,16 +841,16 @@ internal partial class ShopWindow : MonoBehaviour
             return;
         }
 
-        Ui.Icon(new Rect(card.x + 26f, card.y + 26f + 4f, 36f, 36f), PixelArt.HatIcon(_popupKind, false), 1f);
+        Ui.Icon(new Rect(card.x + CardPad, card.y + CardPad + 4f, 36f, 36f), PixelArt.HatIcon(_popupKind, false), 1f);
 
         InventorySystem inv = LocalInventory();
         bool hasWeapon = HasWeapon(inv);
 
         // O grid cobre o resto do card; sem arma, o aviso fica embaixo dele
-        float padX = card.x + 26f;
-        float gridW = card.width - 52f;
-        float top = card.y + 26f + 44f + 14f;
-        float bottom = card.yMax - 26f - (hasWeapon ? 0f : 40f);
+        float padX = card.x + CardPad;
+        float gridW = card.width - CardPad * 2f;
+        float top = card.y + CardPad + CardTitleH + 14f;
+        float bottom = card.yMax - CardPad - (hasWeapon ? 0f : 40f);
         int clicked = DrawTiles(new Rect(padX, top, gridW, Mathf.Max(0f, bottom - top)), inv, TileMode.Equip, ref _tileScroll);
 
         if (!hasWeapon)

@@ -514,7 +514,7 @@ namespace Gnomes.UI
             var now = Time.unscaledTime;
             // The tuple holds the chosen value, the click time and a deadline 1.5 s later. A
             // second click on the same key replaces the entry and restarts both timers.
-            _pendingFilter[key] = (selected, now, now + 1.5f);
+            _pendingFilter[key] = (selected, now, now + PendingSeconds);
         }
     }
 }

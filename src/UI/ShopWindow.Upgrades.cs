@@ -13,7 +13,7 @@ namespace Gnomes.UI
         {
             int tracks = UpgradeRows(kind);
             float rowH = RowH;
-            float rowGap = 10f;
+            float rowGap = RowGap;
             bool compact = false;
             // Rows shrink only when the full-size rows and gaps do not fit. Below 64px
             // they switch to compact layout with 4px gaps. The clamp to MinRowH means compact rows
@@ -25,8 +25,8 @@ namespace Gnomes.UI
                 if (rowH < 64f)
                 {
                     compact = true;
-                    rowGap = 4f;
-                    rowH = Mathf.Clamp((area.height - rowGap * (tracks - 1)) / tracks, MinRowH, 44f);
+                    rowGap = CompactRowGap;
+                    rowH = Mathf.Clamp((area.height - rowGap * (tracks - 1)) / tracks, MinRowH, CompactRowH);
                 }
             }
             // Without a team, candies are zero, so every purchase shows as unaffordable.
@@ -132,7 +132,7 @@ namespace Gnomes.UI
             // Each kind has seven cache slots, one per track, at kind * 7 + track. Example: kind
             // 2, track 3 is slot 17. The clamp keeps an out-of-range kind or track inside the
             // cache arrays.
-            int slot = Mathf.Clamp((int)kind * 7 + (int)track, 0, _upgradeNow.Length - 1);
+            int slot = Mathf.Clamp((int)kind * TrackCount + (int)track, 0, _upgradeNow.Length - 1);
             TrackKeys(track, in s, out int nowKey, out int nextKey);
             long nowTextKey = LangKey(nowKey);
             long nextTextKey = LangKey(nextKey);
@@ -375,7 +375,7 @@ namespace Gnomes.UI
         {
             // Each row starts EnterStep later than the one before. The order is clamped to 6, so
             // every row from the seventh on starts together with the seventh.
-            float t = (Time.unscaledTime - _enterAt - Mathf.Clamp(order, 0, 6) * EnterStep) / EnterSeconds;
+            float t = (Time.unscaledTime - _enterAt - Mathf.Clamp(order, 0, EnterLastStep) * EnterStep) / EnterSeconds;
             // A finished entry returns the default scope, which adds no offset or fade.
             if (t >= 1f)
                 return default;
@@ -383,7 +383,7 @@ namespace Gnomes.UI
             float u = t - 1f;
             // With u = t - 1 this eases from 0 at t = 0 to 1 at t = 1. It peaks at 1.08 when t =
             // 0.6, so a row slides 8% of EnterSlide past its rest place before settling back.
-            float ease = 1f + 2.5f * u * u * u + 1.5f * u * u;
+            float ease = 1f + (EnterOvershoot + 1f) * u * u * u + EnterOvershoot * u * u;
             // The fade ends at EnterFadeUntil, with smoothstep easing, independent of the slide.
             float f = Mathf.Clamp01(t / EnterFadeUntil);
             return new EnterScope(_enterFrom * (EnterSlide * (1f - ease)), f * f * (3f - 2f * f));

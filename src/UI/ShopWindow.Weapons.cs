@@ -44,9 +44,9 @@ namespace Gnomes.UI
         private readonly CachedText[] _oreUnlock = new CachedText[5];
         private readonly System.Collections.Generic.Dictionary<string, string> _oreKeys = new System.Collections.Generic.Dictionary<string, string>();
         private readonly Dictionary<int, (int level, float at)> _pendingUpgrade = new Dictionary<int, (int, float)>();
-        private readonly CachedText[] _upgradeNow = new CachedText[21];
-        private readonly CachedText[] _upgradeNext = new CachedText[21];
-        private readonly CachedText[] _upgradeLevel = new CachedText[21];
+        private readonly CachedText[] _upgradeNow = new CachedText[3 * TrackCount];
+        private readonly CachedText[] _upgradeNext = new CachedText[3 * TrackCount];
+        private readonly CachedText[] _upgradeLevel = new CachedText[3 * TrackCount];
         private readonly Dictionary<int, float> _pendingUnlock = new Dictionary<int, float>();
         private float _enterAt = -10f;
         private int _fairyLevelShown = int.MinValue;
@@ -70,7 +70,7 @@ namespace Gnomes.UI
         {
             // Closing from the header stops the draw before anything else runs.
             if (CardHeader(card, SellWeaponsLabel)) { ClosePopup(); return; }
-            Ui.Sprite(new Rect(card.x + 26f - 2f, card.y + 26f + 2f, 40f, 40f), PixelArt.Candy);
+            Ui.Sprite(new Rect(card.x + CardPad - 2f, card.y + CardPad + 2f, 40f, 40f), PixelArt.Candy);
             var inv = LocalInventory();
             // Selections are pruned and the backpack refreshed before anything is counted, so
             // stale picks never add to the total or the value shown on the Sell button.
@@ -104,10 +104,10 @@ namespace Gnomes.UI
 
             var total = weapons + bagWeapons;
             var selected = _sellSelected.Count + _bagSelected.Count;
-            var x = card.x + 26f;
-            var w = card.width - 52f;
-            var gridTop = card.y + 26f + 44f + 14f;
-            var actionY = card.yMax - 26f - SellFooterH;
+            var x = card.x + CardPad;
+            var w = card.width - CardPad * 2f;
+            var gridTop = card.y + CardPad + CardTitleH + 14f;
+            var actionY = card.yMax - CardPad - SellFooterH;
             DrawSellTiles(new Rect(x, gridTop, w, Mathf.Max(0f, actionY - 18f - gridTop)), inv);
             // "All" means every sellable weapon is picked. The button clears the selection when
             // everything is picked and otherwise selects everything, including after a partial
