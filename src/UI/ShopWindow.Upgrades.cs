@@ -105,7 +105,7 @@ namespace Gnomes.UI
                 case UpgradeTrack.Stack:
                     return UpgradeConfig.StackBonusText(next ? s.NextStackBonusPercent : s.StackBonusPercent);
                 case UpgradeTrack.ChestCapacity:
-                    return UpgradeConfig.ChestCapacityText((int)(next ? s.NextChestCapacity : s.ChestCapacity));
+                    return UpgradeConfig.ChestCapacityText(next ? s.NextChestCapacity : s.ChestCapacity);
                 case UpgradeTrack.SellSpeed:
                     return UpgradeConfig.SpeedText(next ? s.NextSellSpeedMultiplier : s.SellSpeedMultiplier)
                            + (!next && s.SellPlatinum ? Lang.T("  ·  pilha inteira", "  ·  whole stack") : "");
