@@ -74,7 +74,7 @@ namespace Gnomes.UI
             var cam = fairy != null ? GnomeCamera.Get() : null;
             // Frame time is capped at 0.1 s, so after a hitch a fade or scale ease advances at
             // most one tenth of a second instead of finishing in a single frame.
-            float dt = Mathf.Min(Time.unscaledDeltaTime, SpeechMargin);
+            float dt = Mathf.Min(Time.unscaledDeltaTime, 0.1f);
             TickMarker(fairy, cam, dt);
             TickSpeech(fairy, cam);
         }
@@ -87,9 +87,9 @@ namespace Gnomes.UI
             if (_shown <= 0 || fairy == null || cam == null)
                 return;
             float depth = Vector3.Dot(MarkerFoot(fairy) - cam.transform.position, cam.transform.forward);
-            if (depth <= SpeechMargin)
+            if (depth <= 0.1f)
                 return;
-            float dpu = Mathf.Clamp(Screen.height / 1080f, 0.7f, BubbleLift);
+            float dpu = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.5f);
             // For dpu 1 the scale range is 2 to 4; for dpu 2 it is 4 to 8. cap is the lower bound
             // and minCap the upper bound.
             float cap = Mathf.Max(MinArtScale, Mathf.Round(MinArtScale * dpu));
@@ -98,7 +98,7 @@ namespace Gnomes.UI
             // and 10 m depth: 1080 / (2·10·tan 30°) ≈ 93.5 px/m, so 0.9·93.5/20 ≈ 4.2, clamped to
             // 4.
             float target = Mathf.Clamp(
-                WorldHeight * PixelsPerMeter(cam, depth) / BubbleFarDistance, cap, minCap);
+                WorldHeight * PixelsPerMeter(cam, depth) / 20f, cap, minCap);
             // The target is only adopted once it drifts more than 0.6 from the current one, so
             // small distance jitter doesn't flip the rounded pixel scale back and forth.
             if (_targetScale <= 0 || Mathf.Abs(target - _targetScale) > 0.6f)
@@ -117,12 +117,12 @@ namespace Gnomes.UI
             var cam = GnomeCamera.Get();
             if (cam == null) return;
             Vector3 sp = cam.WorldToScreenPoint(MarkerFoot(_fairy));
-            if (sp.z <= SpeechMargin) return;
+            if (sp.z <= 0.1f) return;
             // BackOut overshoots past 1 while appearing (t = 0.8 gives about 1.05). While fading
             // out, the glyph shrinks from 1 to 0.7.
             float shrink = _want ? BackOut(_shown) : Mathf.Lerp(0.7f, 1f, _shown);
             float w = Mathf.Round(9 * _scale * shrink);
-            float h = Mathf.Round(BubbleFarDistance * _scale * shrink);
+            float h = Mathf.Round(20f * _scale * shrink);
             if (w < 1 || h < 1) return;
             float now = Time.unscaledTime;
             float bob = Mathf.Round((1 + Mathf.Sin(now * BobSpeed)) * BobArt * _scale);
@@ -139,10 +139,10 @@ namespace Gnomes.UI
             bool aim = gx > rect.x - AimPad && gx < rect.xMax + AimPad
                 && gy > rect.y - AimPad && gy < rect.yMax + AimPad;
             _aim = Mathf.MoveTowards(_aim, aim ? AimAlpha : 1f,
-                Mathf.Min(Time.unscaledDeltaTime, SpeechMargin) * 5);
+                Mathf.Min(Time.unscaledDeltaTime, 0.1f) * 5);
             // While appearing, alpha is full once _shown reaches 0.4. While fading out, alpha
             // follows _shown.
-            float alpha = (_want ? Mathf.Clamp01(_shown * BubbleLift) : _shown) * _aim;
+            float alpha = (_want ? Mathf.Clamp01(_shown * 2.5f) : _shown) * _aim;
             // The gold ring's pulse, drawn under the glyph.
             GUI.depth = 11;
             var prev = GUI.color;
@@ -173,8 +173,8 @@ namespace Gnomes.UI
         {
             // The perspective FOV is clamped to 20–150° to keep tan finite. Orthographic cameras
             // use a fixed 60°.
-            float fov = cam.orthographic ? SpeechAngle : Mathf.Clamp(cam.fieldOfView, 20, 150);
-            return Screen.height / (2 * Mathf.Max(SpeechMargin, depth) * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad));
+            float fov = cam.orthographic ? 60f : Mathf.Clamp(cam.fieldOfView, 20, 150);
+            return Screen.height / (2 * Mathf.Max(0.1f, depth) * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad));
         }
 
         internal static float BackOut(float t)
@@ -282,7 +282,7 @@ namespace Gnomes.UI
             {
                 eye = cam.transform.position;
                 float depth = Vector3.Dot(head - eye, cam.transform.forward);
-                if (depth > SpeechMargin)
+                if (depth > 0.1f)
                     rise += MarkerRise(PixelsPerMeter(cam, depth));
             }
             Vector3 contact = head + Vector3.up * rise;
