@@ -90,19 +90,19 @@ namespace Gnomes.UI
             if (depth <= 0.1f)
                 return;
             float dpu = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.5f);
-            // For dpu 1 the scale range is 2 to 4; for dpu 2 it is 4 to 8. cap is the lower bound
-            // and minCap the upper bound.
-            float cap = Mathf.Max(MinArtScale, Mathf.Round(MinArtScale * dpu));
-            float minCap = Mathf.Max(cap, Mathf.Round(MaxArtScale * dpu));
+            // For dpu 1 the scale range is 2 to 4; for dpu 2 it is 4 to 8. minScale is the lower
+            // bound and maxScale the upper bound.
+            float minScale = Mathf.Max(MinArtScale, Mathf.Round(MinArtScale * dpu));
+            float maxScale = Mathf.Max(minScale, Mathf.Round(MaxArtScale * dpu));
             // This is the scale that makes the 20-pixel-tall art span 0.9 m. At 1080 px, 60° FOV
             // and 10 m depth: 1080 / (2·10·tan 30°) ≈ 93.5 px/m, so 0.9·93.5/20 ≈ 4.2, clamped to
             // 4.
             float target = Mathf.Clamp(
-                WorldHeight * PixelsPerMeter(cam, depth) / 20f, cap, minCap);
+                WorldHeight * PixelsPerMeter(cam, depth) / 20f, minScale, maxScale);
             // The target is only adopted once it drifts more than 0.6 from the current one, so
             // small distance jitter doesn't flip the rounded pixel scale back and forth.
             if (_targetScale <= 0 || Mathf.Abs(target - _targetScale) > 0.6f)
-                _targetScale = Mathf.Clamp(Mathf.Round(target), cap, minCap);
+                _targetScale = Mathf.Clamp(Mathf.Round(target), minScale, maxScale);
             _scale = _scale <= 0 ? _targetScale
                 : Mathf.MoveTowards(_scale, _targetScale, dt * 12);
         }
@@ -289,8 +289,8 @@ namespace Gnomes.UI
             // The bubble's scale depends on its distance, which depends on where it ends up. This
             // first estimate uses the contact point, and the next line rescales at the lowered
             // point. Example: contact 8 m away gives a scale of 0.7 and a 1.75 m drop.
-            Vector3 bit = contact - Vector3.up * (BubbleLift * BubbleScale(eye, contact));
-            anchor.position = contact - Vector3.up * (BubbleLift * BubbleScale(eye, bit));
+            Vector3 firstEstimate = contact - Vector3.up * (BubbleLift * BubbleScale(eye, contact));
+            anchor.position = contact - Vector3.up * (BubbleLift * BubbleScale(eye, firstEstimate));
         }
 
         static float BubbleScale(Vector3 eye, Vector3 at) =>

@@ -15,8 +15,8 @@ namespace Gnomes.UI
             {
                 return;
             }
-            FirstPersonController lp = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
-            bool dead = lp != null && lp.PlayerStats != null && lp.PlayerStats.isDead;
+            FirstPersonController player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
+            bool dead = player != null && player.PlayerStats != null && player.PlayerStats.isDead;
             // A dead player gets PlayerDead, not Gameplay.
             InputManager.Instance.SetState(dead ? InputManager.InputState.PlayerDead : InputManager.InputState.Gameplay, true);
         }

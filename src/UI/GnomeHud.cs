@@ -13,7 +13,7 @@ namespace Gnomes.UI
     internal class GnomeHud : MonoBehaviour
     {
         private int _stylesSize = -1;
-        private float _k = 1f;
+        private float _scale = 1f;
         private int _itemCountSize = 18; // item counter font, recomputed with the display scale
         private readonly Dictionary<int, float> _levelAlpha = new Dictionary<int, float>();
         private readonly Dictionary<int, string> _knockedTexts = new Dictionary<int, string>();
@@ -116,10 +116,10 @@ namespace Gnomes.UI
             Camera cam = GnomeCamera.Get();
             FirstPersonController player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
             // Either window hides every tag. The notice is still drawn below.
-            bool shopOpen = (StashWindow.Instance != null && StashWindow.Instance.IsOpen) || (ShopWindow.Instance != null && ShopWindow.Instance.IsOpen);
+            bool windowOpen = (StashWindow.Instance != null && StashWindow.Instance.IsOpen) || (ShopWindow.Instance != null && ShopWindow.Instance.IsOpen);
             GnomeEntity talkingTo = DialogWindow.Instance != null ? DialogWindow.Instance.Gnome : null;
 
-            if (cam != null && player != null && !shopOpen)
+            if (cam != null && player != null && !windowOpen)
             {
                 foreach (GnomeEntity gnome in GnomeEntity.All)
                 {
@@ -140,23 +140,23 @@ namespace Gnomes.UI
             Vector3 worldTop = gnome.transform.position + Vector3.up * (knocked ? KnockedTagHeight : TagHeight);
 
             // Knocked-out gnomes with the marker setting off keep their tag at any distance, at full opacity.
-            bool markerVisible = knocked && !MarkerConfig.On;
+            bool knockedNoMarker = knocked && !MarkerConfig.On;
 
             // This is measured to the tag anchor, not the gnome's origin. The Lvl badge below uses
             // the origin instead.
             float distance = Vector3.Distance(player.transform.position, worldTop);
-            if (!markerVisible && !talkingTo && distance > TagMaxDistance) return;
+            if (!knockedNoMarker && !talkingTo && distance > TagMaxDistance) return;
 
             Vector3 sp = cam.WorldToScreenPoint(worldTop);
             if (sp.z <= 0f) return;   // behind the camera
 
-            float scale = _k;
+            float scale = _scale;
 
             // Fade instead of popping at the edge of the range
-            float alpha = markerVisible || talkingTo ? 1f : Mathf.Clamp01((TagMaxDistance - distance) / TagFadeBand);
+            float alpha = knockedNoMarker || talkingTo ? 1f : Mathf.Clamp01((TagMaxDistance - distance) / TagFadeBand);
             if (alpha <= 0.01f) return;
             // Screen points count y from the bottom, while GUI rects count from the top.
-            float screenCenterY = Screen.height - sp.y;
+            float anchorGuiY = Screen.height - sp.y;
 
             // --- name plate ------------------------------------------------------------------
             // Pixel-art hat in a square, next to the outlined name.
@@ -169,7 +169,7 @@ namespace Gnomes.UI
             float width = padding + square + 6f * scale + nameWidth + padding;
             // The plate's bottom edge sits on the anchor. Rounding keeps the plate on whole
             // pixels.
-            var plate = new Rect(Mathf.Round(sp.x - width / 2f), Mathf.Round(screenCenterY - height), width, height);
+            var plate = new Rect(Mathf.Round(sp.x - width / 2f), Mathf.Round(anchorGuiY - height), width, height);
             Color saved = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, alpha);
             Ui.PlateStyle.Draw(plate, false, false, false, false);
@@ -185,26 +185,26 @@ namespace Gnomes.UI
             // slides into place as it does. Knocked-out gnomes never show it.
             int key = gnome.gameObject.GetInstanceID();
             // An unseen gnome reads 0, so its badge fades in from nothing.
-            _levelAlpha.TryGetValue(key, out float la);
+            _levelAlpha.TryGetValue(key, out float levelAlpha);
             float dist = Vector3.Distance(player.transform.position, gnome.transform.position);
             bool near = (talkingTo || dist <= LevelDistance) && !knocked;
             // The fade moves at 7 per second, with delta capped at 0.1 s so a hitch moves it at
             // most 0.7. A full fade takes about 0.14 s.
-            la = Mathf.MoveTowards(la, near ? 1f : 0f, Mathf.Min(0.1f, Time.unscaledDeltaTime) * 7f);
+            levelAlpha = Mathf.MoveTowards(levelAlpha, near ? 1f : 0f, Mathf.Min(0.1f, Time.unscaledDeltaTime) * 7f);
             // Clearing resets every tracked badge to 0, so nearby badges briefly fade in again.
             if (_levelAlpha.Count > 32 && !_levelAlpha.ContainsKey(key)) _levelAlpha.Clear();   // drop stale entries once the table grows
-            _levelAlpha[key] = la;
-            if (la > 0.01f)
+            _levelAlpha[key] = levelAlpha;
+            if (levelAlpha > 0.01f)
             {
                 string levelText = LevelText(s.Level);
                 float levelWidth = Ui.TextWidth(levelText, _badgeStyle) + 18f * scale;   // padding so the border never hugs the text
-                float LevelHeight = height - 4f * scale;
-                float slide = (1f - la) * 10f * scale;                            // up to 10 gui px off its place while fading in
-                var lvPlate = new Rect(plate.xMax + 5f * scale - slide, plate.y + 2f * scale, levelWidth, LevelHeight);   // 5px right of the plate; top edge 2px below the plate's
+                float levelHeight = height - 4f * scale;
+                float slide = (1f - levelAlpha) * 10f * scale;                    // up to 10 gui px off its place while fading in
+                var lvPlate = new Rect(plate.xMax + 5f * scale - slide, plate.y + 2f * scale, levelWidth, levelHeight);   // 5px right of the plate; top edge 2px below the plate's
                 // The badge fade is multiplied by the tag's distance fade.
-                GUI.color = new Color(1f, 1f, 1f, la * alpha);
+                GUI.color = new Color(1f, 1f, 1f, levelAlpha * alpha);
                 Ui.BadgeStyle.Draw(lvPlate, false, false, false, false);
-                GUI.color = new Color(0.17f, 0.1f, 0.03f, la * alpha);                            // dark bronze
+                GUI.color = new Color(0.17f, 0.1f, 0.03f, levelAlpha * alpha);                    // dark bronze
                 GUI.Label(new Rect(lvPlate.x, lvPlate.y - 1f * scale, lvPlate.width, lvPlate.height), levelText, _badgeStyle);
                 GUI.color = saved;
             }
@@ -242,7 +242,7 @@ namespace Gnomes.UI
             GnomeItemBar.Bar bar = GnomeItemBar.Get(netId);
             // A gnome with no bar gets no item row and no reserved space.
             if (bar == null) return;
-            float scale = _k;
+            float scale = _scale;
             float square = Mathf.Round(ItemSquare * scale);
             // The gap never drops below 2 px at small scales.
             float gap = Mathf.Max(2f, Mathf.Round(ItemGap * scale));
@@ -254,7 +254,7 @@ namespace Gnomes.UI
         // reviving, else the "hold E" hint. Returns the y just below, where the item bar goes.
         private float DrawKnockedOut(float centerX, float top, in GnomeStateMsg s, float distance, float alpha)
         {
-            float scale = _k;
+            float scale = _scale;
             var prompt = new Rect(centerX - 160f * scale, top + 2f * scale, 320f * scale, 30f * scale);
             float pulse = 0.75f + 0.25f * Mathf.Sin(Time.unscaledTime * 6f);   // gentle pulse, no hard strobe
             // The distance shows only beyond 12 m. It is rounded to whole metres, which keeps the
@@ -287,7 +287,7 @@ namespace Gnomes.UI
 
         private float DrawPotionBar(float centerX, float top, in GnomeStateMsg s, float alpha)
         {
-            float scale = _k;
+            float scale = _scale;
             bool drinking = s.State == GnomeState.DrinkingPotion;
             // Progress arrives on a 0–255 scale. 255 is a full bar and 128 is about half.
             float t = s.ActionProgress / 255f;
@@ -325,19 +325,19 @@ namespace Gnomes.UI
             // There is nothing to draw before the first notice or after it expires.
             if (_notice == null || Time.unscaledTime >= _noticeUntil) return;
             EnsureStyles();
-            float scale = _k;
-            bool showing = _noticeKind == NoticeStyle.Legendary;
+            float scale = _scale;
+            bool legendary = _noticeKind == NoticeStyle.Legendary;
             float age = Time.unscaledTime - _noticeStart;
             // The notice fades in over 0.12 s and out over its last 0.35 s. At age 0.06 s the fade
             // is 0.5.
             float fade = Mathf.Min(1f, age / 0.12f) * Mathf.Min(1f, (_noticeUntil - Time.unscaledTime) / 0.35f);
             // Pop: the notice enters slightly enlarged and relaxes in ~0.15s; legendary notices also pulse gently.
-            float punch = showing ? 1f + 0.05f * Mathf.Sin(Time.unscaledTime * 6f) : 1f;
+            float punch = legendary ? 1f + 0.05f * Mathf.Sin(Time.unscaledTime * 6f) : 1f;
             // The enlargement starts at +12% and decays to nothing by 0.15 s.
             punch += 0.12f * Mathf.Max(0f, 1f - age / 0.15f);
             // At scale 1 with the game font, an ordinary notice at age 0 gets 28 × 1.12 ≈ 31. The
             // fallback font is scaled to 70%.
-            _noticeStyle.fontSize = Mathf.RoundToInt((showing ? 36f : 28f) * scale * punch * (Ui.GameFont != null ? 1f : 0.7f));
+            _noticeStyle.fontSize = Mathf.RoundToInt((legendary ? 36f : 28f) * scale * punch * (Ui.GameFont != null ? 1f : 0.7f));
             float height = 58f * scale;
             var rect = new Rect(0, NoticeY(height), Screen.width, height);
             // Notices that are neither Legendary nor Success are drawn red.
@@ -364,23 +364,23 @@ namespace Gnomes.UI
             Ui.EnsureStyles();
             // Scale is relative to 1080 px of height. 1440 gives 1.33, while 720 gives 0.67, which
             // is clamped up to 0.7.
-            _k = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.5f);
+            _scale = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.5f);
             Font font = Ui.GameFont;   // game font, else the fallback (Ui.cs)
             // The result is always even and at least 10. At scale 1 with the game font it is 2 × 9
             // = 18.
-            _itemCountSize = Mathf.Max(10, 2 * Mathf.RoundToInt(9f * _k * (font != null ? 1f : 0.7f)));
+            _itemCountSize = Mathf.Max(10, 2 * Mathf.RoundToInt(9f * _scale * (font != null ? 1f : 0.7f)));
             // This rounded size is the rebuild key. Scale changes that round to the same size keep
             // the existing styles.
-            int size = Mathf.RoundToInt(_k * 20f);
+            int size = Mathf.RoundToInt(_scale * 20f);
             // The font sizes live in the styles, so they are rebuilt when the scale or the font changes.
             if (_nameStyle != null && size == _stylesSize && font == _stylesFont) return;
             _stylesSize = size;
             _stylesFont = font;
             float fontScale = font != null ? 1f : 0.7f;
-            _nameStyle = HudStyle(font, Mathf.RoundToInt(28f * _k * fontScale), TextAnchor.MiddleLeft);       // gnome name
-            _nameCenterStyle = HudStyle(font, Mathf.RoundToInt(28f * _k * fontScale), TextAnchor.MiddleCenter); // unconscious prompt
-            _badgeStyle = HudStyle(font, Mathf.RoundToInt(23f * _k * fontScale), TextAnchor.MiddleCenter);       // "Lvl" one step below the name
-            _hintStyle = HudStyle(font, Mathf.RoundToInt(22f * _k * fontScale), TextAnchor.MiddleCenter);        // caption one step below the prompt
+            _nameStyle = HudStyle(font, Mathf.RoundToInt(28f * _scale * fontScale), TextAnchor.MiddleLeft);       // gnome name
+            _nameCenterStyle = HudStyle(font, Mathf.RoundToInt(28f * _scale * fontScale), TextAnchor.MiddleCenter); // unconscious prompt
+            _badgeStyle = HudStyle(font, Mathf.RoundToInt(23f * _scale * fontScale), TextAnchor.MiddleCenter);       // "Lvl" one step below the name
+            _hintStyle = HudStyle(font, Mathf.RoundToInt(22f * _scale * fontScale), TextAnchor.MiddleCenter);        // caption one step below the prompt
             // 34 is only a starting value, because DrawNotice overwrites fontSize every frame.
             _noticeStyle = HudStyle(font, 34, TextAnchor.MiddleCenter);       // notice: size set per frame in DrawNotice
             _noticeLeftStyle = HudStyle(font, 34, TextAnchor.MiddleLeft);     // rarity notice: spans centered by hand

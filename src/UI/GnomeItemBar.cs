@@ -126,15 +126,15 @@ internal static class GnomeItemBar
     {
         // By ref, so the writes land in the array and not in a copy of the struct.
         ref var s = ref bar.Squares[k];
-        var rarity = PixelArt.RarityColor((Rarity)KindRarities[k]);
-        s.Frame = rarity;
+        var rarityColor = PixelArt.RarityColor((Rarity)KindRarities[k]);
+        s.Frame = rarityColor;
         s.Book = KindBooks[k];
         s.Count = CountText(KindCounts[k]);
         // Squares are reused across builds, so UV and aspect are reset before either branch.
         s.Uv = FullUv;
         s.Aspect = 1f;
 
-        if (chests) { s.Icon = PixelArt.Chest.texture; s.Tint = rarity; return; }
+        if (chests) { s.Icon = PixelArt.Chest.texture; s.Tint = rarityColor; return; }
 
         // The item's own icon from the catalogue; a kind without one falls back to the ore icon.
         if (TryIcon(KindIds[k], out var icon)) { s.Icon = icon.Texture; s.Uv = icon.Uv; s.Aspect = icon.Aspect; s.Tint = Color.white; return; }
@@ -254,7 +254,7 @@ internal static class GnomeItemBar
         if (bar == null || bar.Count == 0 || alpha <= 0.01f) return;
         // GUI.color is shared IMGUI state; it is put back at the end.
         var prevColor = GUI.color;
-        var font = Style(fontSize, TextAnchor.LowerRight);     // count: bottom-right of its slot
+        var countStyle = Style(fontSize, TextAnchor.LowerRight);     // count: bottom-right of its slot
         // The count box runs 15% of the font size below the square, 3px at size 20, so the
         // bottom-right digits sit a little low.
         var countH = size + Mathf.Round(fontSize * 0.15f);
@@ -287,14 +287,14 @@ internal static class GnomeItemBar
 
             if (s.Book) { GUI.color = squareColor; GUI.DrawTexture(new Rect(slot.xMax - bookSize, slot.y, bookSize, bookSize), PixelArt.Icon(UiIcon.Book)); }
             // One pixel narrower, so the digits end just inside the slot's right edge.
-            if (s.Count != null) Outlined(new Rect(slot.x, slot.y, size - 1f, countH), s.Count, font, countColor, outline);
+            if (s.Count != null) Outlined(new Rect(slot.x, slot.y, size - 1f, countH), s.Count, countStyle, countColor, outline);
         }
 
         if (bar.More != null)
         {
-            var more = Style(fontSize, TextAnchor.MiddleCenter);
+            var moreStyle = Style(fontSize, TextAnchor.MiddleCenter);
             // The slot after the last square, matching the extra gap and size counted in Width.
-            Outlined(new Rect(x + bar.Count * (size + gap), y, size, size), bar.More, more, countColor, outline);
+            Outlined(new Rect(x + bar.Count * (size + gap), y, size, size), bar.More, moreStyle, countColor, outline);
         }
 
         GUI.color = prevColor;

@@ -148,7 +148,7 @@ namespace Gnomes.UI
                     Meters = Mathf.RoundToInt(distance),
                     Distance = distance,
                     Alpha = appear,
-                    F = m,
+                    Scale = m,
                 };
                 // Font sizes are always even and at least 12: m 1 with the game font gives 2 × 11
                 // = 22.
@@ -240,7 +240,7 @@ namespace Gnomes.UI
                     Meters = Mathf.RoundToInt(distance),
                     Distance = distance,
                     Alpha = appear,
-                    F = m,
+                    Scale = m,
                 };
                 // Hat names use base 10 where gnome names use 11.
                 mk.NameSize = Mathf.Max(12, 2 * Mathf.RoundToInt(10f * m * fontK));
@@ -361,7 +361,7 @@ namespace Gnomes.UI
         private void DrawHat(in Marker m)
         {
             float a = m.Alpha;
-            float f = m.F;
+            float f = m.Scale;
             var pad = m.Pad;
             var badge = new Rect(m.Box.x, m.Box.y, m.Badge, m.Badge);
             var color = Gnomes.World.PixelArt.HatItemColor(m.Kind);
@@ -400,7 +400,7 @@ namespace Gnomes.UI
                 return;
             }
             float a = m.Alpha;
-            float f = m.F;
+            float f = m.Scale;
             var pad = m.Pad;
             var badge = new Rect(m.Box.x, m.Box.y, m.Badge, m.Badge);
             // Oscillates between 0.3 and 1.0 with a period of about 1.05 s.

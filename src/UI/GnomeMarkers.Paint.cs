@@ -145,8 +145,8 @@ namespace Gnomes.UI
             if (m.Revive > 0f)
                 Ui.Solid(new Rect(r.x, r.y, Mathf.Max(1f, Mathf.Round(r.width * m.Revive)), r.height), new Color(0.92f, 0.74f, 0.22f, 0.9f * a));
             float lw = Ui.TextWidth(KnockedLabel, style);
-            Ui.Outlined(new Rect(Mathf.Round(r.x + (r.width - lw) / 2f), r.y - Mathf.Round(1f * m.F), lw + 4f, r.height), KnockedLabel, style,
-                new Color(1f, 0.46f, 0.4f, a), Mathf.Max(1f, 1f * m.F));
+            Ui.Outlined(new Rect(Mathf.Round(r.x + (r.width - lw) / 2f), r.y - Mathf.Round(1f * m.Scale), lw + 4f, r.height), KnockedLabel, style,
+                new Color(1f, 0.46f, 0.4f, a), Mathf.Max(1f, 1f * m.Scale));
         }
 
         private readonly List<Marker> _markers = new List<Marker>(8);

@@ -33,10 +33,10 @@ namespace Gnomes.UI
             public int Meters;
             public float Distance;
             public float Alpha;
-            public float F;          // distance scale factor
+            public float Scale;      // distance scale factor
             public Rect Box;                  // badge + column extents (quantized, mutable for Separate)
             public bool Shifted;              // true after Separate() pushes it off its gnome
-            // Sizes quantized for crisp pixel art, derived together from F.
+            // Sizes quantized for crisp pixel art, derived together from Scale.
             public float Icon, Pad, Badge, Gap;
             public float NameW, DistW, ColW;
             public float PointerH, LineH, StatusH;
@@ -73,9 +73,9 @@ namespace Gnomes.UI
             }
             // Target kinds above 2 share slot 3 and get the label without a name.
             int k = targetKind <= 2 ? targetKind : 3;
-            string key = Catedral.Lang.T("revivendo", "reviving");
+            string reviving = Catedral.Lang.T("revivendo", "reviving");
             ref string slot = ref RevivingLabels[k];
-            return slot ?? (slot = k == 3 ? key : key + " " + Gnomes.Net.GnomeNet.KindName((Gnomes.Net.GnomeKind)k));
+            return slot ?? (slot = k == 3 ? reviving : reviving + " " + Gnomes.Net.GnomeNet.KindName((Gnomes.Net.GnomeKind)k));
         }
 
         private static string DistanceText(int meters)

@@ -69,9 +69,9 @@ namespace Gnomes.UI
                     Tiny, WithAlpha(PixelArt.RarityColor(tier), 0.9f), TextAnchor.MiddleRight);
             }
             var helpRect = new Rect(r.x + 7f, r.y + 7f, 26f, 26f);
-            bool helpHover = help && HelpButton(helpRect);
+            bool helpClicked = help && HelpButton(helpRect);
             backpackClicked = false;
-            if (!backpack) return helpHover;
+            if (!backpack) return helpClicked;
 
             // The whole portrait is the backpack's button, drawn after the help button, which sits
             // on top of it.
@@ -91,7 +91,7 @@ namespace Gnomes.UI
             // per input event.
             if (Event.current.type == EventType.Repaint && !helpOverTab && MouseOver(r))
                 Tooltip(chests ? Lang.T("Baús na cabeça", "Chests on his head") : Lang.T("Mochila", "Backpack"));
-            return helpHover;
+            return helpClicked;
         }
 
         /// <summary>The "?" on the avatar's corner, its tooltip the evolution card's title.
@@ -112,9 +112,9 @@ namespace Gnomes.UI
 
         public static void NameBlock(Rect r, GnomeKind kind, GUIStyle nameStyle = null)
         {
-            var fill = nameStyle ?? H1;
-            float nameH = fill.fontSize + 6f;
-            Label(new Rect(r.x, r.y, r.width, nameH), GnomeNet.KindName(kind), fill, Title);
+            var style = nameStyle ?? H1;
+            float nameH = style.fontSize + 6f;
+            Label(new Rect(r.x, r.y, r.width, nameH), GnomeNet.KindName(kind), style, Title);
             Label(new Rect(r.x + 2f, r.y + nameH - 4f, r.width, 28f), GnomeNet.RoleName(kind), Small, Muted);
         }
 
@@ -288,29 +288,29 @@ namespace Gnomes.UI
             // The hint concerns the tier one above what the chip shows, so a seller held at tier 2
             // is told what unlocks tier 3. At 5 there is no higher tier among the five, so no
             // hint. A shown rarity of -1 makes this 0.
-            int shown = SellerSellRarity(in s) + 1;
-            if (shown >= 5) return null;
+            int nextTier = SellerSellRarity(in s) + 1;
+            if (nextTier >= 5) return null;
             int[] tiers = ClientState.SellTiers;
             int forge = ClientState.ForgeLevel;
             // A missing tier table, or a tier past its end, gives need 0, which yields no hint
             // below.
-            int need = tiers != null && shown < tiers.Length ? tiers[shown] : 0;
+            int need = tiers != null && nextTier < tiers.Length ? tiers[nextTier] : 0;
             // Rarity and requirement share one key part: need is clamped below 100000 so it cannot
-            // carry into the rarity digits. Shown 2 with need 7 packs to 200007.
-            long key = CachedText.Key(forge, s.Level, shown * 100000 + Mathf.Clamp(need, 0, 99999));
+            // carry into the rarity digits. nextTier 2 with need 7 packs to 200007.
+            long key = CachedText.Key(forge, s.Level, nextTier * 100000 + Mathf.Clamp(need, 0, 99999));
             // The language is checked apart from the key because the same numbers give different
             // text in Portuguese and English.
             if (_sellerTip == null || key != _sellerTipKey || _sellerTipPt != Lang.Pt)
             {
                 _sellerTipKey = key;
                 _sellerTipPt = Lang.Pt;
-                string ore = PixelArt.RarityName((Rarity)shown).ToLowerInvariant();
+                string ore = PixelArt.RarityName((Rarity)nextTier).ToLowerInvariant();
                 string name = Lang.Pt ? "minério " + ore : ore + " ore";
                 // Positive means the Forge is that many levels short; zero or less means it is not
                 // the block.
                 int forgeShort = need - forge;
                 // Positive means the gnome is that many levels short of the tier's first level.
-                int gnomeShort = GnomeWorker.TierStartLevel(shown) - s.Level;
+                int gnomeShort = GnomeWorker.TierStartLevel(nextTier) - s.Level;
                 string who = GnomeNet.KindName(GnomeKind.Seller);
                 // Which level is the block - when both are short, the Forge's.
                 _sellerTip = need <= 0
@@ -440,7 +440,7 @@ namespace Gnomes.UI
             float gemW = (w - 4f * TierGap) / 5f;
             // The clamp keeps the lit cell inside the five drawn even when the tier is out of
             // range.
-            int top = Mathf.Clamp((int)s.RarityTier, 0, 4);
+            int currentTier = Mathf.Clamp((int)s.RarityTier, 0, 4);
             for (int tier = 0; tier < 5; tier++)
             {
                 var cell = new Rect(x + tier * (gemW + TierGap), y, gemW, TierCellH);
@@ -448,13 +448,13 @@ namespace Gnomes.UI
                 var color = PixelArt.RarityColor(gem);
                 // Alpha by position: 1 for the current tier, 0.8 for tiers passed, 0.45 for tiers
                 // ahead.
-                float bp = tier == top ? 1f : tier < top ? 0.8f : 0.45f;
+                float alpha = tier == currentTier ? 1f : tier < currentTier ? 0.8f : 0.45f;
                 Inset(cell);
-                if (tier == top) Solid(new Rect(cell.x + 4f, cell.yMax - 7f, cell.width - 8f, 3f), color);
+                if (tier == currentTier) Solid(new Rect(cell.x + 4f, cell.yMax - 7f, cell.width - 8f, 3f), color);
                 Label(new Rect(cell.x, cell.y + 2f, cell.width, 28f), PixelArt.RarityName(gem), Small,
-                    WithAlpha(color, bp), TextAnchor.MiddleCenter);
+                    WithAlpha(color, alpha), TextAnchor.MiddleCenter);
                 Label(new Rect(cell.x, cell.y + 26f, cell.width, 24f), TierRange(tier), Tiny,
-                    WithAlpha(Muted, bp), TextAnchor.MiddleCenter);
+                    WithAlpha(Muted, alpha), TextAnchor.MiddleCenter);
             }
             y += TierCellH + 8f;
 

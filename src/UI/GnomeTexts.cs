@@ -240,51 +240,51 @@ namespace Gnomes.UI
         {
             // Ore pays by its rarity, and auto-picked weapons by their own
             // rarity, so neither is one flat number.
-            int ore = 0;
-            int oreMax = 0;
+            int weaponXp = 0;
+            int weaponXpMax = 0;
             if (kind == GnomeKind.Collector)
             {
-                WeaponXpRange(out ore, out oreMax);
+                WeaponXpRange(out weaponXp, out weaponXpMax);
             }
 
-            int ringOre;
-            int ringOreMax;
+            int oreXp;
+            int oreXpMax;
             switch (kind)
             {
                 case GnomeKind.Seller:
                     // XP is kept in tenths to match `Tenths`. For example, 1.5 XP becomes 15 and
                     // is shown as "1.5" or "1,5".
-                    ringOre = SellerConfig.XpForOre(Rarity.Common) * 10;
-                    ringOreMax = SellerConfig.XpForOre(Rarity.Legendary) * 10;
+                    oreXp = SellerConfig.XpForOre(Rarity.Common) * 10;
+                    oreXpMax = SellerConfig.XpForOre(Rarity.Legendary) * 10;
                     break;
                 case GnomeKind.ChestRunner:
-                    ringOre = ChestRunnerConfig.XpForChest(Rarity.Common) * 10;
-                    ringOreMax = ChestRunnerConfig.XpForChest(Rarity.Legendary) * 10;
+                    oreXp = ChestRunnerConfig.XpForChest(Rarity.Common) * 10;
+                    oreXpMax = ChestRunnerConfig.XpForChest(Rarity.Legendary) * 10;
                     break;
                 default:
-                    ringOre = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Common) * 10f);
-                    ringOreMax = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Legendary) * 10f);
+                    oreXp = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Common) * 10f);
+                    oreXpMax = Mathf.RoundToInt(GnomeBrain.OreXp(Rarity.Legendary) * 10f);
                     break;
             }
             // Ore XP is clamped to 16 bits and weapon XP to 15 bits. Shifting weapon XP by 16 then
             // stays below the int sign bit, so each packed word stays nonnegative. Kind takes the
             // low 4 bits and wave XP sits above them.
-            int ore1 = Mathf.Clamp(ringOre, 0, 65535);
-            int oreMax1 = Mathf.Clamp(ringOreMax, 0, 65535);
-            int wep1 = Mathf.Clamp(ore, 0, 32767);
-            int wepMax1 = Mathf.Clamp(oreMax, 0, 32767);
+            int oreKey = Mathf.Clamp(oreXp, 0, 65535);
+            int oreMaxKey = Mathf.Clamp(oreXpMax, 0, 65535);
+            int weaponKey = Mathf.Clamp(weaponXp, 0, 32767);
+            int weaponMaxKey = Mathf.Clamp(weaponXpMax, 0, 32767);
             // Wave XP is part of the key, so a config change to it rebuilds the text.
             int wave = Mathf.Clamp(Plugin.WaveXpPerGnome, 0, 65535);
             long key = CachedText.Key((int)kind | (wave << 4),
-                ore1 | (wep1 << 16),
-                oreMax1 | (wepMax1 << 16));
+                oreKey | (weaponKey << 16),
+                oreMaxKey | (weaponMaxKey << 16));
             if (!_xpSource.Needs(key))
             {
                 return _xpSource.Text;
             }
 
-            string oreMin = Tenths(ringOre);
-            string oreMaxText = Tenths(ringOreMax);
+            string oreMin = Tenths(oreXp);
+            string oreMaxText = Tenths(oreXpMax);
             string rarityRange = oreMin + Catedral.Lang.T(" a ", " to ") + oreMaxText
                 + Catedral.Lang.T(" XP, pela raridade.", " XP, by rarity.");
             string baseText;
@@ -301,17 +301,17 @@ namespace Gnomes.UI
                     break;
             }
             string sourceText = baseText;
-            // `wepMax1` is positive only when the weapon table has a positive entry, so the weapon
-            // line appears only for miners with a paying table.
-            if (wepMax1 > 0)
+            // `weaponMaxKey` is positive only when the weapon table has a positive entry, so the
+            // weapon line appears only for miners with a paying table.
+            if (weaponMaxKey > 0)
             {
                 string weaponPrefix = Catedral.Lang.T("\nArma pega do chão: ", "\nWeapon picked off the ground: ");
                 // When every paying tier gives the same amount, a single number is shown instead
                 // of a range.
-                sourceText += ore == oreMax
-                    ? string.Format("{0}{1} XP.", weaponPrefix, oreMax)
-                    : weaponPrefix + string.Format("{0}{1}{2}", ore,
-                        Catedral.Lang.T(" a ", " to "), oreMax)
+                sourceText += weaponXp == weaponXpMax
+                    ? string.Format("{0}{1} XP.", weaponPrefix, weaponXpMax)
+                    : weaponPrefix + string.Format("{0}{1}{2}", weaponXp,
+                        Catedral.Lang.T(" a ", " to "), weaponXpMax)
                         + Catedral.Lang.T(" XP, pela raridade.", " XP, by rarity.");
             }
 

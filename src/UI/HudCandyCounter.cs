@@ -32,7 +32,7 @@ namespace Gnomes.UI
         /// NaN never compares approximately equal, so the first measured Sync always writes top,
         /// left and scale.
         /// </summary>
-        float _lastTop = float.NaN, _lastRight = float.NaN, _lastScale = float.NaN;
+        float _lastTop = float.NaN, _lastLeft = float.NaN, _lastScale = float.NaN;
         /// <summary>
         /// int.MinValue marks that no count has been shown yet, so the first count does not pop.
         /// </summary>
@@ -174,16 +174,16 @@ namespace Gnomes.UI
             if (_countColor.a <= 0.01f) _countColor = Color.white;                   // an invisible colour would hide the count
             _shownCandies = int.MinValue;                                            // the first count set in Sync does not pop
             // Forces Sync to write position and scale again for this new element.
-            _lastTop = _lastRight = _lastScale = float.NaN;
+            _lastTop = _lastLeft = _lastScale = float.NaN;
             _root.style.display = DisplayStyle.Flex;
             // With _visible false while display is Flex, the next SetVisible call writes display
             // whichever value it gets.
             _visible = false;
 
-            VisualElement g = coin.parent;
+            VisualElement rowParent = coin.parent;
             // Inserted as the row's next sibling; Tick detaches whenever the overlay's parent
             // stops being the row's parent.
-            g.Insert(g.IndexOf(coin) + 1, _root);
+            rowParent.Insert(rowParent.IndexOf(coin) + 1, _root);
             Plugin.Log.LogInfo("Gnomes: contador de doces no HUD (" + (template != null ? "template MetaCurrency" : "estilos copiados da moeda") + ").");
             return true;
         }
@@ -215,11 +215,11 @@ namespace Gnomes.UI
 
             if (coinIcon != null)
             {
-                var rs2 = coinIcon.resolvedStyle;
-                _icon.style.width = rs2.width;
-                _icon.style.height = rs2.height;
-                _icon.style.marginLeft = rs2.marginLeft;
-                _icon.style.marginRight = rs2.marginRight;
+                var iconStyle = coinIcon.resolvedStyle;
+                _icon.style.width = iconStyle.width;
+                _icon.style.height = iconStyle.height;
+                _icon.style.marginLeft = iconStyle.marginLeft;
+                _icon.style.marginRight = iconStyle.marginRight;
                 _icon.style.flexShrink = 0f;
             }
             else
@@ -233,21 +233,21 @@ namespace Gnomes.UI
 
             if (_coinCount != null)
             {
-                var rs3 = _coinCount.resolvedStyle;
-                _count.style.unityFontDefinition = rs3.unityFontDefinition;
-                _count.style.fontSize = rs3.fontSize;
-                _count.style.color = rs3.color;
-                _count.style.unityTextAlign = rs3.unityTextAlign;
-                _count.style.alignSelf = rs3.alignSelf;
-                _count.style.marginLeft = rs3.marginLeft;
-                _count.style.marginRight = rs3.marginRight;
-                _count.style.marginTop = rs3.marginTop;
-                _count.style.marginBottom = rs3.marginBottom;
+                var countStyle = _coinCount.resolvedStyle;
+                _count.style.unityFontDefinition = countStyle.unityFontDefinition;
+                _count.style.fontSize = countStyle.fontSize;
+                _count.style.color = countStyle.color;
+                _count.style.unityTextAlign = countStyle.unityTextAlign;
+                _count.style.alignSelf = countStyle.alignSelf;
+                _count.style.marginLeft = countStyle.marginLeft;
+                _count.style.marginRight = countStyle.marginRight;
+                _count.style.marginTop = countStyle.marginTop;
+                _count.style.marginBottom = countStyle.marginBottom;
                 // Padding is zeroed, not copied.
                 _count.style.paddingLeft = _count.style.paddingRight = 0;
                 _count.style.paddingTop = _count.style.paddingBottom = 0;
-                _count.style.unityTextOutlineColor = rs3.unityTextOutlineColor;
-                _count.style.unityTextOutlineWidth = rs3.unityTextOutlineWidth;
+                _count.style.unityTextOutlineColor = countStyle.unityTextOutlineColor;
+                _count.style.unityTextOutlineWidth = countStyle.unityTextOutlineWidth;
             }
         }
 
@@ -313,11 +313,11 @@ namespace Gnomes.UI
             // bottom edge.
             float top = br.y + margin;
             // The origin is top-left, so the scaled box spans left to left + natural * scale. With
-            // a right edge of 800, width 100 and scale 1.5, left is 650. _lastRight holds this
+            // a right edge of 800, width 100 and scale 1.5, left is 650. _lastLeft holds this
             // left value.
             float left = br.x - natural * scale;
             if (!Mathf.Approximately(top, _lastTop)) { _lastTop = top; _root.style.top = top; }
-            if (!Mathf.Approximately(left, _lastRight)) { _lastRight = left; _root.style.left = left; }
+            if (!Mathf.Approximately(left, _lastLeft)) { _lastLeft = left; _root.style.left = left; }
             _root.style.visibility = Visibility.Visible;
 
             int candies = ClientState.Team.Candies;
