@@ -34,7 +34,7 @@ namespace Gnomes.UI
                 if (now < oc.NextCheck)
                     continue;
                 // Same 1.72 m head height Collect anchors standing gnomes at.
-                var head = g.transform.position + Vector3.up * 1.72f;
+                var head = g.transform.position + Vector3.up * GnomeHud.TagHeight;
                 // Low three id bits add 0 to 0.07 s, spreading raycasts across frames; id 13 gives
                 // 13 & 7 = 5, so the next check is 0.30 s away.
                 oc.NextCheck = now + OcclusionInterval + (id & 7) * 0.01f;
@@ -102,11 +102,11 @@ namespace Gnomes.UI
                     continue;
                 bool knocked = s.State == Gnomes.Net.GnomeState.KnockedOut;
                 // Knocked gnomes anchor at 0.9 m instead of head height.
-                var anchor = gnome.transform.position + Vector3.up * (knocked ? 0.9f : 1.72f);
+                var anchor = gnome.transform.position + Vector3.up * (knocked ? GnomeHud.KnockedTagHeight : GnomeHud.TagHeight);
                 float distance = Vector3.Distance(playerPos, anchor);
                 // Fades in between 18 m and 20.5 m; at 19.25 m alpha is 0.5, and nearer than 18 m
                 // the card is skipped.
-                float appear = Mathf.Clamp01((distance - 18f) / AppearBand);
+                float appear = Mathf.Clamp01((distance - GnomeHud.TagMaxDistance) / AppearBand);
                 // Knocked gnomes skip the max-distance cut and occlusion, so they show at any
                 // range and through walls.
                 if (!knocked)
@@ -129,7 +129,7 @@ namespace Gnomes.UI
                 if (sp.z <= 0.1f || sp.x < 0f || sp.x > Screen.width || sp.y < 0f || sp.y > Screen.height)
                     continue;
                 // 0 at 18 m, 1 at ScaleFarDistance (90 m).
-                float ds = Mathf.Clamp01((distance - 18f) / (ScaleFarDistance - 18f));
+                float ds = Mathf.Clamp01((distance - GnomeHud.TagMaxDistance) / (ScaleFarDistance - GnomeHud.TagMaxDistance));
                 float m = Mathf.Lerp(maxScale, minScale, Mathf.Sqrt(ds)) * k; // sqrt: gentler shrink at mid-range
                 // Snaps to 1/8 steps with a floor of 0.375 so derived pixel sizes stay stable:
                 // 1.23 becomes 1.25.
