@@ -122,8 +122,7 @@ namespace Gnomes.UI
                 }
                 if (appear <= 0.01f)
                     continue;
-                var pos = anchor;
-                var sp = cam.WorldToScreenPoint(pos);
+                var sp = cam.WorldToScreenPoint(anchor);
                 // z at or below 0.1 is behind or at the camera; off-screen anchors are skipped
                 // too.
                 if (sp.z <= 0.1f || sp.x < 0f || sp.x > Screen.width || sp.y < 0f || sp.y > Screen.height)

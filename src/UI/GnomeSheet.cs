@@ -200,7 +200,7 @@ namespace Gnomes.UI
                     value: texts.LevelBonusShort(s.Level));
                 if (s.ChestCapacity > 0)
                     Ui.Chip(Next(), PixelArt.Chest.texture,
-                        UpgradeConfig.ChestCapacityText((int)s.ChestCapacity), Text,
+                        UpgradeConfig.ChestCapacityText(s.ChestCapacity), Text,
                         Lang.T("Baús de uma vez", "Chests at once"),
                         value: Txt.Int(s.ChestCapacity));
             }
@@ -275,7 +275,7 @@ namespace Gnomes.UI
         /// Forge level lets him sell.
         /// </summary>
         public static int SellerSellRarity(in GnomeStateMsg s)
-            => Mathf.Min(SellerConfig.MaxSellRarity(ClientState.ForgeLevel, ClientState.SellTiers), (int)s.RarityTier);
+            => Mathf.Min(SellerConfig.MaxSellRarity(ClientState.ForgeLevel, ClientState.SellTiers), s.RarityTier);
 
         /// <summary>The held-back chip's tooltip, keyed by the numbers it moves on
         /// (forge level, gnome's level and shown rarity) - this runs on the
@@ -440,7 +440,7 @@ namespace Gnomes.UI
             float gemW = (w - 4f * TierGap) / 5f;
             // The clamp keeps the lit cell inside the five drawn even when the tier is out of
             // range.
-            int currentTier = Mathf.Clamp((int)s.RarityTier, 0, 4);
+            int currentTier = Mathf.Clamp(s.RarityTier, 0, 4);
             for (int tier = 0; tier < 5; tier++)
             {
                 var cell = new Rect(x + tier * (gemW + TierGap), y, gemW, TierCellH);

@@ -138,7 +138,7 @@ namespace Gnomes.UI
             {
                 TemplateContainer instance = template.Instantiate();
                 _root = instance;
-                _box = ((VisualElement)instance).Q<VisualElement>("MetaCurrencyContainer");
+                _box = instance.Q<VisualElement>("MetaCurrencyContainer");
                 _icon = _box?.Q<VisualElement>("Icon");
                 _count = _box?.Q<Label>("Count");
             }
