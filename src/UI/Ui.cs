@@ -459,20 +459,20 @@ namespace Gnomes.UI
                 e.Use();
                 return true;
             }
-            GUIStyle font = small ? Small : H3;
+            GUIStyle textStyle = small ? Small : H3;
             Texture picture = iconTexture != null ? iconTexture : icon;
             float pic = picture != null ? Mathf.Min(r.height - (small ? 10f : 16f), small ? 26f : 34f) : 0f;
-            float textW = TextWidth(label, font);
+            float textW = TextWidth(label, textStyle);
             string costText = cost >= 0 ? Txt.Int(cost) : null;
             float candy = Mathf.Round(pic > 0f ? pic * 0.8f : Mathf.Min(r.height - 16f, 28f));
-            float costTextW = TextWidth(costText, font);
+            float costTextW = TextWidth(costText, textStyle);
             float costW = costText != null ? candy + 4f + costTextW : 0f;
             float gap = pic > 0f && textW > 0f ? 8f : 0f;
             float costGap = costW > 0f && (pic > 0f || textW > 0f) ? 12f : 0f;
             float x = Mathf.Round(r.center.x - (pic + gap + textW + costGap + costW) / 2f);
 
             GUIStyle style = ButtonStyles[(int)kind];
-            style.fontSize = font.fontSize;
+            style.fontSize = textStyle.fontSize;
             style.padding.left = Mathf.RoundToInt(x + pic + gap - r.x);
             Color prev = GUI.color;
             if (!enabled) GUI.color = new Color(prev.r, prev.g, prev.b, prev.a * 0.45f);
@@ -490,7 +490,7 @@ namespace Gnomes.UI
             {
                 float cx = x + pic + gap + textW + costGap;
                 Sprite(new Rect(cx, r.center.y - candy / 2f, candy, candy), PixelArt.Candy);
-                Label(new Rect(cx + candy + 4f, r.y, costTextW + 4f, r.height), costText, font, Text);
+                Label(new Rect(cx + candy + 4f, r.y, costTextW + 4f, r.height), costText, textStyle, Text);
             }
             GUI.color = prev;
 

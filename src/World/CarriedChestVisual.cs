@@ -455,9 +455,9 @@ namespace Gnomes.World
             GameObject root = new GameObject("Gnomes_ChestMini_" + chestId);
             root.transform.SetParent(Storage, false);
             var filters = new List<MeshFilter>();
-            int skipped = 0;
+            int skinned = 0;
             Transform clone = WeaponVisuals.CopyRenderers(source.transform, root.transform, true,
-                LodSkipSet(source), filters, ref skipped);
+                LodSkipSet(source), filters, ref skinned);
             // Without any mesh there is nothing to measure or show.
             if (filters.Count == 0)
             {
@@ -490,7 +490,7 @@ namespace Gnomes.World
 
             if (Plugin.VerboseLog) Plugin.Log.LogInfo(string.Format(
                 "Gnomes: miniatura do baú {0} montada de '{1}': {2} malhas ({3} de esqueleto), ",
-                chestId, source.name, filters.Count, skipped) + string.Format(
+                chestId, source.name, filters.Count, skinned) + string.Format(
                 "caixa {0:0.##}x{1:0.##}x{2:0.##} m, escala {3:0.###}.", b.size.x, b.size.y, b.size.z, scale));
             return root;
         }

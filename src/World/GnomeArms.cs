@@ -12,8 +12,8 @@ internal sealed partial class GnomeArms
     // Divisor on the rest length when measuring how far the hand reaches past rest.
     private const float StretchLimit = 1.3f;
     // Sideways and backward shoulder shift at full stretch.
-    private const float ClampLift = 0.045f;
-    private const float ClampPull = 0.08f;
+    private const float ShoulderOutShift = 0.045f;
+    private const float ShoulderBackShift = 0.08f;
 
     private readonly Transform[] _pivot = new Transform[2];
     private readonly MeshRenderer[] _renderer = new MeshRenderer[2];
@@ -142,8 +142,8 @@ internal sealed partial class GnomeArms
         // A hand 0.15 or more behind the shoulder (smaller z) gives the full backward pull. A hand
         // level with or ahead of the shoulder gives none.
         float behind = Mathf.Clamp01((shoulder.z - hand.z) / 0.15f);
-        shoulder += new Vector3((right ? ClampLift : -ClampLift) * reach, 0.015f * reach,
-            -ClampPull * reach * behind);
+        shoulder += new Vector3((right ? ShoulderOutShift : -ShoulderOutShift) * reach, 0.015f * reach,
+            -ShoulderBackShift * reach * behind);
         Vector3 arm = hand - shoulder;
         float length = arm.magnitude;
         Quaternion rotation = length > 0.0001f

@@ -295,7 +295,7 @@ namespace Gnomes.World
                 {
                     // Esquiva: ataques ainda nao soltos (ou com extras pendentes) sao descartados;
                     // se nao houver nenhum, o voo recem-disparado e' cancelado.
-                    bool removedRelease = false;
+                    bool removedPending = false;
                     for (int i = _attacks.Count - 1; i >= 0; i--)
                     {
                         ActiveAttack a = _attacks[i];
@@ -307,19 +307,19 @@ namespace Gnomes.World
                         // which cancels the rest of the volley while flights already launched keep
                         // flying. Released melee attacks stay in the list but never receive a
                         // result, so they time out without an impact.
-                        bool unreleasedProjectileExtra = a.Released
+                        bool releasedWithPendingExtras = a.Released
                             && WeaponFamilies.IsProjectileStyle(a.Msg.Style)
                             && a.ExtraDone < ExtraCount(a);
-                        if (!a.Released || unreleasedProjectileExtra)
+                        if (!a.Released || releasedWithPendingExtras)
                         {
                             FreeAttack(a);
                             _attacks.RemoveAt(i);
-                            removedRelease = true;
+                            removedPending = true;
                         }
                     }
                     // An already-launched flight is cut only when nothing pending was dropped, and
                     // only within LateCancelSeconds of its launch (see CancelLateFlight).
-                    if (!removedRelease)
+                    if (!removedPending)
                     {
                         CancelLateFlight(entity);
                     }
@@ -679,7 +679,7 @@ namespace Gnomes.World
         private void LaunchExtra(ActiveAttack a, GnomeEntity entity, Vector3 target, float now)
         {
             // Here `target` is replaced by this extra's own aim point.
-            ExtraAim(a, a.ExtraDone - 1, target, out Transform ts, out Vector3 os,
+            ExtraAim(a, a.ExtraDone - 1, target, out Transform extraTarget, out Vector3 extraOffset,
                 out target, out float extraTravel);
             AttackStyle style = a.Msg.Style;
             FxInstance model;
@@ -705,7 +705,7 @@ namespace Gnomes.World
                     ? nock + entity.AimForward * (ArrowLength * 0.5f)
                     : entity.WeaponTip;
             }
-            StartFlight(a, entity, model, start, ts, os, target, extraTravel, now);
+            StartFlight(a, entity, model, start, extraTarget, extraOffset, target, extraTravel, now);
         }
 
         /// <summary>
@@ -850,9 +850,9 @@ namespace Gnomes.World
             {
                 return;
             }
-            Flight f2 = _flights[best];
+            Flight newest = _flights[best];
             _flights.RemoveAt(best);
-            FreeFlight(f2);
+            FreeFlight(newest);
         }
 
         // Impacto do melee: faiscas, particulas da arma e som.

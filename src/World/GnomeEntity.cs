@@ -1042,9 +1042,9 @@ namespace Gnomes.World
             float swing = Mathf.Sin(_walkPhase) * amplitude * _walkBlend;
             // Hopping: the legs stop swinging and both turn forward.
             if (hopping) swing = 0f;
-            const float repinAngle = 25f;
+            const float hopLegAngle = 25f;
 
-            float hop = hopping ? repinAngle : 0f;
+            float hop = hopping ? hopLegAngle : 0f;
             // The legs swing in opposite phase; a hop pitches both forward by 25°.
             _legL.localRotation = Quaternion.Euler(swing - hop, 0f, 0f);
             _legR.localRotation = Quaternion.Euler(-swing - hop, 0f, 0f);
@@ -1086,9 +1086,9 @@ namespace Gnomes.World
             AnimateArms(swing, knocked, in target, in targetOff);
 
             // Held-item icon: turns to face the camera and stays above the head, below a low ceiling.
-            var held = GnomeCamera.Get();
-            if (held != null && _carried.enabled)
-                _carried.transform.rotation = Quaternion.Euler(0f, held.transform.eulerAngles.y, 0f);
+            var cam = GnomeCamera.Get();
+            if (cam != null && _carried.enabled)
+                _carried.transform.rotation = Quaternion.Euler(0f, cam.transform.eulerAngles.y, 0f);
             // While ducking the whole model is scaled down, and the icon follows it.
             float wantY = CarriedIconY * _duck;
             // Under a ceiling within 0.25 of the icon, the icon goes 0.25 below the ceiling but
@@ -1217,7 +1217,7 @@ namespace Gnomes.World
             // Extra shots: the time after the windup restarts at each extra shot, so every shot
             // replays the release.
             AttackStyle style = _attackStyle;
-            float extraBlend = _attackExtra * _attackExtraInterval;
+            float extrasDuration = _attackExtra * _attackExtraInterval;
             float beats = since - windup;
             // Example: windup 0.5, two extras every 0.3 s, since = 1.0. beats is 0.5, one extra
             // has fired, so the result is 0.2 s after the latest release. The count is capped at
@@ -1248,7 +1248,7 @@ namespace Gnomes.World
                     twist = -6f * _bowDraw;
                     // The lockout is the windup, plus all extra shots, plus 0.5 s; past it the
                     // attack clears at the bottom of this method.
-                    lockout = windup + extraBlend + 0.5f;
+                    lockout = windup + extrasDuration + 0.5f;
                     break;
                 case AttackStyle.Crossbow:
                     main = WeaponPose.Lerp(main, ready, Smooth01(since / Mathf.Max(0.05f, windup * 0.6f)));
@@ -1261,7 +1261,7 @@ namespace Gnomes.World
                         bodyLean = 5f * recoil;
                     }
 
-                    lockout = windup + extraBlend + 0.5f;
+                    lockout = windup + extrasDuration + 0.5f;
                     break;
                 case AttackStyle.Staff: // charge with the weapon raised, then thrust forward
                 case AttackStyle.Scroll:
@@ -1289,13 +1289,13 @@ namespace Gnomes.World
                         bodyLean = -6f * t;
                     }
 
-                    lockout = windup + extraBlend + 0.4f;
+                    lockout = windup + extrasDuration + 0.4f;
                     break;
                 default: // melee: raise, strike, recover
                     // Each melee weapon has its own keys (see GetMeleeKeys). Raising runs to 70% of
                     // the windup, the strike ends a little after it, then the pose recovers.
-                    WeaponPose rest2 = main;
-                    MeleeKey pose = MeleeAt(_attackStyle, since, windup, rest2);
+                    WeaponPose basePose = main;
+                    MeleeKey pose = MeleeAt(_attackStyle, since, windup, basePose);
                     // With no weapon holder, only the body keys apply and the weapon pose from
                     // above stays.
                     if (_weaponHolder != null)
@@ -1306,7 +1306,7 @@ namespace Gnomes.World
                     // Second hand on a dual chop: the same swing, 50 ms later.
                     if (_attackStyle == AttackStyle.DualChop)
                     {
-                        MeleeKey mirror = MeleeAt(AttackStyle.DualChop, since - 0.05f, windup, rest2);
+                        MeleeKey mirror = MeleeAt(AttackStyle.DualChop, since - 0.05f, windup, basePose);
                         off = mirror.Weapon.Mirror();
                         // Twist is cleared so the two mirrored swings do not turn the body.
                         twist = 0f;
@@ -1331,17 +1331,17 @@ namespace Gnomes.World
         /// <summary>Full phase key for one melee cut. Arms and weapon share it, so the hilt and blade stay together.</summary>
         private MeleeKey MeleeAt(AttackStyle style, float since, float windup, WeaponPose rest)
         {
-            var fist = new MeleeKey(rest, lean: 0f, lunge: 0f, twist: 0f);
+            var restKey = new MeleeKey(rest, lean: 0f, lunge: 0f, twist: 0f);
 
             GetMeleeKeys(style, rest, out MeleeKey raised, out MeleeKey struck);
             float holdEnd = windup * 0.7f;
             float strikeEnd = windup + MeleeFollowThrough;
             // Before the start, as for the delayed second hand, the pose stays at rest.
-            if (since <= 0f) return fist;
-            if (since < holdEnd) return MeleeKey.Lerp(fist, raised, Smooth01(since / holdEnd));
+            if (since <= 0f) return restKey;
+            if (since < holdEnd) return MeleeKey.Lerp(restKey, raised, Smooth01(since / holdEnd));
             if (since < strikeEnd)
                 return MeleeKey.Lerp(raised, struck, (since - holdEnd) / Mathf.Max(0.01f, strikeEnd - holdEnd));
-            return MeleeKey.Lerp(struck, fist, Smooth01((since - strikeEnd) / MeleeRecover));
+            return MeleeKey.Lerp(struck, restKey, Smooth01((since - strikeEnd) / MeleeRecover));
         }
 
         /// <summary>Raised and struck keys for each style: each melee weapon has its own character.</summary>

@@ -31,8 +31,8 @@ namespace Gnomes.World {
                 Camera camera = GnomeCamera.Get();
                 // Squared distance, compared with squared limits. With no camera the distance is
                 // 0, so effects and sound always play.
-                float distance = camera != null ? (camera.transform.position - feet).sqrMagnitude : 0f;
-                if (distance > FxDistance * FxDistance) {
+                float sqrDistance = camera != null ? (camera.transform.position - feet).sqrMagnitude : 0f;
+                if (sqrDistance > FxDistance * FxDistance) {
                     return;
                 }
 
@@ -43,7 +43,7 @@ namespace Gnomes.World {
                     Shrink(fx, feet);
                 }
 
-                if (distance > SoundDistance * SoundDistance) {
+                if (sqrDistance > SoundDistance * SoundDistance) {
                     return;
                 }
                 if (up) {

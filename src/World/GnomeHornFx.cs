@@ -234,7 +234,7 @@ namespace Gnomes.World
             // Timeline with the 0.35 s pickup: the left hand reaches the hip in the first 0.119 s.
             // The horn appears at 0.054 s and grows from 0.25 to full size by 0.119 s, then
             // travels to the mouth by 0.35 s.
-            var plica = pickup * 0.34f;
+            var hipReachEnd = pickup * 0.34f;
             var stage = e.Stage;
             var hip = HipLocal(stage);
             var mouth = MouthLocal(stage);
@@ -247,24 +247,24 @@ namespace Gnomes.World
             bool rendered = true;
             if (elapsed < pickup)
             {
-                if (elapsed < plica)
+                if (elapsed < hipReachEnd)
                 {
-                    var u = Ease(elapsed / plica);
-                    var appear = plica * 0.45f;
+                    var u = Ease(elapsed / hipReachEnd);
+                    var appear = hipReachEnd * 0.45f;
                     held = hip;
                     dir = HipRotation;
                     rendered = elapsed >= appear;
-                    scale = Mathf.Lerp(AppearScale, 1f, Ease(Segment(elapsed, appear, plica)));
+                    scale = Mathf.Lerp(AppearScale, 1f, Ease(Segment(elapsed, appear, hipReachEnd)));
                     grip = rendered ? GripPoint(held, dir, scale) : Vector3.Lerp(left, GripPoint(hip, HipRotation, AppearScale), u);
                 }
                 else
                 {
-                    var u = Ease((elapsed - plica) / (pickup - plica));
+                    var u = Ease((elapsed - hipReachEnd) / (pickup - hipReachEnd));
                     held = Vector3.Lerp(hip, mouth, u);
                     dir = Quaternion.Slerp(HipRotation, Aim(AngleStart), u);
                     grip = GripPoint(held, dir, 1f);
                 }
-                lean = 10.5f * Ease(Segment(elapsed, plica, pickup));
+                lean = 10.5f * Ease(Segment(elapsed, hipReachEnd, pickup));
                 fist = 0f;
             }
             else if (elapsed < pickup + play)
@@ -286,12 +286,12 @@ namespace Gnomes.World
             }
             else
             {
-                var tt = elapsed - pickup - play;
+                var putAwayElapsed = elapsed - pickup - play;
                 // The first 70% of the put-away, 0.245 s, carries the horn back to the hip. The
                 // last 30% shrinks it and moves the left hand back to rest, and the horn is hidden
                 // once shrink reaches 1.
-                var u = Ease(Segment(tt, 0f, putAway * 0.7f));
-                var shrink = Segment(tt, putAway * 0.7f, putAway);
+                var u = Ease(Segment(putAwayElapsed, 0f, putAway * 0.7f));
+                var shrink = Segment(putAwayElapsed, putAway * 0.7f, putAway);
                 held = Vector3.Lerp(mouth, hip, u);
                 dir = Quaternion.Slerp(Aim(AngleEnd), HipRotation, u);
                 scale = Mathf.Lerp(1f, AppearScale, Ease(shrink));
@@ -300,7 +300,7 @@ namespace Gnomes.World
                     ? GripPoint(held, dir, scale)
                     : Vector3.Lerp(GripPoint(hip, HipRotation, AppearScale), left, Ease(shrink));
                 lean = LeanBlow * (1f - u);
-                fist = 1f - Ease(Segment(tt, 0f, putAway * 0.8f));
+                fist = 1f - Ease(Segment(putAwayElapsed, 0f, putAway * 0.8f));
             }
             ApplyLean(body, lean, stage);
 
@@ -492,10 +492,10 @@ namespace Gnomes.World
                     // Fallback when vertices cannot be read: the pivot's fraction along the length
                     // decides the bell. A pivot at or past 8% and either below half or beyond 92%
                     // puts the bell at the min end.
-                    var third = (-bounds.min[axis]) / length;
-                    bellAtMin = third >= 0.08f && (third > 0.92f || third < 0.5f);
+                    var pivotFraction = (-bounds.min[axis]) / length;
+                    bellAtMin = pivotFraction >= 0.08f && (pivotFraction > 0.92f || pivotFraction < 0.5f);
                     bend = Vector3.up;
-                    method = string.Format("pelo pivô, em {0:0.##} do comprimento", third);
+                    method = string.Format("pelo pivô, em {0:0.##} do comprimento", pivotFraction);
                 }
                 if (FlipHorn) bellAtMin = !bellAtMin;
                 var grip = bellAtMin ? endHi : endLo;
