@@ -241,7 +241,7 @@ namespace Gnomes.World
         private static void Layout(Visual v)
         {
             int n = PieceTemplates.Count;
-            float scale = n == 2 ? 0.8f : (n == 1 ? 1.0f : MaxPileHeight);
+            float scale = n == 2 ? 0.8f : (n == 1 ? 1.0f : 0.62f);
             float baseHeight = 0f;
             if (n <= 2)
             {

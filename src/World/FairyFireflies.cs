@@ -426,15 +426,14 @@ namespace Gnomes.World
 
                 // When the fairy moves, the garden restarts around its new spot.
                 Vector3 center = fe.transform.position;
-                // OffScreenStep doubles as the move threshold here. A squared distance above 0.25
-                // means the fairy moved more than 0.5 units, and Hide() then sleeps every plant
-                // and restaggers its regrowth.
-                if ((center - _center).sqrMagnitude > OffScreenStep) { _center = center; Hide(); }
+                // A squared distance above 0.25 means the fairy moved more than 0.5 units, and
+                // Hide() then sleeps every plant and restaggers its regrowth.
+                if ((center - _center).sqrMagnitude > 0.25f) { _center = center; Hide(); }
 
                 float dt = Mathf.Min(Time.unscaledDeltaTime, 0.1f);
 
                 // Off screen, aging advances in OffScreenStep ticks.
-                bool visible = FairyFireflies.OnScreen(center + Vector3.up * MinGap, 3.4f);
+                bool visible = FairyFireflies.OnScreen(center + Vector3.up * 0.3f, 3.4f);
                 if (!visible)
                 {
                     _offScreen += dt;
@@ -462,9 +461,8 @@ namespace Gnomes.World
 
                     p.Age += dt;
                     float life = p.Grow + p.Hold + p.Shrink;
-                    // The respawn delay is 0.2 to 2.4 s, with MaxRadius used here as a number of
-                    // seconds.
-                    if (p.Age >= life) { Sleep(p); p.NextAt = now + Random.Range(0.2f, MaxRadius); continue; }
+                    // The respawn delay is 0.2 to 2.4 s.
+                    if (p.Age >= life) { Sleep(p); p.NextAt = now + Random.Range(0.2f, 2.4f); continue; }
 
                     float s = p.Size * ScaleAt(p, now);
                     p.T.localScale = new Vector3(s, s, s);

@@ -820,7 +820,7 @@ namespace Gnomes.World
             }
             else
             {
-                Burst(target, ArrowPuffColor, 6, BoltScale, 0.3f, 0.025f, 1.5f);
+                Burst(target, ArrowPuffColor, 6, 0.7f, 0.3f, 0.025f, 1.5f);
             }
             SpawnGameFx(f.Fx != null ? f.Fx.ImpactFx : null, target, Quaternion.identity, 4f);
             return true;
@@ -1311,7 +1311,7 @@ namespace Gnomes.World
                 var fpsAudio = local != null ? local.FPSAudioPlayer : null;
                 var db = fpsAudio != null ? fpsAudio.networkedAudioDataSo : null;
                 var mgr = AudioManager.Instance;
-                if (db == null || db.sounds == null || mgr == null || _sounds.Count >= MaxGameFxPooledPerPrefab)
+                if (db == null || db.sounds == null || mgr == null || _sounds.Count >= 12)
                 {
                     return;
                 }

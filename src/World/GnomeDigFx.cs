@@ -369,9 +369,9 @@ namespace Gnomes.World
 
         void LogError(string what, System.Exception ex)
         {
-            // Errors are logged at most once every 10 s, reusing MessageTimeout.
+            // Errors are logged at most once every 10 s.
             if (Time.unscaledTime < _nextErrorLog) return;
-            _nextErrorLog = Time.unscaledTime + MessageTimeout;
+            _nextErrorLog = Time.unscaledTime + 10f;
             Plugin.Log.LogError("Gnomes: erro (" + what + "): " + ex);
         }
     }

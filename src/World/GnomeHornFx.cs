@@ -278,9 +278,8 @@ namespace Gnomes.World
                 held = mouth;
                 dir = Aim(Mathf.Lerp(AngleStart, AngleEnd, Ease(t)) + shake);
                 grip = GripPoint(held, dir, 1f);
-                // The lean reaches LeanBlow 0.25 s into the blow; AppearScale doubles here as that
-                // ramp time.
-                lean = Mathf.Lerp(10.5f, LeanBlow, Ease(Mathf.Clamp01(time / AppearScale))) +
+                // The lean reaches LeanBlow 0.25 s into the blow.
+                lean = Mathf.Lerp(10.5f, LeanBlow, Ease(Mathf.Clamp01(time / 0.25f))) +
                        1.2f * Mathf.Sin(time * 5.5f) * env;
                 fist = Ease(Mathf.Clamp01(time / 0.22f));
             }
@@ -356,7 +355,7 @@ namespace Gnomes.World
             var cam = GnomeCamera.Get();
             if (cam == null || (cam.transform.position - at).sqrMagnitude > MoteDistance * MoteDistance) return;
             GnomeLevelFx.Instance.SpawnWorldSpark(at, Random.Range(0f, 2f * Mathf.PI), 0.02f,
-                Random.Range(AppearScale, 0.45f), 0f, Random.Range(0.35f, 0.6f),
+                Random.Range(0.25f, 0.45f), 0f, Random.Range(0.35f, 0.6f),
                 Random.Range(0.5f, 0.8f), Random.Range(0.05f, 0.08f), MoteColor, 2f);
         }
 
