@@ -325,7 +325,7 @@ namespace Gnomes.World
             if (_renderer != null) _renderer.enabled = false;
         }
 
-        internal static bool PlayerNear(Vector3 point, float distance = 34f)
+        internal static bool PlayerNear(Vector3 point, float distance = NearDistance)
         {
             // Measured from the local player only.
             FirstPersonController player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
@@ -578,7 +578,7 @@ namespace Gnomes.World
         /// Starts as everything but layer 2. _nextMask starts at 0, so the first call computes the
         /// real mask.
         /// </summary>
-        private static int _groundMask = ~(1 << 2);
+        private static int _groundMask = ~Physics.IgnoreRaycastLayer;
         private static float _nextMask;
 
         // What the local player can collide with (layer matrix plus the controller's
@@ -589,7 +589,7 @@ namespace Gnomes.World
             if (Time.unscaledTime < _nextMask) return _groundMask;
             _nextMask = Time.unscaledTime + 2f;
 
-            int m = ~(1 << 2);  // fallback: everything but Ignore Raycast
+            int m = ~Physics.IgnoreRaycastLayer;  // fallback: everything but Ignore Raycast
             FirstPersonController player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
             CharacterController cc = player != null ? player.Controller : null;
             if (cc != null)

@@ -748,7 +748,7 @@ namespace Gnomes.World
         // Held-item icon slides with the head, so it doesn't float above a crouching gnome.
         private const float CarriedIconY = 1.35f;
         private const float CarriedIconTop = 1.6f;
-        private float _carriedY = 1.35f;
+        private float _carriedY = CarriedIconY;
 
         private void UpdateDuck(bool sleeping, bool knocked)
         {

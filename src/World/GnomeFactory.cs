@@ -181,7 +181,7 @@ namespace Gnomes.World {
             // o pivô que flutua fica acima da raiz
             GameObject hover = new GameObject("Hover");
             hover.transform.SetParent(root.transform, false);
-            hover.transform.localPosition = new Vector3(0f, 1.2f, 0f);
+            hover.transform.localPosition = new Vector3(0f, FairyEntity.HoverHeight, 0f);
 
             VoxelLibrary.GetFairyBody(out Mesh body, out Material bodyMaterial);
             MeshRenderer bodyRenderer = CreateModel(hover.transform, body, bodyMaterial);
@@ -231,10 +231,10 @@ namespace Gnomes.World {
 
             GameObject spin = new GameObject("Spin");
             spin.transform.SetParent(root.transform, false);
-            spin.transform.localPosition = new Vector3(0f, 0.07f, 0f);
+            spin.transform.localPosition = new Vector3(0f, HatEntity.HoverHeight, 0f);
             // The 1.3 scale also applies to the fit offset below, so in root space the mesh drops
             // by 1.3 × HatMeshDrop.
-            spin.transform.localScale = Vector3.one * 1.3f;
+            spin.transform.localScale = Vector3.one * HatEntity.ModelScale;
 
             VoxelLibrary.GetHat(kind, out Mesh hat, out Material hatMaterial, out Mesh glow, out Material glowMaterial);
             Vector3 fit = new Vector3(0f, -VoxelLibrary.HatMeshDrop, 0f);
