@@ -1247,8 +1247,7 @@ namespace Gnomes.World
 
         private static GnomeEntity FindEntity(uint netId)
         {
-            var all = GnomeEntity.All;
-            foreach (GnomeEntity g in all)
+            foreach (GnomeEntity g in GnomeEntity.All)
             {
                 if (g != null && g.NetId == netId)
                 {

@@ -1149,7 +1149,7 @@ namespace Gnomes.World
             _attackWindup = Mathf.Clamp(m.Windup, 0.05f, 3f);
             // Extra shots are a ranged-only mechanic.
             _attackExtra = Server.WeaponFamilies.IsProjectileStyle(m.Style)
-                ? Mathf.Clamp((int)m.Extra, 0, 16)
+                ? Mathf.Clamp(m.Extra, 0, 16)
                 : 0;
             _attackExtraInterval = Mathf.Clamp(m.ExtraInterval, 0.02f, 1f);
             _bowDraw = 0f;
