@@ -136,7 +136,7 @@ namespace Gnomes.World {
         }
 
         // Uma falha num efeito não pode derrubar esta classe inteira ("nunca lance dentro de um
-        // Update"), mas também não pode ficar muda, como ficava com um "catch {}".
+        // Update"), mas também não pode ficar muda.
         private static void LogError(string what, Exception ex) {
             // At most one log every 10 s across all callers; errors in between are dropped.
             // Unscaled time keeps this working when timeScale is 0.
