@@ -209,7 +209,7 @@ namespace Gnomes.World
             {
                 v.Seq = seq;
                 v.Progress = Mathf.Abs(recv - v.Progress) > 0.2f
-                    ? recv : Mathf.Lerp(v.Progress, recv, FollowThroughSeconds);
+                    ? recv : Mathf.Lerp(v.Progress, recv, 0.30f);
             }
         }
 

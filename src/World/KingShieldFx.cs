@@ -937,7 +937,7 @@ internal sealed class KingShieldFx : MonoBehaviour
         float flicker = 1f + 0.1f * Mathf.Sin(now * 30f);
         // Up to 25% larger on arrival.
         float swell = 1f + 0.25f * t;
-        Place(_castHalo, _castAt, rot, RimAlpha * swell * flicker, WithAlpha(AuraGreen, 0.55f * fade));
+        Place(_castHalo, _castAt, rot, 0.85f * swell * flicker, WithAlpha(AuraGreen, 0.55f * fade));
         Place(_castCore, _castAt, rot, 0.3f * swell * flicker, WithAlpha(AuraLight, 0.95f * fade));
         Off(_castTip);
     }
@@ -1300,7 +1300,7 @@ internal sealed class KingShieldFx : MonoBehaviour
         if (!CastFade(cam, _sumAt, out var fade)) { Off(_sumBeam); Off(_sumTail); return; }
         var rot = cam.transform.rotation;
 
-        float flicker = 1f + 0.08f * Mathf.Sin(now * SummonSpeed);
+        float flicker = 1f + 0.08f * Mathf.Sin(now * 34f);
         Place(_sumBeam, _sumAt, rot, 0.34f * flicker, WithAlpha(ManaLight, 0.95f * fade));
 
         Vector3 dir = _sumAt - _sumFrom;
@@ -1342,7 +1342,7 @@ internal sealed class KingShieldFx : MonoBehaviour
         fx.SpawnStaffSpark(_sumFrom, UnityEngine.Random.value * Mathf.PI * 2f,
             grow, -grow / radius, start, -start / (radius * 0.65f), radius,
             UnityEngine.Random.Range(0.035f, 0.07f),
-            UnityEngine.Random.value < 0.4f ? ManaLight : Mana, SummonRuneSize);
+            UnityEngine.Random.value < 0.4f ? ManaLight : Mana, 2.4f);
     }
 
     private void LightSparks()

@@ -203,7 +203,7 @@ namespace Gnomes.World
                 float thick = Mathf.Lerp(Noise(p.x / 0.2f, p.y / 0.2f, seed + 14),
                                          Noise(p.x / 0.45f, p.y / 0.45f, seed + 3),
                                          Mathf.Clamp01(density * 1.6f - 0.2f));
-                float v = MinNormalY * thick + 0.33f * Noise(p.x / 1.3f, p.y / 1.3f, seed + 4)
+                float v = 0.55f * thick + 0.33f * Noise(p.x / 1.3f, p.y / 1.3f, seed + 4)
                         + 0.12f * Rand(i, j, seed + 5) - 0.5f;
                 // Noise is stretched around 0.5. Tiles are covered where it falls under c, so thin
                 // density leaves patches.
@@ -212,7 +212,7 @@ namespace Gnomes.World
 
             public static byte Tone(Vector2 p, int i, int j, float density, uint seed)
             {
-                float broad = Noise(p.x / Falloff, p.y / Falloff, seed + 6)
+                float broad = Noise(p.x / 1.2f, p.y / 1.2f, seed + 6)
                             + (Rand(i, j, seed + 9) - 0.5f) * 0.07f;
                 // Row 0 below 0.3 - 0.12·density, row 2 above 0.74 + 0.16·density, row 1 in
                 // between. Both bounds move with density.
@@ -1357,12 +1357,12 @@ namespace Gnomes.World
 
             /// <summary>
             /// The ray spans from 0.35 m above to 0.45 m below the stash base. A hit that is too
-            /// steep or further than FairyFootprint from the stash height falls back to the stash
+            /// steep or further than 0.25 m from the stash height falls back to the stash
             /// height.
             /// </summary>
             private float ClimbGround(Vector2 p)
                 => Cast(ToWorld(p, _stashY + 0.35f), 0.8f, out var point, out var normal)
-                    && normal.y >= MinNormalY && Mathf.Abs(point.y - _stashY) <= FairyFootprint
+                    && normal.y >= MinNormalY && Mathf.Abs(point.y - _stashY) <= 0.25f
                     ? point.y : _stashY;
 
             // -------- raios isolados (borda, água)
