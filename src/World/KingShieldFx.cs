@@ -958,13 +958,13 @@ internal sealed class KingShieldFx : MonoBehaviour
         var fx = GnomeLevelFx.Instance;
         if (fx == null || now < _castNextSpark || CameraDistance(_castFrom) > SparkDistance) return;
         _castNextSpark = now + ChargeInterval;
-        // Sparks circle tighter and grow less as the charge builds: radius 0.3 to 0.16, growth 0.9
-        // to 0.35.
-        float radius = Mathf.Lerp(0.3f, 0.16f, charge);
-        float grow = Mathf.Lerp(0.9f, 0.35f, charge);
-        float start = UnityEngine.Random.Range(-0.45f, 0.45f);
+        // Sparks start closer in and live shorter as the charge builds: life 0.3 to 0.16 s,
+        // radius 0.9 to 0.35.
+        float life = Mathf.Lerp(0.3f, 0.16f, charge);
+        float radius = Mathf.Lerp(0.9f, 0.35f, charge);
+        float height = UnityEngine.Random.Range(-0.45f, 0.45f);
         fx.SpawnStaffSpark(_castFrom, UnityEngine.Random.value * Mathf.PI * 2f,
-            grow, -grow / radius, start, -start / (radius * 0.65f), radius,
+            radius, -radius / life, height, -height / (life * 0.65f), life,
             UnityEngine.Random.Range(0.035f, 0.07f),
             UnityEngine.Random.value < 0.4f ? AuraLight : AuraGreen, 3f);
     }
@@ -981,10 +981,10 @@ internal sealed class KingShieldFx : MonoBehaviour
         for (int i = 0; i < 12; i++)
         {
             float ang = toward + UnityEngine.Random.Range(-0.9f, 0.9f);
-            float speed = UnityEngine.Random.Range(0.2f, 0.36f);
+            float life = UnityEngine.Random.Range(0.2f, 0.36f);
             fx.SpawnWorldSpark(_castFrom, ang, 0.1f,
                 UnityEngine.Random.Range(1.6f, 3.4f), UnityEngine.Random.Range(-0.1f, 0.25f),
-                UnityEngine.Random.Range(-0.8f, 0.8f), speed, UnityEngine.Random.Range(0.045f, 0.08f),
+                UnityEngine.Random.Range(-0.8f, 0.8f), life, UnityEngine.Random.Range(0.045f, 0.08f),
                 i % 3 == 0 ? AuraLight : AuraGreen, 2f);
         }
     }
@@ -1336,11 +1336,11 @@ internal sealed class KingShieldFx : MonoBehaviour
         var fx = GnomeLevelFx.Instance;
         if (fx == null || now < _sumNextSpark || CameraDistance(_sumFrom) > SparkDistance) return;
         _sumNextSpark = now + SummonChargeInterval;
-        float radius = Mathf.Lerp(0.36f, 0.2f, charge);
-        float grow = Mathf.Lerp(1.1f, 0.4f, charge);
-        float start = UnityEngine.Random.Range(-1.1f, -0.2f);
+        float life = Mathf.Lerp(0.36f, 0.2f, charge);
+        float radius = Mathf.Lerp(1.1f, 0.4f, charge);
+        float height = UnityEngine.Random.Range(-1.1f, -0.2f);
         fx.SpawnStaffSpark(_sumFrom, UnityEngine.Random.value * Mathf.PI * 2f,
-            grow, -grow / radius, start, -start / (radius * 0.65f), radius,
+            radius, -radius / life, height, -height / (life * 0.65f), life,
             UnityEngine.Random.Range(0.035f, 0.07f),
             UnityEngine.Random.value < 0.4f ? ManaLight : Mana, 2.4f);
     }
@@ -1355,10 +1355,10 @@ internal sealed class KingShieldFx : MonoBehaviour
         for (int i = 0; i < 14; i++)
         {
             float ang = toward + UnityEngine.Random.Range(-0.7f, 0.7f);
-            float speed = UnityEngine.Random.Range(0.22f, 0.4f);
+            float life = UnityEngine.Random.Range(0.22f, 0.4f);
             fx.SpawnWorldSpark(_sumFrom, ang, 0.12f,
                 UnityEngine.Random.Range(1.8f, 3.8f), UnityEngine.Random.Range(-0.15f, 0.2f),
-                UnityEngine.Random.Range(-0.9f, 0.6f), speed, UnityEngine.Random.Range(0.045f, 0.085f),
+                UnityEngine.Random.Range(-0.9f, 0.6f), life, UnityEngine.Random.Range(0.045f, 0.085f),
                 i % 3 == 0 ? ManaLight : (i % 3 == 1 ? Mana : ManaViolet), 2f);
         }
     }
@@ -1661,11 +1661,11 @@ internal sealed class KingShieldFx : MonoBehaviour
     {
         // With no spell running, a heal left pending lands now.
         if (!CastBusy) { FlushHeal(now, king); return; }
-        Vector3 slot = default;
+        Vector3 target = default;
         bool kingAlive = king != null;
         // Without a King the target stays at zero, and TickCast then cancels the spell.
-        if (kingAlive) Points(king, out slot, out _);
-        var step = TickCast(GnomeCamera.Get(), slot, kingAlive);
+        if (kingAlive) Points(king, out target, out _);
+        var step = TickCast(GnomeCamera.Get(), target, kingAlive);
         if (step == CastStep.Shot)
         {
             // the orb left her staff: a sound at her tip, the heal waits for the arrival
@@ -1702,10 +1702,10 @@ internal sealed class KingShieldFx : MonoBehaviour
             if (!_sumQueued) FlushSummon(now, king);
             return;
         }
-        Vector3 slot = default;
+        Vector3 target = default;
         bool kingAlive = king != null;
-        if (kingAlive) Points(king, out slot, out _);
-        var step = TickSummon(GnomeCamera.Get(), slot, kingAlive);
+        if (kingAlive) Points(king, out target, out _);
+        var step = TickSummon(GnomeCamera.Get(), target, kingAlive);
         switch (step)
         {
             case SummonStep.Light:

@@ -867,21 +867,21 @@ namespace Gnomes.World
                 // then do nothing.
                 _waterMask = layer >= 0 ? 1 << layer : 0;
 
-                var o = Origin;
+                var c0 = Origin;
                 // The rotated grid's four corners give its world XZ bounds for the water search.
-                var corner = Origin + _right * (nx * Tile) + _fwd * (ny * Tile);
+                var c1 = Origin + _right * (nx * Tile) + _fwd * (ny * Tile);
                 Vector3 c2 = Origin + _right * (nx * Tile), c3 = Origin + _fwd * (ny * Tile);
-                float lo2 = Mathf.Min(Mathf.Min(o.x, corner.x), Mathf.Min(c2.x, c3.x));
-                float hi2 = Mathf.Max(Mathf.Max(o.x, corner.x), Mathf.Max(c2.x, c3.x));
-                float lo3 = Mathf.Min(Mathf.Min(o.z, corner.z), Mathf.Min(c2.z, c3.z));
-                float hi3 = Mathf.Max(Mathf.Max(o.z, corner.z), Mathf.Max(c2.z, c3.z));
+                float minX = Mathf.Min(Mathf.Min(c0.x, c1.x), Mathf.Min(c2.x, c3.x));
+                float maxX = Mathf.Max(Mathf.Max(c0.x, c1.x), Mathf.Max(c2.x, c3.x));
+                float minZ = Mathf.Min(Mathf.Min(c0.z, c1.z), Mathf.Min(c2.z, c3.z));
+                float maxZ = Mathf.Max(Mathf.Max(c0.z, c1.z), Mathf.Max(c2.z, c3.z));
 
                 foreach (var v in UnityEngine.Object.FindObjectsByType<Bitgem.VFX.StylisedWater.WaterVolumeBase>(FindObjectsSortMode.None))
                 {
                     var r = v != null ? v.GetComponent<Renderer>() : null;
                     if (r == null) continue;
                     var b = r.bounds;
-                    if (b.max.x < lo2 || b.min.x > hi2 || b.max.z < lo3 || b.min.z > hi3) continue;
+                    if (b.max.x < minX || b.min.x > maxX || b.max.z < minZ || b.min.z > maxZ) continue;
                     // Volumes lying entirely more than 3 m below the lower anchor, or entirely
                     // above the ray start, are skipped.
                     if (b.max.y < lo - 3f || b.min.y > _topY) continue;
@@ -976,14 +976,14 @@ namespace Gnomes.World
                 // Both chains end on the first sorted point, so the repeat is cut off here.
                 n--;
 
-                var out_ = new List<Vector2>(n);
+                var unique = new List<Vector2>(n);
                 for (i = 0; i < n; i++)
-                    if (out_.Count == 0 || (hull[i] - out_[out_.Count - 1]).sqrMagnitude >= 0.0025f) out_.Add(hull[i]);
-                if (out_.Count > 3 && (out_[0] - out_[out_.Count - 1]).sqrMagnitude < 0.0025f) out_.RemoveAt(out_.Count - 1);
+                    if (unique.Count == 0 || (hull[i] - unique[unique.Count - 1]).sqrMagnitude >= 0.0025f) unique.Add(hull[i]);
+                if (unique.Count > 3 && (unique[0] - unique[unique.Count - 1]).sqrMagnitude < 0.0025f) unique.RemoveAt(unique.Count - 1);
 
-                n = out_.Count;
+                n = unique.Count;
                 if (n < 3) return null;
-                var result = out_.ToArray();
+                var result = unique.ToArray();
 
                 // Área pequena: sem contorno.
                 float area = 0;
@@ -1140,7 +1140,7 @@ namespace Gnomes.World
                 var from = new List<float>(8192);
                 // O raio de cada candidato sai acima do ponto grosso vizinho mais
                 // alto e passa do mais baixo.
-                var hi = new List<float>(8192);
+                var lengths = new List<float>(8192);
 
                 for (int j = 0; j < f.Ny; j++)
                 {
@@ -1181,13 +1181,13 @@ namespace Gnomes.World
                         // length, up - lo + 0.6, ends 0.3 m below the lowest. Neighbours at 1.0
                         // and 1.2 m give a start of 1.5, length 0.8 and bottom 0.7.
                         from.Add(up + 0.3f);
-                        hi.Add(up - lo + 0.6f);
+                        lengths.Add(up - lo + 0.6f);
                     }
                 }
 
                 _rayOwner = owner.ToArray();
                 _rayFrom = from.ToArray();
-                _rayLength = hi.ToArray();
+                _rayLength = lengths.ToArray();
             }
 
             // -------- ida e volta: o chão de cada candidato

@@ -315,10 +315,10 @@ internal static class WeaponVisuals
         int variant = pose % 4;
         bool twist = (pose / 4 % 2) != 0;
         int along = alongCode switch { 1 => long1, 0 => long0, _ => long2 };
-        // betweenGrip and betweenTip are always the two axes other than along. So side is
+        // crossAxisA and crossAxisB are always the two axes other than along. So side is
         // perpendicular to fore, and LookRotation below never gets parallel arguments.
-        int betweenGrip = alongCode == 0 ? long1 : long0;
-        int betweenTip = alongCode == 2 ? long1 : long2;
+        int crossAxisA = alongCode == 0 ? long1 : long0;
+        int crossAxisB = alongCode == 2 ? long1 : long2;
 
         float length = size[along];
         // Guards the 1 / length scale below. This source is discarded and the next candidate is
@@ -345,9 +345,9 @@ internal static class WeaponVisuals
         Vector3 fore = Vector3.zero; fore[along] = fromMin ? 1f : -1f;
 
         Vector3 side = Vector3.zero;
-        // Variants 0 and 1 face along betweenGrip, and 2 and 3 along betweenTip. Even variants
+        // Variants 0 and 1 face along crossAxisA, and 2 and 3 along crossAxisB. Even variants
         // take the positive direction and odd ones the negative.
-        int face = variant < 2 ? betweenGrip : betweenTip;
+        int face = variant < 2 ? crossAxisA : crossAxisB;
         side[face] = (variant % 2) == 0 ? 1f : -1f;
 
         // Rotate+scale (+ recentre) the copy into the template frame in one step: the grip point
@@ -424,14 +424,14 @@ internal static class WeaponVisuals
                 int verts = 0;
                 bool meshed = false;
                 Bounds bounds = default;
-                var towards = node.worldToLocalMatrix;
+                var toNode = node.worldToLocalMatrix;
                 foreach (var mf in child.GetComponentsInChildren<MeshFilter>(true))
                 {
                     var renderer = mf.GetComponent<MeshRenderer>();
                     if (mf.sharedMesh == null || renderer == null || !renderer.enabled
                         || !mf.gameObject.activeSelf) continue;
                     verts += mf.sharedMesh.vertexCount;
-                    var box = MeshBounds(mf, towards);
+                    var box = MeshBounds(mf, toNode);
                     if (meshed) { bounds.Encapsulate(box); }
                     else { bounds = box; meshed = true; }
                 }
