@@ -1431,7 +1431,7 @@ namespace Gnomes.World
 
             private static int GroundMask()
             {
-                int mask = -5; // tudo menos Ignore Raycast
+                int mask = Physics.DefaultRaycastLayers; // tudo menos Ignore Raycast
                 var player = GameManager.Instance != null ? GameManager.Instance.LocalPlayer : null;
                 var c = player != null ? player.Controller : null;
                 if (c != null)
