@@ -184,7 +184,7 @@ namespace Gnomes.World
                 {
                     case Server.UpgradeTrack.Speed: text = Catedral.Lang.T("Velocidade ", "Speed ") + Server.UpgradeConfig.SpeedText(s.SpeedMultiplier); break;
                     case Server.UpgradeTrack.Stack: text = Catedral.Lang.T("Pilhas ", "Stack ") + Server.UpgradeConfig.StackText(s.StackPercent); break;
-                    case Server.UpgradeTrack.ChestCapacity: text = Catedral.Lang.T("Leva ", "Carries ") + Server.UpgradeConfig.ChestCapacityText((int)s.ChestCapacity); break;
+                    case Server.UpgradeTrack.ChestCapacity: text = Catedral.Lang.T("Leva ", "Carries ") + Server.UpgradeConfig.ChestCapacityText(s.ChestCapacity); break;
                     // Every track not listed above falls into the slots text.
                     default: text = Catedral.Lang.T("Espaços ", "Slots ") + Server.UpgradeConfig.SlotsText(s.ExtraSlots); break;
                 }

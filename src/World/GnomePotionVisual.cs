@@ -241,10 +241,9 @@ namespace Gnomes.World
             body.localRotation *= Quaternion.Euler(18f * ramp + 3f * gulp, 0f, 0f);
             body.localPosition += new Vector3(0f, 0.012f * gulp, 0f);
             Quaternion drinkRot = Quaternion.Euler(115f + 6f * gulp, 0f, 0f);
-            Vector3 drinkPivot = NeckLocal;
             int stage = v.Entity.Stage;
             // Puts the neck (0.144 up) at the mouth for the far, simplified drink.
-            Vector3 toolPos = MouthLocal(stage) - drinkRot * drinkPivot;
+            Vector3 toolPos = MouthLocal(stage) - drinkRot * NeckLocal;
             v.Root.localPosition = Vector3.Lerp(ChestLocal(stage), toolPos, ramp);
             v.Root.localRotation = Quaternion.Slerp(Quaternion.identity, drinkRot, ramp);
         }
