@@ -109,7 +109,7 @@ namespace Gnomes.World
             SpawnSpark(null, origin, angle, radius, radiusSpeed, height, rise, life, size, color, angularSpeed);
         }
 
-        /// <summary>Centelha da ponta da varinha da Ely (POLIDO 0.4e): como <c>SpawnWorldSpark</c>, mas a origem de
+        /// <summary>Centelha da ponta da varinha da Ely: como <c>SpawnWorldSpark</c>, mas a origem de
         /// cada partícula é a PONTA VIVA da varinha, relida todo frame (<c>StaffTipWorld</c>) — assim a trilha segue o
         /// gesto. Mesmo pool/física; só não fica presa ao ponto de nascença como as de ponto fixo.</summary>
         public void SpawnStaffSpark(Vector3 origin, float angle, float radius, float radiusSpeed, float height,
