@@ -134,19 +134,9 @@ namespace Gnomes.Server
 
         private static void ClearIndex()
         {
-            Hits.Clear();
-            HitBuckets.Clear();
-            PlayerAirCells.Clear();
-            GnomeDugCells.Clear();
+            ClearLevelIndex();
             GnomeHitIndices.Clear();
-            _consumed = 0;
-            Visited.Clear();
             _nextVisitedAt = 0;
-            Rooms.Clear();
-            RoomBuckets.Clear();
-            RoomHitBoxes.Clear();
-            _roomsBuilt = false;
-            _nextRoomsTry = 0;
             System.Array.Clear(RecentDigTimes, 0, RecentDigTimes.Length);
             _recentDigNext = 0;
             GnomeFailCounters.Clear();
@@ -155,6 +145,25 @@ namespace Gnomes.Server
             _chestCacheAt = -100f;
             System.Array.Clear(ProfileByIndex, 0, ProfileByIndex.Length);
             _fallbackProfile = null;
+        }
+
+        /// <summary>
+        /// What the hits of one level built: the hit index, the cells the players know and the
+        /// rooms. Emptied when the manager changes and when the level is regenerated under it.
+        /// </summary>
+        private static void ClearLevelIndex()
+        {
+            Hits.Clear();
+            HitBuckets.Clear();
+            PlayerAirCells.Clear();
+            GnomeDugCells.Clear();
+            _consumed = 0;
+            Visited.Clear();
+            Rooms.Clear();
+            RoomBuckets.Clear();
+            RoomHitBoxes.Clear();
+            _roomsBuilt = false;
+            _nextRoomsTry = 0;
         }
 
         // ------------------------------------------------------------------ sampling
@@ -602,22 +611,9 @@ namespace Gnomes.Server
             var hits = _manager.syncDiggingHits;
             int total = hits.Count;
             // A shorter list means the level was regenerated, so the player index is rebuilt from
-            // entry 0.
-            if (total < _consumed)
-            {
-                // The level was regenerated under us: the index is empty again.
-                Hits.Clear();
-                HitBuckets.Clear();
-                PlayerAirCells.Clear();
-                GnomeDugCells.Clear();
-                RoomHitBoxes.Clear();
-                Visited.Clear();
-                Rooms.Clear();
-                RoomBuckets.Clear();
-                _roomsBuilt = false;
-                _nextRoomsTry = 0;
-                _consumed = 0;
-            }
+            // entry 0. The gnome flags of hits not yet consumed are kept: the hit that showed the
+            // shorter list may already carry one.
+            if (total < _consumed) ClearLevelIndex();
             int from = _consumed;
             // At most max entries per call, so a long backlog is spread over several frames.
             int end = Mathf.Min(total, from + max);
