@@ -112,7 +112,6 @@ namespace Gnomes.UI
         private void OnDestroy() { if (Instance == this) Instance = null; }
 
         private const float SwingSeconds = 0.3f;
-        private const float SwingPeriod = 0.2f;
         private const float SwingAngle = 9f;                  // degrees
         private const float SwingDelay = 0.08f;
         private const float SwingEvery = 3f;
