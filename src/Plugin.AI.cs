@@ -13,7 +13,6 @@ namespace Gnomes;
 [BepInProcess("Streets of Rogue 2.exe")]
 [BepInDependency("com.rlabrecque.steamworks.net", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("galtetro.DevelopersMenu", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInPlugin("cynevio.streetsofrogue.gnomes", "Gnomes!", "0.7.0")]
 public partial class Plugin
 {
 }
